@@ -1,0 +1,14 @@
+// Stand-in for the Unity engine's QualitySettings: the values set are kept.
+namespace UnityEngine
+{
+    public static class QualitySettings
+    {
+        static int level = 3;
+        public static string[] names = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+        public static int antiAliasing;
+        public static int vSyncCount = 1;
+
+        public static int GetQualityLevel() { return level; }
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { if (index >= 0 && index < names.Length) level = index; }
+    }
+}
