@@ -9,6 +9,7 @@ namespace UnityEngine
         Dictionary<string, object> props = new Dictionary<string, object>();
         HashSet<string> keywords = new HashSet<string>();
 
+        internal Component owner;
         public Shader shader;
         public int renderQueue = 2000;
 

@@ -14,6 +14,7 @@ namespace UnityEngine
         Vector4[] tans = new Vector4[0];
         int[][] subs = { new int[0] };
 
+        internal Component owner;
         public Bounds bounds { get; set; }
         public int vertexCount { get { return verts.Length; } }
 

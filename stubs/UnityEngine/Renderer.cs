@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine's Renderer, MeshRenderer, SkinnedMeshRenderer and MeshFilter: materials and meshes kept, nothing drawn.
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -7,7 +6,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        readonly HashSet<Material> own = new HashSet<Material>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
@@ -33,10 +31,10 @@ namespace UnityEngine
 
         Material Own(Material m)
         {
-            if (m == null || own.Contains(m)) return m;
+            if (m == null || m.owner == this) return m;
             var c = new Material(m);
             c.name = m.name + " (Instance)";
-            own.Add(c);
+            c.owner = this;
             return c;
         }
 
@@ -52,7 +50,7 @@ namespace UnityEngine
             }
             set
             {
-                own.Add(value);
+                if (value != null) value.owner = this;
                 sharedMaterial = value;
             }
         }
@@ -68,7 +66,8 @@ namespace UnityEngine
             }
             set
             {
-                foreach (Material m in value) own.Add(m);
+                foreach (Material m in value)
+                    if (m != null) m.owner = this;
                 sharedMaterials = value;
             }
         }
@@ -130,26 +129,25 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh shared;
-        bool owned;
 
-        public Mesh sharedMesh { get { return shared; } set { shared = value; owned = false; } }
+        public Mesh sharedMesh { get { return shared; } set { shared = value; } }
 
         // The first read gives this filter its own copy of the shared mesh, as the engine does.
         public Mesh mesh
         {
             get
             {
-                if (!owned)
+                if (shared == null || shared.owner != this)
                 {
                     shared = shared != null ? shared.Clone() : new Mesh();
-                    owned = true;
+                    shared.owner = this;
                 }
                 return shared;
             }
             set
             {
                 shared = value;
-                owned = true;
+                if (value != null) value.owner = this;
             }
         }
     }
