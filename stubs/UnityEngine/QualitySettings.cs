@@ -4,7 +4,7 @@ namespace UnityEngine
     public static class QualitySettings
     {
         static int level = 3;
-        public static string[] names = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+        public static string[] names = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
         public static int antiAliasing;
         public static int vSyncCount = 1;
 
