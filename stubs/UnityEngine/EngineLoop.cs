@@ -83,7 +83,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject go in objects.ToArray())
-                if (go && go.transform.parent == null) DestroyNow(go);
+                if (go && go.m_Transform.m_Parent == null) DestroyNow(go);
             objects.Clear();
             behaviours.Clear();
             coroutines.Clear();
@@ -100,8 +100,8 @@ namespace UnityEngine
             int i = 0;
             foreach (GameObject go in objects)
             {
-                if (go.transform == t) return i;
-                if (go.transform.parent == null) i++;
+                if (go.m_Transform == t) return i;
+                if (go.m_Transform.m_Parent == null) i++;
             }
             return -1;
         }
@@ -197,7 +197,7 @@ namespace UnityEngine
                     g.m_Destroyed = true;
                     objects.Remove(g);
                 }
-                go.transform.SetParentRaw(null);
+                go.m_Transform.SetParentRaw(null);
                 return;
             }
             if (obj is Component comp)
@@ -213,7 +213,7 @@ namespace UnityEngine
         static void Collect(GameObject go, List<GameObject> tree)
         {
             tree.Add(go);
-            foreach (Transform child in go.transform.m_Children) Collect(child.gameObject, tree);
+            foreach (Transform child in go.m_Transform.m_Children) Collect(child.m_GameObject, tree);
         }
 
         static void DestroyComponent(Component c)

@@ -10,7 +10,7 @@ namespace UnityEngine
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
         internal bool m_DontDestroy;
-        Transform m_Transform;
+        internal Transform m_Transform;
         string m_Tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
