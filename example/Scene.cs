@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+// Builds the scene as a saved one would: one GameObject per manager, serialized references filled, lists and strings empty.
+public static class Scene
+{
+    public static Dictionary<Type, MonoBehaviour> Managers = new Dictionary<Type, MonoBehaviour>();
+
+    public static void Load()
+    {
+        Managers.Clear();
+        List<GameObject> roots = new List<GameObject>();
+        foreach (Type t in ManagerTypes())
+        {
+            GameObject go = new GameObject(t.Name);
+            go.SetActive(false);
+            roots.Add(go);
+            Managers[t] = (MonoBehaviour)go.AddComponent(t);
+        }
+        foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
+            Fill(m.Value, new List<Component> { m.Value });
+        foreach (GameObject go in roots) go.SetActive(true);
+    }
+
+    public static IEnumerable<Type> ManagerTypes()
+    {
+        List<Type> found = new List<Type>();
+        foreach (Type t in typeof(MonoBehaviour).Assembly.GetTypes())
+        {
+            if (!t.IsSubclassOf(typeof(MonoBehaviour)) || t.IsAbstract || t.IsGenericTypeDefinition) continue;
+            BindingFlags f = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+            FieldInfo fi = t.GetField("Instance", f);
+            PropertyInfo pi = fi == null ? t.GetProperty("Instance", f) : null;
+            if (fi?.FieldType == t || pi?.PropertyType == t) found.Add(t);
+        }
+        found.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
+        return found;
+    }
+
+    static void Fill(Component owner, List<Component> chain)
+    {
+        for (Type t = owner.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+        {
+            foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                Type ft = f.FieldType;
+                bool serialized = f.IsPublic ? !f.IsDefined(typeof(NonSerializedAttribute)) : f.IsDefined(typeof(SerializeField), true);
+                if (!serialized || f.IsInitOnly) continue;
+                if (f.GetValue(owner) == null && (ft == typeof(string) || ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)))
+                    f.SetValue(owner, ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft));
+                if (!(ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft))) continue;
+                if ((UnityEngine.Object)f.GetValue(owner) != null) continue;
+                f.SetValue(owner, Resolve(owner, f.Name, ft, chain));
+            }
+        }
+    }
+
+    static object Resolve(Component owner, string name, Type ft, List<Component> chain)
+    {
+        MonoBehaviour manager;
+        if (Managers.TryGetValue(ft, out manager)) return manager;
+        Component up = chain.Find(c => ft.IsInstanceOfType(c) && ft != typeof(Transform));
+        if (up != null) return up;
+        if (ft.IsAbstract && ft != typeof(GameObject)) return null;
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(owner.transform, false);
+        if (ft == typeof(GameObject)) return go;
+        if (ft == typeof(Transform)) return go.transform;
+        try
+        {
+            Component c = go.AddComponent(ft);
+            Fill(c, new List<Component>(chain) { c });
+            return c;
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            return null;
+        }
+    }
+}
