@@ -98,8 +98,11 @@ namespace UnityEngine
                 if (!moved)
                 {
                     stack.RemoveAt(stack.Count - 1);
-                    if (stack.Count == 0) m_Done = true;
-                    continue;
+                    if (stack.Count > 0) continue;
+                    m_Done = true;
+                    foreach (Coroutine co in EngineLoop.coroutines.ToArray())
+                        if (co.wait == this && !co.m_Done) co.Advance();
+                    return;
                 }
                 object y = top.Current;
                 if (y is IEnumerator nested)

@@ -238,6 +238,7 @@ namespace UnityEngine
             bool received = false;
             foreach (GameObject go in targets)
             {
+                if (!go.activeInHierarchy) continue;
                 foreach (Component c in go.m_Components.ToArray())
                 {
                     if (!(c is MonoBehaviour b) || !b) continue;
