@@ -36,6 +36,7 @@ namespace UnityEngine
         {
             float dt = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : deltaTime;
             Time.Advance(dt);
+            if (Time.frameCount == 1) SendApplicationFocus(true);
             StartPending();
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1E-05f)
             {
