@@ -490,12 +490,12 @@ namespace Gateway
         JObject OwnComment(Req q, JObject r)
         {
             JObject c = NeedUser(q, r) ? ById("comments", q.Int("comment_id")) : null;
+            r["comment_id"] = q["comment_id"];
             if (c == null || ((int)c["user"] != Me(q) && (int?)By("designs", "uid", (string)c["design"])?["owner"] != Me(q)))
             {
                 Fail(r, "This comment could not be changed");
                 return null;
             }
-            r["comment_id"] = q["comment_id"];
             dirty.Add("comments");
             return c;
         }
@@ -523,8 +523,12 @@ namespace Gateway
                 ["language_code"] = m["lang"], ["OwnerUID"] = S(m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
                 ["IsPublic"] = TF(m["public"]), ["UseCount"] = S(m["uses"]), ["source_link"] = (string)m["source"] ?? string.Empty,
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
-                ["cost"] = S(m["cost"]), ["category"] = m["category"], ["data_url"] = "meshes/" + uid + ".msh", ["MyTags"] = tags
+                ["cost"] = S(m["cost"]), ["category"] = m["category"], ["data_url"] = "meshes/" + uid + ".msh"
             };
+            if (tags.Count > 0)
+            {
+                r["MyTags"] = tags;
+            }
             if (drawer != null)
             {
                 r[(bool)drawer["voxel"] ? "vmd_id" : (int)m["type"] >= 100 ? "hmd_id" : "md_id"] = S(drawer["id"]);
@@ -786,7 +790,11 @@ namespace Gateway
             r["CategoryUID"] = S(code["category"]);
             r["SharingPolicy"] = S((int?)code["sharing"] ?? 0);
             r["ViewingPolicy"] = S((int?)code["viewing"] ?? 0);
-            r["Categories"] = new JArray(Rows("categories").Select(c => new JObject { ["CategoryUID"] = S(c["id"]), ["CategoryName"] = c["name"] }));
+            JArray categories = new JArray(Rows("categories").Select(c => new JObject { ["CategoryUID"] = S(c["id"]), ["CategoryName"] = c["name"] }));
+            if (categories.Count > 0)
+            {
+                r["Categories"] = categories;
+            }
             if (q.user != null)
             {
                 q.user["category"] = code["category"];
@@ -1643,7 +1651,25 @@ namespace Gateway
                 JArray related = Meshes(Rows("meshes").Where(x => m != null && x != m && (bool)x["public"] && Ids(x, "tags").Any(t => Ids(m, "tags").Any(u => (string)u["text"] == (string)t["text"]))).Take(4), q);
                 r["relatedMeshes"] = related.Count > 0 ? new JObject { ["meshes"] = related } : new JObject();
             };
-            h["GetShapePacks"] = (q, r) => Fail(r, "No shape packs");
+            h["GetShapePacks"] = (q, r) =>
+            {
+                JArray packs = new JArray(Rows("packs").Where(p => ((int?)p["type"] ?? 0) == q.Int("pack_type")).Select(p =>
+                {
+                    JObject row = (JObject)p.DeepClone();
+                    row["id"] = S(p["id"]);
+                    JArray meshes = Meshes(Rows("meshes").Where(m => Ids(p, "meshes").Any(x => (string)x == (string)m["uid"])), q);
+                    row["meshes"] = meshes.Count > 0 ? new JObject { ["meshes"] = meshes } : new JObject { ["meshes"] = null };
+                    return row;
+                }));
+                if (packs.Count > 0)
+                {
+                    r["shapePacks"] = packs;
+                }
+                else
+                {
+                    Fail(r, "No shape packs");
+                }
+            };
             h["GetMeshForLuckyDip"] = (q, r) =>
             {
                 List<JObject> list = Rows("meshes").Where(m => (bool)m["public"] && (int)m["owner"] != Me(q) && !Rows("unlocks").Any(x => (int)x["user"] == Me(q) && (string)x["mesh"] == (string)m["uid"])
