@@ -73,7 +73,7 @@ namespace Gateway
         {
             if (q.user == null)
             {
-                Fail(r, "Please log in first", "ServerMessage101");
+                Fail(r, "Please log in first");
             }
             return q.user != null;
         }
@@ -157,7 +157,7 @@ namespace Gateway
                 ["IsShared"] = TF(d["shared"]), ["IsCustomisable"] = TF(d["custom"]), ["hot_score"] = d["modified"]
             };
             JArray tags = new JArray(Ids(d, "tags").Select(t => new JObject { ["user_id"] = S(t["user"]), ["TagText"] = t["text"] }));
-            r["DesignTags"] = tags.Count > 0 ? tags : null;
+            r["DesignTags"] = tags;
             if ((string)d["parent"] != string.Empty)
             {
                 JObject p = By("designs", "uid", (string)d["parent"]) ?? new JObject { ["owner"] = 0, ["title"] = string.Empty, ["lang"] = string.Empty };
@@ -202,21 +202,12 @@ namespace Gateway
             return List(keywords.ToLowerInvariant()).All(w => text.Contains(w));
         }
 
-        void Designs(JObject r, Req q, IEnumerable<JObject> list, string key = "designs")
+        void Designs(JObject r, Req q, IEnumerable<JObject> list)
         {
             int offset = q.Int("Offset");
-            JArray rows = new JArray(list.Skip(offset).Take(q.Int("Limit", 50)).Select(d => Row(d, q)));
             r["offset"] = offset;
             r["Date"] = Now();
-            if (rows.Count > 0)
-            {
-                r[key] = rows;
-            }
-            else
-            {
-                Fail(r, "No designs found");
-                r["no_designs"] = 1;
-            }
+            r["designs"] = new JArray(list.Skip(offset).Take(q.Int("Limit", 50)).Select(d => Row(d, q)));
         }
 
         void GetMatchingLevels(Req q, JObject r)
@@ -273,7 +264,7 @@ namespace Gateway
             JObject d = By("designs", "uid", q[key]);
             if (d == null || (bool)d["deleted"])
             {
-                Fail(r, "This design could not be found", "ServerMessage105");
+                Fail(r, "This design could not be found");
                 return null;
             }
             return d;
@@ -394,7 +385,7 @@ namespace Gateway
             int cost = (int)d["cost"];
             if ((int)q.user["tokens"] < cost)
             {
-                Fail(r, "You don't have enough tokens", "ServerMessage110");
+                Fail(r, "You don't have enough tokens");
                 return;
             }
             q.user["tokens"] = (int)q.user["tokens"] - cost;
@@ -449,14 +440,7 @@ namespace Gateway
             {
                 r["lookingForId"] = q["lookingForId"];
             }
-            if (rows.Count > 0)
-            {
-                r["comments"] = rows;
-            }
-            else
-            {
-                Fail(r, "No comments");
-            }
+            r["comments"] = rows;
         }
 
         void AddComment(Req q, JObject r)
@@ -525,10 +509,7 @@ namespace Gateway
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
                 ["cost"] = S(m["cost"]), ["category"] = m["category"], ["data_url"] = "meshes/" + uid + ".msh"
             };
-            if (tags.Count > 0)
-            {
-                r["MyTags"] = tags;
-            }
+            r["MyTags"] = tags;
             if (drawer != null)
             {
                 r[(bool)drawer["voxel"] ? "vmd_id" : (int)m["type"] >= 100 ? "hmd_id" : "md_id"] = S(drawer["id"]);
@@ -551,7 +532,7 @@ namespace Gateway
         {
             if (m == null || !NeedUser(q, r) || (int)m["owner"] != Me(q))
             {
-                Fail(r, "This shape could not be found", "ServerMessage106");
+                Fail(r, "This shape could not be found");
                 return null;
             }
             dirty.Add("meshes");
@@ -566,14 +547,6 @@ namespace Gateway
             if (adding)
             {
                 Add("drawers", new JObject { ["user"] = Me(q), ["mesh"] = q["MeshUID"], ["voxel"] = voxel, ["toy"] = q.Bool("IsToyDesigner") });
-            }
-        }
-
-        void MeshList(JObject r, string key, JArray meshes)
-        {
-            if (meshes.Count > 0)
-            {
-                r[key] = meshes;
             }
         }
 
@@ -595,15 +568,7 @@ namespace Gateway
 
         void Challenges(JObject r, string key, IEnumerable<JObject> list, Req q)
         {
-            JArray rows = new JArray(list.Select(c => ChallengeRow(c, q)));
-            if (rows.Count > 0)
-            {
-                r[key] = rows;
-            }
-            else
-            {
-                Fail(r, "No challenges found");
-            }
+            r[key] = new JArray(list.Select(c => ChallengeRow(c, q)));
         }
 
         JObject UserChallenge(Req q, string design)
@@ -631,7 +596,7 @@ namespace Gateway
 
         void Unavailable(JObject r)
         {
-            Fail(r, "This service is not available on this server", "ServerMessage104");
+            Fail(r, "This service is not available on this server");
         }
 
         void Flag(Req q, JObject r, string name)
@@ -650,14 +615,14 @@ namespace Gateway
             JObject u = q.Bool("useToken") ? ById("users", q.Int("user_id", -1)) : UserByName(q["username"]);
             if (u == null)
             {
-                Fail(r, "There's no user with that username", "ServerMessage102");
+                Fail(r, "There's no user with that username");
                 r["failReason"] = 1;
                 return;
             }
             string secret = q.Bool("useToken") ? (string)u["session"] : (string)u["pw"];
             if (string.IsNullOrEmpty(secret) || Md5(q["token"] + secret) != q["password"])
             {
-                Fail(r, "Your password is wrong", "ServerMessage103");
+                Fail(r, "Your password is wrong");
                 r["failReason"] = 0;
                 return;
             }
@@ -668,7 +633,7 @@ namespace Gateway
         {
             if (name.Trim() == string.Empty || UserByName(name) != null || (email != string.Empty && UserByName(email) != null))
             {
-                Fail(r, "That username is taken", "ServerMessage107");
+                Fail(r, "That username is taken");
                 r["failReason"] = 0;
                 r["suggested_username"] = FreeName(name);
                 return;
@@ -782,7 +747,7 @@ namespace Gateway
             JObject code = Rows("codes").FirstOrDefault(c => string.Equals((string)c["code"], q["Code"], StringComparison.OrdinalIgnoreCase));
             if (code == null)
             {
-                Fail(r, "This code is not valid", "ServerMessage108");
+                Fail(r, "This code is not valid");
                 return;
             }
             r["CodeUID"] = S(code["id"]);
@@ -791,10 +756,7 @@ namespace Gateway
             r["SharingPolicy"] = S((int?)code["sharing"] ?? 0);
             r["ViewingPolicy"] = S((int?)code["viewing"] ?? 0);
             JArray categories = new JArray(Rows("categories").Select(c => new JObject { ["CategoryUID"] = S(c["id"]), ["CategoryName"] = c["name"] }));
-            if (categories.Count > 0)
-            {
-                r["Categories"] = categories;
-            }
+            r["Categories"] = categories;
             if (q.user != null)
             {
                 q.user["category"] = code["category"];
@@ -819,7 +781,7 @@ namespace Gateway
                 : category.StartsWith("_") ? MyDrawer(q, voxel) : Rows("meshes").Where(m => (string)m["category"] == category);
             JArray meshes = Meshes(list.Where(m => voxel ? (int)m["type"] == 2 : (int)m["type"] != 2), q);
             r["category"] = category;
-            r["meshesFound"] = new JObject { ["meshes"] = meshes.Count > 0 ? meshes : null };
+            r["meshesFound"] = new JObject { ["meshes"] = meshes };
             if (q.f.ContainsKey("shapeExplorer"))
             {
                 r["shapeExplorer"] = 1;
@@ -892,7 +854,7 @@ namespace Gateway
                 }
                 else
                 {
-                    Fail(r, "Your password is wrong", "ServerMessage103");
+                    Fail(r, "Your password is wrong");
                     r["failReason"] = 0;
                 }
             };
@@ -930,7 +892,7 @@ namespace Gateway
                 }
                 if (q["newUsername"].Trim() == string.Empty || UserByName(q["newUsername"]) != null)
                 {
-                    Fail(r, "That username is taken", "ServerMessage107");
+                    Fail(r, "That username is taken");
                     return;
                 }
                 q.user["username"] = q["newUsername"].Trim();
@@ -1025,14 +987,7 @@ namespace Gateway
             {
                 JArray users = new JArray(q.user == null ? new JObject[0] : Ids(q.user, "following").Select(id => ById("users", (int)id)).Where(u => u != null)
                     .Take(q.Int("limit", 50)).Select(u => new JObject { ["id"] = S(u["id"]), ["username"] = u["username"], ["picture_url"] = string.Empty }));
-                if (users.Count > 0)
-                {
-                    r["users"] = users;
-                }
-                else
-                {
-                    Fail(r, "No users found");
-                }
+                r["users"] = users;
             };
             h["AddNotificationForUser"] = (q, r) => Notify(q.Int("user_id"), q["type_of"], q["text"], q["target_id"], q["message"]);
             h["SendNotification"] = (q, r) => Store("events", q);
@@ -1040,10 +995,7 @@ namespace Gateway
             {
                 JArray list = new JArray(Rows("notifications").Where(n => (int)n["user"] == Me(q) && !(bool)n["closed"]).OrderByDescending(n => (int)n["id"])
                     .Select(n => new JObject(n.Properties().Where(p => p.Name != "user").Select(p => new JProperty(p.Name, p.Name == "id" ? S(p.Value) : p.Value)))));
-                if (list.Count > 0)
-                {
-                    r["notifications"] = list;
-                }
+                r["notifications"] = list;
             };
             h["NotificationShownToUser"] = (q, r) =>
             {
@@ -1236,14 +1188,7 @@ namespace Gateway
                         ["DesignPhotoUID"] = S(p["id"]), ["UserUID"] = S(p["user"]), ["PhotoUrl"] = p["url"], ["ThumbnailUrl"] = p["thumb"], ["Accepted"] = TF(p["accepted"])
                     }));
                 r["DesignUID"] = q["DesignUID"];
-                if (list.Count > 0)
-                {
-                    r["photos"] = list;
-                }
-                else
-                {
-                    Fail(r, "No photos");
-                }
+                r["photos"] = list;
             };
 
             h["AddComment"] = AddComment;
@@ -1338,7 +1283,12 @@ namespace Gateway
             h["GetCustomChallenge"] = (q, r) =>
             {
                 JObject c = ById("challenges", q.Int("challengeId"));
-                Challenges(r, "challenge", c == null ? new JObject[0] : new[] { c }, q);
+                if (c == null)
+                {
+                    Fail(r, "This challenge could not be found");
+                    return;
+                }
+                Challenges(r, "challenge", new[] { c }, q);
             };
             h["SearchCustomChallenges"] = (q, r) =>
             {
@@ -1411,10 +1361,7 @@ namespace Gateway
                 {
                     ["challenges_id"] = S(x["challenge"]), ["design_uid"] = x["design"], ["status"] = x["status"], ["created_at"] = x["created"], ["updated_at"] = x["updated"]
                 }));
-                if (list.Count > 0)
-                {
-                    r["userChallenges"] = list;
-                }
+                r["userChallenges"] = list;
             };
             h["GetUserChallenges"] = (q, r) =>
             {
@@ -1427,10 +1374,7 @@ namespace Gateway
             h["GetDailyChallengesToSave"] = (q, r) =>
             {
                 JArray list = new JArray(Rows("challenges").Where(c => (bool?)c["daily"] == true).Select(c => ChallengeRow(c, q)));
-                if (list.Count > 0)
-                {
-                    r["challenges"] = list;
-                }
+                r["challenges"] = list;
             };
 
             h["AddMesh"] = (q, r) =>
@@ -1593,7 +1537,7 @@ namespace Gateway
                 string file = m != null ? FindAsset("meshes/" + m["uid"] + ".msh") : null;
                 if (file == null)
                 {
-                    Fail(r, "This shape could not be found", "ServerMessage106");
+                    Fail(r, "This shape could not be found");
                     return;
                 }
                 r.Merge(MeshRow(m, q));
@@ -1602,13 +1546,13 @@ namespace Gateway
             h["GetMissingMeshes"] = (q, r) =>
             {
                 r["DesignUID"] = q["DesignUID"];
-                MeshList(r, "meshes", Meshes(Rows("meshes").Where(m => List(q["MeshIDs"]).Contains((string)m["uid"])), q));
+                r["meshes"] = Meshes(Rows("meshes").Where(m => List(q["MeshIDs"]).Contains((string)m["uid"])), q);
             };
-            h["GetBasicMeshInfo"] = (q, r) => MeshList(r, "meshes", Meshes(Rows("meshes").Where(m => List(q["meshIds"]).Contains((string)m["uid"])), q));
+            h["GetBasicMeshInfo"] = (q, r) => r["meshes"] = Meshes(Rows("meshes").Where(m => List(q["meshIds"]).Contains((string)m["uid"])), q);
             h["GetMeshInfoOnLogin"] = (q, r) =>
             {
                 List<JObject> mine = Rows("meshes").Where(m => (int)m["owner"] == Me(q)).Union(MyDrawer(q, false)).Union(MyDrawer(q, true)).ToList();
-                MeshList(r, "meshes", Meshes(mine, q));
+                r["meshes"] = Meshes(mine, q);
                 r["OwnedMeshesHash"] = Md5(string.Join(",", mine.Where(m => (int)m["owner"] == Me(q)).Select(m => (string)m["uid"]).OrderBy(x => x)));
             };
             h["GetMeshInfoForCategory"] = h["GetMeshInfoForHeroCategory"] = (q, r) => MeshInfo(q, r, false);
@@ -1621,14 +1565,7 @@ namespace Gateway
                     && List(words).All(w => (m["name"] + " " + m["desc"] + " " + string.Join(" ", Ids(m, "tags").Select(t => t["text"]))).ToLowerInvariant().Contains(w)));
                 JArray meshes = Meshes(list.OrderByDescending(m => (int)m["uses"]).Skip(q.Int("Offset")).Take(q.Int("Limit", 50)), q);
                 r["searchTerms"] = q["Keywords"];
-                if (meshes.Count > 0)
-                {
-                    r["meshes"] = meshes;
-                }
-                else
-                {
-                    Fail(r, "No shapes found");
-                }
+                r["meshes"] = meshes;
             };
             h["GetMeshTopDesignsAndRelated"] = (q, r) =>
             {
@@ -1646,10 +1583,10 @@ namespace Gateway
                     r["targetInternalCategory"] = q["internalCategory"];
                 }
                 JArray top = new JArray(Sort(LiveDesigns().Where(d => (bool)d["shared"] && id != string.Empty && List((string)d["meshes"] ?? string.Empty).Contains(id)), "hot", "desc").Take(4).Select(d => Row(d, q)));
-                MeshList(r, "topDesigns", top);
+                r["topDesigns"] = top;
                 JObject m = By("meshes", "uid", id);
                 JArray related = Meshes(Rows("meshes").Where(x => m != null && x != m && (bool)x["public"] && Ids(x, "tags").Any(t => Ids(m, "tags").Any(u => (string)u["text"] == (string)t["text"]))).Take(4), q);
-                r["relatedMeshes"] = related.Count > 0 ? new JObject { ["meshes"] = related } : new JObject();
+                r["relatedMeshes"] = new JObject { ["meshes"] = related };
             };
             h["GetShapePacks"] = (q, r) =>
             {
@@ -1658,17 +1595,10 @@ namespace Gateway
                     JObject row = (JObject)p.DeepClone();
                     row["id"] = S(p["id"]);
                     JArray meshes = Meshes(Rows("meshes").Where(m => Ids(p, "meshes").Any(x => (string)x == (string)m["uid"])), q);
-                    row["meshes"] = meshes.Count > 0 ? new JObject { ["meshes"] = meshes } : new JObject { ["meshes"] = null };
+                    row["meshes"] = new JObject { ["meshes"] = meshes };
                     return row;
                 }));
-                if (packs.Count > 0)
-                {
-                    r["shapePacks"] = packs;
-                }
-                else
-                {
-                    Fail(r, "No shape packs");
-                }
+                r["shapePacks"] = packs;
             };
             h["GetMeshForLuckyDip"] = (q, r) =>
             {
@@ -1697,7 +1627,7 @@ namespace Gateway
                 }
                 if ((int)q.user["tokens"] < q.Int("cost"))
                 {
-                    Fail(r, "You don't have enough tokens", "ServerMessage110");
+                    Fail(r, "You don't have enough tokens");
                     return;
                 }
                 q.user["tokens"] = (int)q.user["tokens"] - q.Int("cost");
@@ -1708,26 +1638,12 @@ namespace Gateway
             h["GetLockedStatusForHeroMeshes"] = (q, r) =>
             {
                 JArray list = new JArray(Rows("unlocks").Where(x => (int)x["user"] == Me(q)).Select(x => new JObject { ["mesh_uid"] = x["mesh"], ["created_at"] = x["created_at"] }));
-                if (list.Count > 0)
-                {
-                    r["unlockedHeroMeshes"] = list;
-                }
-                else
-                {
-                    Fail(r, "No unlocked shapes");
-                }
+                r["unlockedHeroMeshes"] = list;
             };
             h["GetInitialHeroMeshUids"] = (q, r) =>
             {
                 JArray list = new JArray(Rows("meshes").Where(m => (int)m["type"] >= 100 && (int)m["cost"] == 0).Select(m => new JObject { ["uid"] = m["uid"] }));
-                if (list.Count > 0)
-                {
-                    r["uids"] = list;
-                }
-                else
-                {
-                    Fail(r, "No hero shapes");
-                }
+                r["uids"] = list;
             };
             h["GetMeshesToSync"] = (q, r) =>
             {

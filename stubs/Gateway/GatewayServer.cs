@@ -149,7 +149,7 @@ namespace Gateway
             q.user = FindUser(q);
             if (q.user != null && q.f.ContainsKey("password") && !LoginMethods.Contains(method) && !Authorised(q))
             {
-                return Fail(r, "Your session has expired, please log in again", "ServerMessage101", -1).ToString(Formatting.None);
+                return Fail(r, "Your session has expired, please log in again", -1).ToString(Formatting.None);
             }
             Action<Req, JObject> h;
             if (handlers.TryGetValue(method, out h))
@@ -177,14 +177,10 @@ namespace Gateway
             return !string.IsNullOrEmpty(session) && (q["password"] == session || q["password"] == Md5(q["token"] + session));
         }
 
-        static JObject Fail(JObject r, string msg, string key = null, int result = 0)
+        static JObject Fail(JObject r, string msg, int result = 0)
         {
             r["result"] = result;
             r["msg"] = msg;
-            if (key != null)
-            {
-                r["msgKey"] = key;
-            }
             return r;
         }
 
