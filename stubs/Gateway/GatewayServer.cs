@@ -152,9 +152,16 @@ namespace Gateway
                 return Fail(r, "Your session has expired, please log in again", -1).ToString(Formatting.None);
             }
             Action<Req, JObject> h;
-            if (handlers.TryGetValue(method, out h))
+            try
             {
-                h(q, r);
+                if (handlers.TryGetValue(method, out h))
+                {
+                    h(q, r);
+                }
+            }
+            catch (Exception e)
+            {
+                r = Fail(new JObject(), method + " failed: " + e.Message);
             }
             return r.ToString(Formatting.None);
         }
@@ -203,7 +210,7 @@ namespace Gateway
             if (!tables.TryGetValue(name, out t))
             {
                 string file = Path.Combine(root, name + ".json");
-                t = File.Exists(file) ? JArray.Parse(File.ReadAllText(file)) : new JArray();
+                t = File.Exists(file) ? JArray.Load(new JsonTextReader(new StringReader(File.ReadAllText(file))) { DateParseHandling = DateParseHandling.None }) : new JArray();
                 tables[name] = t;
             }
             return t;
@@ -344,10 +351,10 @@ namespace Gateway
                     string name = Header(head, "name");
                     if (name != null)
                     {
-                        if (Header(head, "filename") != null)
+                        if (Header(head, "filename") != null || (head.IndexOf("Content-Type:", StringComparison.OrdinalIgnoreCase) >= 0 && head.IndexOf("text/", StringComparison.OrdinalIgnoreCase) < 0))
                         {
                             q.files[name] = value;
-                            q.names[name] = Header(head, "filename");
+                            q.names[name] = Header(head, "filename") ?? name;
                         }
                         else
                         {
