@@ -99,9 +99,7 @@ namespace Gateway
             r["DisplayName"] = u["displayName"];
             r["Email"] = u["email"];
             r["session_token"] = u["session"];
-            r["CategoryUID"] = S(u["category"]);
-            r["SharingPolicy"] = S(u["sharing"]);
-            r["ViewingPolicy"] = S(u["viewing"]);
+            Policies(r, u);
             r["points"] = points;
             r["tokens"] = S(u["tokens"]);
             r["LevelNum"] = S(level);
@@ -330,13 +328,14 @@ namespace Gateway
         void SetTags(JObject row, string csv, int user, bool adding, bool replace = false)
         {
             JArray tags = Ids(row, "tags");
-            foreach (JToken t in tags.Where(t => (int)t["user"] == user && (replace || List(csv).Contains((string)t["text"]))).ToList())
+            string[] texts = csv.Split(',').Select(x => x.Trim()).Where(x => x != string.Empty).ToArray();
+            foreach (JToken t in tags.Where(t => (int)t["user"] == user && (replace || texts.Contains((string)t["text"]))).ToList())
             {
                 t.Remove();
             }
             if (adding)
             {
-                foreach (string text in List(csv))
+                foreach (string text in texts)
                 {
                     tags.Add(new JObject { ["user"] = user, ["text"] = text });
                 }
@@ -507,7 +506,7 @@ namespace Gateway
                 ["language_code"] = m["lang"], ["OwnerUID"] = S(m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
                 ["IsPublic"] = TF(m["public"]), ["UseCount"] = S(m["uses"]), ["source_link"] = (string)m["source"] ?? string.Empty,
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
-                ["cost"] = S(m["cost"]), ["category"] = m["category"], ["data_url"] = "meshes/" + uid + ".msh"
+                ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 2 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = "meshes/" + uid + ".msh"
             };
             r["MyTags"] = tags;
             if (drawer != null)
@@ -777,8 +776,9 @@ namespace Gateway
         void MeshInfo(Req q, JObject r, bool voxel)
         {
             string category = q["category"];
-            IEnumerable<JObject> list = category == "_mine" ? Rows("meshes").Where(m => (int)m["owner"] == Me(q))
-                : category.StartsWith("_") ? MyDrawer(q, voxel) : Rows("meshes").Where(m => (string)m["category"] == category);
+            IEnumerable<JObject> list = category == "_community" ? Rows("meshes").Where(m => (bool)m["public"] && (int)m["owner"] != Me(q))
+                : category.StartsWith("_") ? Rows("meshes").Where(m => (int)m["owner"] == Me(q)).Union(MyDrawer(q, voxel)).Where(m => (string)m["category"] == category)
+                : Rows("meshes").Where(m => (string)m["category"] == category);
             JArray meshes = Meshes(list.Where(m => voxel ? (int)m["type"] == 2 : (int)m["type"] != 2), q);
             r["category"] = category;
             r["meshesFound"] = new JObject { ["meshes"] = meshes };
@@ -1399,7 +1399,7 @@ namespace Gateway
                 }
                 if (m == null)
                 {
-                    m = Add("meshes", new JObject { ["uid"] = q["MeshUID"], ["owner"] = Me(q), ["uses"] = 0, ["lang"] = q.user["language"], ["category"] = "_mine" }, false);
+                    m = Add("meshes", new JObject { ["uid"] = q["MeshUID"], ["owner"] = Me(q), ["uses"] = 0, ["lang"] = q.user["language"] }, false);
                 }
                 m["name"] = name;
                 m["desc"] = q["Description"];
@@ -1407,7 +1407,7 @@ namespace Gateway
                 m["public"] = q.Bool("IsPublic");
                 m["type"] = q.Int("MeshType");
                 m["modified"] = Now();
-                m["imported"] = q.Bool("IsImportedMesh");
+                m["category"] = q.Int("MeshType") == 2 ? "_mine" : q.Bool("IsImportedMesh") ? "_imported" : "_drawn";
                 SetTags(m, q["Tags"], Me(q), true, true);
                 PutAsset("meshes/" + m["uid"] + ".msh", Convert.FromBase64String(q["Data"]));
                 foreach (KeyValuePair<string, string> f in new Dictionary<string, string> { { "ImageData", ".jpg" }, { "LargeImageData", "_lrg.jpg" } }.Where(f => q.files.ContainsKey(f.Key)))
