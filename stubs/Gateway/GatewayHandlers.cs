@@ -743,7 +743,7 @@ namespace Gateway
 
         void VerifyCode(Req q, JObject r)
         {
-            JObject code = Rows("codes").FirstOrDefault(c => string.Equals((string)c["code"], q["Code"], StringComparison.OrdinalIgnoreCase));
+            JObject code = Rows("codes").FirstOrDefault(c => string.Equals((string)c["code"], q.f.ContainsKey("qrString") ? q["qrString"] : q["Code"], StringComparison.OrdinalIgnoreCase));
             if (code == null)
             {
                 Fail(r, "This code is not valid");
