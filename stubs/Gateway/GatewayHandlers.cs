@@ -800,6 +800,31 @@ namespace Gateway
             r["PopReceipt"] = q["PopReceipt"];
         }
 
+        Action<Req, JObject> SetUser(string key, Func<Req, JToken> value)
+        {
+            return (q, r) =>
+            {
+                if (NeedUser(q, r))
+                {
+                    q.user[key] = value(q);
+                    dirty.Add("users");
+                }
+            };
+        }
+
+        Action<Req, JObject> EditDesign(string key, Action<Req, JObject> edit)
+        {
+            return (q, r) =>
+            {
+                JObject d = OwnDesign(q, r, key);
+                if (d != null)
+                {
+                    edit(q, d);
+                    dirty.Add("designs");
+                }
+            };
+        }
+
         Dictionary<string, Action<Req, JObject>> Handlers()
         {
             Action<Req, JObject> ok = (q, r) => { };
@@ -876,14 +901,7 @@ namespace Gateway
                 }
             };
             h["GetRandomUsername"] = (q, r) => r["username"] = FreeName(q["original"]);
-            h["ChangePassword"] = (q, r) =>
-            {
-                if (NeedUser(q, r))
-                {
-                    q.user["pw"] = Md5(q["newPassword"]);
-                    dirty.Add("users");
-                }
-            };
+            h["ChangePassword"] = SetUser("pw", q => Md5(q["newPassword"]));
             h["ChangeUsername"] = (q, r) =>
             {
                 if (!NeedUser(q, r))
@@ -900,22 +918,8 @@ namespace Gateway
                 r["username"] = q.user["username"];
             };
             h["SetUserInfo"] = SetUserInfo;
-            h["SetUserCurriculum"] = (q, r) =>
-            {
-                if (NeedUser(q, r))
-                {
-                    q.user["curriculum"] = q.Int("curriculum");
-                    dirty.Add("users");
-                }
-            };
-            h["SetLanguage"] = (q, r) =>
-            {
-                if (NeedUser(q, r))
-                {
-                    q.user["language"] = q["language_code"];
-                    dirty.Add("users");
-                }
-            };
+            h["SetUserCurriculum"] = SetUser("curriculum", q => q.Int("curriculum"));
+            h["SetLanguage"] = SetUser("language", q => q["language_code"]);
             h["GetUserInfo"] = UserInfo;
             h["GetUserName"] = (q, r) =>
             {
@@ -1017,26 +1021,13 @@ namespace Gateway
             };
 
             h["SaveDesign"] = SaveDesign;
+            Action<Req, JObject> delete = EditDesign("LevelUID", (q, d) => d["deleted"] = true);
             h["DeleteLevel"] = (q, r) =>
             {
                 r["LevelUID"] = q["LevelUID"];
-                JObject d = OwnDesign(q, r, "LevelUID");
-                if (d != null)
-                {
-                    d["deleted"] = true;
-                    dirty.Add("designs");
-                }
+                delete(q, r);
             };
-            h["ShareDesign"] = (q, r) =>
-            {
-                JObject d = OwnDesign(q, r, "LevelUID");
-                if (d != null)
-                {
-                    d["shared"] = q.Bool("IsShared");
-                    dirty.Add("designs");
-                    r["LevelUID"] = d["uid"];
-                }
-            };
+            h["ShareDesign"] = EditDesign("LevelUID", (q, d) => d["shared"] = q.Bool("IsShared"));
             h["PreviewDesign"] = PreviewDesign;
             h["GetDesignData"] = GetDesignData;
             h["GetOwnedDesigns"] = (q, r) =>
@@ -1101,14 +1092,7 @@ namespace Gateway
                     dirty.Add("designs");
                 }
             };
-            h["IncrementStlDownloads"] = (q, r) =>
-            {
-                if (NeedUser(q, r))
-                {
-                    q.user["stlDownloads"] = ((int?)q.user["stlDownloads"] ?? 0) + 1;
-                    dirty.Add("users");
-                }
-            };
+            h["IncrementStlDownloads"] = SetUser("stlDownloads", q => ((int?)q.user["stlDownloads"] ?? 0) + 1);
             h["AddOrRemoveTags"] = (q, r) =>
             {
                 JObject d = NeedUser(q, r) ? Design(q, r) : null;
@@ -1119,27 +1103,14 @@ namespace Gateway
                     r["DesignUID"] = d["uid"];
                 }
             };
-            h["UpdateDesignDescription"] = (q, r) =>
+            h["UpdateDesignDescription"] = EditDesign("design_id", (q, d) => d["desc"] = q["description"]);
+            h["UpdateModelColors"] = h["UpdateTriggerLocation"] = EditDesign("DesignUID", (q, d) =>
             {
-                JObject d = OwnDesign(q, r, "design_id");
-                if (d != null)
+                foreach (string k in new[] { "ColorWheels", "ColorBearings", "ColorTrucks", "ColorBushings", "ColorBase", "Latitude", "Longitude" }.Where(q.f.ContainsKey))
                 {
-                    d["desc"] = q["description"];
-                    dirty.Add("designs");
+                    d[k] = q.Int(k);
                 }
-            };
-            h["UpdateModelColors"] = h["UpdateTriggerLocation"] = (q, r) =>
-            {
-                JObject d = OwnDesign(q, r);
-                if (d != null)
-                {
-                    foreach (string k in new[] { "ColorWheels", "ColorBearings", "ColorTrucks", "ColorBushings", "ColorBase", "Latitude", "Longitude" }.Where(q.f.ContainsKey))
-                    {
-                        d[k] = q.Int(k);
-                    }
-                    dirty.Add("designs");
-                }
-            };
+            });
             h["PurchaseDesign"] = PurchaseDesign;
             h["ShareOnActivityFeed"] = (q, r) => Store("activity", q);
             h["AddDesignPhoto"] = (q, r) =>
