@@ -147,9 +147,13 @@ namespace Gateway
             }
             JObject r = new JObject { ["result"] = 1 };
             q.user = FindUser(q);
-            if (q.user != null && q.f.ContainsKey("password") && !LoginMethods.Contains(method) && !Authorised(q))
+            if (q.user != null && !LoginMethods.Contains(method) && !Authorised(q))
             {
-                return Fail(r, "Your session has expired, please log in again", -1).ToString(Formatting.None);
+                if (q.f.ContainsKey("password"))
+                {
+                    return Fail(r, "Your session has expired, please log in again", -1).ToString(Formatting.None);
+                }
+                q.user = null;
             }
             Action<Req, JObject> h;
             try
