@@ -506,7 +506,7 @@ namespace Gateway
                 ["language_code"] = m["lang"], ["OwnerUID"] = S(m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
                 ["IsPublic"] = TF(m["public"]), ["UseCount"] = S(m["uses"]), ["source_link"] = (string)m["source"] ?? string.Empty,
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
-                ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 2 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = "meshes/" + uid + ".msh"
+                ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 2 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = baseUrl + "assets/meshes/" + uid + ".msh"
             };
             r["MyTags"] = tags;
             if (drawer != null)
