@@ -67,7 +67,9 @@ namespace UnityEngine
         public static AsyncOperation UnloadUnusedAssets()
         {
             lock (loaded) loaded.Clear();
-            return new AsyncOperation();
+            var op = new AsyncOperation();
+            op.Complete();
+            return op;
         }
     }
 }

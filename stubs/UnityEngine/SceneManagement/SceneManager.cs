@@ -22,10 +22,22 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            if (sceneName != active.name) Debug.Log("Scene " + sceneName + " is not in the build; " + active.name + " stays loaded.");
+            if (sceneName != active.name) Debug.LogWarning("Scene " + sceneName + " is not in the build; " + active.name + " stays loaded.");
             sceneLoaded?.Invoke(active, mode);
         }
 
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneBuildIndex == active.buildIndex ? active.name : "#" + sceneBuildIndex, mode); }
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            LoadScene(sceneName, mode);
+            var op = new AsyncOperation();
+            op.Complete();
+            return op;
+        }
+
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) { return LoadSceneAsync(Name(sceneBuildIndex), mode); }
+
+        static string Name(int index) { return index == active.buildIndex ? active.name : "#" + index; }
+
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(Name(sceneBuildIndex), mode); }
     }
 }
