@@ -36,10 +36,12 @@ namespace UnityEngine
             }
         }
 
+        // The files of a folder (and its sub-folders for LoadAll) whose name without extension matches, ignoring case as the engine does.
         static IEnumerable<string> Files(string dir, string name, SearchOption option)
         {
             if (!Directory.Exists(dir)) return new string[0];
-            return Directory.GetFiles(dir, name + ".*", option).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal);
+            return Directory.GetFiles(dir, "*", option).Where(f => !f.EndsWith(".meta") && (name == null || string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase)))
+                .OrderBy(f => f, StringComparer.Ordinal);
         }
 
         public static Object Load(string path) { return Load(path, typeof(Object)); }
@@ -59,7 +61,7 @@ namespace UnityEngine
 
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
-            return Files(Path.Combine(Root, path), "*", SearchOption.AllDirectories).Select(LoadFile).Where(o => o != null && systemTypeInstance.IsInstanceOfType(o)).ToArray();
+            return Files(Path.Combine(Root, path), null, SearchOption.AllDirectories).Select(LoadFile).Where(o => o != null && systemTypeInstance.IsInstanceOfType(o)).ToArray();
         }
 
         public static T[] LoadAll<T>(string path) where T : Object { return LoadAll(path, typeof(T)).Cast<T>().ToArray(); }
