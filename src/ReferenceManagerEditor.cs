@@ -1,0 +1,28 @@
+using UnityEngine;
+
+/// <summary>
+/// Scene references of the editor: platform, lighting and the per-module root objects.
+/// </summary>
+public class ReferenceManagerEditor : MonoBehaviour
+{
+    public static ReferenceManagerEditor Instance;
+
+    public Renderer platformBaseRenderer;
+    public GameObject platformRoot;
+    public GameObject platformObject;
+    public GameObject simplePlatformObject;
+    public Light platformLight;
+    public GameObject directionalLighting;
+    public GameObject[] baseBoundsBars;
+    public GameObject avatarObject;
+    public GameObject voxelObject;
+    public GameObject doodlerObject;
+    public PaintCurveMeshComponent doodlerPainter;
+    public Collider hitboxCollider;
+    public Transform cameraOrbitTargetPlatform;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+}
