@@ -50,7 +50,6 @@ public class CameraOrbit : MonoBehaviour
         Quaternion rotation = Quaternion.Euler(_y, _x, 0f);
         transform.rotation = rotation;
         transform.position = Pivot + rotation * new Vector3(0f, 0f, -distance);
-        HandleDesignBoundsVisibilty();
     }
 
     public void DoOrbit(Vector2 delta)
@@ -78,6 +77,13 @@ public class CameraOrbit : MonoBehaviour
         if (tween != null) tween.enabled = false;
         totalPositionShift = position - target.position;
         distance = newDistance;
+        UpdateExternalValues();
+    }
+
+    public void SetAngles(float yaw, float pitch)
+    {
+        _x = yaw;
+        _y = pitch;
         UpdateExternalValues();
     }
 
