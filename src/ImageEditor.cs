@@ -16,6 +16,7 @@ public class ImageEditor : MonoBehaviour
     Texture2D _texture;
     Vector2 _offset;
     float _zoom = 1f;
+    Rect _rect = new Rect(0f, 0f, 1f, 1f);
 
     void Awake()
     {
@@ -48,9 +49,10 @@ public class ImageEditor : MonoBehaviour
         float side = Mathf.Min(_texture.width, _texture.height) / _zoom;
         Vector2 size = new Vector2(side / _texture.width, side / _texture.height);
         _offset = new Vector2(Mathf.Clamp(_offset.x, 0f, 1f - size.x), Mathf.Clamp(_offset.y, 0f, 1f - size.y));
+        _rect = new Rect(_offset.x, _offset.y, size.x, size.y);
         if (photo == null) return;
         photo.mainTexture = _texture;
-        photo.uvRect = new Rect(_offset.x, _offset.y, size.x, size.y);
+        photo.uvRect = _rect;
     }
 
     public void OnBackgroundDragged(GameObject go, Vector2 delta)
@@ -76,7 +78,7 @@ public class ImageEditor : MonoBehaviour
 
     Texture2D Crop(int size)
     {
-        Rect r = photo != null ? photo.uvRect : new Rect(0f, 0f, 1f, 1f);
+        Rect r = _rect;
         Texture2D result = new Texture2D(size, size, TextureFormat.RGB24, false);
         for (int y = 0; y < size; y++)
         {

@@ -1,0 +1,37 @@
+using UnityEngine;
+
+/// <summary>
+/// The 3D skateboard view: pinching zooms the camera to the board, panning turns the board.
+/// The deck's texture receives the design.
+/// </summary>
+public class SkateboardTouchActions : MonoBehaviour
+{
+    public static SkateboardTouchActions Instance;
+
+    public MeshRenderer deckRenderer;
+    public Transform board;
+    public Camera boardCamera;
+    public int deckTextureSize = 2048;
+    public float minDistance = 2f, maxDistance = 20f, degreesPerPixel = 0.3f;
+
+    void Awake()
+    {
+        Instance = this;
+        if (deckRenderer.material.mainTexture as Texture2D == null) deckRenderer.material.mainTexture = new Texture2D(deckTextureSize, deckTextureSize);
+        if (board == null) board = deckRenderer.transform;
+    }
+
+    public void OnPinchOccurred(float amount, bool atCentre)
+    {
+        if (boardCamera == null) return;
+        Vector3 toBoard = board.position - boardCamera.transform.position;
+        float distance = Mathf.Clamp(toBoard.magnitude * (1f - amount * 0.001f), minDistance, maxDistance);
+        boardCamera.transform.position = board.position - toBoard.normalized * distance;
+    }
+
+    public void OnPanAroundOccurred(Vector3 positionShift)
+    {
+        board.Rotate(Vector3.up, -positionShift.x * degreesPerPixel, Space.World);
+        board.Rotate(Vector3.right, positionShift.y * degreesPerPixel, Space.World);
+    }
+}
