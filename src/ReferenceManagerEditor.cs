@@ -24,5 +24,6 @@ public class ReferenceManagerEditor : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        if (DoodlerIO.Instance != null) doodlerPainter = DoodlerIO.Instance.painter;
     }
 }

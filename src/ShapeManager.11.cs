@@ -587,4 +587,54 @@ public partial class ShapeManager : MonoBehaviour
             _menuBoolean.GetComponent<UIButtonSelectable>().ChangeSelection(_menuBooleanShowing);
         }
     }
+
+    /// <summary>
+    /// Places the controls around the selection: the panel at the bounds' centre (bounds in the
+    /// group king's space, turned by rotation), menu and rotate at the top corners, shear and
+    /// scale at the bottom ones, then shows those the mode allows.
+    /// </summary>
+    private void CreateManipulationControls(Bounds bounds, Quaternion rotation)
+    {
+        GameObject king = GetGroupKing();
+        Vector3 centre = king != null ? king.transform.TransformPoint(bounds.center) : bounds.center;
+        Vector3 e = king != null ? Vector3.Scale(bounds.extents, new Vector3(Mathf.Abs(king.transform.lossyScale.x), Mathf.Abs(king.transform.lossyScale.y), Mathf.Abs(king.transform.lossyScale.z))) : bounds.extents;
+        panelManipulationControl.transform.position = centre;
+        panelManipulationControl.transform.rotation = rotation;
+        PlaceControl(_menu, new Vector3(-e.x, e.y, 0f));
+        PlaceControl(_rotate, new Vector3(e.x, e.y, 0f));
+        PlaceControl(_shear, new Vector3(-e.x, -e.y, 0f));
+        PlaceControl(_scale, new Vector3(e.x, -e.y, 0f));
+        PlaceControl(_capture, new Vector3(0f, e.y, 0f));
+        if (rotationHandles != null)
+        {
+            rotationHandles.transform.position = centre;
+            rotationHandles.transform.rotation = rotation;
+        }
+        if (_mode == EnuManipulationMode.Attachment)
+            CreateAttachmentDisplay();
+        SetActiveManipulationControls();
+    }
+
+    private void PlaceControl(GameObject control, Vector3 offset)
+    {
+        if (control != null)
+            control.transform.position = panelManipulationControl.transform.position + panelManipulationControl.transform.rotation * offset;
+    }
+
+    /// <summary>
+    /// The voxel brush gets the same controls as a shape selection, around its world bounds.
+    /// </summary>
+    private void CreateVoxelManipulationControls(Bounds bounds, Quaternion rotation)
+    {
+        if (VoxelPersistance.BrushTransformObject == null)
+        {
+            HideManipulationControls(false);
+            return;
+        }
+        Bounds local = new Bounds(Vector3.zero, bounds.size);
+        VoxelPersistance.BrushTransformObject.transform.position = bounds.center;
+        VoxelPersistance.BrushTransformObject.transform.rotation = Quaternion.identity;
+        currentSelectionBounds = local;
+        CreateManipulationControls(local, rotation);
+    }
 }

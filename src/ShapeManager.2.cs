@@ -906,4 +906,60 @@ public partial class ShapeManager : MonoBehaviour
             DesignManager.Instance.origNormal = palCol.normalStrength;
         }
     }
+
+    /// <summary>
+    /// One marker named "AttachmentPoint" at each attachment point of the first selected shape;
+    /// the selected point's marker is drawn larger.
+    /// </summary>
+    private void CreateAttachmentDisplay()
+    {
+        if (_attachmentPoints != null)
+        {
+            foreach (GameObject att in _attachmentPoints)
+            {
+                if (att != null && att != selectedAttachmentPoint)
+                    Destroy(att);
+            }
+        }
+        _attachmentPoints = new GameObject[0];
+        if (selectedShapes.Count == 0)
+            return;
+        ViewShape vs = selectedShapes[0].GetComponent<ViewShape>();
+        if (vs == null || vs.dataModelMesh == null || vs.dataModelMesh.attachmentPoints == null)
+            return;
+        Vector3 selectedPosition = selectedAttachmentPoint != null ? selectedAttachmentPoint.transform.position : Vector3.one * float.MaxValue;
+        if (selectedAttachmentPoint != null)
+            Destroy(selectedAttachmentPoint);
+        selectedAttachmentPoint = null;
+        Matrix4x4 m = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, vs.currentScale / 20f) * vs.currentShearMatrix * vs.currentExtraMatrix;
+        List<GameObject> markers = new List<GameObject>();
+        for (int i = 0; i < vs.dataModelMesh.attachmentPoints.Length; i++)
+        {
+            GameObject marker = attachmentPointPrefab != null ? (GameObject)Instantiate(attachmentPointPrefab) : new GameObject();
+            marker.name = "AttachmentPoint";
+            marker.transform.parent = panelManipulationControl.transform;
+            marker.transform.position = vs.transform.TransformPoint(m.MultiplyPoint(vs.dataModelMesh.attachmentPoints[i]));
+            Vector3 euler = vs.dataModelMesh.attachmentRotations != null && i < vs.dataModelMesh.attachmentRotations.Length ? vs.dataModelMesh.attachmentRotations[i] : Vector3.zero;
+            marker.transform.rotation = vs.transform.rotation * Quaternion.Euler(euler);
+            bool selected = Vector3.Distance(marker.transform.position, selectedPosition) < 0.01f;
+            marker.transform.localScale = Vector3.one * (selected ? 1.3f : 1f);
+            if (selected)
+                selectedAttachmentPoint = marker;
+            markers.Add(marker);
+        }
+        _attachmentPoints = markers.ToArray();
+    }
+
+    /// <summary>
+    /// The shape standing at a position (an attachment point holds the shape placed on it).
+    /// </summary>
+    public GameObject ShapeAtPosition(Vector3 position)
+    {
+        foreach (GameObject shape in shapes)
+        {
+            if (shape != null && Vector3.Distance(shape.transform.position, position) < 0.01f)
+                return shape;
+        }
+        return null;
+    }
 }

@@ -682,4 +682,19 @@ public partial class ShapeManager : MonoBehaviour {
     anyActionMade = true;
   }
 
+
+	/// <summary>
+	/// Applies a shape's stored bend (parameter 0 the angle, 1 and 2 the centre offset) to its
+	/// bend modifiers, its own and its children's, and reruns the modifiers.
+	/// </summary>
+	void SetupBendModifier (ViewShape viewShape) {
+		List<float> modifierParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
+		if (modifierParams == null || modifierParams.Count < 3)
+			return;
+		foreach (MegaBend bend in viewShape.GetComponentsInChildren<MegaBend>()) {
+			bend.angle = modifierParams[0];
+			bend.Offset = new Vector3(modifierParams[1], modifierParams[2], 0f);
+		}
+		viewShape.ProcessMegafiers(false);
+	}
 }

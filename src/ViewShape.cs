@@ -646,6 +646,11 @@ public class ViewShape : MonoBehaviour
             _transform.localScale = new Vector3(_transform.localScale.x * -1, _transform.localScale.y * -1, _transform.localScale.z);
     }
 
+    public void Scale(Vector3 vCenter, Vector3 vScale, bool bLocalScale)
+    {
+        Scale(vCenter, vScale, bLocalScale, ShapeManager.Instance.CurrentTime);
+    }
+
     public void ScaleAllChildShapes(Vector3 vCenter, Vector3 vScale, float fTime)
     {
         foreach (GameObject shape in ShapeManager.Instance.shapes)
