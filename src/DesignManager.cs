@@ -1821,6 +1821,11 @@ public class DesignManager : MonoBehaviour
         }
     }
 
+    public string GetRelativeTimespan(DateTime creationDate)
+    {
+        return GetRelativeTimespan(creationDate, false);
+    }
+
     public string GetRelativeTimespan(DateTime creationDate, bool futureTime)
     {
         // 1.
@@ -2459,6 +2464,11 @@ public class DesignManager : MonoBehaviour
     public void ShowLoadingIndicator(bool blackWithNoSpinner = false)
     {
         loadingIndicator.gameObject.SetActive(true);
+    }
+
+    public void ConfigureEditor(EnuDesignType designType)
+    {
+        ConfigureEditor(designType, false);
     }
 
     public void ConfigureEditor(EnuDesignType designType, bool isDesignOwner)

@@ -56,6 +56,11 @@ public class FinishPanel : MonoBehaviour {
         inUse = true;
     }
 
+    public void Close()
+    {
+        Close(false);
+    }
+
     public void Close(bool slideInPanel, bool showChallengeGallery = false)
     {
         // The pivot exists only while the turntable is active, so the camera is restored only if

@@ -37,6 +37,7 @@ public partial class ShapeManager : MonoBehaviour
 		Delete,
 		Flip,
 		Capture,
+		CaptureImages = Capture,
 		SelectDimension,
 		DoNothing,
 	};

@@ -831,6 +831,11 @@ public partial class ShapeManager : MonoBehaviour
         OnPinchOccurred(-zoomInStep, 1, zoomAtTouchPosition);
     }
 
+    public void OnPinchOccurred(float val, float zoomMultiplier)
+    {
+        OnPinchOccurred(val, zoomMultiplier, false);
+    }
+
     public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition)
     {
         float multiplier = 0.15f;

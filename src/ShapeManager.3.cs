@@ -470,7 +470,7 @@ public partial class ShapeManager : MonoBehaviour
             GearsManager.Instance.SetupGear(newShape, dataShape);
         }
 
-        vs.SetupView(dataShape, currentTime, false, addToUndoRedoStack:false, addTransformsToUndoRedoStack:false, createCollision: createCollision);
+        vs.SetupView(dataShape, currentTime, false, createCollision: createCollision);
 
 
 

@@ -12,6 +12,11 @@ using UnityEngine;
 /// </summary>
 public partial class ShapeManager : MonoBehaviour
 {
+    public IEnumerator GetSnapshotAndSave()
+    {
+        return GetSnapshotAndSave(false);
+    }
+
     // ================================================================================
     /// Takes a screenshot of the scene after a frame is rendered
     public IEnumerator GetSnapshotAndSave(bool leaveEditor, bool fromNotification = false, bool flash = false, bool fullScreen = false, bool openProfile = false, UIButtonSelectable fromTab = null, bool goToSettings = false)

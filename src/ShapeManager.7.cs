@@ -391,6 +391,11 @@ public partial class ShapeManager : MonoBehaviour
 		return true;
 	}
 
+	public void StartFillCanvas()
+	{
+		StartFillCanvas(null);
+	}
+
 	public void StartFillCanvas(GameObject parentObject)
 	{
 		StartCoroutine(FillCanvas(parentObject));

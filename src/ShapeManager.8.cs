@@ -6,6 +6,10 @@ using UnityEngine.UI;
 
 public partial class ShapeManager : MonoBehaviour {
 
+    public void ClearCanvas() {
+        ClearCanvas(true);
+    }
+
     public void ClearCanvas(bool removeRedundantAssetsData, bool removeGameObjects = true) {
         // Pending autosaves are cancelled first, so none can save the canvas while it is half
         // cleared.

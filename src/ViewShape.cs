@@ -175,6 +175,11 @@ public class ViewShape : MonoBehaviour
         return dataModelMesh;
     }
 
+    public void SetupView(DataModelShape dataShape)
+    {
+        SetupView(dataShape, ShapeManager.Instance.CurrentTime);
+    }
+
     public void             SetupView(DataModelShape dataShape, float fTime, bool importingMesh = false,bool unlockingShape = false, bool drawnShape = false, bool createCollision = true)
     {
         _transform = this.gameObject.transform;
