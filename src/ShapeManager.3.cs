@@ -362,18 +362,18 @@ public partial class ShapeManager : MonoBehaviour
             // duplicate GameObject.
             foreach (GameObject shape in shapes)
             {
-                var vs = shape.GetComponent<ViewShape>();
+                var existing = shape.GetComponent<ViewShape>();
 
                 //if dataShape matches existing 
-                if (vs.dataModelShape.modelBase.meshUID == dataShape.modelBase.meshUID &&
-                    vs.dataModelShape.GetPosition(currentTime) == dataShape.GetPosition(currentTime) &&
-                    vs.dataModelShape.GetRotation(currentTime) == dataShape.GetRotation(currentTime) &&
-                    vs.dataModelShape.GetSnapRotation(currentTime) == dataShape.GetSnapRotation(currentTime) &&
-                    vs.dataModelShape.GetScale(currentTime) == dataShape.GetScale(currentTime))
+                if (existing.dataModelShape.modelBase.meshUID == dataShape.modelBase.meshUID &&
+                    existing.dataModelShape.GetPosition(currentTime) == dataShape.GetPosition(currentTime) &&
+                    existing.dataModelShape.GetRotation(currentTime) == dataShape.GetRotation(currentTime) &&
+                    existing.dataModelShape.GetSnapRotation(currentTime) == dataShape.GetSnapRotation(currentTime) &&
+                    existing.dataModelShape.GetScale(currentTime) == dataShape.GetScale(currentTime))
                 {
-					Debug.Log("Updating shape because it has duplicate. Same DMS? " + (vs.dataModelShape == dataShape) + " IDs are " + vs.dataModelShape.modelBase.shapeID + " and " + dataShape.modelBase.shapeID);
+					Debug.Log("Updating shape because it has duplicate. Same DMS? " + (existing.dataModelShape == dataShape) + " IDs are " + existing.dataModelShape.modelBase.shapeID + " and " + dataShape.modelBase.shapeID);
 
-                    vs.dataModelShape = dataShape;
+                    existing.dataModelShape = dataShape;
 
                     bool found = false;
 
