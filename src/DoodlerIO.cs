@@ -20,6 +20,17 @@ public class DoodlerIO : MonoBehaviour
         Instance = this;
     }
 
+    // The painter is shown with the editor's doodler object, and the doodler is active while that is.
+    void Start()
+    {
+        painter.transform.SetParent(ReferenceManagerEditor.Instance.doodlerObject.transform, false);
+    }
+
+    void Update()
+    {
+        doodlerIsActive = ReferenceManagerEditor.Instance.doodlerObject.activeInHierarchy;
+    }
+
     public byte[] GetDoodlerDataModel()
     {
         MemoryStream ms = new MemoryStream();

@@ -38,6 +38,7 @@ public class MeshImporter : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        if (modelCamera.GetComponent<CameraOrbit>() == null) modelCamera.gameObject.AddComponent<CameraOrbit>();
     }
 
     public bool IsWaitingOnMesh(string uid)

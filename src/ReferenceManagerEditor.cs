@@ -26,4 +26,14 @@ public class ReferenceManagerEditor : MonoBehaviour
         Instance = this;
         if (DoodlerIO.Instance != null) doodlerPainter = DoodlerIO.Instance.painter;
     }
+
+    void Start()
+    {
+        Camera cam = ReferenceManagerSplash.Instance != null ? ReferenceManagerSplash.Instance.editorShapesCamera : null;
+        if (cam != null && cam.GetComponent<CameraOrbit>() == null)
+        {
+            cam.gameObject.AddComponent<CameraOrbit>().target = cameraOrbitTargetPlatform;
+            cam.gameObject.AddComponent<TweenTransform>();
+        }
+    }
 }

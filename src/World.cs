@@ -27,6 +27,17 @@ public class World : MonoBehaviour
         RefreshTextures();
     }
 
+    // The volume is shown with the editor's voxel object, and the editor is active while that is.
+    void Start()
+    {
+        modifyTerrain.voxelObject.transform.SetParent(ReferenceManagerEditor.Instance.voxelObject.transform, false);
+    }
+
+    void Update()
+    {
+        isActive = ReferenceManagerEditor.Instance.voxelObject.activeInHierarchy;
+    }
+
     Frame CurrentFrame
     {
         get { return modifyTerrain.voxelObject.GetCurrentFrame(); }
