@@ -20,7 +20,6 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     public Volume voxelObject;
-    public Tool currentTool = Tool.Add;
     public Color32 currentColour = new Color32(255, 255, 255, 255);
     public List<PicaVoxelPoint> _selectedPoints = new List<PicaVoxelPoint>();
     public bool mouseDownWithAction;
@@ -30,6 +29,7 @@ public class ModifyTerrain : MonoBehaviour
     readonly List<byte[]> _redo = new List<byte[]>();
     readonly Dictionary<Transform, Color32> _paletteColours = new Dictionary<Transform, Color32>();
     Dictionary<PicaVoxelPoint, Voxel> _original;
+    PicaVoxelPoint _boxStart;
     Vector3 _dragTotal;
 
     Frame CurrentFrame
@@ -97,12 +97,36 @@ public class ModifyTerrain : MonoBehaviour
         return box.IntersectRay(new Ray(o, d));
     }
 
+    // The tool is the one chosen on the editor's voxel tool buttons.
+    Tool CurrentTool
+    {
+        get
+        {
+            ReferenceManagerStart r = ReferenceManagerStart.Instance;
+            if (r.selectableSubtract.isSelected || r.selectableBoxSubtract.isSelected) return Tool.Remove;
+            if (r.selectablePaint.isSelected || r.selectableBoxPaint.isSelected || r.selectableFillPaint.isSelected) return Tool.Paint;
+            if (r.selectableFace.isSelected || r.selectableCamera.isSelected) return Tool.Select;
+            return Tool.Add;
+        }
+    }
+
+    bool BoxMode
+    {
+        get
+        {
+            ReferenceManagerStart r = ReferenceManagerStart.Instance;
+            return r.selectableBoxAdd.isSelected || r.selectableBoxSubtract.isSelected || r.selectableBoxPaint.isSelected;
+        }
+    }
+
+    // Down starts the tool's action, a drag goes on with it (a box tool fills the box from where it
+    // started), up ends it; with the select or camera tool, up selects the voxel under the pointer.
     public void MouseActivity(Vector2 position, bool mouseDown, bool mouseUp, bool mouseDrag, Vector2 previousPosition)
     {
-        bool selecting = currentTool == Tool.Select || ReferenceManagerStart.Instance.selectableCamera.isSelected;
+        Tool tool = CurrentTool;
         if (mouseUp)
         {
-            if (selecting)
+            if (tool == Tool.Select)
             {
                 PicaVoxelPoint hit, before;
                 if (Pick(position, out hit, out before) && !_selectedPoints.Contains(hit)) _selectedPoints.Add(hit);
@@ -113,19 +137,58 @@ public class ModifyTerrain : MonoBehaviour
             _original = null;
             return;
         }
-        if (selecting || !(mouseDown || (mouseDrag && mouseDownWithAction))) return;
+        if (tool == Tool.Select || !(mouseDown || (mouseDrag && mouseDownWithAction))) return;
         PicaVoxelPoint h, b;
         bool onVoxel = Pick(position, out h, out b);
+        PicaVoxelPoint cell = tool == Tool.Add ? b : h;
+        if (!Inside(cell) || (tool != Tool.Add && !onVoxel)) return;
         if (mouseDown)
         {
-            mouseDownWithAction = onVoxel || (currentTool == Tool.Add && Inside(b));
-            if (!mouseDownWithAction) return;
+            mouseDownWithAction = true;
+            _boxStart = cell;
             PushUndo();
         }
-        if (currentTool == Tool.Add && Inside(b)) Set(b, new Voxel { State = VoxelState.Active, Color = currentColour });
-        else if (currentTool == Tool.Remove && onVoxel) Set(h, new Voxel());
-        else if (currentTool == Tool.Paint && onVoxel) Set(h, new Voxel { State = VoxelState.Active, Color = currentColour });
+        Voxel v = tool == Tool.Remove ? new Voxel() : new Voxel { State = VoxelState.Active, Color = currentColour };
+        if (mouseDown && ReferenceManagerStart.Instance.selectableFillPaint.isSelected)
+        {
+            FloodPaint(h);
+        }
+        else if (BoxMode)
+        {
+            CurrentFrame.bserializedVoxels = _undo[_undo.Count - 1];
+            CurrentFrame.OnAfterDeserialize();
+            for (int x = Mathf.Min(_boxStart.X, cell.X); x <= Mathf.Max(_boxStart.X, cell.X); x++)
+                for (int y = Mathf.Min(_boxStart.Y, cell.Y); y <= Mathf.Max(_boxStart.Y, cell.Y); y++)
+                    for (int z = Mathf.Min(_boxStart.Z, cell.Z); z <= Mathf.Max(_boxStart.Z, cell.Z); z++)
+                        if (tool == Tool.Add || IsActive(new PicaVoxelPoint(x, y, z))) Set(new PicaVoxelPoint(x, y, z), v);
+        }
+        else
+        {
+            Set(cell, v);
+        }
         CurrentFrame.UpdateChunks();
+    }
+
+    // The voxels joined to the start that have its colour take the current colour.
+    void FloodPaint(PicaVoxelPoint start)
+    {
+        Color32 from = CurrentFrame.GetVoxelAtArrayPosition(start.X, start.Y, start.Z).Value.Color;
+        Stack<PicaVoxelPoint> open = new Stack<PicaVoxelPoint>();
+        HashSet<PicaVoxelPoint> seen = new HashSet<PicaVoxelPoint> { start };
+        open.Push(start);
+        while (open.Count > 0)
+        {
+            PicaVoxelPoint p = open.Pop();
+            Set(p, new Voxel { State = VoxelState.Active, Color = currentColour });
+            foreach (PicaVoxelPoint n in new[] { Offset(p, 1, 0, 0), Offset(p, -1, 0, 0), Offset(p, 0, 1, 0), Offset(p, 0, -1, 0), Offset(p, 0, 0, 1), Offset(p, 0, 0, -1) })
+            {
+                if (!Inside(n) || !IsActive(n) || seen.Contains(n)) continue;
+                Color32 c = CurrentFrame.GetVoxelAtArrayPosition(n.X, n.Y, n.Z).Value.Color;
+                if (c.r != from.r || c.g != from.g || c.b != from.b) continue;
+                seen.Add(n);
+                open.Push(n);
+            }
+        }
     }
 
     void Set(PicaVoxelPoint p, Voxel v)
