@@ -43,6 +43,7 @@ public class ConnectingRod : MonoBehaviour
     // A box from one end to the other (the finger while the rod is being drawn).
     public void RefreshMesh()
     {
+        if (connectionType == ConnectionType.baseRod) return;
         Vector3 a = End(startPin, viewOne, fingerPosition), b = viewTwo == null && endPin == null ? fingerPosition : End(endPin, viewTwo, fingerPosition);
         if (viewOne != null && viewTwo != null)
         {

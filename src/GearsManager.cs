@@ -149,8 +149,8 @@ public class GearsManager : MonoBehaviour
                 rod.viewTwo = b;
                 rod.connectionType = type;
                 rods.Add(rod);
-                a.connectingRods.Add(rod);
-                if (type != ConnectingRod.ConnectionType.baseRod) rod.RefreshMesh();
+                if (type != ConnectingRod.ConnectionType.baseRod) a.connectingRods.Add(rod);
+                rod.RefreshMesh();
             }
         }
         else
@@ -185,10 +185,7 @@ public class GearsManager : MonoBehaviour
                 if (other != null && other != gear) SetShapesConnectedState(false, vs, other.view, gear.isTouching(other));
             }
         }
-        foreach (ConnectingRod rod in GetAllConnectingRodsToAndFromShape(vs))
-        {
-            if (rod.connectionType != ConnectingRod.ConnectionType.baseRod) rod.RefreshMesh();
-        }
+        foreach (ConnectingRod rod in GetAllConnectingRodsToAndFromShape(vs)) rod.RefreshMesh();
         if (updatePower) UpdatePowerFlow(false);
     }
 
@@ -243,7 +240,7 @@ public class GearsManager : MonoBehaviour
         {
             foreach (ConnectingRod rod in rods)
             {
-                if (rod != null && rod.connectionType != ConnectingRod.ConnectionType.baseRod) rod.RefreshMesh();
+                if (rod != null) rod.RefreshMesh();
             }
         }
     }

@@ -50,7 +50,7 @@ public class World : MonoBehaviour
         if (design == null || design.designType != EnuDesignType.Voxel) return;
         CurrentFrame.SaveForSerialize();
         design.otherData = Convert.ToBase64String(CurrentFrame.bserializedVoxels);
-        if (design.otherData.Length > 0) ShapeManager.Instance.anyActionMade = true;
+        ShapeManager.Instance.anyActionMade = true;
     }
 
     public bool LoadData(string data)
