@@ -8,17 +8,26 @@ public class SkateboardTouchActions : MonoBehaviour
 {
     public static SkateboardTouchActions Instance;
 
-    public MeshRenderer deckRenderer;
+    [SerializeField] MeshRenderer _deckRenderer;
     public Transform board;
     public Camera boardCamera;
-    public int deckTextureSize = 2048;
+    public int deckTextureSize = 1280;
     public float minDistance = 2f, maxDistance = 20f, degreesPerPixel = 0.3f;
 
     void Awake()
     {
         Instance = this;
-        if (deckRenderer.material.mainTexture as Texture2D == null) deckRenderer.material.mainTexture = new Texture2D(deckTextureSize, deckTextureSize);
-        if (board == null) board = deckRenderer.transform;
+        if (board == null) board = _deckRenderer.transform;
+    }
+
+    // The deck's texture is made when first asked for, big enough for the design placed on it.
+    public MeshRenderer deckRenderer
+    {
+        get
+        {
+            if (_deckRenderer.material.mainTexture as Texture2D == null) _deckRenderer.material.mainTexture = new Texture2D(deckTextureSize, deckTextureSize);
+            return _deckRenderer;
+        }
     }
 
     public void OnPinchOccurred(float amount, bool atCentre)
