@@ -245,12 +245,6 @@ public class GearsManager : MonoBehaviour
         }
     }
 
-    public float GetGearSpeed(GFGear gear)
-    {
-        float s;
-        return _speeds.TryGetValue(gear, out s) ? s : 0f;
-    }
-
     // Switching off while editing can remember that the machine ran, so it restarts after the edit.
     public void ToggleMachinePower(bool on, bool restoreAfterEdit = false, bool refreshPower = false)
     {
