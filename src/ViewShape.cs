@@ -175,6 +175,11 @@ public class ViewShape : MonoBehaviour
         return dataModelMesh;
     }
 
+    public void SetupView(DataModelShape dataShape)
+    {
+        SetupView(dataShape, ShapeManager.Instance.CurrentTime);
+    }
+
     public void             SetupView(DataModelShape dataShape, float fTime, bool importingMesh = false,bool unlockingShape = false, bool drawnShape = false, bool createCollision = true)
     {
         _transform = this.gameObject.transform;
@@ -644,6 +649,11 @@ public class ViewShape : MonoBehaviour
         // Mirror shape if negative x and negative y (two negatives cancel)
         if ((vScale.x < 0 && vScale.y >= 0) || (vScale.x >= 0 && vScale.y < 0))
             _transform.localScale = new Vector3(_transform.localScale.x * -1, _transform.localScale.y * -1, _transform.localScale.z);
+    }
+
+    public void Scale(Vector3 vCenter, Vector3 vScale, bool bLocalScale)
+    {
+        Scale(vCenter, vScale, bLocalScale, ShapeManager.Instance.CurrentTime);
     }
 
     public void ScaleAllChildShapes(Vector3 vCenter, Vector3 vScale, float fTime)
