@@ -25,7 +25,7 @@ namespace UnityEngine
         public Dictionary<string, string> responseHeaders { get; private set; } = new Dictionary<string, string>();
 
         public WWW(string url) : this(url, (byte[])null, null) { }
-        public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
+        public WWW(string url, WWWForm form) : this(url, form?.data, form?.headers) { }
         public WWW(string url, byte[] postData) : this(url, postData, null) { }
 
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
