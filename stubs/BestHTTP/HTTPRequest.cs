@@ -182,6 +182,7 @@ namespace BestHTTP
 
         public bool MoveNext()
         {
+            HTTPManager.OnUpdate();
             return State < HTTPRequestStates.Finished;
         }
 

@@ -24,7 +24,7 @@ namespace SmartLocalization
 
     public class LanguageManager
     {
-        public const string DefaultLanguage = "en-GB";
+        const string DefaultLanguage = "en-GB";
         public delegate void ChangeLanguageEventHandler(LanguageManager thisLanguageManager);
         public ChangeLanguageEventHandler OnChangeLanguage;
 
