@@ -83,7 +83,7 @@ namespace BestHTTP
         string contentType;
         internal CancellationTokenSource cancel = new CancellationTokenSource();
         internal int downloaded, downloadLength = -1;
-        int reportedDownloaded = -1;
+        int reportedDownloaded;
 
         public HTTPRequest(Uri uri) : this(uri, HTTPMethods.Get, true, false, null) { }
         public HTTPRequest(Uri uri, HTTPMethods methodType) : this(uri, methodType, true, false, null) { }
