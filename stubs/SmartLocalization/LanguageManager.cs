@@ -22,7 +22,7 @@ namespace SmartLocalization
         }
     }
 
-    public class LanguageManager
+    public class LanguageManager : MonoBehaviour
     {
         const string DefaultLanguage = "en-GB";
         public delegate void ChangeLanguageEventHandler(LanguageManager thisLanguageManager);
@@ -39,7 +39,9 @@ namespace SmartLocalization
             {
                 if (instance == null)
                 {
-                    instance = new LanguageManager();
+                    GameObject go = new GameObject("LanguageManager");
+                    DontDestroyOnLoad(go);
+                    instance = go.AddComponent<LanguageManager>();
                     instance.defaults = Load(DefaultLanguage);
                     instance.texts = instance.defaults;
                     instance.CurrentlyLoadedCulture = new SmartCultureInfo(DefaultLanguage);
