@@ -225,7 +225,7 @@ namespace BestHTTP
             }
             if (client == null)
             {
-                HttpClientHandler handler = new HttpClientHandler();
+                HttpClientHandler handler = new HttpClientHandler { UseProxy = proxy != null };
                 if (proxy != null)
                 {
                     WebProxy webProxy = new WebProxy(proxy.Address);
@@ -234,7 +234,6 @@ namespace BestHTTP
                         webProxy.Credentials = new NetworkCredential(proxy.Credentials.UserName, proxy.Credentials.Password, proxy.Credentials.Domain);
                     }
                     handler.Proxy = webProxy;
-                    handler.UseProxy = true;
                 }
                 client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) };
             }
