@@ -70,7 +70,7 @@ public class iTween : MonoBehaviour
         tween.delay = args.ContainsKey("delay") ? Convert.ToSingle(args["delay"]) : 0f;
         tween.isLocal = args.ContainsKey("islocal") && (bool)args["islocal"];
         tween.loopType = args.ContainsKey("looptype") ? args["looptype"].ToString().ToLowerInvariant() : "none";
-        tween.easeType = args.ContainsKey("easetype") ? args["easetype"].ToString().ToLowerInvariant() : kind == Kind.Move || kind == Kind.Scale || kind == Kind.Rotate || kind == Kind.Fade || kind == Kind.Value ? "easeoutexpo" : "linear";
+        tween.easeType = args.ContainsKey("easetype") ? args["easetype"].ToString().ToLowerInvariant() : "easeoutexpo";
     }
 
     Vector3 Axes(Vector3 start, string whole)
