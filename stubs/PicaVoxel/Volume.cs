@@ -25,6 +25,7 @@ namespace PicaVoxel
                 frame.YSize = YSize;
                 frame.ZSize = ZSize;
                 frame.GenerateNewFrame(true);
+                frame.UpdateChunks();
                 Frames.Add(frame);
             }
             return Frames[Mathf.Clamp(CurrentFrame, 0, Frames.Count - 1)];
