@@ -53,7 +53,7 @@ public abstract class UITweener : MonoBehaviour
         if (method == Method.EaseIn) v = 1f - Mathf.Sin(0.5f * Mathf.PI * (1f - v));
         else if (method == Method.EaseOut) v = Mathf.Sin(0.5f * Mathf.PI * v);
         else if (method == Method.EaseInOut) v = v * v * (3f - 2f * v);
-        if (animationCurve != null) v = animationCurve.Evaluate(v);
+        if (animationCurve != null && animationCurve.length > 1) v = animationCurve.Evaluate(v);
         OnUpdate(v, isFinished);
     }
 
