@@ -1,0 +1,13 @@
+using System;
+using ProtoBuf;
+
+namespace DataModel
+{
+    [Serializable, ProtoContract]
+    public class DataModelTag
+    {
+        [ProtoMember(1)] public string text;
+        [ProtoMember(2)] public int userID;
+        [ProtoMember(3)] public string languageCode;
+    }
+}

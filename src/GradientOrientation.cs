@@ -1,0 +1,10 @@
+namespace DataModel
+{
+    public enum GradientOrientation
+    {
+        Horizontal,
+        Vertical,
+        HORIZONTAL = Horizontal,
+        VERTICAL = Vertical
+    }
+}

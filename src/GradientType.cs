@@ -1,0 +1,12 @@
+namespace DataModel
+{
+    public enum GradientType
+    {
+        None,
+        Linear,
+        Radial,
+        NONE = None,
+        LINEAR = Linear,
+        RADIAL = Radial
+    }
+}
