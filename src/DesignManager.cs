@@ -12,6 +12,7 @@ public class DesignManager : MonoBehaviour
     public enum DesignLoadReason
     {
         normal,
+        DesignBuilder = normal,
         saveImage,
         recordVideo,
         showReplay,

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using DataModel;
-using DataModelSerializer;
+using static DataModelSerializer;
 using ProtoBuf;
 
 /// <summary>

@@ -11,7 +11,7 @@ using Common;
 using UnityEngine.Rendering;
 using CSG;
 using DataModel.CSG;
-using DataModelSerializer;
+using static DataModelSerializer;
 
 public partial class ShapeManager : MonoBehaviour
 {	

@@ -68,13 +68,6 @@ public partial class ShapeManager : MonoBehaviour
 		Zoom
 	}
 
-	public enum EnuManipulationMode
-	{
-		Both,
-		Attachment,
-		RovingControls
-	}
-
 	void DrawLines(ref VectorLine line, Vector3[] points, bool rotate, Color color, bool dotted = true)
 	{
 		Quaternion rot = Quaternion.identity;

@@ -332,6 +332,8 @@ public partial class ShapeManager : MonoBehaviour {
 	public enum EnuManipulationMode {
 		ManipulationControls,
 		RovingControls,
+		Both,
+		Attachment,
 		MultiSelect
 	}
 	#endregion

@@ -15,6 +15,7 @@ public enum EnuPolicyScope
    Worldwide,
    EU,
    USA,
+   Class, School, AllSchools
 }
 
 public partial class SocialManager : MonoBehaviour

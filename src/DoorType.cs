@@ -1,0 +1,10 @@
+public enum DoorType
+{
+    academy,
+    arcade,
+    arcadeOuter,
+    curriculum,
+    game,
+    stadium,
+    userChallenges
+}

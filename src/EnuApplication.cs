@@ -1,0 +1,6 @@
+public enum EnuApplication
+{
+    Maker3D,
+    Pictodeck,
+    StickABug
+}

@@ -1,0 +1,5 @@
+public enum EnuItemType
+{
+    Design,
+    Mesh
+}

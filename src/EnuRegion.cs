@@ -1,0 +1,7 @@
+public enum EnuRegion
+{
+    Unspecified,
+    China,
+    UAE,
+    Staging
+}

@@ -1,0 +1,5 @@
+public enum EnumConnectionState
+{
+    Checking,
+    Online
+}

@@ -1,0 +1,5 @@
+public enum PanelType
+{
+    normal,
+    competition
+}

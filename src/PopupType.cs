@@ -1,0 +1,7 @@
+public enum PopupType
+{
+    message,
+    delete,
+    warning,
+    upload_image
+}

@@ -1,0 +1,6 @@
+public enum SimluatedOfflineType
+{
+    None,
+    ConnectionManagerFails,
+    BothFail
+}
