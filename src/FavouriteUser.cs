@@ -1,0 +1,6 @@
+public class FavouriteUser
+{
+    public int id;
+    public string username;
+    public string pictureUrl;
+}

@@ -1,0 +1,6 @@
+public class GoogleClass
+{
+    public string id;
+    public string title;
+    public bool isActive;
+}
