@@ -368,14 +368,14 @@ public class DesignInfo
     public void CreateThumbnail(ref Texture2D source, ref Texture2D thumbnail, int size, bool destroySource)
     {
         if (source == null) return;
-        thumbnail = new Texture2D(size, size);
-        for (int y = 0; y < size; y++)
+        Color[] sourcePixels = source.GetPixels(0, 0, source.width, source.height);
+        Color[] pixels = new Color[size * size];
+        for (int i = 0; i < pixels.Length; i++)
         {
-            for (int x = 0; x < size; x++)
-            {
-                thumbnail.SetPixel(x, y, source.GetPixelBilinear((x + 0.5f) / size, (y + 0.5f) / size));
-            }
+            pixels[i] = sourcePixels[(i / size) * source.height / size * source.width + (i % size) * source.width / size];
         }
+        thumbnail = new Texture2D(size, size);
+        thumbnail.SetPixels(pixels);
         thumbnail.Apply();
         if (destroySource)
         {
