@@ -1,0 +1,475 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using SmartLocalization;
+
+/// <summary>
+/// The login screen: its panels and inputs, and the login flow that the server's replies to the
+/// login methods drive (they are sent with this object as receiver).
+/// </summary>
+public class LoginManager : MonoBehaviour
+{
+    public static LoginManager Instance;
+
+    public int visibleIdx;
+    public bool hasStarted;
+    public bool hasLoggedInThisSession;
+    public bool creatingUser;
+    public bool loginScreenShowRequested;
+    public bool EditingTempHero;
+    public DesignInfo TempHeroData;
+    public string usernameInputText = string.Empty;
+    public string passwordInputText = string.Empty;
+    public string designToLoadAfterLogin = string.Empty;
+    public string stlToLoadAfterLogin = string.Empty;
+    public string defaultUsername = string.Empty;
+    public int _loadingDotIndex;
+
+    public UIInput usernameInput;
+    public UIInput passwordInput;
+    public UIInput newUsernameInput;
+    public UIInput newPasswordInput;
+    public UIInput classCodeInput;
+    public UIToggle rememberMeToggle;
+    public UIInput[] offlineAddPasswordInput = new UIInput[1];
+    public UILabel autoLoginLabel;
+    public UILabel userButtonLabel;
+    public UILabel errorLabel;
+    public UILabel teacherPasswordLabel;
+    public UILabel[] localizedLabels = new UILabel[0];
+    public GameObject[] loadingDots = new GameObject[0];
+    public UITweener mainPanelTweener;
+    public UITweener makersLogoTweener;
+
+    public GameObject loginRoot;
+    public GameObject loginUserPanel;
+    public GameObject usernamePanel;
+    public GameObject classChoicePanel;
+    public GameObject realNamePanel;
+    public GameObject letsCreatePanel;
+    public GameObject groupLoginPanel;
+    public GameObject loginStep1_5;
+    public GameObject loginStep3a;
+    public GameObject backButton;
+    public GameObject loadingIndicator;
+    public GameObject autoLoginDotLoadingParent;
+    public GameObject studentCardPrefab;
+    public GameObject studentGrid;
+    public GameObject[] offlineOverlays = new GameObject[0];
+    public GameObject[] usernameRandomButton = new GameObject[1];
+    public GameObject[] newUserLoadingIndicator = new GameObject[1];
+    public GameObject[] realNameLoadingIndicator = new GameObject[1];
+    public GameObject[] teacherPasswordPanel = new GameObject[1];
+    public List<StudentDetails> schoolInfo = new List<StudentDetails>();
+
+    GameObject _designCaller;
+    EnuDesignType _designTypeToLoad;
+    bool _designPending;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    void Start()
+    {
+        usernameInputText = PlayerPrefs.GetString("Username", string.Empty);
+        SocialManager.Instance.m_sPassword = PlayerPrefs.GetString("PasswordHash", string.Empty);
+        if (usernameInput != null) usernameInput.value = usernameInputText;
+        hasStarted = true;
+    }
+
+    void Update()
+    {
+        if (_designPending && ShapeManager.Instance != null && DesignManager.Instance != null)
+        {
+            _designPending = false;
+            DesignInfo design = DesignManager.Instance.selectedDesign;
+            bool isNew = design == null || !design.isDataLoaded || design.designType != _designTypeToLoad;
+            DesignManager.Instance.FinishGoingToEditor(ShapeManager.Instance.LoadDesign(isNew ? null : design, _designCaller, null, _designTypeToLoad, isNew));
+        }
+    }
+
+    public void OnLoginClicked()
+    {
+        usernameInputText = usernameInput != null ? usernameInput.value.Trim() : usernameInputText;
+        passwordInputText = passwordInput != null ? passwordInput.value : passwordInputText;
+        if (usernameInputText == string.Empty)
+        {
+            return;
+        }
+        SocialManager.Instance.m_sPassword = SocialManager.Instance.GetMd5Hash(passwordInputText);
+        ShowLoadingIndicator();
+        if (!SocialManager.Instance.m_bIsConnectedToInternet)
+        {
+            if (!SocialManager.Instance.LogInOffline(false))
+            {
+                LoginFailed(LanguageManager.Instance.GetTextValue("ConnectionError"));
+            }
+            return;
+        }
+        SocialManager.Instance.LoginUser(usernameInputText, gameObject, null, passwordInputText);
+    }
+
+    public void OnCreateAccountClicked()
+    {
+        usernameInputText = newUsernameInput != null ? newUsernameInput.value.Trim() : usernameInputText;
+        passwordInputText = newPasswordInput != null ? newPasswordInput.value : passwordInputText;
+        if (usernameInputText == string.Empty || passwordInputText == string.Empty)
+        {
+            return;
+        }
+        creatingUser = true;
+        SocialManager.Instance.m_sPassword = SocialManager.Instance.GetMd5Hash(passwordInputText);
+        ShowLoadingIndicator();
+        SocialManager.Instance.CreateAccountWithUsername(usernameInputText, passwordInputText, gameObject);
+    }
+
+    public void OnRandomUsernameClicked()
+    {
+        SocialManager.Instance.GetRandomUsername(newUsernameInput != null ? newUsernameInput.value : string.Empty, gameObject);
+    }
+
+    public void OnClassCodeSubmitted()
+    {
+        if (classCodeInput != null && classCodeInput.value.Trim() != string.Empty)
+        {
+            ShowLoadingIndicator();
+            SocialManager.Instance.VerifyClassCode(classCodeInput.value.Trim(), HandleSocialEvents.Instance.gameObject);
+        }
+    }
+
+    public void OnForgotPasswordClicked()
+    {
+        string name = usernameInput != null ? usernameInput.value.Trim() : usernameInputText;
+        if (name != string.Empty)
+        {
+            ShowLoadingIndicator();
+            SocialManager.Instance.SendForgetPasswordLink(name, HandleSocialEvents.Instance.gameObject);
+        }
+    }
+
+    void HandleReplies(Dictionary<string, object> aData)
+    {
+        string method = (string)aData["request_type"];
+        bool ok = Convert.ToInt32(aData["result"]) != 0;
+        if (method == "GetRandomUsername")
+        {
+            string name = aData.ContainsKey("username") ? (string)aData["username"] : string.Empty;
+            if (PopupManager.Instance.currentSyncUserPopup != null)
+            {
+                PopupManager.Instance.currentSyncUserPopup.SetRandomisedName(name);
+            }
+            else if (newUsernameInput != null)
+            {
+                newUsernameInput.value = name;
+            }
+            return;
+        }
+        if (method == "LogoutUser" || !SocialManager.Instance.IsValidLoginMethod(method))
+        {
+            return;
+        }
+        bool created = method == "CreateAccountWithUsername";
+        SocialManager social = SocialManager.Instance;
+        social.m_bLoggingInOutInProgress = false;
+        if (ok)
+        {
+            if (aData.ContainsKey("id")) social.m_nUserID = Convert.ToInt32(aData["id"]);
+            if (aData.ContainsKey("session_token")) social.m_sSessionToken = (string)aData["session_token"];
+            if (aData.ContainsKey("username")) usernameInputText = (string)aData["username"];
+            if (usernameInputText != string.Empty) social.m_sUsername = usernameInputText;
+            social.m_bIsLoggedIn = true;
+            hasLoggedInThisSession = true;
+            creatingUser = false;
+            PlayerPrefs.SetString("Username", social.m_sUsername);
+            PlayerPrefs.SetInt("UserID", social.m_nUserID);
+            PlayerPrefs.SetString("PasswordHash", UpdateAutoLoginFlag() ? social.m_sPassword : string.Empty);
+            PlayerPrefs.Save();
+            if (PopupManager.Instance.currentSyncUserPopup != null && social.syncInProgress)
+            {
+                PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(true);
+            }
+            else
+            {
+                HandleSocialEvents.Instance.OnLoggedIn(false, created);
+            }
+        }
+        else
+        {
+            int failReason = aData.ContainsKey("reason") ? Convert.ToInt32(aData["reason"]) : -1;
+            string suggested = aData.ContainsKey("suggested") ? (string)aData["suggested"] : string.Empty;
+            creatingUser = false;
+            if (PopupManager.Instance.currentSyncUserPopup != null && social.syncInProgress)
+            {
+                PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(false, failReason, usernameInputText, suggested);
+            }
+            else
+            {
+                LoginFailed(aData.ContainsKey("msg") ? (string)aData["msg"] : string.Empty);
+            }
+        }
+    }
+
+    void LoginFailed(string message)
+    {
+        HideLoadingIndicator();
+        HideLoadingDots();
+        if (errorLabel != null)
+        {
+            errorLabel.text = message;
+            errorLabel.gameObject.SetActive(true);
+        }
+        else
+        {
+            ShowInfoPopup(LanguageManager.Instance.GetTextValue("PopupTitle19"), message);
+        }
+        ShowLoginScreen(false);
+    }
+
+    public void ShowInfoPopup(string title, string content)
+    {
+        PopupManager.Instance.ShowInfoPopup(title, content, LanguageManager.Instance.GetTextValue("ButtonOk"));
+    }
+
+    public bool UpdateAutoLoginFlag()
+    {
+        bool remember = rememberMeToggle == null || rememberMeToggle.value;
+        PlayerPrefs.SetInt("AutoLogin", remember ? 1 : 0);
+        return remember;
+    }
+
+    public void LoginDefaultUser()
+    {
+        usernameInputText = defaultUsername != string.Empty ? defaultUsername : usernameInputText;
+        SocialManager.Instance.LoginUser(usernameInputText, gameObject);
+    }
+
+    public void SchoologyTokenApproved()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.LoginWithSchoology(gameObject);
+    }
+
+    public void GoogleTokenApproved()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.LoginWithGoogle(gameObject);
+    }
+
+    public void CleverTokenApproved()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.LoginWithClever(gameObject);
+    }
+
+    void ShowOnly(GameObject panel)
+    {
+        GameObject[] panels = { loginUserPanel, usernamePanel, classChoicePanel, realNamePanel, letsCreatePanel, groupLoginPanel };
+        foreach (GameObject p in panels)
+        {
+            if (p != null) p.SetActive(p == panel);
+        }
+    }
+
+    public void ShowLoginScreen(bool firstRun = false)
+    {
+        loginScreenShowRequested = false;
+        Camera loginCamera = ReferenceManagerSplash.Instance.loginScreenCamera;
+        if (loginCamera != null)
+        {
+            loginCamera.gameObject.SetActive(true);
+            loginCamera.enabled = true;
+        }
+        if (loginRoot != null) loginRoot.SetActive(true);
+        ShowOnly(firstRun ? letsCreatePanel : loginUserPanel);
+        if (usernameInput != null) usernameInput.value = usernameInputText;
+        HideLoadingIndicator();
+        HideLoadingDots();
+    }
+
+    public IEnumerator HideLoginScreen(bool showMakersIntro)
+    {
+        yield return null;
+        HideLoadingIndicator();
+        HideLoadingDots();
+        ShowOnly(null);
+        if (loginRoot != null) loginRoot.SetActive(false);
+        Camera loginCamera = ReferenceManagerSplash.Instance.loginScreenCamera;
+        if (loginCamera != null)
+        {
+            loginCamera.gameObject.SetActive(false);
+        }
+        if (userButtonLabel != null) userButtonLabel.text = SocialManager.Instance.m_sUsername;
+        hasLoggedInThisSession = true;
+        if (showMakersIntro && MaskedMakers.Instance != null)
+        {
+            MaskedMakers.Instance.ComeOnDown();
+        }
+    }
+
+    public void ShowGroupLoginScreen()
+    {
+        Camera loginCamera = ReferenceManagerSplash.Instance.loginScreenCamera;
+        if (loginCamera != null)
+        {
+            loginCamera.gameObject.SetActive(true);
+        }
+        if (loginRoot != null) loginRoot.SetActive(true);
+        ShowOnly(groupLoginPanel);
+        HideLoadingIndicator();
+        foreach (StudentDetails card in schoolInfo)
+        {
+            if (card != null) Destroy(card.gameObject);
+        }
+        schoolInfo.Clear();
+        if (studentCardPrefab == null || studentGrid == null || SocialManager.Instance.studentDetailsList == null)
+        {
+            return;
+        }
+        foreach (StudentDetails student in SocialManager.Instance.studentDetailsList)
+        {
+            StudentDetails card = NGUITools.AddChild(studentGrid, studentCardPrefab).GetComponent<StudentDetails>();
+            card.SetDetails(student);
+            schoolInfo.Add(card);
+        }
+    }
+
+    public void OnStudentChosen(StudentDetails student)
+    {
+        SocialManager.Instance.m_bGroupLoginChosen = true;
+        usernameInputText = student.userName;
+        ShowLoadingIndicator();
+        SocialManager.Instance.LoginUser(student.userName, gameObject, SocialManager.Instance.m_sUsername);
+    }
+
+    public void SetStudentInfoPictureUrl(int userId, string pictureUrl)
+    {
+        if (SocialManager.Instance.studentDetailsList == null)
+        {
+            return;
+        }
+        foreach (StudentDetails student in SocialManager.Instance.studentDetailsList)
+        {
+            if (student.userUID == userId.ToString())
+            {
+                student.pictureUrl = pictureUrl;
+            }
+        }
+    }
+
+    public void OpenUsernamePanel()
+    {
+        if (loginRoot != null) loginRoot.SetActive(true);
+        ShowOnly(usernamePanel);
+        if (usernameRandomButton[visibleIdx] != null)
+        {
+            usernameRandomButton[visibleIdx].SetActive(SocialManager.Instance.m_bIsConnectedToInternet);
+        }
+    }
+
+    public void ChooseClassResponse(bool success)
+    {
+        HideLoadingIndicator();
+        if (success)
+        {
+            OpenUsernamePanel();
+        }
+        else if (errorLabel != null)
+        {
+            errorLabel.text = LanguageManager.Instance.GetTextValue("PopupContent16");
+            errorLabel.gameObject.SetActive(true);
+        }
+    }
+
+    public void ShowTeacherPasswordPanel(string textKey)
+    {
+        HideLoadingIndicator();
+        if (teacherPasswordLabel != null) teacherPasswordLabel.text = LanguageManager.Instance.GetTextValue(textKey);
+        if (teacherPasswordPanel[visibleIdx] != null) teacherPasswordPanel[visibleIdx].SetActive(true);
+    }
+
+    public void PasswordResetDone()
+    {
+        HideLoadingIndicator();
+        if (teacherPasswordPanel[visibleIdx] != null) teacherPasswordPanel[visibleIdx].SetActive(false);
+        ShowOnly(loginUserPanel);
+    }
+
+    public void OnBackButtonClicked(GameObject caller = null)
+    {
+        if (HeroEditor.Instance != null && EditingTempHero)
+        {
+            EditingTempHero = false;
+            ShowOnly(usernamePanel);
+            return;
+        }
+        if (DesignManager.Instance != null && ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled)
+        {
+            DesignManager.Instance.LeaveEditor(false, false, true, false, null, false, false, false);
+        }
+        else if (groupLoginPanel != null && groupLoginPanel.activeSelf || usernamePanel != null && usernamePanel.activeSelf)
+        {
+            ShowOnly(loginUserPanel);
+        }
+    }
+
+    public void SetDesignToLoadAfterLoadingEditorScene(GameObject caller, EnuDesignType designType)
+    {
+        _designCaller = caller;
+        _designTypeToLoad = designType;
+        _designPending = true;
+    }
+
+    public IEnumerator LoadStartScene()
+    {
+        while (ReferenceManagerStart.Instance == null)
+        {
+            yield return null;
+        }
+    }
+
+    public void ShowLoadingIndicator()
+    {
+        if (loadingIndicator != null) loadingIndicator.SetActive(true);
+    }
+
+    public void HideLoadingIndicator()
+    {
+        if (loadingIndicator != null) loadingIndicator.SetActive(false);
+    }
+
+    public void FillLoadingCube()
+    {
+        if (_loadingDotIndex < loadingDots.Length && loadingDots[_loadingDotIndex] != null)
+        {
+            loadingDots[_loadingDotIndex].SetActive(true);
+        }
+        _loadingDotIndex++;
+        if (_loadingDotIndex < loadingDots.Length && autoLoginDotLoadingParent != null && autoLoginDotLoadingParent.activeSelf)
+        {
+            Invoke("FillLoadingCube", 0.5f);
+        }
+    }
+
+    public void HideLoadingDots()
+    {
+        CancelInvoke("FillLoadingCube");
+        _loadingDotIndex = 0;
+        foreach (GameObject dot in loadingDots)
+        {
+            if (dot != null) dot.SetActive(false);
+        }
+        if (autoLoginDotLoadingParent != null) autoLoginDotLoadingParent.SetActive(false);
+        if (autoLoginLabel != null) autoLoginLabel.gameObject.SetActive(false);
+    }
+
+    public void OnLanguageChanged(LanguageManager languageManager)
+    {
+        foreach (UILabel label in localizedLabels)
+        {
+            if (label != null) label.text = languageManager.GetTextValue(label.name);
+        }
+    }
+}
