@@ -226,7 +226,7 @@ public class UserSettings : MonoBehaviour
         connectionState = state;
         if (connectionIndicatorLabel != null)
         {
-            connectionIndicatorLabel.text = LanguageManager.Instance.GetTextValue("Connection" + state);
+            connectionIndicatorLabel.text = LanguageManager.Instance.GetTextValue(state == EnumConnectionState.Online ? "ConnectionStatusConnected" : state == EnumConnectionState.Checking ? "ConnectionStatusReconnecting" : "ConnectionStatusNotConnected");
         }
         UpdateProfileOnlineStatus();
     }

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Records the app's analytics events and screens in memory and the log; nothing is sent out.
+/// </summary>
+public class AnalyticsManager : MonoBehaviour
+{
+    public struct AnalyticsEvent
+    {
+        public string name;
+        public float value;
+        public float time;
+    }
+
+    public static AnalyticsManager Instance;
+
+    public List<AnalyticsEvent> events = new List<AnalyticsEvent>();
+    public string currentScreen = string.Empty;
+    public bool shownGalleryEngagement;
+    public int designsSaved;
+    public float sessionStart = -1f;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    public void LogEvent(string eventName, float value = -1f)
+    {
+        events.Add(new AnalyticsEvent { name = eventName, value = value, time = Time.realtimeSinceStartup });
+        Debug.Log("Analytics: " + eventName + (value != -1f ? " " + value : string.Empty));
+    }
+
+    public void LogScreen(string screenName)
+    {
+        currentScreen = screenName;
+        LogEvent("Screen:" + screenName);
+    }
+
+    public void LogUnityAnalyticsEvent(string eventName)
+    {
+        LogEvent(eventName);
+    }
+
+    public void LoggedIn()
+    {
+        sessionStart = Time.realtimeSinceStartup;
+        designsSaved = 0;
+        LogEvent("User:LoggedIn");
+    }
+
+    public void LoggedOut()
+    {
+        LogEvent("User:LoggedOut", sessionStart < 0 ? -1f : Time.realtimeSinceStartup - sessionStart);
+        LogEvent("User:DesignsSaved", designsSaved);
+        sessionStart = -1f;
+    }
+}
