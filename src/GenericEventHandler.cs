@@ -1,0 +1,16 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds the slide panel that is showing now, so only one is out at a time.
+/// </summary>
+public class GenericEventHandler : MonoBehaviour
+{
+    public static GenericEventHandler Instance;
+
+    public PanelSlider visiblePanel;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+}
