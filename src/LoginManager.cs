@@ -99,6 +99,7 @@ public class LoginManager : MonoBehaviour
         {
             return;
         }
+        creatingUser = false;
         SocialManager.Instance.m_sPassword = SocialManager.Instance.GetMd5Hash(passwordInputText);
         ShowLoadingIndicator();
         if (!SocialManager.Instance.m_bIsConnectedToInternet)
@@ -182,11 +183,14 @@ public class LoginManager : MonoBehaviour
             if (usernameInputText != string.Empty) social.m_sUsername = usernameInputText;
             social.m_bIsLoggedIn = true;
             hasLoggedInThisSession = true;
-            creatingUser = false;
             PlayerPrefs.SetString("Username", social.m_sUsername);
             PlayerPrefs.SetInt("UserID", social.m_nUserID);
             PlayerPrefs.SetString("PasswordHash", UpdateAutoLoginFlag() ? social.m_sPassword : string.Empty);
             PlayerPrefs.Save();
+            if (created && AutotestController.Instance != null && AutotestController.Instance.creatingUser)
+            {
+                AutotestController.Instance.CreatedTestbot();
+            }
             if (PopupManager.Instance.currentSyncUserPopup != null && social.syncInProgress)
             {
                 PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(true);
