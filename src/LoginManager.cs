@@ -177,9 +177,15 @@ public class LoginManager : MonoBehaviour
         social.m_bLoggingInOutInProgress = false;
         if (ok)
         {
-            if (aData.ContainsKey("id")) social.m_nUserID = Convert.ToInt32(aData["id"]);
+            if (aData.ContainsKey("UserUID")) social.m_nUserID = Convert.ToInt32(aData["UserUID"]);
             if (aData.ContainsKey("session_token")) social.m_sSessionToken = (string)aData["session_token"];
-            if (aData.ContainsKey("username")) usernameInputText = (string)aData["username"];
+            if (aData.ContainsKey("UserName")) usernameInputText = (string)aData["UserName"];
+            if (aData.ContainsKey("tokens")) social.tokens = Convert.ToInt32(aData["tokens"]);
+            if (aData.ContainsKey("CategoryUID")) UserSettings.Instance.UpdateUserCategorySettings(Convert.ToInt32(aData["CategoryUID"]));
+            if (aData.ContainsKey("SharingPolicy")) social.m_eSharingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["SharingPolicy"]);
+            if (aData.ContainsKey("ViewingPolicy")) social.m_eViewingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["ViewingPolicy"]);
+            if (aData.ContainsKey("LevelNum")) UserSettings.Instance.userLevel = Convert.ToInt32(aData["LevelNum"]);
+            if (aData.ContainsKey("points")) UserSettings.Instance.userPoints = Convert.ToInt32(aData["points"]);
             if (usernameInputText != string.Empty) social.m_sUsername = usernameInputText;
             social.m_bIsLoggedIn = true;
             hasLoggedInThisSession = true;
@@ -202,8 +208,8 @@ public class LoginManager : MonoBehaviour
         }
         else
         {
-            int failReason = aData.ContainsKey("reason") ? Convert.ToInt32(aData["reason"]) : -1;
-            string suggested = aData.ContainsKey("suggested") ? (string)aData["suggested"] : string.Empty;
+            int failReason = aData.ContainsKey("failReason") ? Convert.ToInt32(aData["failReason"]) : -1;
+            string suggested = aData.ContainsKey("suggested_username") ? (string)aData["suggested_username"] : string.Empty;
             creatingUser = false;
             if (PopupManager.Instance.currentSyncUserPopup != null && social.syncInProgress)
             {

@@ -83,8 +83,10 @@ public class NotificationsManager : MonoBehaviour
         }
         foreach (Dictionary<string, object> n in (Dictionary<string, object>[])aData["notifications"])
         {
-            AddInAppNotification(Convert.ToInt32(n["id"]), Text(n, "type"), Text(n, "title"), Text(n, "message"), Text(n, "picture_url"), Text(n, "target_uid"),
-                Text(n, "target_title"), Text(n, "sender_name"), Text(n, "extra"), n.ContainsKey("target_id") ? Convert.ToInt32(n["target_id"]) : 0, Text(n, "type") == "chatbot", Text(n, "location"));
+            int targetId;
+            int.TryParse(Text(n, "target_id"), out targetId);
+            AddInAppNotification(Convert.ToInt32(n["id"]), Text(n, "type_of"), Text(n, "text"), Text(n, "message"), Text(n, "icon_url"), Text(n, "target_id"),
+                Text(n, "text_argument"), Text(n, "text"), Text(n, "message_argument"), targetId, Text(n, "type_of") == "chatbot", string.Empty);
         }
     }
 

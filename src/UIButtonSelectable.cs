@@ -11,18 +11,6 @@ public class UIButtonSelectable : UIButton
     public Color selectedColor = Color.white;
     public Color deselectedColor = new Color(0.7f, 0.7f, 0.7f);
     public GameObject selectedObject;
-    bool _enabled = true;
-
-    public new bool isEnabled
-    {
-        get { return _enabled; }
-        set
-        {
-            _enabled = value;
-            Collider c = GetComponent<Collider>();
-            if (c != null) c.enabled = value;
-        }
-    }
 
     public void ChangeSelection(bool selected)
     {
@@ -38,7 +26,7 @@ public class UIButtonSelectable : UIButton
 
     public new void OnClick()
     {
-        if (!_enabled)
+        if (!isEnabled)
         {
             return;
         }
