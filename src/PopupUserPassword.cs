@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -47,18 +48,15 @@ public class PopupUserPassword : MonoBehaviour
     public void HidePasswordInputLoadingIndicator(bool success)
     {
         if (loadingIndicator != null) loadingIndicator.SetActive(false);
-        if (success)
-        {
-            DestroyPopup();
-        }
-        else if (errorLabel != null)
+        if (!success && errorLabel != null)
         {
             errorLabel.gameObject.SetActive(true);
         }
     }
 
-    public void DestroyPopup()
+    public IEnumerator DestroyPopup()
     {
+        yield return null;
         gameObject.SetActive(false);
     }
 }
