@@ -110,7 +110,7 @@ public class LoginManager : MonoBehaviour
             }
             return;
         }
-        SocialManager.Instance.LoginUser(usernameInputText, gameObject, null, passwordInputText);
+        SocialManager.Instance.LoginUser(usernameInputText, gameObject);
     }
 
     public void OnCreateAccountClicked()
