@@ -24,8 +24,9 @@ public class BuyOptions : MonoBehaviour
         if (Instance == this) Instance = null;
     }
 
-    void Start()
+    public void Show()
     {
+        gameObject.SetActive(true);
         if (loadingIndicator != null) loadingIndicator.SetActive(true);
         SocialManager.Instance.GetBuyOptions(gameObject);
     }

@@ -38,6 +38,15 @@ public class CompleteStepsHandler : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        GameObject[] hidden = { completeMasterPanel, broadcastPanel, broadcastErrorTokens, broadcastErrorTerms, descriptionError, deleteVideoWarningObject, inputTutorialObject, recordingIndicator };
+        foreach (GameObject panel in hidden)
+        {
+            if (panel != null) panel.SetActive(false);
+        }
+    }
+
     void Update()
     {
         if (_jiggling != null)

@@ -7,7 +7,7 @@ public class GenericEventHandler : MonoBehaviour
 {
     public static GenericEventHandler Instance;
 
-    public PanelSlider visiblePanel;
+    [System.NonSerialized] public PanelSlider visiblePanel;
 
     void Awake()
     {

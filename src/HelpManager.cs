@@ -24,6 +24,11 @@ public class HelpManager : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (currentMoviePanel != null) currentMoviePanel.SetActive(false);
+    }
+
     public void ToggleHelp()
     {
         SetHelping(!helping);

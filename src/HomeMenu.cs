@@ -21,6 +21,11 @@ public class HomeMenu : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (newDesignsBadge != null) newDesignsBadge.SetActive(false);
+    }
+
     UIButtonSelectable[] Tabs()
     {
         return new UIButtonSelectable[] { galleryTab, myDesignsTab, challengeTab, designTab, meTab };

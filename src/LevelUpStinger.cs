@@ -17,6 +17,11 @@ public class LevelUpStinger : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        Close(true);
+    }
+
     public bool IsVisible
     {
         get { return root != null && root.activeSelf; }

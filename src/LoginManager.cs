@@ -77,6 +77,9 @@ public class LoginManager : MonoBehaviour
         usernameInputText = PlayerPrefs.GetString("Username", string.Empty);
         SocialManager.Instance.m_sPassword = PlayerPrefs.GetString("PasswordHash", string.Empty);
         if (usernameInput != null) usernameInput.value = usernameInputText;
+        ShowOnly(null);
+        HideLoadingIndicator();
+        HideLoadingDots();
         hasStarted = true;
     }
 

@@ -47,6 +47,11 @@ public class NotificationsManager : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (notificationPanel != null) notificationPanel.SetActive(false);
+    }
+
     void Update()
     {
         if (!_polling || !SocialManager.IsLoggedIn || !SocialManager.IsConnectedToInternet)

@@ -16,9 +16,9 @@ public class PopupManager : MonoBehaviour
     public GameObject uploadProgressBarPrefab;
     public GameObject loadingIndicatorPrefab;
 
-    public PopupTextInput currentTextPopup;
-    public PopupSyncUser currentSyncUserPopup;
-    public UserPopup currentUserPopup;
+    [System.NonSerialized] public PopupTextInput currentTextPopup;
+    [System.NonSerialized] public PopupSyncUser currentSyncUserPopup;
+    [System.NonSerialized] public UserPopup currentUserPopup;
     public string currentPopupData = string.Empty;
     public List<string> loadingHeroesForUserPopup = new List<string>();
 
@@ -136,12 +136,15 @@ public class PopupManager : MonoBehaviour
 
     public static GameObject CreateLoadingIndicator(GameObject parent)
     {
-        GameObject prefab = Instance != null ? Instance.loadingIndicatorPrefab : null;
-        GameObject go = Spawn(parent, prefab, "LoadingIndicator");
-        if (prefab == null)
+        LoadingIndicator indicator = SpawnWith<LoadingIndicator>(parent, Instance != null ? Instance.loadingIndicatorPrefab : null, "LoadingIndicator");
+        GameObject go = indicator.gameObject;
+        if (go.transform.Find("Background (Overlay)") == null)
         {
             Spawn(go, null, "Background (Overlay)").AddComponent<UISprite>();
-            go.AddComponent<LoadingIndicator>().spinner = Spawn(go, null, "Sprite(LoadingIndicator)").transform;
+        }
+        if (indicator.spinner == null)
+        {
+            indicator.spinner = Spawn(go, null, "Sprite(LoadingIndicator)").transform;
         }
         return go;
     }

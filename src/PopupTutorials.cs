@@ -20,6 +20,15 @@ public class PopupTutorials : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (overlay != null) overlay.SetActive(false);
+        foreach (PopupTutorial tutorial in tutorials)
+        {
+            if (tutorial.rootPanel != null) tutorial.rootPanel.SetActive(false);
+        }
+    }
+
     public PopupTutorial ActiveTutorial
     {
         get { return _active; }

@@ -10,11 +10,11 @@ public class ReferenceManagerStart : MonoBehaviour
 
     public PaletteColor[] paletteButtons;
     public UIButton[] bgColorButtons;
-    public Transform currentColor;
+    [System.NonSerialized] public Transform currentColor;
     public bool colorEditIconShowing;
     public GameObject colorEditIcon;
     public Color origColor;
-    public UIButton selectedBgColorButton;
+    [System.NonSerialized] public UIButton selectedBgColorButton;
     public ColorPicker colorPicker;
     public ColorPicker backgroundCustomColorPicker;
     public GameObject backgroundCustomColorPanel;
@@ -96,7 +96,7 @@ public class ReferenceManagerStart : MonoBehaviour
 
     public GameObject toonCountdownPrefab;
     public Transform toonCountdownParent;
-    public GameObject toonCountdownObject;
+    [System.NonSerialized] public GameObject toonCountdownObject;
 
     void Awake()
     {

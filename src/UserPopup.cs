@@ -25,6 +25,11 @@ public class UserPopup : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (PopupManager.Instance.currentUserPopup != this) gameObject.SetActive(false);
+    }
+
     void OnDestroy()
     {
         if (Instance == this) Instance = null;

@@ -78,6 +78,14 @@ public class UserSettings : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        HideMasterPanel();
+        HideWebLoadingIndicator();
+        if (heroLoadingLabel != null) heroLoadingLabel.SetActive(false);
+        if (popupPassword != null) popupPassword.gameObject.SetActive(false);
+    }
+
     public string GetClassName
     {
         get { return _className; }

@@ -21,6 +21,11 @@ public class WarningManager : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        if (warningPanel != null) warningPanel.SetActive(false);
+    }
+
     public void AddWarning(string warning, GameObject shape)
     {
         if (!warnings.ContainsKey(shape)) warnings[shape] = new List<string>();
