@@ -62,6 +62,11 @@ public class Popup : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        if (PopupManager.Instance != null) PopupManager.Instance.PopupClosed(this);
+    }
+
     public void Answer(bool yes)
     {
         PopupManager.Instance.PopupClosed(this);
