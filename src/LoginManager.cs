@@ -171,7 +171,12 @@ public class LoginManager : MonoBehaviour
             }
             return;
         }
-        if (method == "LogoutUser" || !SocialManager.Instance.IsValidLoginMethod(method))
+        if (method.Contains("PreLogin"))
+        {
+            PreLoginReply(method, ok, aData);
+            return;
+        }
+        if (method == "LogoutUser" || !(method.StartsWith("Login") || method.StartsWith("CreateAccount")))
         {
             return;
         }
@@ -223,6 +228,39 @@ public class LoginManager : MonoBehaviour
                 LoginFailed(aData.ContainsKey("msg") ? (string)aData["msg"] : string.Empty);
             }
         }
+    }
+
+    void PreLoginReply(string method, bool ok, Dictionary<string, object> aData)
+    {
+        HideLoadingIndicator();
+        if (!ok || !aData.ContainsKey("url"))
+        {
+            LoginFailed(aData.ContainsKey("msg") ? (string)aData["msg"] : string.Empty);
+            return;
+        }
+        string reference = aData.ContainsKey("uid_ref") ? (string)aData["uid_ref"] : aData.ContainsKey("request_token") ? (string)aData["request_token"] : string.Empty;
+        if (method.StartsWith("Clever")) SocialManager.Instance.pendingCleverUID = reference;
+        else if (method.StartsWith("Google")) SocialManager.Instance.pendingGoogleUID = reference;
+        else SocialManager.Instance.pendingOauthToken = reference;
+        StartCoroutine(SampleWebView.Instance.ShowWebView((string)aData["url"]));
+    }
+
+    public void OnSchoologyClicked()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.SchoologyAuthPreLogin(gameObject);
+    }
+
+    public void OnGoogleClicked()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.GoogleAuthPreLogin(gameObject);
+    }
+
+    public void OnCleverClicked()
+    {
+        ShowLoadingIndicator();
+        SocialManager.Instance.CleverPreLogin(gameObject);
     }
 
     void LoginFailed(string message)
