@@ -15,6 +15,7 @@ public class PopupManager : MonoBehaviour
     public GameObject imageEditorPrefab;
     public GameObject uploadProgressBarPrefab;
     public GameObject loadingIndicatorPrefab;
+    public PopupSyncUser syncUserPopupTemplate;
 
     [System.NonSerialized] public PopupTextInput currentTextPopup;
     [System.NonSerialized] public PopupSyncUser currentSyncUserPopup;
@@ -33,6 +34,11 @@ public class PopupManager : MonoBehaviour
     void Awake()
     {
         Instance = this;
+    }
+
+    void Start()
+    {
+        if (syncUserPopupTemplate != null) syncUserPopupTemplate.gameObject.SetActive(false);
     }
 
     GameObject PopupParent()
@@ -117,6 +123,15 @@ public class PopupManager : MonoBehaviour
         }
         currentTextPopup = SpawnWith<PopupTextInput>(PopupParent(), textInputPopupPrefab, "TextInputPopup");
         currentTextPopup.Fill(inputType, popupType);
+    }
+
+    public void ShowSyncUserPopup()
+    {
+        if (currentSyncUserPopup == null && syncUserPopupTemplate != null)
+        {
+            currentSyncUserPopup = Instantiate(syncUserPopupTemplate, PopupParent().transform);
+            currentSyncUserPopup.gameObject.SetActive(true);
+        }
     }
 
     public void ShowImageEditor()

@@ -24,6 +24,7 @@ public class UserSettings : MonoBehaviour
     public GameObject sectionUnlocked;
     public GameObject addChangePasswordButton;
     public GameObject profileNotification;
+    public GameObject syncAccountButton;
     public GameObject tipsObject;
     public UIButtonSelectable buttonProfile;
     public UIButtonSelectable buttonSettings;
@@ -242,6 +243,7 @@ public class UserSettings : MonoBehaviour
     public void UpdateProfileOnlineStatus()
     {
         if (onlineToggle != null) onlineToggle.value = SocialManager.Instance.m_bIsConnectedToInternet;
+        if (syncAccountButton != null) syncAccountButton.SetActive(SocialManager.Instance.m_bIsConnectedToInternet && SocialManager.Instance.m_nUserID < 0);
         if (profileNotification != null && !SocialManager.Instance.m_bIsConnectedToInternet) profileNotification.SetActive(false);
     }
 
@@ -313,6 +315,11 @@ public class UserSettings : MonoBehaviour
     public void OnOnlineToggleChanged()
     {
         SocialManager.Instance.SetForcedOfflineMode(!onlineToggle.value, true);
+    }
+
+    public void OnSyncAccountClicked()
+    {
+        PopupManager.Instance.ShowSyncUserPopup();
     }
 
     public void ShowWebLoadingIndicator()
