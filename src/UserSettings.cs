@@ -85,6 +85,7 @@ public class UserSettings : MonoBehaviour
         HideWebLoadingIndicator();
         if (heroLoadingLabel != null) heroLoadingLabel.SetActive(false);
         if (popupPassword != null) popupPassword.gameObject.SetActive(false);
+        UpdateProfileOnlineStatus();
     }
 
     public string GetClassName
