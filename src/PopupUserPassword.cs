@@ -20,6 +20,17 @@ public class PopupUserPassword : MonoBehaviour
     public UILabel errorLabel;
     public GameObject loadingIndicator;
 
+    void OnEnable()
+    {
+        UIInput[] inputs = { currentPasswordInput, newPasswordInput, confirmPasswordInput };
+        foreach (UIInput input in inputs)
+        {
+            if (input != null) input.value = string.Empty;
+        }
+        if (currentPasswordInput != null) currentPasswordInput.gameObject.SetActive(popupType == PopupType.CHANGE);
+        if (errorLabel != null) errorLabel.gameObject.SetActive(false);
+    }
+
     public void OnSubmitClicked()
     {
         string error = null;

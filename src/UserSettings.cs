@@ -318,6 +318,13 @@ public class UserSettings : MonoBehaviour
         SocialManager.Instance.SetForcedOfflineMode(!onlineToggle.value, true);
     }
 
+    public void OnAddChangePasswordClicked()
+    {
+        bool hasDefault = SocialManager.Instance.ComparePassword(PlayerPrefs.GetString("DefaultHumanPassword")) || SocialManager.Instance.ComparePassword(PlayerPrefs.GetString("DefaultUserPassword"));
+        popupPassword.popupType = hasDefault ? PopupUserPassword.PopupType.NEW : PopupUserPassword.PopupType.CHANGE;
+        popupPassword.gameObject.SetActive(true);
+    }
+
     public void OnSyncAccountClicked()
     {
         PopupManager.Instance.ShowSyncUserPopup();
