@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// The home screen's tab bar (gallery, my designs, challenges, design, me). Opening a tab selects it
-/// and runs its click actions; selecting it silently only changes which tab shows as selected.
+/// and runs its click actions (or opens its screen when it has none); selecting it silently only
+/// changes which tab shows as selected.
 /// </summary>
 public class HomeMenu : MonoBehaviour
 {
@@ -57,9 +58,25 @@ public class HomeMenu : MonoBehaviour
     public void OpenTab(UIButtonSelectable tab)
     {
         SilentlySelectTab(tab);
-        if (tab != null)
+        if (tab == null)
+        {
+            return;
+        }
+        if (tab.onClick.Count > 0)
         {
             EventDelegate.Execute(tab.onClick);
+        }
+        else if (tab == galleryTab || tab == myDesignsTab)
+        {
+            DesignManager.Instance.StartChangeGalleryWhenLoaded(tab == galleryTab ? DesignManager.Instance.buttonGallery : DesignManager.Instance.buttonMyDesigns);
+        }
+        else if (tab == meTab)
+        {
+            UserSettings.Instance.OnShowProfileMasterPanelClicked(true);
+        }
+        else if (tab == challengeTab)
+        {
+            IsoWorld.Instance.ToggleVisibility(true);
         }
     }
 
