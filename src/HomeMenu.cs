@@ -2,8 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// The home screen's tab bar (gallery, my designs, challenges, design, me). Opening a tab selects it
-/// and runs its click actions (or opens its screen when it has none); selecting it silently only
-/// changes which tab shows as selected.
+/// and runs its click actions (by default, opening its screen); selecting it silently only changes
+/// which tab shows as selected.
 /// </summary>
 public class HomeMenu : MonoBehaviour
 {
@@ -25,6 +25,10 @@ public class HomeMenu : MonoBehaviour
     void Start()
     {
         if (newDesignsBadge != null) newDesignsBadge.SetActive(false);
+        foreach (UIButtonSelectable tab in Tabs())
+        {
+            if (tab != null && tab.onClick.Count == 0) tab.onClick.Add(new EventDelegate(() => OpenScreen(tab)));
+        }
     }
 
     UIButtonSelectable[] Tabs()
@@ -58,15 +62,16 @@ public class HomeMenu : MonoBehaviour
     public void OpenTab(UIButtonSelectable tab)
     {
         SilentlySelectTab(tab);
-        if (tab == null)
-        {
-            return;
-        }
-        if (tab.onClick.Count > 0)
+        if (tab != null)
         {
             EventDelegate.Execute(tab.onClick);
         }
-        else if (tab == galleryTab || tab == myDesignsTab)
+    }
+
+    void OpenScreen(UIButtonSelectable tab)
+    {
+        SilentlySelectTab(tab);
+        if (tab == galleryTab || tab == myDesignsTab)
         {
             DesignManager.Instance.StartChangeGalleryWhenLoaded(tab == galleryTab ? DesignManager.Instance.buttonGallery : DesignManager.Instance.buttonMyDesigns);
         }
