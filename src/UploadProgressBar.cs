@@ -19,7 +19,7 @@ public class UploadProgressBar : MonoBehaviour
         get { return _value; }
         set
         {
-            _value = Mathf.Clamp01(value);
+            _value = value;
             if (slider != null) slider.value = _value;
         }
     }
