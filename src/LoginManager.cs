@@ -450,17 +450,28 @@ public class LoginManager : MonoBehaviour
 
     public void OnBackButtonClicked(GameObject caller = null)
     {
-        if (HeroEditor.Instance != null && EditingTempHero)
+        UserSettings settings = UserSettings.Instance;
+        if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled)
         {
-            EditingTempHero = false;
-            ShowOnly(usernamePanel);
-            return;
+            DesignManager.Instance.LeaveEditor();
         }
-        if (DesignManager.Instance != null && ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled)
+        else if (ShapeExplorer.Instance != null && ShapeExplorer.Instance.rootObject.activeInHierarchy)
         {
-            DesignManager.Instance.LeaveEditor(false, false, true, false, null, false, false, false);
+            ShapeExplorer.Instance.rootObject.SetActive(false);
         }
-        else if (groupLoginPanel != null && groupLoginPanel.activeSelf || usernamePanel != null && usernamePanel.activeSelf)
+        else if (settings.profileSettings != null && settings.profileSettings.activeSelf || settings.settingsSettings != null && settings.settingsSettings.activeSelf)
+        {
+            settings.OnHideProfileSettingsClicked();
+        }
+        else if (settings.profileMasterPanel != null && settings.profileMasterPanel.activeSelf)
+        {
+            settings.HideMasterPanel();
+        }
+        else if (DesignManager.Instance != null && DesignManager.Instance.selectedGalleryItemRoot.activeSelf)
+        {
+            DesignManager.Instance.HideSelectedGalleryItem();
+        }
+        else if (loginRoot != null && loginRoot.activeSelf && (loginUserPanel == null || !loginUserPanel.activeSelf))
         {
             ShowOnly(loginUserPanel);
         }
