@@ -294,7 +294,14 @@ public class LoginManager : MonoBehaviour
     public void LoginDefaultUser()
     {
         usernameInputText = defaultUsername != string.Empty ? defaultUsername : usernameInputText;
-        SocialManager.Instance.LoginUser(usernameInputText, gameObject);
+        if (SocialManager.IsConnectedToInternet)
+        {
+            SocialManager.Instance.LoginUser(usernameInputText, gameObject);
+        }
+        else if (!SocialManager.Instance.LogInOffline(false))
+        {
+            ShowLoginScreen(false);
+        }
     }
 
     public void SchoologyTokenApproved()
