@@ -117,7 +117,7 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return Collect<T>(false, false, true); }
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) { return Collect<Component>(false, false, true).FindAll(type); }
+        public Component[] GetComponents(Type type) { return Filter(Collect<Component>(false, false, true), type); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -134,7 +134,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return Collect<T>(true, false, includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Collect<T>(true, false, includeInactive)); }
         public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return Collect<Component>(true, false, includeInactive).FindAll(type); }
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return Filter(Collect<Component>(true, false, includeInactive), type); }
         public T GetComponentInParent<T>()
         {
             T[] all = Collect<T>(false, true, false);
@@ -142,12 +142,12 @@ namespace UnityEngine
         }
         public Component GetComponentInParent(Type type)
         {
-            Component[] all = Collect<Component>(false, true, false).FindAll(type);
+            Component[] all = Filter(Collect<Component>(false, true, false), type);
             return all.Length > 0 ? all[0] : null;
         }
         public T[] GetComponentsInParent<T>() { return Collect<T>(false, true, false); }
         public T[] GetComponentsInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive); }
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) { return Collect<Component>(false, true, includeInactive).FindAll(type); }
+        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) { return Filter(Collect<Component>(false, true, includeInactive), type); }
 
         T[] Collect<T>(bool children, bool parents, bool includeInactive)
         {
@@ -173,6 +173,8 @@ namespace UnityEngine
             foreach (Component c in go.m_Components)
                 if (c is T t && c) found.Add(t);
         }
+
+        static Component[] Filter(Component[] all, Type type) { return Array.FindAll(all, c => type.IsInstanceOfType(c)); }
 
         public static GameObject Find(string name)
         {
@@ -257,11 +259,6 @@ namespace UnityEngine
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
-    }
-
-    static class ComponentArrays
-    {
-        public static Component[] FindAll(this Component[] all, Type type) { return Array.FindAll(all, c => type.IsInstanceOfType(c)); }
     }
 
     public enum SendMessageOptions
