@@ -481,6 +481,10 @@ public partial class ShapeManager : MonoBehaviour {
 		}
 	}
 
+	public static void SetVectorLineCamera (Camera cam) {
+		SetVectorLineCamera(cam, false);
+	}
+
 	public static void SetVectorLineCamera (Camera cam, bool destroy) {
 		VectorLine.SetCamera(cam);
 		// When destroy is true, the object of the camera VectorLine reports after the call is
@@ -682,4 +686,19 @@ public partial class ShapeManager : MonoBehaviour {
     anyActionMade = true;
   }
 
+
+	/// <summary>
+	/// Applies a shape's stored bend (parameter 0 the angle, 1 and 2 the centre offset) to its
+	/// bend modifiers, its own and its children's, and reruns the modifiers.
+	/// </summary>
+	void SetupBendModifier (ViewShape viewShape) {
+		List<float> modifierParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
+		if (modifierParams == null || modifierParams.Count < 3)
+			return;
+		foreach (MegaBend bend in viewShape.GetComponentsInChildren<MegaBend>()) {
+			bend.angle = modifierParams[0];
+			bend.Offset = new Vector3(modifierParams[1], modifierParams[2], 0f);
+		}
+		viewShape.ProcessMegafiers(false);
+	}
 }
