@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using DataModel;
+
+/// <summary>
+/// A panel of tags laid out in rows, wrapping at rowMaxWidth: a design's or a mesh's tags, or the
+/// search tags whose words a click adds to or removes from the search input.
+/// </summary>
+public class TagsFlow : MonoBehaviour
+{
+    public EnuItemType itemType = EnuItemType.Design;
+    public float rowMaxWidth = 400f;
+    public float rowHeight = 40f;
+    public float spacing = 8f;
+    public GameObject tagTemplate;
+    public UIInput input;
+    public List<Tag> tags = new List<Tag>();
+
+    public Tag AddTag(DataModelTag tagData, Tag.enuClickBehaviour mode, bool active, bool deletable)
+    {
+        GameObject go = NGUITools.AddChild(gameObject, tagTemplate);
+        go.SetActive(true);
+        Tag tag = go.GetComponent<Tag>();
+        tag.container = this;
+        tag.SetData(tagData, mode, active, deletable);
+        tags.Add(tag);
+        Reposition();
+        return tag;
+    }
+
+    public void RemoveTag(Tag tag)
+    {
+        tags.Remove(tag);
+        Destroy(tag.gameObject);
+        Reposition();
+    }
+
+    public void Clear()
+    {
+        foreach (Tag tag in tags)
+        {
+            Destroy(tag.gameObject);
+        }
+        tags.Clear();
+    }
+
+    public void Reposition()
+    {
+        float x = 0f, y = 0f;
+        foreach (Tag tag in tags)
+        {
+            if (x > 0f && x + tag.width > rowMaxWidth)
+            {
+                x = 0f;
+                y -= rowHeight;
+            }
+            tag.transform.localPosition = new Vector3(x + tag.width / 2f, y, 0f);
+            x += tag.width + spacing;
+        }
+    }
+
+    List<string> Words()
+    {
+        return input.value.Split(' ').Where(w => w != string.Empty).ToList();
+    }
+
+    public void AddToInput(string word)
+    {
+        List<string> words = Words();
+        if (!words.Contains(word))
+        {
+            words.Add(word);
+            input.value = string.Join(" ", words.ToArray());
+        }
+    }
+
+    public void RemoveFromInput(string word)
+    {
+        List<string> words = Words();
+        words.Remove(word);
+        input.value = string.Join(" ", words.ToArray());
+    }
+}
