@@ -38,6 +38,14 @@ public class ChallengeBrowser : ChallengeListBrowser
         Instance = this;
     }
 
+    void Start()
+    {
+        foreach (GameObject panel in new[] { resultTemplate != null ? resultTemplate.gameObject : null, favouriteUserTemplate != null ? favouriteUserTemplate.gameObject : null, browserPanel, selectedPanel, createChallengePanel, createChallengeLoading, newToUserChallengesPanel })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
+    }
+
     public EnuDesignType GetCurrentModule()
     {
         return currentModule;

@@ -10,11 +10,11 @@ public abstract class ChallengeListBrowser : MonoBehaviour
     public GameObject browserPanel;
     public GameObject selectedPanel;
     public UIGrid resultsGrid;
-    public GameObject resultTemplate;
+    public ChallengeBrowseObject resultTemplate;
     public UIInput searchInput;
     public ButtonPopup scopeButtonPopup;
     public UIGrid favouriteUsersGrid;
-    public GameObject favouriteUserTemplate;
+    public UILabel favouriteUserTemplate;
     public UILabel selectedTitleLabel;
     public UILabel selectedDescriptionLabel;
     public UILabel selectedRatingLabel;
@@ -95,7 +95,7 @@ public abstract class ChallengeListBrowser : MonoBehaviour
         {
             if (results[i] != null)
             {
-                GameObject cell = NGUITools.AddChild(resultsGrid.gameObject, resultTemplate);
+                GameObject cell = NGUITools.AddChild(resultsGrid.gameObject, resultTemplate.gameObject);
                 cell.SetActive(true);
                 cell.GetComponent<ChallengeBrowseObject>().SetChallenge(results[i], i);
             }
@@ -122,11 +122,10 @@ public abstract class ChallengeListBrowser : MonoBehaviour
         }
         foreach (FavouriteUser user in users)
         {
-            GameObject cell = NGUITools.AddChild(favouriteUsersGrid.gameObject, favouriteUserTemplate);
+            GameObject cell = NGUITools.AddChild(favouriteUsersGrid.gameObject, favouriteUserTemplate.gameObject);
             cell.SetActive(true);
             cell.name = user.id.ToString();
-            UILabel label = cell.GetComponentInChildren<UILabel>();
-            if (label != null) label.text = user.username;
+            cell.GetComponent<UILabel>().text = user.username;
         }
         favouriteUsersGrid.Reposition();
     }

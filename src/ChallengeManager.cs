@@ -50,9 +50,9 @@ public class ChallengeManager : MonoBehaviour
     public GameObject rootObject;
     public GameObject galleryRootObject;
     public UIGrid challengeGrid;
-    public GameObject challengeObjectTemplate;
+    public ChallengeBrowseObject challengeObjectTemplate;
     public UIGrid galleryGrid;
-    public GameObject galleryItemTemplate;
+    public BrowserItemClick galleryItemTemplate;
     public GameObject loadingIndicator;
     public UILabel completedLabel;
     public GameObject[] lockedBuildings = new GameObject[0];
@@ -79,6 +79,14 @@ public class ChallengeManager : MonoBehaviour
     void Awake()
     {
         Instance = this;
+    }
+
+    void Start()
+    {
+        foreach (GameObject panel in new[] { challengeObjectTemplate != null ? challengeObjectTemplate.gameObject : null, galleryItemTemplate != null ? galleryItemTemplate.gameObject : null, rootObject, galleryRootObject, loadingIndicator, checkpointRoot, checkpointPassword, checkpointClassCode, checkpointRealName, checkpointTeacherEmail, popupTutorialIsoWorldStart, popupTutorialGameZoneLocked, popupTutorialUnlockedAt, rewardLoadingIndicator })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
     }
 
     static string Text(Dictionary<string, object> d, string key)
@@ -184,7 +192,7 @@ public class ChallengeManager : MonoBehaviour
             {
                 continue;
             }
-            GameObject cell = NGUITools.AddChild(challengeGrid.gameObject, challengeObjectTemplate);
+            GameObject cell = NGUITools.AddChild(challengeGrid.gameObject, challengeObjectTemplate.gameObject);
             cell.name = "Challenge " + challenge.id;
             cell.SetActive(true);
             ChallengeBrowseObject browseObject = cell.GetComponent<ChallengeBrowseObject>();
@@ -512,7 +520,7 @@ public class ChallengeManager : MonoBehaviour
         }
         for (int i = 0; i < designs.Count; i++)
         {
-            BrowserItemClick item = NGUITools.AddChild(galleryGrid.gameObject, galleryItemTemplate).GetComponent<BrowserItemClick>();
+            BrowserItemClick item = NGUITools.AddChild(galleryGrid.gameObject, galleryItemTemplate.gameObject).GetComponent<BrowserItemClick>();
             item.gameObject.SetActive(true);
             item.galleryIndex = i;
             item.SetDesignInfo(designs[i]);

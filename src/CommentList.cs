@@ -8,13 +8,18 @@ using UnityEngine;
 /// </summary>
 public class CommentList : MonoBehaviour
 {
-    public GameObject commentTemplate;
+    public Comment commentTemplate;
     public UILabel noCommentsLabel;
     public UILabel countLabel;
     public GameObject loadingIndicator;
     public Transform endLoadingIndicatorAnchor;
     public int commentsPerPage = 10;
     public List<Comment> commentList = new List<Comment>();
+
+    void Start()
+    {
+        if (commentTemplate != null) commentTemplate.gameObject.SetActive(false);
+    }
 
     public void Clear()
     {
@@ -53,7 +58,7 @@ public class CommentList : MonoBehaviour
         List<Comment.CommentData> datas = design.commentList.OrderBy(c => c.id == startLook ? 0 : 1).ToList();
         foreach (Comment.CommentData data in datas)
         {
-            GameObject child = NGUITools.AddChild(gameObject, commentTemplate);
+            GameObject child = NGUITools.AddChild(gameObject, commentTemplate.gameObject);
             child.SetActive(true);
             Comment comment = child.GetComponent<Comment>();
             comment.commentData = data;

@@ -48,6 +48,14 @@ public class Competition : MonoBehaviour
         Instance = this;
     }
 
+    void Start()
+    {
+        foreach (GameObject panel in new[] { zonePanel, descriptionPanel })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
+    }
+
     static string Text(Dictionary<string, object> d, string key)
     {
         return d.ContainsKey(key) && d[key] != null ? d[key].ToString() : string.Empty;

@@ -32,6 +32,14 @@ public class GameBrowser : ChallengeListBrowser
         Instance = this;
     }
 
+    void Start()
+    {
+        foreach (GameObject panel in new[] { resultTemplate != null ? resultTemplate.gameObject : null, favouriteUserTemplate != null ? favouriteUserTemplate.gameObject : null, browserPanel, selectedPanel, templatePanel, createGameLoading, newToMazesPanel })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
+    }
+
     public Challenge GetSelectedGame()
     {
         return selected;

@@ -17,6 +17,18 @@ public class GameMaker : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        if (games == null || games.Length == 0)
+        {
+            games = new GameBase[] { gameObject.AddComponent<MazeMaker>() };
+        }
+    }
+
+    void Start()
+    {
+        foreach (GameObject panel in new[] { gameBrowserPanel, rateGamePanel })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
     }
 
     public void OpenGameBrowser()

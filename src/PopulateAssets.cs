@@ -12,7 +12,7 @@ public class PopulateAssets : MonoBehaviour
 {
     public static PopulateAssets Instance;
 
-    public GameObject shapeTemplate;
+    public OnDragShape shapeTemplate;
     public Texture2D involuteGearIcon;
     public Texture2D customGearIcon;
     public bool hasPopulatedDrawers;
@@ -31,6 +31,11 @@ public class PopulateAssets : MonoBehaviour
     static UIGrid VoxelGrid
     {
         get { return ReferenceManagerStart.Instance.shape3DInVoxelGrid.GetComponent<UIGrid>(); }
+    }
+
+    void Start()
+    {
+        if (shapeTemplate != null) shapeTemplate.gameObject.SetActive(false);
     }
 
     public void PopulateItemsInDrawers()
@@ -95,7 +100,7 @@ public class PopulateAssets : MonoBehaviour
         {
             return;
         }
-        GameObject item = NGUITools.AddChild(grid.gameObject, shapeTemplate);
+        GameObject item = NGUITools.AddChild(grid.gameObject, shapeTemplate.gameObject);
         item.SetActive(true);
         if (first) item.transform.SetAsFirstSibling();
         OnDragShape shape = item.GetComponent<OnDragShape>();

@@ -21,26 +21,26 @@ public class SelectedGalleryItem : MonoBehaviour
     public int visibleIdx;
     public enuLoadReason loadReason = enuLoadReason.unknown;
     public string waitingToEditPurchasedParentUID = string.Empty;
-    public GameObject[] itemHinge = new GameObject[2];
-    public UITexture[] designImage = new UITexture[2];
-    public GameObject[] designLoadingIndicator = new GameObject[2];
-    public GameObject[] tapMe = new GameObject[2];
-    public UILabel[] titleLabel = new UILabel[2];
-    public UILabel[] authorLabel = new UILabel[2];
-    public UILabel[] descriptionLabel = new UILabel[2];
-    public UILabel[] dateLabel = new UILabel[2];
-    public UILabel[] likesLabel = new UILabel[2];
-    public UILabel[] viewsLabel = new UILabel[2];
-    public UILabel[] parentTitleLabel = new UILabel[2];
-    public UITexture[] authorPicture = new UITexture[2];
-    public GameObject[] authorPictureLoadingIndicator = new GameObject[2];
-    public UIButtonSelectable[] likeButton = new UIButtonSelectable[2];
-    public UIButtonSelectable[] favouriteButton = new UIButtonSelectable[2];
-    public GameObject[] editButton = new GameObject[2];
-    public GameObject[] addCommentButton = new GameObject[2];
-    public GameObject[] addCommentExtendedPanel = new GameObject[2];
-    public UIInput[] commentInput = new UIInput[2];
-    public CommentList[] commentList = new CommentList[2];
+    public GameObject[] itemHinge = new GameObject[1];
+    public UITexture[] designImage = new UITexture[1];
+    public GameObject[] designLoadingIndicator = new GameObject[1];
+    public GameObject[] tapMe = new GameObject[1];
+    public UILabel[] titleLabel = new UILabel[1];
+    public UILabel[] authorLabel = new UILabel[1];
+    public UILabel[] descriptionLabel = new UILabel[1];
+    public UILabel[] dateLabel = new UILabel[1];
+    public UILabel[] likesLabel = new UILabel[1];
+    public UILabel[] viewsLabel = new UILabel[1];
+    public UILabel[] parentTitleLabel = new UILabel[1];
+    public UITexture[] authorPicture = new UITexture[1];
+    public GameObject[] authorPictureLoadingIndicator = new GameObject[1];
+    public UIButtonSelectable[] likeButton = new UIButtonSelectable[1];
+    public UIButtonSelectable[] favouriteButton = new UIButtonSelectable[1];
+    public GameObject[] editButton = new GameObject[1];
+    public GameObject[] addCommentButton = new GameObject[1];
+    public GameObject[] addCommentExtendedPanel = new GameObject[1];
+    public UIInput[] commentInput = new UIInput[1];
+    public CommentList[] commentList = new CommentList[1];
     public GameObject buyDesignPanel;
     public GameObject myDesignsHighlight;
     public GameObject fullScreenLoadingIndicator;
@@ -51,6 +51,14 @@ public class SelectedGalleryItem : MonoBehaviour
     void Awake()
     {
         Instance = this;
+    }
+
+    void Start()
+    {
+        foreach (GameObject panel in new[] { buyDesignPanel, fullScreenLoadingIndicator, myDesignsHighlight })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
     }
 
     DesignInfo Design

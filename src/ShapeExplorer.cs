@@ -43,9 +43,9 @@ public class ShapeExplorer : MonoBehaviour
     public GameObject luckyDipPanel;
     public GameObject outOfOrderSign;
     public UIGrid packsGrid;
-    public GameObject packTemplate;
+    public ShapePackObject packTemplate;
     public UIGrid cardsGrid;
-    public GameObject cardTemplate;
+    public OnDragShape cardTemplate;
     public UIDraggableCamera featuredDraggableCamera;
     public UIButtonSelectable featuredUiButton;
     public UIButtonSelectable _selectedSortButton;
@@ -68,6 +68,14 @@ public class ShapeExplorer : MonoBehaviour
     void Awake()
     {
         Instance = this;
+    }
+
+    void Start()
+    {
+        foreach (GameObject panel in new[] { packTemplate != null ? packTemplate.gameObject : null, cardTemplate != null ? cardTemplate.gameObject : null, rootObject, cardsPanel, luckyDipPanel, outOfOrderSign })
+        {
+            if (panel != null) panel.SetActive(false);
+        }
     }
 
     List<ShapePackData> ServerPacks(EnuDesignType type)
@@ -161,7 +169,7 @@ public class ShapeExplorer : MonoBehaviour
         packs = sortButton != null && sortButton.name == "new" ? packs.OrderByDescending(p => p.id) : packs.OrderBy(p => p.title);
         foreach (ShapePackData pack in InternalPacks(currentType).Where(p => p.meshIdsInPack.Count > 0).Concat(packs))
         {
-            GameObject packObject = NGUITools.AddChild(packsGrid.gameObject, packTemplate);
+            GameObject packObject = NGUITools.AddChild(packsGrid.gameObject, packTemplate.gameObject);
             packObject.SetActive(true);
             packObject.GetComponent<ShapePackObject>().SetData(pack);
             if (pack.image != null) packObject.GetComponent<ShapePackObject>().frontTexture.mainTexture = pack.image;
@@ -257,7 +265,7 @@ public class ShapeExplorer : MonoBehaviour
             {
                 continue;
             }
-            GameObject card = NGUITools.AddChild(cardsGrid.gameObject, cardTemplate);
+            GameObject card = NGUITools.AddChild(cardsGrid.gameObject, cardTemplate.gameObject);
             card.SetActive(true);
             OnDragShape shape = card.GetComponent<OnDragShape>();
             shape.inShapeExplorer = true;

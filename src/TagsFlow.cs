@@ -13,13 +13,13 @@ public class TagsFlow : MonoBehaviour
     public float rowMaxWidth = 400f;
     public float rowHeight = 40f;
     public float spacing = 8f;
-    public GameObject tagTemplate;
+    public Tag tagTemplate;
     public UIInput input;
     public List<Tag> tags = new List<Tag>();
 
     public Tag AddTag(DataModelTag tagData, Tag.enuClickBehaviour mode, bool active, bool deletable)
     {
-        GameObject go = NGUITools.AddChild(gameObject, tagTemplate);
+        GameObject go = NGUITools.AddChild(gameObject, tagTemplate.gameObject);
         go.SetActive(true);
         Tag tag = go.GetComponent<Tag>();
         tag.container = this;
