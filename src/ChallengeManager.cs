@@ -74,6 +74,7 @@ public class ChallengeManager : MonoBehaviour
     public float maskedMakerScale = 1f;
 
     Challenge _rocketShipChallenge;
+    List<int> _askedPages = new List<int>();
     bool _waitingForCustomChallenge;
 
     void Awake()
@@ -126,7 +127,7 @@ public class ChallengeManager : MonoBehaviour
         if (status != string.Empty)
         {
             UserChallenge userChallenge = MakerAssets.Instance != null && SocialManager.Instance != null ? MakerAssets.Instance.GetLocalUserChallenge(SocialManager.Instance.m_nUserID, challenge.id, Text(data, "design_uid")) : null;
-            challenge.userChallenges.Add(userChallenge ?? new UserChallenge { challengeId = challenge.id, designUID = Text(data, "design_uid"), status = status, isSynced = true });
+            challenge.userChallenges.Add(userChallenge ?? new UserChallenge { userId = SocialManager.Instance.m_nUserID, challengeId = challenge.id, designUID = Text(data, "design_uid"), status = status, isSynced = true });
         }
         return challenge;
     }
@@ -148,6 +149,7 @@ public class ChallengeManager : MonoBehaviour
     {
         challenges.Clear();
         fetchingPages.Clear();
+        _askedPages.Clear();
         openPage = 1;
         ClearGrid(challengeGrid);
     }
@@ -176,8 +178,9 @@ public class ChallengeManager : MonoBehaviour
         bool paged = currentLocation == ChallengeLocation.userChallenges || currentLocation == ChallengeLocation.games;
         int start = paged ? PerPage * (page - 1) : 0;
         int end = paged ? Math.Min(start + PerPage, challenges.Count) : challenges.Count;
-        if (paged && end <= start && SocialManager.Instance.m_bIsConnectedToInternet && !fetchingPages.Contains(page))
+        if (paged && end <= start && SocialManager.Instance.m_bIsConnectedToInternet && !_askedPages.Contains(page))
         {
+            _askedPages.Add(page);
             fetchingPages.Add(page);
             if (loadingIndicator != null) loadingIndicator.SetActive(true);
             SocialManager.Instance.GetUserChallenges(PerPage, currentLocation, HandleSocialEvents.Instance.gameObject, page, designUID);
