@@ -1,8 +1,11 @@
-// Stand-in for the Unity engine's UnityEngine.UI InputField: the text is kept, nothing drawn.
+// Stand-in for the Unity engine's UnityEngine.UI InputField: the text and focus are kept, nothing drawn.
 namespace UnityEngine.UI
 {
     public class InputField : MonoBehaviour
     {
         public string text { get; set; } = "";
+        public bool isFocused { get; private set; }
+        public void ActivateInputField() { isFocused = true; }
+        public void DeactivateInputField() { isFocused = false; }
     }
 }
