@@ -944,7 +944,7 @@ public partial class DataModelShape
         Matrix4x4 extraTransformMatrix = SerializableMatrixToMatrix4x4(modelBase.keyframes[nIndex].extraTransformMatrix);
         modelBase.keyframes[nIndex].extraTransformMatrix = Matrix4x4ToSerializableMatrix(mod * extraTransformMatrix);
     }
-    public void SetColor(Color color, string colorName, float fTime)
+    public void SetColor(Color color, string colorName, float fTime = 0f)
     {
         int nIndex;
         bool bEnclosed;

@@ -1,3 +1,4 @@
+using VacuumShaders.TextureAdjustments;
 using System;
 using System.Collections.Generic;
 using DataModel;

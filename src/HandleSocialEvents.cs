@@ -2635,7 +2635,7 @@ public class HandleSocialEvents : MonoBehaviour {
 
 				DateTime serverModificationDate = DateTime.Parse((string)aData["ModificationDate"]);
 				meshDataModel.modificationDate = DateTime.SpecifyKind(serverModificationDate, DateTimeKind.Utc).ToLocalTime();
-				meshDataModel.Save(true, true, onlyMetadata: false);
+				meshDataModel.Save(true, true, forceAddToServer: false);
 				meshDataModel.OnMeshChanged();
 
 				if (ShapeManager.Instance.shapeToAdd == uid && ShapeManager.Instance.GetDesign() != null) {
@@ -2753,7 +2753,7 @@ public class HandleSocialEvents : MonoBehaviour {
 					convertableMesh.dataModelMesh.isInVoxelDrawer = true;
 				}
 			}
-			convertableMesh.dataModelMesh.Save(true, true, onlyMetadata: false);
+			convertableMesh.dataModelMesh.Save(true, true, forceAddToServer: false);
 			if (convertableMesh.dataModelMesh.meshType == DataModel.MeshType.User && convertableMesh.bMissingMeshesInDrawer && PerfManager.Instance.IsLowMemoryDevice()) {
 				convertableMesh.dataModelMesh.ClearBaseData();
 			}
@@ -3315,7 +3315,7 @@ public class HandleSocialEvents : MonoBehaviour {
 						mesh.GetBaseData(true);
 					}
 					if (mesh.isBaseDataLoaded) {
-						mesh.Save(false, false, false, onlyMetadata: true);
+						mesh.Save(false, false, false, forceAddToServer: true);
 					}
 				}
 			}
@@ -3659,7 +3659,7 @@ public class HandleSocialEvents : MonoBehaviour {
 	/// Saves locally first, then uploads when online. Temporary heroes and designs open in game
 	/// play are never saved.
 	/// </summary>
-	public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave, float fSnapshotTime, bool savingNewHero = false, bool localOnly = false){
+	public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave, float fSnapshotTime = 0f, bool savingNewHero = false, bool localOnly = false){
 		if (!savingNewHero && canvasInfo.designType == EnuDesignType.Hero && LoginManager.Instance.EditingTempHero) {
 			//We have to check for this even when hitting back on the editor, as the 'autosave' resaves the hero temp design.
 			//We don't want to add the temp hero to Owned Designs

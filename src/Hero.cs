@@ -14,6 +14,15 @@ public class Hero : MonoBehaviour
     public Transform auraTransform;
     public Transform baseTransform;
     public string animationName = "idle";
+    public Animator _anim;
+    public Behaviour avatarMovement;
+    public LookAt lookAt;
+    public UnityEngine.AI.NavMeshAgent navMeshAgent;
+
+    public void UpdateAnimation()
+    {
+        if (_anim != null) _anim.Play(animationName);
+    }
 
     public void Clear(bool resetAnimation)
     {

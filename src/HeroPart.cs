@@ -1,3 +1,4 @@
+using VacuumShaders.TextureAdjustments;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

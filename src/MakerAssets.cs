@@ -1883,14 +1883,14 @@ public class MakerAssets : MonoBehaviour
     public struct LocalUser
     {
         public string username;
-        public string timestamp;
+        public string password;
         public int id;
         public string rootPath;
 
         public LocalUser(string userName,string ts, int i, string r)
         {
             username = userName;
-            timestamp = ts;
+            password = ts;
             id = i;
             rootPath = r;
         }

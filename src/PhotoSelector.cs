@@ -56,7 +56,7 @@ public class PhotoSelector : MonoBehaviour {
 			// The loader is started on MakerAssets, so the load does not stop when this slot is
 			// disabled.
 			MakerAssets.Instance.StartCoroutine (
-				SocialManager.Instance.LoadTextureWWW (photoInfo.thumbnailUrl, photoInfo.photoUID.ToString (), DesignManager.Instance.selectedDesign.globalUID));
+				SocialManager.Instance.LoadTextureWWW (photoInfo.thumbnailUrl, photoInfo.photoUID.ToString (), DesignManager.Instance.selectedDesign.globalUID, false, true, true, null));
 			ShowLoadingIndicator (); 
 		}
 		OnPhotoChanged ();

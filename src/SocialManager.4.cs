@@ -351,7 +351,7 @@ public partial class SocialManager : MonoBehaviour {
 
     }
 
-    public void EmailExceptionDetails(string condition, string deviceInfo, string stackTrace, string encodedLogFile, GameObject pReceiver) {
+    public void EmailExceptionDetails(string condition, string deviceInfo, string stackTrace, string encodedLogFile, GameObject pReceiver = null) {
         if(!PlayerPrefs.HasKey("sendExceptions") || PlayerPrefs.GetInt("sendExceptions") == 0) {
             return;
         }
@@ -377,7 +377,7 @@ public partial class SocialManager : MonoBehaviour {
         StartCoroutine(PerformQuery(m_sServiceUrl, form, "EmailExceptionDetails", pReceiver, 20f, 3));
     }
 
-    public void EmailCrashReport(string deviceInfo, string data, bool isEncoded, GameObject pReceiver) {
+    public void EmailCrashReport(string deviceInfo, string data, bool isEncoded, GameObject pReceiver = null) {
 
         WWWForm form = new WWWForm();
 
@@ -735,7 +735,7 @@ public partial class SocialManager : MonoBehaviour {
         StartCoroutine(PerformQuery(m_sServiceUrl, form, "UserHasLevelledUp", pReceiver, 20f, 3));
     }
 
-    public void AwardPoints(string completionName, GameObject pReceiver, bool silent=false, int pointsValue=-1) {
+    public void AwardPoints(string completionName, GameObject pReceiver = null, bool silent=false, int pointsValue=-1) {
         string sHashedToken = GetToken(false);
         string sHashedPassword = m_sSessionToken;
 
@@ -807,7 +807,7 @@ public partial class SocialManager : MonoBehaviour {
 
         StartCoroutine(PerformQuery(m_sServiceUrl, form, "UserCompletedTutorial", pReceiver, 20f, 3));
     }
-    public void UserCreatedFirstDesign(GameObject pReceiver) {
+    public void UserCreatedFirstDesign(GameObject pReceiver = null) {
         string sHashedToken = GetToken(false);
         string sHashedPassword = m_sSessionToken;
 

@@ -122,7 +122,7 @@ public partial class SocialManager : MonoBehaviour
 		StartCoroutine(PerformQuery(m_sServiceUrl, pForm, "UserHasSeenLevelUp", pReceiver));
 	}
 
-	public void AddToUserMetricTally(int eventType, int eventValue, GameObject pReceiver)
+	public void AddToUserMetricTally(int eventType, int eventValue, GameObject pReceiver = null)
 	{
 		string sToken = GetToken(false);
 		string sCipheredPassword = m_sSessionToken;

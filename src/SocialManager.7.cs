@@ -422,7 +422,7 @@ public partial class SocialManager : MonoBehaviour
 		formRequest.AddField("method", "IncrementViewCount");
 		
 		// No receiver is passed, so nothing is notified of the result.
-		StartCoroutine(PerformQuery(m_sServiceUrl, formRequest, "IncrementViewCount"));
+		StartCoroutine(PerformQuery(m_sServiceUrl, formRequest, "IncrementViewCount", null));
 	}
 
 	public void AddComment(string sDesignID, string sDate, string sCommentText, int nLatestCommentID, GameObject pReceiver, int parentId = -1 , string mentions = "")

@@ -636,21 +636,21 @@ public class TemplateBrowser : MonoBehaviour
         // always "hot", whatever _selectedSort is.
         var currentLimit = _currentStartIndex == 0 ? 12 : wrapContent.columnCount;
         SocialManager.Instance.GetMatchingLevels(
-            inputText:input,
-            minPupilAge:-1,
-            authorUserID:userid,
-            uuids:false,
-            length:currentLimit,
-            offset:offset,
-            sortedBy:"hot",
-            sortOrder:"desc",
-            policyScope:scope,
-            isPlayOtherVersionLevel:false,
-            isPlayYourOwnLevel: false,
-            gameObjectName:HandleSocialEvents.Instance.gameObject,
-            type: "template",
-            forTriangle: false,
-            triangleId: -1
+            input,
+            -1,
+            userid,
+            false,
+            currentLimit,
+            offset,
+            "hot",
+            "desc",
+            scope,
+            false,
+            false,
+            HandleSocialEvents.Instance.gameObject,
+            "template",
+            false,
+            -1
             );
     }
     #endregion

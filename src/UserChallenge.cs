@@ -15,9 +15,9 @@ public class UserChallenge
     [ProtoMember(7)] public DateTime updatedAt;
     [ProtoMember(8)] public DataModelAssessment assessment;
 
-    public void Deserialize(byte[] data)
+    public bool Deserialize(byte[] data)
     {
-        new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge));
+        return new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge)) != null;
     }
 
     public void Save()
