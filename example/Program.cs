@@ -13,6 +13,8 @@ public static class Start
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--data") data = args[i + 1];
         Application.rootFolder = data;
+        Directory.CreateDirectory(data);
+        Directory.SetCurrentDirectory(data);
         Scene.Load();
         EngineLoop.Step();
         string line;

@@ -8,9 +8,13 @@ public static class Scene
 {
     public static Dictionary<Type, MonoBehaviour> Managers = new Dictionary<Type, MonoBehaviour>();
 
+    static GameObject Prefabs;
+
     public static void Load()
     {
         Managers.Clear();
+        Prefabs = new GameObject("Prefabs");
+        Prefabs.SetActive(false);
         List<GameObject> roots = new List<GameObject>();
         foreach (Type t in ManagerTypes())
         {
@@ -21,6 +25,9 @@ public static class Scene
         }
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             Fill(m.Value, new List<Component> { m.Value });
+        // Every singleton is set before any Awake runs, as the scene's script execution order ensures.
+        foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
+            m.Key.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)?.SetValue(null, m.Value);
         foreach (GameObject go in roots) go.SetActive(true);
     }
 
@@ -65,7 +72,9 @@ public static class Scene
         if (up != null) return up;
         if (ft.IsAbstract && ft != typeof(GameObject)) return null;
         GameObject go = new GameObject(name);
-        go.transform.SetParent(owner.transform, false);
+        // A prefab is kept out of the running scene: under an inactive holder, so it never wakes.
+        bool prefab = name.EndsWith("Prefab") || name.EndsWith("Template") || name.StartsWith("prefab");
+        go.transform.SetParent(prefab ? Prefabs.transform : owner.transform, false);
         if (ft == typeof(GameObject)) return go;
         if (ft == typeof(Transform)) return go.transform;
         try
