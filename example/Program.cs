@@ -15,6 +15,8 @@ public static class Start
         Application.rootFolder = data;
         Directory.CreateDirectory(data);
         Directory.SetCurrentDirectory(data);
+        string buildDate = Path.Combine(Application.streamingAssetsPath, "build_date.txt");
+        if (!File.Exists(buildDate)) File.WriteAllText(buildDate, DateTime.UtcNow.ToString("yyyy-MM-dd"));
         Scene.Load();
         EngineLoop.Step();
         string line;

@@ -28,7 +28,46 @@ public static class Scene
         // Every singleton is set before any Awake runs, as the scene's script execution order ensures.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             m.Key.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)?.SetValue(null, m.Value);
+        Dress();
         foreach (GameObject go in roots) go.SetActive(true);
+    }
+
+    // What a saved scene holds beyond its references: the parts that the app reaches through GetComponent at start.
+    static void Dress()
+    {
+        Child<UIButton>(HeroEditor.Instance.heroFinishPanel, "FinishButton");
+        Child<UILabel>(DesignManager.Instance.buttonClass.gameObject, "Label");
+        Child<MeshRenderer>(ReferenceManagerSplash.Instance.editorHero.gameObject, "Body");
+        Add<ZenFulcrum.EmbeddedBrowser.Browser>(SampleWebView.Instance.webViewObjectStandalone);
+        Add<RenderHeads.Media.AVProMovieCapture.CaptureBase>(ReferenceManagerSplash.Instance.movieBase);
+        Add<TweenColor>(UserSettings.Instance.connectionIndicatorLabel.gameObject);
+        Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
+        GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
+        Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
+        Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
+        Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
+        ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
+        foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
+        {
+            Add<UIViewport>(c.gameObject);
+            Add<CameraOrbit>(c.gameObject);
+        }
+    }
+
+    static T Add<T>(GameObject go) where T : Component
+    {
+        T c = go.GetComponent<T>();
+        if (c != null) return c;
+        c = go.AddComponent<T>();
+        Fill(c, new List<Component> { c });
+        return c;
+    }
+
+    static T Child<T>(GameObject parent, string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return Add<T>(go);
     }
 
     public static IEnumerable<Type> ManagerTypes()
@@ -48,6 +87,7 @@ public static class Scene
 
     static void Fill(Component owner, List<Component> chain)
     {
+        if (owner is Renderer r && r.sharedMaterial == null) r.sharedMaterial = new Material(Shader.Find("Standard"));
         for (Type t = owner.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
         {
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -57,6 +97,7 @@ public static class Scene
                 if (!serialized || f.IsInitOnly) continue;
                 if (f.GetValue(owner) == null && (ft == typeof(string) || ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)))
                     f.SetValue(owner, ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft));
+                if (ft == typeof(Material) && f.GetValue(owner) == null) f.SetValue(owner, new Material(Shader.Find("Standard")) { name = f.Name });
                 if (!(ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft))) continue;
                 if ((UnityEngine.Object)f.GetValue(owner) != null) continue;
                 f.SetValue(owner, Resolve(owner, f.Name, ft, chain));
