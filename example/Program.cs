@@ -10,6 +10,7 @@ public static class Start
     public static int Main(string[] args)
     {
         string data = Environment.GetEnvironmentVariable("PROGRAM_DATA") ?? Path.Combine(Directory.GetCurrentDirectory(), "run");
+        bool offline = Array.IndexOf(args, "--offline") >= 0;
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--data") data = args[i + 1];
         Application.rootFolder = data;
@@ -17,7 +18,9 @@ public static class Start
         Directory.SetCurrentDirectory(data);
         string buildDate = Path.Combine(Application.streamingAssetsPath, "build_date.txt");
         if (!File.Exists(buildDate)) File.WriteAllText(buildDate, DateTime.UtcNow.ToString("yyyy-MM-dd"));
-        Scene.Load();
+        int port = Scene.FreePort();
+        if (!offline) Gateway.GatewayServer.Start(port, Path.Combine(data, "server"));
+        Scene.Load(port);
         EngineLoop.Step();
         string line;
         while (!EngineLoop.quitRequested && (line = Console.In.ReadLine()) != null)
@@ -41,6 +44,7 @@ public static class Start
             EngineLoop.Step();
         }
         EngineLoop.Quit();
+        Gateway.GatewayServer.Stop();
         return 0;
     }
 

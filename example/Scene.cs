@@ -10,7 +10,8 @@ public static class Scene
 
     static GameObject Prefabs;
 
-    public static void Load()
+    // port: where the server stand-in listens (or, offline, where nothing does); 0 picks a free one.
+    public static void Load(int port = 0)
     {
         Managers.Clear();
         Prefabs = new GameObject("Prefabs");
@@ -29,6 +30,7 @@ public static class Scene
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             m.Key.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)?.SetValue(null, m.Value);
         Dress();
+        Point((SocialManager)Managers[typeof(SocialManager)], "127.0.0.1:" + (port == 0 ? FreePort() : port));
         foreach (GameObject go in roots) go.SetActive(true);
     }
 
@@ -52,6 +54,25 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+    }
+
+    // The app's server settings at this machine, in the dev form that SetServerUrls reads.
+    static void Point(SocialManager sm, string host)
+    {
+        sm.useDev = true;
+        sm.protocol = "http://";
+        sm.appServerAddressDebug = sm.appServerAddressLive = sm.appServerAddressFallback = host;
+        sm.webServerAddress = sm.webServerAddressFallback = "http://" + host;
+        sm.m_sAssetRootUrl = "http://" + host + "/assets/";
+    }
+
+    public static int FreePort()
+    {
+        System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     static T Add<T>(GameObject go) where T : Component
