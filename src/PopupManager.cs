@@ -34,10 +34,6 @@ public class PopupManager : MonoBehaviour
     void Awake()
     {
         Instance = this;
-    }
-
-    void Start()
-    {
         if (syncUserPopupTemplate != null) syncUserPopupTemplate.gameObject.SetActive(false);
     }
 

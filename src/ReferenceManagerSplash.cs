@@ -17,7 +17,7 @@ public class ReferenceManagerSplash : MonoBehaviour
     public Hero editorHero;
     public GameObject cameraCubeController;
     public GradientBackground home3DSceneBackground;
-    public GameObject movieBase;
+    public RenderHeads.Media.AVProMovieCapture.CaptureBase movieBase;
     public MicInput micInput;
     public Transform heroSpawnTransform;
     public GameObject logoPlane;

@@ -77,6 +77,10 @@ public class UserSettings : MonoBehaviour
     void Awake()
     {
         Instance = this;
+        if (connectionIndicatorLabel != null && connectionIndicatorLabel.GetComponent<TweenColor>() == null)
+        {
+            connectionIndicatorLabel.gameObject.AddComponent<TweenColor>().enabled = false;
+        }
     }
 
     void Start()
