@@ -41,7 +41,6 @@ public static class Scene
         Child<UILabel>(DesignManager.Instance.buttonClass.gameObject, "Label");
         Child<MeshRenderer>(ReferenceManagerSplash.Instance.editorHero.gameObject, "Body");
         Add<ZenFulcrum.EmbeddedBrowser.Browser>(SampleWebView.Instance.webViewObjectStandalone);
-        Add<RenderHeads.Media.AVProMovieCapture.CaptureBase>(ReferenceManagerSplash.Instance.movieBase);
         Add<TweenColor>(UserSettings.Instance.connectionIndicatorLabel.gameObject);
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
         GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;

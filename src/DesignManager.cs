@@ -1822,12 +1822,7 @@ public class DesignManager : MonoBehaviour
         }
     }
 
-    public string GetRelativeTimespan(DateTime creationDate)
-    {
-        return GetRelativeTimespan(creationDate, false);
-    }
-
-    public string GetRelativeTimespan(DateTime creationDate, bool futureTime)
+    public string GetRelativeTimespan(DateTime creationDate, bool futureTime = false)
     {
         // 1.
         // Get time span elapsed since the date.
@@ -2467,12 +2462,7 @@ public class DesignManager : MonoBehaviour
         loadingIndicator.gameObject.SetActive(true);
     }
 
-    public void ConfigureEditor(EnuDesignType designType)
-    {
-        ConfigureEditor(designType, false);
-    }
-
-    public void ConfigureEditor(EnuDesignType designType, bool isDesignOwner)
+    public void ConfigureEditor(EnuDesignType designType, bool isDesignOwner = false)
     {
         ownerOfCurrentDesign = isDesignOwner;
 

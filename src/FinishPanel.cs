@@ -56,12 +56,7 @@ public class FinishPanel : MonoBehaviour {
         inUse = true;
     }
 
-    public void Close()
-    {
-        Close(false);
-    }
-
-    public void Close(bool slideInPanel, bool showChallengeGallery = false)
+    public void Close(bool slideInPanel = false, bool showChallengeGallery = false)
     {
         // The pivot exists only while the turntable is active, so the camera is restored only if
         // it was moved.

@@ -831,12 +831,7 @@ public partial class ShapeManager : MonoBehaviour
         OnPinchOccurred(-zoomInStep, 1, zoomAtTouchPosition);
     }
 
-    public void OnPinchOccurred(float val, float zoomMultiplier)
-    {
-        OnPinchOccurred(val, zoomMultiplier, false);
-    }
-
-    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition)
+    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition = false)
     {
         float multiplier = 0.15f;
         float zoomVal = val * multiplier;

@@ -12,14 +12,9 @@ using UnityEngine;
 /// </summary>
 public partial class ShapeManager : MonoBehaviour
 {
-    public IEnumerator GetSnapshotAndSave()
-    {
-        return GetSnapshotAndSave(false);
-    }
-
     // ================================================================================
     /// Takes a screenshot of the scene after a frame is rendered
-    public IEnumerator GetSnapshotAndSave(bool leaveEditor, bool fromNotification = false, bool flash = false, bool fullScreen = false, bool openProfile = false, UIButtonSelectable fromTab = null, bool goToSettings = false)
+    public IEnumerator GetSnapshotAndSave(bool leaveEditor = false, bool fromNotification = false, bool flash = false, bool fullScreen = false, bool openProfile = false, UIButtonSelectable fromTab = null, bool goToSettings = false)
 	{
 		// Save down the camera position
 		editCanvasSaveInfo.cameraPosition = ReferenceManagerSplash.Instance.editorShapesCamera.transform.localPosition;

@@ -391,12 +391,7 @@ public partial class ShapeManager : MonoBehaviour
 		return true;
 	}
 
-	public void StartFillCanvas()
-	{
-		StartFillCanvas(null);
-	}
-
-	public void StartFillCanvas(GameObject parentObject)
+	public void StartFillCanvas(GameObject parentObject = null)
 	{
 		StartCoroutine(FillCanvas(parentObject));
 	}

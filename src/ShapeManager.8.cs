@@ -6,11 +6,7 @@ using UnityEngine.UI;
 
 public partial class ShapeManager : MonoBehaviour {
 
-    public void ClearCanvas() {
-        ClearCanvas(true);
-    }
-
-    public void ClearCanvas(bool removeRedundantAssetsData, bool removeGameObjects = true) {
+    public void ClearCanvas(bool removeRedundantAssetsData = true, bool removeGameObjects = true) {
         // Pending autosaves are cancelled first, so none can save the canvas while it is half
         // cleared.
         if (IsInvoking("AutoSaveDesign"))

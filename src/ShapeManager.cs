@@ -483,11 +483,7 @@ public partial class ShapeManager : MonoBehaviour {
 		}
 	}
 
-	public static void SetVectorLineCamera (Camera cam) {
-		SetVectorLineCamera(cam, false);
-	}
-
-	public static void SetVectorLineCamera (Camera cam, bool destroy) {
+	public static void SetVectorLineCamera (Camera cam, bool destroy = false) {
 		VectorLine.SetCamera(cam);
 		// When destroy is true, the object of the camera VectorLine reports after the call is
 		// destroyed.
