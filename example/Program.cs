@@ -13,11 +13,7 @@ public static class Start
         bool offline = Array.IndexOf(args, "--offline") >= 0;
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--data") data = args[i + 1];
-        Application.rootFolder = data;
-        Directory.CreateDirectory(data);
-        Directory.SetCurrentDirectory(data);
-        string buildDate = Path.Combine(Application.streamingAssetsPath, "build_date.txt");
-        if (!File.Exists(buildDate)) File.WriteAllText(buildDate, DateTime.UtcNow.ToString("yyyy-MM-dd"));
+        Scene.UseFolder(data);
         int port = Scene.FreePort();
         if (!offline) Gateway.GatewayServer.Start(port, Path.Combine(data, "server"));
         Scene.Load(port);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -9,6 +10,16 @@ public static class Scene
     public static Dictionary<Type, MonoBehaviour> Managers = new Dictionary<Type, MonoBehaviour>();
 
     static GameObject Prefabs;
+
+    // The app's files (persistent data, the build's streaming assets, the current directory) under one folder.
+    public static void UseFolder(string data)
+    {
+        Application.rootFolder = data;
+        Directory.CreateDirectory(data);
+        Directory.SetCurrentDirectory(data);
+        string buildDate = Path.Combine(Application.streamingAssetsPath, "build_date.txt");
+        if (!File.Exists(buildDate)) File.WriteAllText(buildDate, DateTime.UtcNow.ToString("yyyy-MM-dd"));
+    }
 
     // port: where the server stand-in listens (or, offline, where nothing does); 0 picks a free one.
     public static void Load(int port = 0)
@@ -47,6 +58,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
+        LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
         foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
         {
@@ -140,6 +152,7 @@ public static class Scene
         if (ft == typeof(Transform)) return go.transform;
         try
         {
+            if (ft == typeof(ViewShape)) go.AddComponent<MeshFilter>();
             Component c = go.AddComponent(ft);
             Fill(c, new List<Component>(chain) { c });
             return c;
