@@ -59,6 +59,24 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
+        ReferenceManagerStart start = ReferenceManagerStart.Instance;
+        Add<UIGrid>(start.shape3DInShapePanelGrid);
+        Add<UIGrid>(start.shape3DInVoxelGrid);
+        Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };
+        GameObject paletteRoot = Child<Transform>(start.gameObject, "Palette").gameObject;
+        start.paletteButtons = new PaletteColor[palette.Length];
+        for (int i = 0; i < palette.Length; i++)
+        {
+            start.paletteButtons[i] = Child<PaletteColor>(paletteRoot, "Colour" + i);
+            Add<BoxCollider>(start.paletteButtons[i].gameObject);
+            Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
+        }
+        foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
+            Add<UISprite>(tab.gameObject);
+        Child<UISprite>(ShapeManager.Instance._shear, "Background");
+        Add<UIButtonSelectable>(ShapeManager.Instance._shear);
+        Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
+        Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
         foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using DataModel;
 using Xunit;
 
 // The app's jobs, run through its own classes as the start joins them (offline, no server).
@@ -38,5 +39,26 @@ public class JobTests : IDisposable
         Assert.Equal("kid", SocialManager.Instance.m_sUsername);
         Assert.Equal(-1, SocialManager.Instance.m_nUserID);
         Assert.Equal("kid", UserSettings.Instance.profileUsernameLabel.text);
+    }
+
+    const string Cube = "00000000-0000-4000-8000-000000000001";
+
+    // A new design, opened from the home screen, with a cube dropped from the drawer.
+    static GameObject AddCube()
+    {
+        LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, Cube);
+        EngineLoop.RunFrames(5);
+        return ShapeManager.Instance.shapes[ShapeManager.Instance.shapes.Count - 1];
+    }
+
+    [Fact]
+    public void AddsAShape()
+    {
+        GameObject shape = AddCube();
+        Assert.Single(ShapeManager.Instance.shapes);
+        Assert.Equal(Cube, shape.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
     }
 }
