@@ -39,10 +39,13 @@ public static class Scene
             Fill(m.Value, new List<Component> { m.Value });
         // Every singleton is set before any Awake runs, as the scene's script execution order ensures.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
-            m.Key.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy)?.SetValue(null, m.Value);
+            InstanceField(m.Key)?.SetValue(null, m.Value);
         Dress();
         Point((SocialManager)Managers[typeof(SocialManager)], "127.0.0.1:" + (port == 0 ? FreePort() : port));
         foreach (GameObject go in roots) go.SetActive(true);
+        // A manager that switched itself off on waking (the image editor) is no singleton until shown.
+        foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
+            if (!m.Value.isActiveAndEnabled) InstanceField(m.Key)?.SetValue(null, null);
     }
 
     // What a saved scene holds beyond its references: the parts that the app reaches through GetComponent at start.
@@ -56,6 +59,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
         GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
+        Add<UIViewport>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
@@ -75,6 +79,7 @@ public static class Scene
             Add<UISprite>(tab.gameObject);
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
         Add<UIButtonSelectable>(ShapeManager.Instance._shear);
+        MeshImporter.Instance.panel.SetActive(false);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
@@ -118,6 +123,11 @@ public static class Scene
         GameObject go = new GameObject(name);
         go.transform.SetParent(parent.transform, false);
         return Add<T>(go);
+    }
+
+    static FieldInfo InstanceField(Type t)
+    {
+        return t.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
     }
 
     public static IEnumerable<Type> ManagerTypes()

@@ -9,7 +9,7 @@ public class GameMaker : MonoBehaviour
     public static GameMaker Instance;
 
     public GameBase[] games = new GameBase[0];
-    public GameBase activeGame;
+    [System.NonSerialized] public GameBase activeGame;
     public GameState gameState = GameState.Editing;
     public GameObject gameBrowserPanel;
     public GameObject rateGamePanel;

@@ -7,10 +7,19 @@ using Xunit;
 // The app's jobs, run through its own classes as the start joins them (offline, no server).
 public class JobTests : IDisposable
 {
+    readonly string folder = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+
     public JobTests()
     {
+        Start();
+    }
+
+    // A session of the app: the last one quits (its settings saved), a new one starts in the same folder.
+    void Start()
+    {
+        EngineLoop.Quit();
         EngineLoop.Reset();
-        Scene.UseFolder(Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N")));
+        Scene.UseFolder(folder);
         Scene.Load();
         EngineLoop.RunFrames(200);
     }
@@ -60,5 +69,54 @@ public class JobTests : IDisposable
         GameObject shape = AddCube();
         Assert.Single(ShapeManager.Instance.shapes);
         Assert.Equal(Cube, shape.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
+    }
+
+    // Keys pressed together for one frame, as the desktop input reads them.
+    static void Keys(params KeyCode[] keys)
+    {
+        foreach (KeyCode k in keys) Input.PressKey(k);
+        EngineLoop.RunFrames(2);
+    }
+
+    [Fact]
+    public void MovesAShapeAndUndoesAndRedoes()
+    {
+        Vector3 before = AddCube().transform.position;
+        Keys(KeyCode.LeftArrow);
+        Vector3 moved = ShapeManager.Instance.shapes[0].transform.position;
+        Assert.NotEqual(before, moved);
+        Keys(KeyCode.LeftControl, KeyCode.Z);
+        Assert.Equal(before, ShapeManager.Instance.shapes[0].transform.position);
+        Keys(KeyCode.LeftControl, KeyCode.Y);
+        Assert.Equal(moved, ShapeManager.Instance.shapes[0].transform.position);
+    }
+
+    [Fact]
+    public void SavesADesignAndLoadsItBack()
+    {
+        AddCube();
+        Keys(KeyCode.LeftArrow);
+        Vector3 moved = ShapeManager.Instance.shapes[0].transform.position;
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        Assert.Empty(ShapeManager.Instance.shapes);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+        Start();
+        Assert.Equal("kid", SocialManager.Instance.m_sUsername);
+        DesignManager.Instance.selectedDesign = DesignManager.Instance.GetDesign(uid);
+        DesignManager.Instance.StartGoToEditor("Edit", null);
+        EngineLoop.RunFrames(60);
+        Assert.Single(ShapeManager.Instance.shapes);
+        Assert.Equal(moved, ShapeManager.Instance.shapes[0].transform.position);
+    }
+
+    [Fact]
+    public void DeletesAShape()
+    {
+        AddCube();
+        ShapeManager.Instance.DeleteShape();
+        EngineLoop.RunFrames(2);
+        Assert.Empty(ShapeManager.Instance.shapes);
     }
 }
