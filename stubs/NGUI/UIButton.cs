@@ -244,13 +244,40 @@ public class UIEventListener : MonoBehaviour
     public FloatDelegate onScroll;
     public VectorDelegate onDrag;
 
-    void OnClick() { if (onClick != null) onClick(gameObject); }
-    void OnSubmit() { if (onSubmit != null) onSubmit(gameObject); }
-    void OnPress(bool isPressed) { if (onPress != null) onPress(gameObject, isPressed); }
-    void OnHover(bool isOver) { if (onHover != null) onHover(gameObject, isOver); }
-    void OnSelect(bool selected) { if (onSelect != null) onSelect(gameObject, selected); }
-    void OnScroll(float delta) { if (onScroll != null) onScroll(gameObject, delta); }
-    void OnDrag(Vector2 delta) { if (onDrag != null) onDrag(gameObject, delta); }
+    void OnClick()
+    {
+        if (onClick != null) onClick(gameObject);
+    }
+
+    void OnSubmit()
+    {
+        if (onSubmit != null) onSubmit(gameObject);
+    }
+
+    void OnPress(bool isPressed)
+    {
+        if (onPress != null) onPress(gameObject, isPressed);
+    }
+
+    void OnHover(bool isOver)
+    {
+        if (onHover != null) onHover(gameObject, isOver);
+    }
+
+    void OnSelect(bool selected)
+    {
+        if (onSelect != null) onSelect(gameObject, selected);
+    }
+
+    void OnScroll(float delta)
+    {
+        if (onScroll != null) onScroll(gameObject, delta);
+    }
+
+    void OnDrag(Vector2 delta)
+    {
+        if (onDrag != null) onDrag(gameObject, delta);
+    }
 
     public static UIEventListener Get(GameObject go)
     {
