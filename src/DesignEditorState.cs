@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DataModel;
 using UnityEngine;
+using VacuumShaders.TextureAdjustments;
 
 public class DesignEditorState
 {
