@@ -12,8 +12,8 @@ namespace DataModel
         [ProtoMember(3)] public string meshUID;
         [ProtoMember(4)] public string textureUID;
         [ProtoMember(5)] public List<DataKeyframe> keyframes;
-        [ProtoMember(6)] public List<ModifierType> modifiers;
-        [ProtoMember(7)] public List<int> createdByShapes;
+        [ProtoMember(6)] public List<ModifierType> modifiers = new List<ModifierType>();
+        [ProtoMember(7)] public List<int> createdByShapes = new List<int>();
         [ProtoMember(8)] public string groupUID;
         [ProtoMember(9)] public bool isGroupKing;
         [ProtoMember(10)] public int groupCreatorID;
