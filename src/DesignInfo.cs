@@ -302,9 +302,10 @@ public class DesignInfo
         }
     }
 
-    public void Save(bool saveImages = true, bool saveData = true)
+    public void Save(bool synced = false, bool saveImages = true)
     {
-        if (isDataLoaded && saveData)
+        if (synced) isSynced = true;
+        if (isDataLoaded)
         {
             savedData = DataToByteArray();
         }
@@ -321,7 +322,7 @@ public class DesignInfo
 
     public void SaveMetadata(bool saveImages = false)
     {
-        Save(saveImages, false);
+        Save(false, saveImages);
     }
 
     string ImagePath(string path, bool thumbnail)
