@@ -1,0 +1,11 @@
+namespace DataModel.CSG
+{
+}
+
+namespace DataModel.ChallengeReward
+{
+}
+
+namespace DataModel.Directives
+{
+}
