@@ -15,9 +15,17 @@ public class UserChallenge
     [ProtoMember(7)] public DateTime updatedAt;
     [ProtoMember(8)] public DataModelAssessment assessment;
 
-    public void Deserialize(byte[] data)
+    public bool Deserialize(byte[] data)
     {
-        new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge));
+        try
+        {
+            new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge));
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     public void Save()
