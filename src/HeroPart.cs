@@ -2,6 +2,7 @@ using VacuumShaders.TextureAdjustments;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using VacuumShaders.TextureAdjustments;
 
 public class HeroPart : MonoBehaviour
 {

@@ -17,7 +17,15 @@ public class UserChallenge
 
     public bool Deserialize(byte[] data)
     {
-        return new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge)) != null;
+        try
+        {
+            new DataModelSerializer().Deserialize(new MemoryStream(data), this, typeof(UserChallenge));
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     public void Save()
