@@ -72,7 +72,8 @@ public class DesignInfo
     public DataModelHero heroData;
     public byte[] doodleData;
     public byte[] characterBoneData;
-    public List<DataModelShape> shapeList = new List<DataModelShape>();
+    List<DataModelShape> _shapeList = new List<DataModelShape>();
+    public List<DataModelShape> shapeList { get { return _shapeList; } set { _shapeList = value; isDataLoaded = true; } }
     public List<DataModelShape> undoList = new List<DataModelShape>();
     public bool isDataLoaded;
     public bool isFavoritedRequestRunning;

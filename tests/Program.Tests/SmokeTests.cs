@@ -27,6 +27,7 @@ public class JobTests : IDisposable
     public void Dispose()
     {
         EngineLoop.Reset();
+        Directory.Delete(folder, true);
     }
 
     // A local user left by an earlier session logs in from the login screen.
