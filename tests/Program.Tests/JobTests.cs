@@ -120,4 +120,34 @@ public class JobTests : IDisposable
         EngineLoop.RunFrames(2);
         Assert.Empty(ShapeManager.Instance.shapes);
     }
+
+    [Fact]
+    public void SavesAMeshAndLoadsItBack()
+    {
+        LogInOffline();
+        DataModelMesh mesh = new DataModelMesh();
+        DataModelTests.FillFields(mesh, typeof(DataModelMeshMetadata));
+        mesh.tags = null;
+        mesh.meshType = MeshType.SimpleMesh;
+        mesh.vertices = new[] { Vector3.zero, Vector3.right, Vector3.up };
+        mesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.up };
+        mesh.normals = new[] { Vector3.back, Vector3.back, Vector3.back };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.attachmentPoints = new[] { Vector3.one };
+        mesh.attachmentRotations = new[] { Vector3.forward };
+        mesh.initialScale = 3f;
+        mesh.isBaseDataLoaded = true;
+        mesh.Save(true, true, true);
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + mesh.uniqueID + ".mshmeta"));
+        Assert.True(back.GetBaseData(true));
+        Assert.Equal(DataModelTests.Json(mesh, typeof(DataModelMeshMetadata)), DataModelTests.Json(back, typeof(DataModelMeshMetadata)));
+        Assert.Equal(mesh.vertices, back.vertices);
+        Assert.Equal(mesh.uv, back.uv);
+        Assert.Equal(mesh.normals, back.normals);
+        Assert.Equal(mesh.triangles, back.triangles);
+        Assert.Equal(mesh.attachmentPoints, back.attachmentPoints);
+        Assert.Equal(mesh.attachmentRotations, back.attachmentRotations);
+        Assert.Equal(mesh.initialScale, back.initialScale);
+    }
 }
