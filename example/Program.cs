@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -56,8 +58,8 @@ public static class Start
                     Debug.LogWarning("send: no active object " + w[1]);
                     return;
                 }
-                string arg = w.Length > 3 ? w[3] : null;
-                go.SendMessage(w[2], arg == null ? null : Convert(go, w[2], arg));
+                if (!Call(go, w[2], w.Length > 3 ? w[3].Split(' ', StringSplitOptions.RemoveEmptyEntries) : new string[0]))
+                    Debug.LogWarning("send: no method " + w[2] + " on " + w[1] + " taking those arguments");
                 break;
             case "key":
                 string[] all = string.Join(" ", w).Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -76,18 +78,34 @@ public static class Start
         }
     }
 
-    static object Convert(GameObject go, string method, string arg)
+    // Runs the first method of that name on the object's scripts that takes these arguments (the rest by their defaults).
+    static bool Call(GameObject go, string method, string[] args)
     {
         foreach (MonoBehaviour b in go.GetComponents<MonoBehaviour>())
-            for (Type t = b.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
-                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    ParameterInfo[] ps = m.GetParameters();
-                    if (m.Name != method || ps.Length != 1 || ps[0].ParameterType == typeof(string)) continue;
-                    Type pt = ps[0].ParameterType;
-                    if (pt.IsEnum) return Enum.Parse(pt, arg, true);
-                    if (pt.IsPrimitive) return System.Convert.ChangeType(arg, pt, CultureInfo.InvariantCulture);
-                }
-        return arg;
+            foreach (MethodInfo m in b.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                ParameterInfo[] ps = m.GetParameters();
+                if (m.Name != method || ps.Length < args.Length || ps.Skip(args.Length).Any(p => !p.HasDefaultValue)) continue;
+                object r = m.Invoke(b, BindingFlags.DoNotWrapExceptions, null, ps.Select((p, i) => i < args.Length ? Value(p.ParameterType, args[i]) : p.DefaultValue).ToArray(), null);
+                if (r is IEnumerator e) b.StartCoroutine(e);
+                return true;
+            }
+        return false;
+    }
+
+    // A typed argument: null, text, an enum name, an active object's name, x,y,z, or a number or bool.
+    static object Value(Type t, string s)
+    {
+        CultureInfo inv = CultureInfo.InvariantCulture;
+        if (s == "null") return null;
+        if (t == typeof(string)) return s;
+        if (t.IsEnum) return Enum.Parse(t, s, true);
+        if (t == typeof(GameObject)) return GameObject.Find(s);
+        if (t == typeof(Vector3))
+        {
+            float[] f = s.Split(',').Select(x => float.Parse(x, inv)).ToArray();
+            return new Vector3(f[0], f[1], f[2]);
+        }
+        return System.Convert.ChangeType(s, t, inv);
     }
 }
