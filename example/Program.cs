@@ -101,6 +101,7 @@ public static class Start
         if (t == typeof(string)) return s;
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t == typeof(GameObject)) return GameObject.Find(s);
+        if (typeof(Component).IsAssignableFrom(t)) return GameObject.Find(s)?.GetComponent(t);
         if (t == typeof(Vector3))
         {
             float[] f = s.Split(',').Select(x => float.Parse(x, inv)).ToArray();
