@@ -80,6 +80,23 @@ public static class Scene
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
         Add<UIButtonSelectable>(ShapeManager.Instance._shear);
         MeshImporter.Instance.panel.SetActive(false);
+        ReferenceManagerSplash splash = ReferenceManagerSplash.Instance;
+        foreach (Camera c in new[] { splash.popupsCamera, splash.loginScreenCamera, splash.manipulationControlsCamera, start.homePageCamera, start.uiBarsHomeScreenCamera, start.uiBarsEditorScreenCamera, start.otherUICamera })
+            Add<UICamera>(c.gameObject);
+        LanguageSelector languages = Child<LanguageSelector>(LoginManager.Instance.gameObject, "LanguageSelector");
+        languages.languages = Array.ConvertAll(new[] { "en-GB", "en-US", "fa-IR", "ja-JP", "ko-KR", "zh-CHS" }, c => new Language { languageCode = c, spriteName = c });
+        languages.selectedFlagSprite = new[] { Child<UISprite>(languages.gameObject, "SelectedFlag") };
+        languages.languageButtonGrid = new[] { Child<UIGrid>(languages.gameObject, "Flags") };
+        GameObject flag = Child<UISprite>(Prefabs, "FlagButton").gameObject;
+        Add<UIButton>(flag);
+        languages.languageButton = new[] { flag };
+        Add<UIPanel>(DesignManager.Instance.gridPanel);
+        UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
+        gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        Add<LookAt>(IsoWorld.Instance.RocketGuy);
+        IsoWorld.Instance.RocketGuyUI.SetActive(false);
+        splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
+        DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
@@ -157,6 +174,15 @@ public static class Scene
                 if (!serialized || f.IsInitOnly) continue;
                 if (f.GetValue(owner) == null && (ft == typeof(string) || ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)))
                     f.SetValue(owner, ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft));
+                Type et = ft.IsArray ? ft.GetElementType() : null;
+                // Screens laid out per device (visibleIdx) hold one layout's parts.
+                if (et != null && (et == typeof(GameObject) || typeof(Component).IsAssignableFrom(et)) && t.GetField("visibleIdx") != null)
+                {
+                    Array a = (Array)f.GetValue(owner);
+                    if (a.Length == 0) f.SetValue(owner, a = Array.CreateInstance(et, 1));
+                    for (int i = 0; i < a.Length; i++)
+                        if (a.GetValue(i) == null) a.SetValue(Resolve(owner, f.Name + i, et, chain), i);
+                }
                 if (ft == typeof(Material) && f.GetValue(owner) == null) f.SetValue(owner, new Material(Shader.Find("Standard")) { name = f.Name });
                 if (!(ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft))) continue;
                 if ((UnityEngine.Object)f.GetValue(owner) != null) continue;

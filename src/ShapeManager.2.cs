@@ -267,6 +267,7 @@ public partial class ShapeManager : MonoBehaviour
         dataModelMesh.triangles = allTriangles;
 
         dataModelMesh.Save(true, true, true, false);
+        MeshManager.Instance.AddMeshData(dataModelMesh);
 
         return dataModelMesh;
     }

@@ -690,6 +690,8 @@ public partial class ShapeManager : MonoBehaviour {
 	/// bend modifiers, its own and its children's, and reruns the modifiers.
 	/// </summary>
 	void SetupBendModifier (ViewShape viewShape) {
+		if (!viewShape.dataModelShape.modelBase.modifiers.Contains(DataModel.ModifierType.Bend))
+			return;
 		List<float> modifierParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
 		if (modifierParams == null || modifierParams.Count < 3)
 			return;
