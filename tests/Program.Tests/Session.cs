@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+// The app as the start joins it, for the job tests: the scene in a folder of its own, with or without the server stand-in.
+public sealed class Session : IDisposable
+{
+    public readonly string folder = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+    readonly bool online;
+
+    public Session(bool online = false)
+    {
+        this.online = online;
+        Restart();
+    }
+
+    // The last session quits (its settings saved) and a new one starts in the same folder.
+    public void Restart()
+    {
+        EngineLoop.Quit();
+        EngineLoop.Reset();
+        Gateway.GatewayServer.Stop();
+        Scene.UseFolder(folder);
+        int port = Scene.FreePort();
+        if (online) Gateway.GatewayServer.Start(port, Path.Combine(folder, "server"));
+        Scene.Load(port);
+        EngineLoop.RunFrames(200);
+    }
+
+    // Runs frames until the condition holds, or fails after the given number of frames.
+    public static void Until(Func<bool> done, int frames = 600)
+    {
+        for (int i = 0; i < frames && !done(); i++)
+        {
+            EngineLoop.Step();
+            if (i % 10 == 9) System.Threading.Thread.Sleep(5);
+        }
+        Xunit.Assert.True(done(), "condition not reached");
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        Gateway.GatewayServer.Stop();
+        Directory.Delete(folder, true);
+    }
+}
