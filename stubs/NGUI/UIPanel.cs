@@ -42,7 +42,7 @@ public class UIViewport : MonoBehaviour
         if (mCam == null || sourceCamera == null || topLeft == null || bottomRight == null) return;
         Vector3 tl = sourceCamera.WorldToScreenPoint(topLeft.position);
         Vector3 br = sourceCamera.WorldToScreenPoint(bottomRight.position);
-        if (br.x <= tl.x || tl.y <= br.y) return;
+        if (!(br.x > tl.x && tl.y > br.y)) return;
         mCam.rect = new Rect(tl.x / Screen.width, br.y / Screen.height, (br.x - tl.x) / Screen.width, (tl.y - br.y) / Screen.height);
     }
 }

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using DataModel;
+using Xunit;
+
+// The editor's jobs (16-33), run through the app's own classes as the start joins them, offline.
+public class EditorJobTests : IDisposable
+{
+    readonly Session s = new Session();
+    static readonly List<string> log = new List<string>();
+    static void Log(string c, string st, LogType t) { if (t == LogType.Exception || t == LogType.Error) log.Add(c + "\n" + st); }
+
+    public EditorJobTests() { log.Clear(); Application.logMessageReceived += Log; }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= Log;
+        File.WriteAllLines("/tmp/jobs2/" + DateTime.Now.Ticks + ".log", log);
+        s.Dispose();
+    }
+
+    const string Cube = "00000000-0000-4000-8000-000000000001";
+    static ShapeManager SM { get { return ShapeManager.Instance; } }
+
+    // A local user logs in and opens a new design from the home screen.
+    static void OpenNew()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+    }
+
+    static GameObject Add(Vector3 at)
+    {
+        SM.AddAndSelectShape(at, Cube);
+        EngineLoop.RunFrames(5);
+        return SM.shapes[SM.shapes.Count - 1];
+    }
+
+    static Bounds Size(GameObject g) { return g.GetComponent<Collider>().bounds; }
+
+    [Fact]
+    public void OpensTheEditorAndLeavesIt()
+    {
+        OpenNew();
+        Assert.True(ReferenceManagerSplash.Instance.editorShapesCamera.enabled);
+        Add(Vector3.zero);
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        Assert.False(ReferenceManagerSplash.Instance.editorShapesCamera.enabled);
+        Assert.Empty(SM.shapes);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Single(SM.shapes);
+    }
+
+    [Fact]
+    public void SelectsTheShapeUnderThePointer()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        SM.DeselectAllShapes();
+        Assert.Empty(SM.selectedShapes);
+        SM.SelectShapeAtPosition(ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(a.transform.position), true);
+        Assert.Equal(new[] { a }, SM.selectedShapes);
+        SM.SelectShapeAtPosition(Vector2.zero, true);
+        Assert.Empty(SM.selectedShapes);
+    }
+
+    [Fact]
+    public void ScalesRotatesAndFlips()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        SM.ActionBegun();
+        SM.SetDimensionOfSelected("Width", 30f);
+        SM.ActionComplete();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(30f, Size(a).size.x, 1);
+        Quaternion before = a.transform.rotation;
+        SM.ActionBegun();
+        SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
+        SM.ActionComplete();
+        Assert.NotEqual(before, a.transform.rotation);
+    }
+
+    [Fact]
+    public void GroupsAndUngroups()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        GameObject b = Add(new Vector3(20, 0, 0));
+        SM.SelectOrDeselectShape(a, false);
+        SM.ToggleGrouping();
+        SM.SelectOrDeselectShape(b, false);
+        SM.ToggleGrouping();
+        string group = a.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID;
+        Assert.NotEqual("", group);
+        Assert.Equal(group, b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        SM.DeselectAllShapes();
+        SM.SelectOrDeselectShape(b, false);
+        Assert.Equal(2, SM.selectedShapes.Count);
+        SM.ToggleGrouping();
+        SM.SelectOrDeselectShape(b, false);
+        SM.ToggleGrouping();
+        Assert.Equal("", a.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        Assert.Equal("", b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+    }
+
+    [Fact]
+    public void SubtractsOneShapeFromAnother()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        GameObject b = Add(new Vector3(0.5f, 0, 0));
+        SM.SelectOrDeselectShape(a, false);
+        SM.SelectOrDeselectShape(b, true);
+        SM.ToggleSubtractMode();
+        SM.ApplyChangesFromSpecialMode();
+        EngineLoop.RunFrames(5);
+        GameObject made = SM.selectedShapes[0];
+        Assert.Equal(3, SM.shapes.Count);
+        Assert.Equal(2, made.GetComponent<ViewShape>().dataModelShape.modelBase.createdByShapes.Count);
+        Assert.False(a.GetComponent<Renderer>().enabled);
+    }
+
+    [Fact]
+    public void BendsAShape()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        SM.ToggleBendMode();
+        UISlider slider = ReferenceManagerStart.Instance.bendShapePanel.GetComponentInChildren<UISlider>();
+        slider.value = 0.25f;
+        EngineLoop.RunFrames(2);
+        Assert.Equal(90f, a.GetComponent<ViewShape>().GetModifierParams(ModifierType.Bend)[0]);
+        SM.ToggleBendMode();
+        Assert.False(ReferenceManagerStart.Instance.bendShapePanel.activeSelf);
+    }
+
+    [Fact]
+    public void DuplicatesAndClears()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        SM.DuplicateLayers();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(2, SM.shapes.Count);
+        SM.DeleteAllShapes(true);
+        EngineLoop.RunFrames(60);
+        Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void ColoursTheSelectedShape()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[2]);
+        EngineLoop.RunFrames(2);
+        Assert.Equal(Color.green, a.GetComponent<Renderer>().sharedMaterial.color);
+    }
+
+    [Fact]
+    public void AutosavesTheDesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
+        SM.AutoSaveDesign();
+        EngineLoop.RunFrames(10);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+    }
+
+    [Fact]
+    public void FinishesADesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        EngineLoop.RunFrames(60);
+        Assert.True(DesignManager.Instance.CurrentFinishPanel.inUse);
+        DesignManager.Instance.CurrentFinishPanel.FinishButtonPressed();
+        EngineLoop.RunFrames(60);
+        Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void SelectsAllAndDeletesByKeyboard()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        Add(new Vector3(20, 0, 0));
+        Input.PressKey(KeyCode.LeftControl);
+        Input.PressKey(KeyCode.A);
+        EngineLoop.RunFrames(2);
+        Assert.Equal(2, SM.selectedShapes.Count);
+        Input.PressKey(KeyCode.Delete);
+        EngineLoop.RunFrames(2);
+        Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void ExportsTheDeckTexture()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        SM.StartCoroutine(SM.SaveDeckTexture());
+        EngineLoop.RunFrames(30);
+        Assert.NotEmpty(Directory.GetFiles(Application.persistentDataPath, "*.tga", SearchOption.AllDirectories));
+    }
+}
