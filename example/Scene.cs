@@ -65,6 +65,8 @@ public static class Scene
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<UIGrid>(start.shape3DInShapePanelGrid);
+        Add<MeshRenderer>(start.flashObject);
+        Child<UISlider>(start.bendShapePanel, "Slider");
         Add<UIGrid>(start.shape3DInVoxelGrid);
         Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };
         GameObject paletteRoot = Child<Transform>(start.gameObject, "Palette").gameObject;

@@ -14,7 +14,7 @@ namespace DataModel
         [ProtoMember(5)] public List<DataKeyframe> keyframes;
         [ProtoMember(6)] public List<ModifierType> modifiers = new List<ModifierType>();
         [ProtoMember(7)] public List<int> createdByShapes = new List<int>();
-        [ProtoMember(8)] public string groupUID;
+        [ProtoMember(8)] public string groupUID = string.Empty;
         [ProtoMember(9)] public bool isGroupKing;
         [ProtoMember(10)] public int groupCreatorID;
         [ProtoMember(11)] public bool wasMergedByBoolean;

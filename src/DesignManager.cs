@@ -2717,6 +2717,7 @@ public class DesignManager : MonoBehaviour
         }
         else if (action == "Resume" && ShapeManager.Instance.lastEditedDesignId != string.Empty)
         {
+            selectedDesign = GetDesign(ShapeManager.Instance.lastEditedDesignId); // the design resumed is the one read below
             Challenge linkedChallenge = null;
             if (selectedDesign.challengeType == 3)
             {

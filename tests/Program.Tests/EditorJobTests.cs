@@ -119,9 +119,9 @@ public class EditorJobTests : IDisposable
         OpenNew();
         GameObject a = Add(Vector3.zero);
         GameObject b = Add(new Vector3(0.5f, 0, 0));
-        SM.SelectOrDeselectShape(a, false);
-        SM.SelectOrDeselectShape(b, true);
         SM.ToggleSubtractMode();
+        SM.ActionComplete(); // the button's release, as the desktop input ends an action
+        EngineLoop.RunFrames(30);
         SM.ApplyChangesFromSpecialMode();
         EngineLoop.RunFrames(5);
         GameObject made = SM.selectedShapes[0];
