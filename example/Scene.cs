@@ -66,6 +66,7 @@ public static class Scene
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<UIGrid>(start.shape3DInShapePanelGrid);
         Add<MeshRenderer>(start.flashObject);
+        Add<ParticleSystem>(start.toonCountdownPrefab);
         Child<UISlider>(start.bendShapePanel, "Slider");
         Add<UIGrid>(start.shape3DInVoxelGrid);
         Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };
@@ -102,6 +103,12 @@ public static class Scene
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
+        Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
+        Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
+        Add<UnityStandardAssets.ImageEffects.Blur>(ShapeCapture.Instance.shadowCamera.gameObject);
+        GameObject moviePopup = Child<Transform>(HelpManager.Instance.gameObject, "MoviePopup").gameObject;
+        HelpManager.Instance.currentMoviePanel.transform.SetParent(moviePopup.transform, false);
+        moviePopup.SetActive(false);
         foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
         {
             Add<UIViewport>(c.gameObject);

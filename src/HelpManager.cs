@@ -72,7 +72,11 @@ public class HelpManager : MonoBehaviour
     public void CloseMoviePanel()
     {
         if (avProMovieForCaptures != null) avProMovieForCaptures.CloseVideo();
-        if (currentMoviePanel != null) currentMoviePanel.SetActive(false);
+        if (currentMoviePanel != null)
+        {
+            currentMoviePanel.SetActive(false);
+            currentMoviePanel.transform.parent.gameObject.SetActive(false);
+        }
         SetHelping(false);
     }
 }

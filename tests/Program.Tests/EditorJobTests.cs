@@ -211,8 +211,47 @@ public class EditorJobTests : IDisposable
     {
         OpenNew();
         Add(Vector3.zero);
-        SM.StartCoroutine(SM.SaveDeckTexture());
+        SM.SendMessage("SaveDeckTexture");
+        Session.Until(() => Directory.GetFiles(s.folder, "Deck *.tga").Length == 1, 200);
+        byte[] tga = File.ReadAllBytes(Directory.GetFiles(s.folder, "Deck *.tga")[0]);
+        Assert.True(BitConverter.ToInt16(tga, 12) >= 9900); // the mosaic spans the deck's 9900 pixels
+    }
+
+    [Fact]
+    public void RecordsAVideoAndDeletesIt()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        DesignManager.Instance.CompleteDesignButtonPressed();
         EngineLoop.RunFrames(30);
-        Assert.NotEmpty(Directory.GetFiles(Application.persistentDataPath, "*.tga", SearchOption.AllDirectories));
+        FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+        RenderHeads.Media.AVProMovieCapture.CaptureBase capture = ReferenceManagerSplash.Instance.movieBase.GetComponent<RenderHeads.Media.AVProMovieCapture.CaptureBase>();
+        finish.StartRecordingVideo();
+        Session.Until(() => capture.IsCapturing(), 400);
+        finish.EndCompleteDesignProcess();
+        Session.Until(() => HelpManager.Instance._currentMovie != null && HelpManager.Instance._currentMovie.path == capture.LastFilePath, 120);
+        Assert.True(File.Exists(capture.LastFilePath));
+        finish.DeleteCapturedVideoConfirmation();
+        EngineLoop.RunFrames(5);
+        Assert.False(File.Exists(capture.LastFilePath));
+    }
+
+    [Fact]
+    public void CapturesADrawnShapeToTheDrawer()
+    {
+        OpenNew();
+        DataModelMesh drawn = (DataModelMesh)MeshManager.Instance.GetMeshData(Cube).Clone();
+        drawn.uniqueID = SocialManager.Instance.GenerateGUID();
+        drawn.attachmentPoints = drawn.attachmentRotations = new Vector3[0];
+        MeshManager.Instance.AddMeshData(drawn);
+        ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Shaper, drawn);
+        ShapeCapture.Instance.titleInput.value = "Star";
+        ShapeCapture.Instance.OnNextButtonPressed();
+        Session.Until(() => !ShapeCapture.Instance.rootPanel.activeSelf, 60);
+        Assert.True(File.Exists(MakerAssets.PATH_MESHES + drawn.uniqueID + ".png"));
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + drawn.uniqueID + ".mshmeta"));
+        Assert.Equal("Star", back.meshName);
+        Assert.Equal("_drawn", back.category);
     }
 }
