@@ -37,7 +37,6 @@ public class LoginManager : MonoBehaviour
     public UILabel userButtonLabel;
     public UILabel errorLabel;
     public UILabel teacherPasswordLabel;
-    public UILabel[] localizedLabels = new UILabel[0];
     public GameObject[] loadingDots = new GameObject[0];
     public UITweener mainPanelTweener;
     public UITweener makersLogoTweener;
@@ -176,7 +175,12 @@ public class LoginManager : MonoBehaviour
             PreLoginReply(method, ok, aData);
             return;
         }
-        if (method == "LogoutUser" || !(method.StartsWith("Login") || method.StartsWith("CreateAccount")))
+        if (method == "LogoutUser")
+        {
+            SocialManager.Instance.OnLoggedOut();
+            return;
+        }
+        if (!(method.StartsWith("Login") || method.StartsWith("CreateAccount")))
         {
             return;
         }
@@ -536,9 +540,10 @@ public class LoginManager : MonoBehaviour
 
     public void OnLanguageChanged(LanguageManager languageManager)
     {
-        foreach (UILabel label in localizedLabels)
+        if (errorLabel != null) errorLabel.gameObject.SetActive(false);
+        if (languageManager.CurrentlyLoadedCulture.languageCode == "fa-IR" && userButtonLabel != null)
         {
-            if (label != null) label.text = languageManager.GetTextValue(label.name);
+            userButtonLabel.text = ArabicSupport.ArabicFixer.Fix(userButtonLabel.text, false, false);
         }
     }
 }

@@ -329,6 +329,19 @@ public class UserSettings : MonoBehaviour
         popupPassword.gameObject.SetActive(true);
     }
 
+    public void OnLogoutClicked()
+    {
+        HideMasterPanel();
+        if (SocialManager.IsConnectedToInternet && SocialManager.Instance.m_nUserID > 0)
+        {
+            SocialManager.Instance.LogoutUser(LoginManager.Instance.gameObject);
+        }
+        else
+        {
+            SocialManager.Instance.OnLoggedOut();
+        }
+    }
+
     public void OnSyncAccountClicked()
     {
         PopupManager.Instance.ShowSyncUserPopup();
