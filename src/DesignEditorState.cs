@@ -1,4 +1,3 @@
-using VacuumShaders.TextureAdjustments;
 using System;
 using System.Collections.Generic;
 using DataModel;

@@ -1,4 +1,3 @@
-using VacuumShaders.TextureAdjustments;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
