@@ -25,6 +25,11 @@ public static class Scene
     public static void Load(int port = 0)
     {
         Managers.Clear();
+        // A fresh scene's gesture reader: one object, no listeners left from an earlier scene of this process.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(IT_Gesture).TypeHandle);
+        foreach (EventInfo e in typeof(IT_Gesture).GetEvents(BindingFlags.Static | BindingFlags.Public))
+            typeof(IT_Gesture).GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        if (UnityEngine.Object.FindObjectOfType<IT_Gesture>() == null) new GameObject("IT_Gesture").AddComponent<IT_Gesture>();
         Prefabs = new GameObject("Prefabs");
         Prefabs.SetActive(false);
         List<GameObject> roots = new List<GameObject>();
@@ -59,7 +64,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
         GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
-        Add<UIViewport>(shapesCamera);
+        Add<UIViewport>(shapesCamera).sourceCamera = null; // the editor's view fills the screen
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
@@ -80,6 +85,8 @@ public static class Scene
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
         Add<UIButtonSelectable>(ShapeManager.Instance._shear);
         MeshImporter.Instance.panel.SetActive(false);
+        ShapeCapture.Instance.rootPanel.SetActive(false);
+        CompleteStepsHandler.Instance.standardRewardPanel.SetActive(false);
         ReferenceManagerSplash splash = ReferenceManagerSplash.Instance;
         foreach (Camera c in new[] { splash.popupsCamera, splash.loginScreenCamera, splash.manipulationControlsCamera, start.homePageCamera, start.uiBarsHomeScreenCamera, start.uiBarsEditorScreenCamera, start.otherUICamera })
             Add<UICamera>(c.gameObject);

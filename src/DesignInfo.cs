@@ -77,9 +77,9 @@ public class DesignInfo
     public List<DataModelShape> undoList = new List<DataModelShape>();
     public bool isDataLoaded;
     public bool isFavoritedRequestRunning;
-    public Vector3 cameraPosition;
-    public Vector3 cameraRotation;
-    public float cameraFOV;
+    public Vector3 cameraPosition = defaultBlockerCameraPosition;
+    public Vector3 cameraRotation = defaultBlockerCameraRotation;
+    public float cameraFOV = defaultBlockerCameraFOV;
     public Color colorBase, colorBearings, colorBushings, colorTrucks, colorWheels;
     public Texture2D snapshotTexture;
     public Texture2D snapshotThumbnail;

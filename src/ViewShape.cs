@@ -188,6 +188,7 @@ public class ViewShape : MonoBehaviour
         // Drawn and imported meshes go on the ImportedMesh layer, shapes being unlocked go on a
         // popup layer, and everything else goes on Shapes.
         this.gameObject.layer = (drawnShape || importingMesh) ? LayerMask.NameToLayer("ImportedMesh") : (unlockingShape? (ChallengeManager.Instance.awaitingMeshReward ? LayerMask.NameToLayer("Popups") : LayerMask.NameToLayer("PopupScrollLayer")) : LayerMask.NameToLayer("Shapes"));
+        this.gameObject.tag = "Layer";
         uniqueId = System.DateTime.Now.Ticks.ToString();
 
         DataModelMesh dataMesh = importingMesh ?  MeshImporter.Instance.CurrentMesh : MeshManager.Instance.GetMeshData(dataShape.modelBase.meshUID);

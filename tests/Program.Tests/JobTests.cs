@@ -79,6 +79,27 @@ public class JobTests : IDisposable
         EngineLoop.RunFrames(2);
     }
 
+    // A tap of the pointer (down one frame, up the next) where the camera shows the point.
+    static void Tap(Vector3 world)
+    {
+        Vector3 p = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(world);
+        Input.SetMouse(new Vector2(p.x, p.y), 0, true);
+        EngineLoop.RunFrames(1);
+        Input.SetMouse(new Vector2(p.x, p.y), 0, false);
+        EngineLoop.RunFrames(15);
+    }
+
+    [Fact]
+    public void SelectsAShapeWithThePointer()
+    {
+        GameObject shape = AddCube();
+        ShapeManager.Instance.DeselectAllShapes();
+        Tap(shape.transform.position);
+        Tap(shape.transform.position);
+        Assert.Single(ShapeManager.Instance.selectedShapes);
+        Assert.Same(ShapeManager.Instance.shapes[0], ShapeManager.Instance.selectedShapes[0]);
+    }
+
     [Fact]
     public void MovesAShapeAndUndoesAndRedoes()
     {
