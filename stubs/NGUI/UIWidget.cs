@@ -131,6 +131,7 @@ public class UISprite : UIWidget
 {
     public UIAtlas atlas;
     public string spriteName;
+    public float fillAmount = 1f;
 }
 
 public class UITexture : UIWidget
