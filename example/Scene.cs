@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -8,9 +9,24 @@ public static class Scene
 {
     public static Dictionary<Type, MonoBehaviour> Managers = new Dictionary<Type, MonoBehaviour>();
 
-    public static void Load()
+    static GameObject Prefabs;
+
+    // The app's files (persistent data, the build's streaming assets, the current directory) under one folder.
+    public static void UseFolder(string data)
+    {
+        Application.rootFolder = data;
+        Directory.CreateDirectory(data);
+        Directory.SetCurrentDirectory(data);
+        string buildDate = Path.Combine(Application.streamingAssetsPath, "build_date.txt");
+        if (!File.Exists(buildDate)) File.WriteAllText(buildDate, DateTime.UtcNow.ToString("yyyy-MM-dd"));
+    }
+
+    // port: where the server stand-in listens (or, offline, where nothing does); 0 picks a free one.
+    public static void Load(int port = 0)
     {
         Managers.Clear();
+        Prefabs = new GameObject("Prefabs");
+        Prefabs.SetActive(false);
         List<GameObject> roots = new List<GameObject>();
         foreach (Type t in ManagerTypes())
         {
@@ -21,7 +37,114 @@ public static class Scene
         }
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             Fill(m.Value, new List<Component> { m.Value });
+        // Every singleton is set before any Awake runs, as the scene's script execution order ensures.
+        foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
+            InstanceField(m.Key)?.SetValue(null, m.Value);
+        Dress();
+        Point((SocialManager)Managers[typeof(SocialManager)], "127.0.0.1:" + (port == 0 ? FreePort() : port));
         foreach (GameObject go in roots) go.SetActive(true);
+        // A manager that switched itself off on waking (the image editor) is no singleton until shown.
+        foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
+            if (!m.Value.isActiveAndEnabled) InstanceField(m.Key)?.SetValue(null, null);
+    }
+
+    // What a saved scene holds beyond its references: the parts that the app reaches through GetComponent at start.
+    static void Dress()
+    {
+        Child<UIButton>(HeroEditor.Instance.heroFinishPanel, "FinishButton");
+        Child<UILabel>(DesignManager.Instance.buttonClass.gameObject, "Label");
+        Child<MeshRenderer>(ReferenceManagerSplash.Instance.editorHero.gameObject, "Body");
+        Add<ZenFulcrum.EmbeddedBrowser.Browser>(SampleWebView.Instance.webViewObjectStandalone);
+        Add<TweenColor>(UserSettings.Instance.connectionIndicatorLabel.gameObject);
+        Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
+        GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
+        Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
+        Add<UIViewport>(shapesCamera);
+        Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
+        Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
+        LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
+        ReferenceManagerStart start = ReferenceManagerStart.Instance;
+        Add<UIGrid>(start.shape3DInShapePanelGrid);
+        Add<UIGrid>(start.shape3DInVoxelGrid);
+        Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };
+        GameObject paletteRoot = Child<Transform>(start.gameObject, "Palette").gameObject;
+        start.paletteButtons = new PaletteColor[palette.Length];
+        for (int i = 0; i < palette.Length; i++)
+        {
+            start.paletteButtons[i] = Child<PaletteColor>(paletteRoot, "Colour" + i);
+            Add<BoxCollider>(start.paletteButtons[i].gameObject);
+            Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
+        }
+        foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
+            Add<UISprite>(tab.gameObject);
+        Child<UISprite>(ShapeManager.Instance._shear, "Background");
+        Add<UIButtonSelectable>(ShapeManager.Instance._shear);
+        MeshImporter.Instance.panel.SetActive(false);
+        ReferenceManagerSplash splash = ReferenceManagerSplash.Instance;
+        foreach (Camera c in new[] { splash.popupsCamera, splash.loginScreenCamera, splash.manipulationControlsCamera, start.homePageCamera, start.uiBarsHomeScreenCamera, start.uiBarsEditorScreenCamera, start.otherUICamera })
+            Add<UICamera>(c.gameObject);
+        LanguageSelector languages = Child<LanguageSelector>(LoginManager.Instance.gameObject, "LanguageSelector");
+        languages.languages = Array.ConvertAll(new[] { "en-GB", "en-US", "fa-IR", "ja-JP", "ko-KR", "zh-CHS" }, c => new Language { languageCode = c, spriteName = c });
+        languages.selectedFlagSprite = new[] { Child<UISprite>(languages.gameObject, "SelectedFlag") };
+        languages.languageButtonGrid = new[] { Child<UIGrid>(languages.gameObject, "Flags") };
+        GameObject flag = Child<UISprite>(Prefabs, "FlagButton").gameObject;
+        Add<UIButton>(flag);
+        languages.languageButton = new[] { flag };
+        Add<UIPanel>(DesignManager.Instance.gridPanel);
+        UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
+        gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        Add<LookAt>(IsoWorld.Instance.RocketGuy);
+        IsoWorld.Instance.RocketGuyUI.SetActive(false);
+        splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
+        DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
+        Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
+        Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
+        ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
+        foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
+        {
+            Add<UIViewport>(c.gameObject);
+            Add<CameraOrbit>(c.gameObject);
+        }
+    }
+
+    // The app's server settings at this machine, in the dev form that SetServerUrls reads.
+    static void Point(SocialManager sm, string host)
+    {
+        sm.useDev = true;
+        sm.protocol = "http://";
+        sm.appServerAddressDebug = sm.appServerAddressLive = sm.appServerAddressFallback = host;
+        sm.webServerAddress = sm.webServerAddressFallback = "http://" + host;
+        sm.m_sAssetRootUrl = "http://" + host + "/assets/";
+    }
+
+    public static int FreePort()
+    {
+        System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static T Add<T>(GameObject go) where T : Component
+    {
+        T c = go.GetComponent<T>();
+        if (c != null) return c;
+        c = go.AddComponent<T>();
+        Fill(c, new List<Component> { c });
+        return c;
+    }
+
+    static T Child<T>(GameObject parent, string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return Add<T>(go);
+    }
+
+    static FieldInfo InstanceField(Type t)
+    {
+        return t.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
     }
 
     public static IEnumerable<Type> ManagerTypes()
@@ -41,6 +164,7 @@ public static class Scene
 
     static void Fill(Component owner, List<Component> chain)
     {
+        if (owner is Renderer r && r.sharedMaterial == null) r.sharedMaterial = new Material(Shader.Find("Standard"));
         for (Type t = owner.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
         {
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -50,6 +174,16 @@ public static class Scene
                 if (!serialized || f.IsInitOnly) continue;
                 if (f.GetValue(owner) == null && (ft == typeof(string) || ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)))
                     f.SetValue(owner, ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0) : Activator.CreateInstance(ft));
+                Type et = ft.IsArray ? ft.GetElementType() : null;
+                // Screens laid out per device (visibleIdx) hold one layout's parts.
+                if (et != null && (et == typeof(GameObject) || typeof(Component).IsAssignableFrom(et)) && t.GetField("visibleIdx") != null)
+                {
+                    Array a = (Array)f.GetValue(owner);
+                    if (a.Length == 0) f.SetValue(owner, a = Array.CreateInstance(et, 1));
+                    for (int i = 0; i < a.Length; i++)
+                        if (a.GetValue(i) == null) a.SetValue(Resolve(owner, f.Name + i, et, chain), i);
+                }
+                if (ft == typeof(Material) && f.GetValue(owner) == null) f.SetValue(owner, new Material(Shader.Find("Standard")) { name = f.Name });
                 if (!(ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft))) continue;
                 if ((UnityEngine.Object)f.GetValue(owner) != null) continue;
                 f.SetValue(owner, Resolve(owner, f.Name, ft, chain));
@@ -65,11 +199,14 @@ public static class Scene
         if (up != null) return up;
         if (ft.IsAbstract && ft != typeof(GameObject)) return null;
         GameObject go = new GameObject(name);
-        go.transform.SetParent(owner.transform, false);
+        // A prefab is kept out of the running scene: under an inactive holder, so it never wakes.
+        bool prefab = name.EndsWith("Prefab") || name.EndsWith("Template") || name.StartsWith("prefab");
+        go.transform.SetParent(prefab ? Prefabs.transform : owner.transform, false);
         if (ft == typeof(GameObject)) return go;
         if (ft == typeof(Transform)) return go.transform;
         try
         {
+            if (ft == typeof(ViewShape)) go.AddComponent<MeshFilter>();
             Component c = go.AddComponent(ft);
             Fill(c, new List<Component>(chain) { c });
             return c;

@@ -332,6 +332,8 @@ public partial class ShapeManager : MonoBehaviour {
 	public enum EnuManipulationMode {
 		ManipulationControls,
 		RovingControls,
+		Both,
+		Attachment,
 		MultiSelect
 	}
 	#endregion
@@ -481,11 +483,7 @@ public partial class ShapeManager : MonoBehaviour {
 		}
 	}
 
-	public static void SetVectorLineCamera (Camera cam) {
-		SetVectorLineCamera(cam, false);
-	}
-
-	public static void SetVectorLineCamera (Camera cam, bool destroy) {
+	public static void SetVectorLineCamera (Camera cam, bool destroy = false) {
 		VectorLine.SetCamera(cam);
 		// When destroy is true, the object of the camera VectorLine reports after the call is
 		// destroyed.
@@ -692,6 +690,8 @@ public partial class ShapeManager : MonoBehaviour {
 	/// bend modifiers, its own and its children's, and reruns the modifiers.
 	/// </summary>
 	void SetupBendModifier (ViewShape viewShape) {
+		if (!viewShape.dataModelShape.modelBase.modifiers.Contains(DataModel.ModifierType.Bend))
+			return;
 		List<float> modifierParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
 		if (modifierParams == null || modifierParams.Count < 3)
 			return;

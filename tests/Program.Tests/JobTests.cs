@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using UnityEngine;
+using DataModel;
+using Xunit;
+
+// The app's jobs, run through its own classes as the start joins them (offline, no server).
+public class JobTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+
+    public JobTests()
+    {
+        Start();
+    }
+
+    // A session of the app: the last one quits (its settings saved), a new one starts in the same folder.
+    void Start()
+    {
+        EngineLoop.Quit();
+        EngineLoop.Reset();
+        Scene.UseFolder(folder);
+        Scene.Load();
+        EngineLoop.RunFrames(200);
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        Directory.Delete(folder, true);
+    }
+
+    // A local user left by an earlier session logs in from the login screen.
+    static void LogInOffline()
+    {
+        SocialManager sm = SocialManager.Instance;
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + sm.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+    }
+
+    [Fact]
+    public void LogsInOffline()
+    {
+        Assert.False(SocialManager.Instance.m_bIsConnectedToInternet);
+        LogInOffline();
+        Assert.Equal("kid", SocialManager.Instance.m_sUsername);
+        Assert.Equal(-1, SocialManager.Instance.m_nUserID);
+        Assert.Equal("kid", UserSettings.Instance.profileUsernameLabel.text);
+    }
+
+    const string Cube = "00000000-0000-4000-8000-000000000001";
+
+    // A new design, opened from the home screen, with a cube dropped from the drawer.
+    static GameObject AddCube()
+    {
+        LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, Cube);
+        EngineLoop.RunFrames(5);
+        return ShapeManager.Instance.shapes[ShapeManager.Instance.shapes.Count - 1];
+    }
+
+    [Fact]
+    public void AddsAShape()
+    {
+        GameObject shape = AddCube();
+        Assert.Single(ShapeManager.Instance.shapes);
+        Assert.Equal(Cube, shape.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
+    }
+
+    // Keys pressed together for one frame, as the desktop input reads them.
+    static void Keys(params KeyCode[] keys)
+    {
+        foreach (KeyCode k in keys) Input.PressKey(k);
+        EngineLoop.RunFrames(2);
+    }
+
+    [Fact]
+    public void MovesAShapeAndUndoesAndRedoes()
+    {
+        Vector3 before = AddCube().transform.position;
+        Keys(KeyCode.LeftArrow);
+        Vector3 moved = ShapeManager.Instance.shapes[0].transform.position;
+        Assert.NotEqual(before, moved);
+        Keys(KeyCode.LeftControl, KeyCode.Z);
+        Assert.Equal(before, ShapeManager.Instance.shapes[0].transform.position);
+        Keys(KeyCode.LeftControl, KeyCode.Y);
+        Assert.Equal(moved, ShapeManager.Instance.shapes[0].transform.position);
+    }
+
+    [Fact]
+    public void SavesADesignAndLoadsItBack()
+    {
+        AddCube();
+        Keys(KeyCode.LeftArrow);
+        Vector3 moved = ShapeManager.Instance.shapes[0].transform.position;
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        Assert.Empty(ShapeManager.Instance.shapes);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+        Start();
+        Assert.Equal("kid", SocialManager.Instance.m_sUsername);
+        DesignManager.Instance.selectedDesign = DesignManager.Instance.GetDesign(uid);
+        DesignManager.Instance.StartGoToEditor("Edit", null);
+        EngineLoop.RunFrames(60);
+        Assert.Single(ShapeManager.Instance.shapes);
+        Assert.Equal(moved, ShapeManager.Instance.shapes[0].transform.position);
+    }
+
+    [Fact]
+    public void DeletesAShape()
+    {
+        AddCube();
+        ShapeManager.Instance.DeleteShape();
+        EngineLoop.RunFrames(2);
+        Assert.Empty(ShapeManager.Instance.shapes);
+    }
+
+    [Fact]
+    public void SavesAMeshAndLoadsItBack()
+    {
+        LogInOffline();
+        DataModelMesh mesh = new DataModelMesh();
+        DataModelTests.FillFields(mesh, typeof(DataModelMeshMetadata));
+        mesh.tags = null;
+        mesh.meshType = MeshType.SimpleMesh;
+        mesh.vertices = new[] { Vector3.zero, Vector3.right, Vector3.up };
+        mesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.up };
+        mesh.normals = new[] { Vector3.back, Vector3.back, Vector3.back };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.attachmentPoints = new[] { Vector3.one };
+        mesh.attachmentRotations = new[] { Vector3.forward };
+        mesh.initialScale = 3f;
+        mesh.isBaseDataLoaded = true;
+        mesh.Save(true, true, true);
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + mesh.uniqueID + ".mshmeta"));
+        Assert.True(back.GetBaseData(true));
+        Assert.Equal(DataModelTests.Json(mesh, typeof(DataModelMeshMetadata)), DataModelTests.Json(back, typeof(DataModelMeshMetadata)));
+        Assert.Equal(mesh.vertices, back.vertices);
+        Assert.Equal(mesh.uv, back.uv);
+        Assert.Equal(mesh.normals, back.normals);
+        Assert.Equal(mesh.triangles, back.triangles);
+        Assert.Equal(mesh.attachmentPoints, back.attachmentPoints);
+        Assert.Equal(mesh.attachmentRotations, back.attachmentRotations);
+        Assert.Equal(mesh.initialScale, back.initialScale);
+    }
+}
