@@ -7,27 +7,11 @@ using Xunit;
 // The app's jobs, run through its own classes as the start joins them (offline, no server).
 public class JobTests : IDisposable
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
-
-    public JobTests()
-    {
-        Start();
-    }
-
-    // A session of the app: the last one quits (its settings saved), a new one starts in the same folder.
-    void Start()
-    {
-        EngineLoop.Quit();
-        EngineLoop.Reset();
-        Scene.UseFolder(folder);
-        Scene.Load();
-        EngineLoop.RunFrames(200);
-    }
+    readonly Session session = new Session();
 
     public void Dispose()
     {
-        EngineLoop.Reset();
-        Directory.Delete(folder, true);
+        session.Dispose();
     }
 
     // A local user left by an earlier session logs in from the login screen.
@@ -124,7 +108,7 @@ public class JobTests : IDisposable
         EngineLoop.RunFrames(60);
         Assert.Empty(ShapeManager.Instance.shapes);
         Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
-        Start();
+        session.Restart();
         Assert.Equal("kid", SocialManager.Instance.m_sUsername);
         DesignManager.Instance.selectedDesign = DesignManager.Instance.GetDesign(uid);
         DesignManager.Instance.StartGoToEditor("Edit", null);
