@@ -97,9 +97,21 @@ public static class Scene
         GameObject flag = Child<UISprite>(Prefabs, "FlagButton").gameObject;
         Add<UIButton>(flag);
         languages.languageButton = new[] { flag };
-        Add<UIPanel>(DesignManager.Instance.gridPanel);
-        UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
-        gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        foreach (GameObject grid in new[] { DesignManager.Instance.gridPanel, TemplateBrowser.Instance.gridPanel })
+        {
+            Add<UIPanel>(grid);
+            Add<UIScrollView>(grid).verticalScrollBar = Child<UIProgressBar>(grid, "ScrollBar");
+        }
+        Add<UISprite>(HeroEditor.Instance.buyButtonObject);
+        Add<UIButton>(HeroEditor.Instance.partButtonPrefab);
+        HeroEditor hero = HeroEditor.Instance;
+        hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
+        hero.presetColourButtons = new ColourPreset[5];
+        for (int i = 0; i < 5; i++)
+        {
+            hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
+            hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
+        }
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
@@ -112,6 +124,8 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+        Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
+        Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
     }
 
     // The app's server settings at this machine, in the dev form that SetServerUrls reads.
