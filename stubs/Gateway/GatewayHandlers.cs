@@ -506,7 +506,7 @@ namespace Gateway
                 ["language_code"] = m["lang"], ["OwnerUID"] = S(m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
                 ["IsPublic"] = TF(m["public"]), ["UseCount"] = S(m["uses"]), ["source_link"] = (string)m["source"] ?? string.Empty,
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
-                ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 2 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = baseUrl + "assets/meshes/" + uid + ".msh"
+                ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 3 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = baseUrl + "assets/meshes/" + uid + ".msh"
             };
             r["MyTags"] = tags;
             if (drawer != null)
@@ -779,7 +779,7 @@ namespace Gateway
             IEnumerable<JObject> list = category == "_community" ? Rows("meshes").Where(m => (bool)m["public"] && (int)m["owner"] != Me(q))
                 : category.StartsWith("_") ? Rows("meshes").Where(m => (int)m["owner"] == Me(q)).Union(MyDrawer(q, voxel)).Where(m => (string)m["category"] == category)
                 : Rows("meshes").Where(m => (string)m["category"] == category);
-            JArray meshes = Meshes(list.Where(m => voxel ? (int)m["type"] == 2 : (int)m["type"] != 2), q);
+            JArray meshes = Meshes(list.Where(m => voxel ? (int)m["type"] == 3 : (int)m["type"] != 3), q);
             r["category"] = category;
             r["meshesFound"] = new JObject { ["meshes"] = meshes };
             if (q.f.ContainsKey("shapeExplorer"))
@@ -1378,7 +1378,7 @@ namespace Gateway
                 m["public"] = q.Bool("IsPublic");
                 m["type"] = q.Int("MeshType");
                 m["modified"] = Now();
-                m["category"] = q.Int("MeshType") == 2 ? "_mine" : q.Bool("IsImportedMesh") ? "_imported" : "_drawn";
+                m["category"] = q.Int("MeshType") == 3 ? "_mine" : q.Bool("IsImportedMesh") ? "_imported" : "_drawn";
                 SetTags(m, q["Tags"], Me(q), true, true);
                 PutAsset("meshes/" + m["uid"] + ".msh", Convert.FromBase64String(q["Data"]));
                 foreach (KeyValuePair<string, string> f in new Dictionary<string, string> { { "ImageData", ".jpg" }, { "LargeImageData", "_lrg.jpg" } }.Where(f => q.files.ContainsKey(f.Key)))
