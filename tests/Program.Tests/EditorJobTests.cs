@@ -61,15 +61,16 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
-    public void SelectsTheShapeUnderThePointer()
+    public void SelectsSeveralShapesAndBoundsThem()
     {
         OpenNew();
         GameObject a = Add(Vector3.zero);
-        SM.DeselectAllShapes();
-        Assert.Empty(SM.selectedShapes);
-        SM.SelectShapeAtPosition(ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(a.transform.position), true);
-        Assert.Equal(new[] { a }, SM.selectedShapes);
-        SM.SelectShapeAtPosition(Vector2.zero, true);
+        GameObject b = Add(new Vector3(20, 0, 0));
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        SM.SelectShapeAtPosition(cam.WorldToScreenPoint(a.transform.position), true);
+        Assert.Equal(new[] { b, a }, SM.selectedShapes);
+        Assert.Equal(21f, SM.currentSelectionBounds.size.x, 1);
+        SM.SelectShapeAtPosition(Vector2.zero, false);
         Assert.Empty(SM.selectedShapes);
     }
 
@@ -204,6 +205,32 @@ public class EditorJobTests : IDisposable
         Input.PressKey(KeyCode.Delete);
         EngineLoop.RunFrames(2);
         Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void DragsAShapeAndZoomsWithTheMouse()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        Vector2 p = cam.WorldToScreenPoint(a.transform.position);
+        Input.SetMouse(p, 0, true);
+        EngineLoop.RunFrames(2);
+        for (int i = 1; i <= 5; i++)
+        {
+            Input.SetMouse(p + new Vector2(20 * i, 0), 0, true);
+            EngineLoop.RunFrames(1);
+        }
+        Input.SetMouse(p + new Vector2(100, 0), 0, false);
+        EngineLoop.RunFrames(5);
+        Assert.True(a.transform.position.x > 1f);
+        float distance = cam.GetComponent<CameraOrbit>().distance;
+        Input.SetMouse(p, 0, false);
+        Input.SetScroll(1f);
+        EngineLoop.RunFrames(1);
+        Input.SetScroll(0f);
+        EngineLoop.RunFrames(1);
+        Assert.NotEqual(distance, cam.GetComponent<CameraOrbit>().distance);
     }
 
     [Fact]
