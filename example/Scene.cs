@@ -122,6 +122,9 @@ public static class Scene
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
+        TemplateBrowser.Instance.wrapContent.columnCount = 4;
+        for (int i = 0; i < 12; i++)
+            Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
         Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
         Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
         Add<UnityStandardAssets.ImageEffects.Blur>(ShapeCapture.Instance.shadowCamera.gameObject);
@@ -133,6 +136,9 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+        TemplateBrowser.Instance.wrapContent.columnCount = 4;
+        for (int i = 0; i < 12; i++)
+            Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
         Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
         Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
     }

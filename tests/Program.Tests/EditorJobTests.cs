@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using DataModel;
@@ -9,15 +8,9 @@ using Xunit;
 public class EditorJobTests : IDisposable
 {
     readonly Session s = new Session();
-    static readonly List<string> log = new List<string>();
-    static void Log(string c, string st, LogType t) { if (t == LogType.Exception || t == LogType.Error) log.Add(c + "\n" + st); }
-
-    public EditorJobTests() { log.Clear(); Application.logMessageReceived += Log; }
 
     public void Dispose()
     {
-        Application.logMessageReceived -= Log;
-        File.WriteAllLines("/tmp/jobs2/" + DateTime.Now.Ticks + ".log", log);
         s.Dispose();
     }
 
@@ -42,8 +35,6 @@ public class EditorJobTests : IDisposable
         EngineLoop.RunFrames(5);
         return SM.shapes[SM.shapes.Count - 1];
     }
-
-    static Bounds Size(GameObject g) { return g.GetComponent<Collider>().bounds; }
 
     [Fact]
     public void OpensTheEditorAndLeavesIt()
@@ -75,7 +66,7 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
-    public void ScalesRotatesAndFlips()
+    public void ScalesToATypedSizeAndRotates()
     {
         OpenNew();
         GameObject a = Add(Vector3.zero);
@@ -83,7 +74,7 @@ public class EditorJobTests : IDisposable
         SM.SetDimensionOfSelected("Width", 30f);
         SM.ActionComplete();
         EngineLoop.RunFrames(2);
-        Assert.Equal(30f, Size(a).size.x, 1);
+        Assert.Equal(30f, a.GetComponent<Collider>().bounds.size.x, 1);
         Quaternion before = a.transform.rotation;
         SM.ActionBegun();
         SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
@@ -184,12 +175,14 @@ public class EditorJobTests : IDisposable
     {
         OpenNew();
         Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
         DesignManager.Instance.CompleteDesignButtonPressed();
         EngineLoop.RunFrames(60);
         Assert.True(DesignManager.Instance.CurrentFinishPanel.inUse);
         DesignManager.Instance.CurrentFinishPanel.FinishButtonPressed();
         EngineLoop.RunFrames(60);
         Assert.Empty(SM.shapes);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
     }
 
     [Fact]
@@ -280,5 +273,43 @@ public class EditorJobTests : IDisposable
         back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + drawn.uniqueID + ".mshmeta"));
         Assert.Equal("Star", back.meshName);
         Assert.Equal("_drawn", back.category);
+    }
+}
+
+// The editor's online job: templates come from the server stand-in.
+public class EditorOnlineJobTests : IDisposable
+{
+    readonly Session s = new Session(true);
+
+    public void Dispose()
+    {
+        s.Dispose();
+    }
+
+    [Fact]
+    public void ChoosesATemplate()
+    {
+        Session.Until(() => SocialManager.IsConnectedToInternet);
+        LoginManager.Instance.newUsernameInput.value = "teacher";
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => SocialManager.IsLoggedIn);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        SocialManager.Instance.UpdateUserChallenge(uid, "complete", 1977, HandleSocialEvents.Instance.gameObject);
+        EngineLoop.RunFrames(30);
+        TemplateBrowser browser = TemplateBrowser.Instance;
+        browser.browserPanel.SetActive(true);
+        browser.SearchWithCurrentSettings();
+        BrowserItemClick first = browser.GetBrowserItemByIndex(1); // index 0 holds the blank "Custom" template
+        Session.Until(() => first.designInfo != null);
+        Assert.Equal(uid, first.designInfo.globalUID);
+        first.SendMessage("OnClick");
+        Assert.Equal(uid, ChallengeBrowser.Instance.GetTemplateDesign().globalUID);
+        Assert.False(browser.browserPanel.activeSelf);
     }
 }
