@@ -1503,6 +1503,7 @@ public class ViewShape : MonoBehaviour
             if (needsSubdivision)
             {
                 // Destroy finished mesh to make way for subdivided version
+                subdividedMesh = Instantiate(meshForDisplay);
                 Destroy(meshForDisplay);
 
                 if (meshForCollision != null && (meshForCollision != meshForDisplay))

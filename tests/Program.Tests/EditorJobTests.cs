@@ -132,6 +132,9 @@ public class EditorJobTests : IDisposable
         slider.value = 0.25f;
         EngineLoop.RunFrames(2);
         Assert.Equal(90f, a.GetComponent<ViewShape>().GetModifierParams(ModifierType.Bend)[0]);
+        int corners = a.GetComponent<MeshFilter>().sharedMesh.vertices.Length;
+        DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[1]);
+        Assert.True(a.GetComponent<MeshFilter>().sharedMesh.vertices.Length > corners); // a bent shape is drawn subdivided
         SM.ToggleBendMode();
         Assert.False(ReferenceManagerStart.Instance.bendShapePanel.activeSelf);
     }
