@@ -93,6 +93,9 @@ public static class Scene
         Add<UIPanel>(DesignManager.Instance.gridPanel);
         UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
         gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        DesignManager.Instance.wrapContent.columnCount = 5;
+        for (int i = 0; i < 10; i++)
+            Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);

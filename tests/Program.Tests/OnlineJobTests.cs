@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using DataModel;
+using Xunit;
+
+// Start-up, account, gallery and social jobs, run against the server stand-in (online) as the start joins them.
+public class OnlineJobTests
+{
+    static SocialManager Sm { get { return SocialManager.Instance; } }
+    static DesignManager Dm { get { return DesignManager.Instance; } }
+    const string Cube = "00000000-0000-4000-8000-000000000001";
+
+    // A new account made from the login screen; the app logs it in.
+    static void CreateAccount(string name)
+    {
+        LoginManager.Instance.newUsernameInput.value = name;
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => Sm.m_nUserID > 0 && Sm.m_sUsername == name);
+    }
+
+    static void LogIn(string name, int id)
+    {
+        LoginManager.Instance.usernameInput.value = name;
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        Session.Until(() => Sm.m_nUserID == id);
+    }
+
+    // A cube on a new design, saved from the editor (which leaves it); gives the design's uid.
+    static string SaveCube()
+    {
+        Dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, Cube);
+        EngineLoop.RunFrames(5);
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        return uid;
+    }
+
+    // The gallery tab, then a click on the design's cell.
+    static void OpenInGallery(string uid)
+    {
+        HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
+        Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+        Dm.GetBrowserItemByDesignUid(uid).SendMessage("OnClick");
+        EngineLoop.RunFrames(5);
+        Assert.Equal(uid, Dm.selectedDesign.globalUID);
+    }
+
+    [Fact]
+    public void AccountDesignGalleryLikeAndComment()
+    {
+        using (Session s = new Session(online: true))
+        {
+            Assert.True(Sm.m_bIsConnectedToInternet);
+            CreateAccount("kid");
+            int id = Sm.m_nUserID;
+            Sm.LogoutUser(HandleSocialEvents.Instance.gameObject);
+            Session.Until(() => Sm.m_nUserID != id);
+            LogIn("kid", id);
+            string uid = SaveCube();
+            OpenInGallery(uid);
+            SelectedGalleryItem item = SelectedGalleryItem.Instance;
+            item.OnLikeClicked();
+            item.commentInput[0].value = "Nice";
+            item.SubmitComment(null);
+            EngineLoop.RunFrames(30);
+            s.Restart();
+            LogIn("kid", id);
+            OpenInGallery(uid);
+            item = SelectedGalleryItem.Instance;
+            Session.Until(() => item.commentList[0].commentList.Count == 1);
+            Assert.Equal("1", item.likesLabel[0].text);
+            Assert.True(item.likeButton[0].isSelected);
+            Comment.CommentData comment = item.commentList[0].commentList[0].commentData;
+            Assert.Equal("kid Nice", comment.userName + " " + comment.text);
+        }
+    }
+}
