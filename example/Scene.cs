@@ -25,6 +25,11 @@ public static class Scene
     public static void Load(int port = 0)
     {
         Managers.Clear();
+        // A fresh scene's gesture reader: one object, no listeners left from an earlier scene of this process.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(IT_Gesture).TypeHandle);
+        foreach (EventInfo e in typeof(IT_Gesture).GetEvents(BindingFlags.Static | BindingFlags.Public))
+            typeof(IT_Gesture).GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        if (UnityEngine.Object.FindObjectOfType<IT_Gesture>() == null) new GameObject("IT_Gesture").AddComponent<IT_Gesture>();
         Prefabs = new GameObject("Prefabs");
         Prefabs.SetActive(false);
         List<GameObject> roots = new List<GameObject>();
@@ -59,7 +64,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
         GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);
-        Add<UIViewport>(shapesCamera);
+        Add<UIViewport>(shapesCamera).sourceCamera = null; // the editor's view fills the screen
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
@@ -80,6 +85,8 @@ public static class Scene
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
         Add<UIButtonSelectable>(ShapeManager.Instance._shear);
         MeshImporter.Instance.panel.SetActive(false);
+        ShapeCapture.Instance.rootPanel.SetActive(false);
+        CompleteStepsHandler.Instance.standardRewardPanel.SetActive(false);
         ReferenceManagerSplash splash = ReferenceManagerSplash.Instance;
         foreach (Camera c in new[] { splash.popupsCamera, splash.loginScreenCamera, splash.manipulationControlsCamera, start.homePageCamera, start.uiBarsHomeScreenCamera, start.uiBarsEditorScreenCamera, start.otherUICamera })
             Add<UICamera>(c.gameObject);
@@ -90,9 +97,21 @@ public static class Scene
         GameObject flag = Child<UISprite>(Prefabs, "FlagButton").gameObject;
         Add<UIButton>(flag);
         languages.languageButton = new[] { flag };
-        Add<UIPanel>(DesignManager.Instance.gridPanel);
-        UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
-        gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        foreach (GameObject grid in new[] { DesignManager.Instance.gridPanel, TemplateBrowser.Instance.gridPanel })
+        {
+            Add<UIPanel>(grid);
+            Add<UIScrollView>(grid).verticalScrollBar = Child<UIProgressBar>(grid, "ScrollBar");
+        }
+        Add<UISprite>(HeroEditor.Instance.buyButtonObject);
+        Add<UIButton>(HeroEditor.Instance.partButtonPrefab);
+        HeroEditor hero = HeroEditor.Instance;
+        hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
+        hero.presetColourButtons = new ColourPreset[5];
+        for (int i = 0; i < 5; i++)
+        {
+            hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
+            hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
+        }
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
             Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);
@@ -108,6 +127,8 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+        Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
+        Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
     }
 
     // The app's server settings at this machine, in the dev form that SetServerUrls reads.
