@@ -21,12 +21,18 @@ public class OnlineJobTests
         Session.Until(() => Sm.m_nUserID > 0 && Sm.m_sUsername == name);
     }
 
-    static void LogIn(string name, int id)
+    static void LogIn(string name, int id, string password = "secret")
     {
         LoginManager.Instance.usernameInput.value = name;
-        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.passwordInput.value = password;
         LoginManager.Instance.OnLoginClicked();
-        Session.Until(() => Sm.m_nUserID == id);
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_nUserID == id && Sm.m_sUsername == name);
+    }
+
+    static void LogOut()
+    {
+        UserSettings.Instance.OnLogoutClicked();
+        Session.Until(() => !SocialManager.IsLoggedIn);
     }
 
     // A cube on a new design, saved from the editor (which leaves it); gives the design's uid.
@@ -60,8 +66,7 @@ public class OnlineJobTests
             Assert.True(Sm.m_bIsConnectedToInternet);
             CreateAccount("kid");
             int id = Sm.m_nUserID;
-            Sm.LogoutUser(HandleSocialEvents.Instance.gameObject);
-            Session.Until(() => Sm.m_nUserID != id);
+            LogOut();
             LogIn("kid", id);
             string uid = SaveCube();
             OpenInGallery(uid);
@@ -79,6 +84,69 @@ public class OnlineJobTests
             Assert.True(item.likeButton[0].isSelected);
             Comment.CommentData comment = item.commentList[0].commentList[0].commentData;
             Assert.Equal("kid Nice", comment.userName + " " + comment.text);
+        }
+    }
+
+    [Fact]
+    public void GoesOfflineAndBackOnline()
+    {
+        using (Session s = new Session(online: true))
+        {
+            Assert.True(Sm.m_bIsConnectedToInternet);
+            Sm.SetForcedOfflineMode(true);
+            Assert.False(SocialManager.IsConnectedToInternet);
+            Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("ConnectionStatusNotConnected"), UserSettings.Instance.connectionIndicatorLabel.text);
+            Sm.SetForcedOfflineMode(false);
+            Session.Until(() => SocialManager.IsConnectedToInternet);
+        }
+    }
+
+    [Fact]
+    public void ChangesUsernameAndPassword()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            int id = Sm.m_nUserID;
+            Sm.ChangeUsername("kid2", HandleSocialEvents.Instance.gameObject);
+            UserSettings.Instance.OnAddChangePasswordClicked();
+            PopupUserPassword popup = UserSettings.Instance.popupPassword;
+            popup.currentPasswordInput.value = "secret";
+            popup.newPasswordInput.value = popup.confirmPasswordInput.value = "better";
+            popup.OnSubmitClicked();
+            Session.Until(() => !popup.gameObject.activeSelf);
+            LogOut();
+            LogIn("kid2", id, "better");
+        }
+    }
+
+    [Fact]
+    public void JoinsAClassByCode()
+    {
+        using (Session s = new Session(online: true))
+        {
+            File.WriteAllText(Path.Combine(s.folder, "server", "categories.json"), "[{\"id\":7,\"name\":\"Class 7\"}]");
+            File.WriteAllText(Path.Combine(s.folder, "server", "codes.json"), "[{\"id\":1,\"code\":\"ABC\",\"category\":7,\"description\":\"Class 7\"}]");
+            CreateAccount("kid");
+            LoginManager.Instance.classCodeInput.value = "ABC";
+            LoginManager.Instance.OnClassCodeSubmitted();
+            Session.Until(() => UserSettings.Instance.GetCategoryID() == 7);
+        }
+    }
+
+    [Fact]
+    public void PicksALanguage()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            LanguageSelector languages = LoginManager.Instance.GetComponentInChildren<LanguageSelector>();
+            languages.PopupLanguages();
+            GameObject flag = languages.languageButtonGrid[0].transform.Find("ja-JP").gameObject;
+            flag.SendMessage("OnClick");
+            EngineLoop.RunFrames(2);
+            Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+            Assert.Equal("ja-JP", languages.selectedFlagSprite[0].spriteName);
         }
     }
 }
