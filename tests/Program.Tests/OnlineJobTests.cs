@@ -149,4 +149,73 @@ public class OnlineJobTests
             Assert.Equal("ja-JP", languages.selectedFlagSprite[0].spriteName);
         }
     }
+
+    [Fact]
+    public void BrowsesTheGalleryNewestFirstAndMyDesigns()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            SaveCube();
+            string second = SaveCube();
+            HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
+            Search.Instance.OnSortButtonClicked(Dm.buttonNewest);
+            Session.Until(() => Dm.GetBrowserItemByIndex(1).designInfo != null);
+            Assert.Equal(second, Dm.GetBrowserItemByIndex(0).designInfo.globalUID);
+            HomeMenu.Instance.OpenTab(HomeMenu.Instance.myDesignsTab);
+            Session.Until(() => Dm.wrapContent.GetActiveChildCount() == 2);
+        }
+    }
+
+    [Fact]
+    public void SearchesByText()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            string uid = SaveCube();
+            HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
+            Search.Instance.input.value = "zebra";
+            Search.Instance.SearchButtonPressed();
+            Session.Until(() => Dm.createNewDesignInfoPanel.activeSelf);
+            Search.Instance.input.value = "kid";
+            Search.Instance.SearchButtonPressed();
+            Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+            Assert.False(Dm.createNewDesignInfoPanel.activeSelf);
+        }
+    }
+
+    [Fact]
+    public void ViewsADesignAndClosesIt()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            OpenInGallery(SaveCube());
+            Assert.True(Dm.selectedGalleryItemRoot.activeSelf);
+            Assert.False(Dm.galleryRoot.activeSelf);
+            Dm.HideSelectedGalleryItem();
+            Assert.False(Dm.selectedGalleryItemRoot.activeSelf);
+            Assert.True(Dm.galleryRoot.activeSelf);
+        }
+    }
+
+    [Fact]
+    public void DeletesADesign()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            string uid = SaveCube();
+            OpenInGallery(uid);
+            Dm.DeleteDesignByUserRequest();
+            PopupManager.Instance.CurrentPopup.OnYesClicked();
+            Session.Until(() => !File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+            Assert.DoesNotContain(Dm.ownedDesigns, d => d.globalUID == uid && !d.isDeleted);
+            s.Restart();
+            LogIn("kid", 1);
+            EngineLoop.RunFrames(30);
+            Assert.DoesNotContain(Dm.ownedDesigns, d => d.globalUID == uid && !d.isDeleted);
+        }
+    }
 }
