@@ -112,6 +112,7 @@ public static class Scene
             hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
+        Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
             Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);

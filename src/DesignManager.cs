@@ -689,7 +689,7 @@ public class DesignManager : MonoBehaviour
         {
             thisDesign = GetDesignInfoFromList(GameBrowser.Instance.templateDesigns, uid);
         }
-        else if (designFromNotification.globalUID == uid)
+        else if (designFromNotification != null && designFromNotification.globalUID == uid)
         {
             thisDesign = designFromNotification;
         }

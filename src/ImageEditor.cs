@@ -20,6 +20,7 @@ public class ImageEditor : MonoBehaviour
 
     void Awake()
     {
+        Instance = this;
         if (_texture == null && transform.parent == null) gameObject.SetActive(false);
     }
 

@@ -35,14 +35,15 @@ public class OnlineJobTests
         Session.Until(() => !SocialManager.IsLoggedIn);
     }
 
-    // A cube on a new design, saved from the editor (which leaves it); gives the design's uid.
-    static string SaveCube()
+    // A cube on a new design (shared, as finishing it does), saved from the editor (which leaves it); gives the design's uid.
+    static string SaveCube(bool shared = false)
     {
         Dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
         ShapeManager.Instance.AddAndSelectShape(Vector3.zero, Cube);
         EngineLoop.RunFrames(5);
         string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.GetDesign().isShared = shared;
         ShapeManager.Instance.SaveCanvas(true);
         EngineLoop.RunFrames(60);
         return uid;
@@ -216,6 +217,66 @@ public class OnlineJobTests
             LogIn("kid", 1);
             EngineLoop.RunFrames(30);
             Assert.DoesNotContain(Dm.ownedDesigns, d => d.globalUID == uid && !d.isDeleted);
+        }
+    }
+
+    // A text search from the gallery's search box.
+    static void SearchFor(string text)
+    {
+        Search.Instance.input.value = text;
+        Search.Instance.SearchButtonPressed();
+        EngineLoop.RunFrames(30);
+    }
+
+    [Fact]
+    public void RemixesAnotherUsersDesign()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            string uid = SaveCube(true);
+            LogOut();
+            CreateAccount("pal");
+            OpenInGallery(uid);
+            Dm.StartGoToEditor("Edit", SelectedGalleryItem.Instance.editButton[0]);
+            Session.Until(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1);
+            Dm.PurchaseActiveDesign();
+            Session.Until(() => Dm.ownedDesigns.Any(d => d.parentUID == uid && d.authorID == Sm.m_nUserID));
+        }
+    }
+
+    [Fact]
+    public void AddsAPhotoToADesign()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            OpenInGallery(SaveCube());
+            string png = Path.Combine(s.folder, "photo.png");
+            File.WriteAllBytes(png, new Texture2D(32, 32).EncodeToPNG());
+            FileBrowser.Answer(png);
+            new GameObject("PhotoSlot").AddComponent<PhotoSelector>().ChooseImage(true);
+            Session.Until(() => ImageEditor.Instance != null && ImageEditor.Instance.isActiveAndEnabled);
+            ImageEditor.Instance.OnAcceptButtonClicked(null);
+            Session.Until(() => Dm.selectedDesign.photoList.Count == 1);
+            Assert.NotNull(PopupManager.Instance.CurrentPopup);
+        }
+    }
+
+    [Fact]
+    public void TagsADesignAndFindsItByTag()
+    {
+        using (Session s = new Session(online: true))
+        {
+            CreateAccount("kid");
+            string uid = SaveCube();
+            HandleSocialEvents.Instance.AddOrRemoveTags(true, Dm.GetDesign(uid), new[] { "rocket" });
+            HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
+            SearchFor("rocket");
+            Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+            HandleSocialEvents.Instance.AddOrRemoveTags(false, Dm.GetDesign(uid), new[] { "rocket" });
+            SearchFor("rocket ");
+            Session.Until(() => Dm.createNewDesignInfoPanel.activeSelf);
         }
     }
 }
