@@ -113,6 +113,8 @@ public static class Scene
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
+        SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
             Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);

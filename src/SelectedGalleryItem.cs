@@ -37,6 +37,7 @@ public class SelectedGalleryItem : MonoBehaviour
     public UIButtonSelectable[] likeButton = new UIButtonSelectable[1];
     public UIButtonSelectable[] favouriteButton = new UIButtonSelectable[1];
     public GameObject[] editButton = new GameObject[1];
+    public GameObject[] copyButton = new GameObject[1];
     public GameObject[] addCommentButton = new GameObject[1];
     public GameObject[] addCommentExtendedPanel = new GameObject[1];
     public UIInput[] commentInput = new UIInput[1];
@@ -260,8 +261,8 @@ public class SelectedGalleryItem : MonoBehaviour
         SocialManager.Instance.AddComment(design.globalUID, now.ToString("yyyy-MM-dd HH:mm:ss"), text, 0, HandleSocialEvents.Instance.gameObject, -1, atsInComment != null ? string.Join(",", atsInComment.ToArray()) : string.Empty);
     }
 
-    // Owners edit their design; others buy it first (free ones at once), then edit their copy
-    // when it arrives with this design as its parent.
+    // Owners edit their design; others open a copy of it in the editor, which offers to buy it,
+    // then edit their copy when it arrives with this design as its parent.
     public void OnEditClicked()
     {
         DesignInfo design = Design;
@@ -275,7 +276,7 @@ public class SelectedGalleryItem : MonoBehaviour
             return;
         }
         Show(buyDesignPanel, true);
-        DesignManager.Instance.ShowBuyDesignControls();
+        DesignManager.Instance.StartGoToEditor("Customise", copyButton[visibleIdx]);
     }
 
     public void OnBuyConfirmed()

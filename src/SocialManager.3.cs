@@ -88,7 +88,7 @@ public partial class SocialManager : MonoBehaviour
     {
         if (_repliesPending.Count > 0 && ReferenceManagerStart.Instance != null)
         {
-            foreach (ReplyToProcess r in _repliesPending)
+            foreach (ReplyToProcess r in _repliesPending.ToArray())
             {
                 if (r.complete && !r.processing)
                 {
@@ -341,7 +341,7 @@ public partial class SocialManager : MonoBehaviour
     private void PrepareReply(string id)
     {
         ReplyToProcess reply = null;
-        foreach (ReplyToProcess r in _repliesPending)
+        foreach (ReplyToProcess r in _repliesPending.ToArray())
         {
             if (r != null && r.id == id)
             {

@@ -176,12 +176,8 @@ public class OnlineJobTests
             CreateAccount("kid");
             string uid = SaveCube();
             HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
-            Search.Instance.input.value = "zebra";
-            Search.Instance.SearchButtonPressed();
-            Session.Until(() => Dm.createNewDesignInfoPanel.activeSelf);
-            Search.Instance.input.value = "kid";
-            Search.Instance.SearchButtonPressed();
-            Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+            SearchFor("zebra", () => Dm.createNewDesignInfoPanel.activeSelf);
+            SearchFor("kid", () => Dm.GetBrowserItemByDesignUid(uid) != null);
             Assert.False(Dm.createNewDesignInfoPanel.activeSelf);
         }
     }
@@ -220,12 +216,16 @@ public class OnlineJobTests
         }
     }
 
-    // A text search from the gallery's search box.
-    static void SearchFor(string text)
+    // A text search from the gallery's search box, again until the results show what is looked for (the server may not have the last change yet).
+    static void SearchFor(string text, Func<bool> shown)
     {
-        Search.Instance.input.value = text;
-        Search.Instance.SearchButtonPressed();
-        EngineLoop.RunFrames(30);
+        Session.Until(() =>
+        {
+            Search.Instance.input.value = text;
+            Search.Instance.SearchButtonPressed();
+            EngineLoop.RunFrames(30);
+            return shown();
+        }, 10);
     }
 
     [Fact]
@@ -238,9 +238,9 @@ public class OnlineJobTests
             LogOut();
             CreateAccount("pal");
             OpenInGallery(uid);
-            Dm.StartGoToEditor("Edit", SelectedGalleryItem.Instance.editButton[0]);
+            SelectedGalleryItem.Instance.OnEditClicked();
             Session.Until(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1);
-            Dm.PurchaseActiveDesign();
+            SelectedGalleryItem.Instance.OnBuyConfirmed();
             Session.Until(() => Dm.ownedDesigns.Any(d => d.parentUID == uid && d.authorID == Sm.m_nUserID));
         }
     }
@@ -272,11 +272,9 @@ public class OnlineJobTests
             string uid = SaveCube();
             HandleSocialEvents.Instance.AddOrRemoveTags(true, Dm.GetDesign(uid), new[] { "rocket" });
             HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
-            SearchFor("rocket");
-            Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+            SearchFor("rocket", () => Dm.GetBrowserItemByDesignUid(uid) != null);
             HandleSocialEvents.Instance.AddOrRemoveTags(false, Dm.GetDesign(uid), new[] { "rocket" });
-            SearchFor("rocket ");
-            Session.Until(() => Dm.createNewDesignInfoPanel.activeSelf);
+            SearchFor("rocket", () => Dm.createNewDesignInfoPanel.activeSelf);
         }
     }
 }
