@@ -277,4 +277,27 @@ public class OnlineJobTests
             SearchFor("rocket", () => Dm.createNewDesignInfoPanel.activeSelf);
         }
     }
+
+    [Fact]
+    public void SyncsAnOfflineUserToANewAccount()
+    {
+        using (Session s = new Session(online: true))
+        {
+            Sm.SetForcedOfflineMode(true);
+            Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + Sm.GetMd5Hash("secret") + "_-1");
+            LoginManager.Instance.usernameInput.value = "kid";
+            LoginManager.Instance.passwordInput.value = "secret";
+            LoginManager.Instance.OnLoginClicked();
+            EngineLoop.RunFrames(60);
+            string uid = SaveCube();
+            Sm.SetForcedOfflineMode(false);
+            Session.Until(() => Sm.connectionAvailable);
+            UserSettings.Instance.OnSyncAccountClicked();
+            PopupSyncUser popup = PopupManager.Instance.currentSyncUserPopup;
+            Session.Until(() => popup.doYouHaveAccountPanel.activeSelf);
+            popup.DontHaveAccountButtonPressed();
+            Session.Until(() => Sm.m_nUserID > 0 && SocialManager.IsLoggedIn);
+            Session.Until(() => Dm.ownedDesigns.Any(d => d.globalUID == uid && d.authorID == Sm.m_nUserID));
+        }
+    }
 }
