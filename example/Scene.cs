@@ -95,7 +95,13 @@ public static class Scene
         gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
+        IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
+        Add<Animator>(IsoWorld.Instance.clickMarker);
+        IsoWorld.Instance.heroExitRoomTransforms = new Transform[8]; // one per door, then the rocket guy's
+        for (int i = 0; i < 8; i++) IsoWorld.Instance.heroExitRoomTransforms[i] = Child<Transform>(IsoWorld.Instance.isoWorldRoot, "Exit" + i);
+        MaskedMakers.Instance.leftSpeechLabel = new[] { Add<TypewriterEffect>(Child<UILabel>(MaskedMakers.Instance.leftSpeechBubble, "Label").gameObject).GetComponent<UILabel>() };
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
+        splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);

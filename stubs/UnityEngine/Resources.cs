@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Resources: assets are the files of the Resources/ folder beside the build (images become Texture2D, other files TextAsset).
+// Stand-in for the Unity engine's Resources: assets are the files of the Resources/ folder beside the build (images become Texture2D, .prefab files an empty GameObject kept out of the scene, other files TextAsset).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +10,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         static readonly string[] images = { ".png", ".jpg", ".jpeg" };
+        static GameObject holder;
 
         static string Root { get { return Path.Combine(AppContext.BaseDirectory, "Resources"); } }
 
@@ -25,6 +26,13 @@ namespace UnityEngine
                     var t = new Texture2D(4, 4);
                     if (!t.LoadImage(data)) return null;
                     o = t;
+                }
+                else if (ext == ".prefab")
+                {
+                    if (!holder) holder = new GameObject("Resources");
+                    holder.SetActive(false);
+                    o = new GameObject();
+                    ((GameObject)o).transform.SetParent(holder.transform, false);
                 }
                 else
                 {

@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+// Jobs 34-45: local storage, challenges, files in and out, shape downloads, hero, hub, mascots, quality, product worker,
+// autotest runs, crash reports, UI helpers; run through the app's own classes as the start joins them.
+public class WorldJobTests
+{
+    static void LogInOffline()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+    }
+
+    static void Run(System.Collections.IEnumerator routine, int frames = 10)
+    {
+        MakerAssets.Instance.StartCoroutine(routine);
+        EngineLoop.RunFrames(frames);
+    }
+
+    [Fact]
+    public void LoadsLocalContentAndDeletesADesign()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + "-1.user"));
+            DesignInfo design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "boat" };
+            design.Save();
+            Run(MakerAssets.Instance.LoadLocalContent());
+            Assert.Contains(DesignManager.Instance.ownedDesigns, d => d.globalUID == design.globalUID && d.title == "boat" && d.authorName == "kid");
+            MakerAssets.Instance.DeleteCanvas(design);
+            Assert.False(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
+        }
+    }
+
+    [Fact]
+    public void KeepsTheDailyChallengeProgress()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            Challenge daily = MakerAssets.Instance.GetDailyChallenge();
+            Assert.False(string.IsNullOrEmpty(daily.title));
+            MakerAssets.Instance.UpdateUserChallenge(daily, -1, string.Empty, "started");
+            s.Restart();
+            Assert.Equal("started", MakerAssets.Instance.GetDailyChallenge().Status);
+        }
+    }
+
+    [Fact]
+    public void ShowsTheHubAndWalksTheHero()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            IsoWorld world = IsoWorld.Instance;
+            world.ToggleVisibility(true);
+            Assert.True(world.isoWorldRoot.activeInHierarchy);
+            Assert.False(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.activeSelf);
+            Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
+            world.MoveHeroToLocation(target);
+            Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
+            world.ToggleVisibility(false);
+            Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
+        }
+    }
+
+    [Fact]
+    public void MascotsComeDownAndSpeak()
+    {
+        using (Session s = new Session())
+        {
+            MaskedMakers makers = MaskedMakers.Instance;
+            makers.ComeOnDown();
+            Assert.True(makers.AreVisible);
+            makers.SaySomething("girl", "Hello maker", true);
+            Assert.True(makers.leftSpeechBubble.activeSelf);
+            Session.Until(() => makers.leftSpeechLabel[LoginManager.Instance.visibleIdx].text == "Hello maker", 100);
+            makers.Leave();
+            Assert.False(makers.AreVisible);
+        }
+    }
+
+    [Fact]
+    public void SetsTheQualityAndKeepsIt()
+    {
+        using (Session s = new Session())
+        {
+            PerfManager.Instance.SetQuality(3);
+            Assert.True(PerfManager.Instance.highQualityShadersOn);
+            Assert.Equal(3, QualitySettings.GetQualityLevel());
+            s.Restart();
+            Assert.Equal(3, QualitySettings.GetQualityLevel());
+            Assert.False(UserSettings.Instance.qualityToggle.value);
+        }
+    }
+}
