@@ -93,6 +93,18 @@ public static class Scene
         Add<UIPanel>(DesignManager.Instance.gridPanel);
         UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
         gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        HeroEditor hero = HeroEditor.Instance;
+        Add<UISprite>(hero.buyButtonObject);
+        Add<UIButton>(hero.partButtonPrefab);
+        Child<Transform>(hero.partButtonPrefab, "lock");
+        Child<Transform>(hero.partButtonPrefab, "incompatible");
+        hero.hairColours = new[] { Color.black, Color.yellow, Color.red, Color.grey, Color.white };
+        hero.presetColourButtons = new ColourPreset[5];
+        for (int i = 0; i < 5; i++)
+        {
+            ColourPreset preset = hero.presetColourButtons[i] = Child<ColourPreset>(hero.colourButtonParent, "Preset" + i);
+            preset.sprites = new[] { Child<UISprite>(preset.gameObject, "Primary"), Child<UISprite>(preset.gameObject, "Secondary") };
+        }
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using DataModel;
 using Xunit;
 
 // Jobs 34-45: local storage, challenges, files in and out, shape downloads, hero, hub, mascots, quality, product worker,
@@ -97,6 +98,40 @@ public class WorldJobTests
             s.Restart();
             Assert.Equal(3, QualitySettings.GetQualityLevel());
             Assert.False(UserSettings.Instance.qualityToggle.value);
+        }
+    }
+
+    [Fact]
+    public void PicksAHeroPartAndResetsTheHero()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            DataModelMesh hair = new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "spiky", meshType = MeshType.HeroHair, unlocked = true };
+            MeshManager.Instance.AddMeshData(hair);
+            DesignInfo saved = new DesignInfo { globalUID = Guid.NewGuid().ToString(), designType = EnuDesignType.Hero, isDataLoaded = true, heroData = new DataModelHero() };
+            saved.Save();
+            Run(MakerAssets.Instance.LoadLocalContent());
+            DesignManager.Instance.selectedDesign = DesignManager.Instance.GetUserHero();
+            DesignManager.Instance.StartGoToEditor("Edit", UserSettings.Instance.gameObject);
+            EngineLoop.RunFrames(60);
+            HeroEditor editor = HeroEditor.Instance;
+            editor.SlotSelected("Hair");
+            Assert.NotNull(editor.partGrid.transform.Find(hair.uniqueID));
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
+            EngineLoop.RunFrames(3);
+            Assert.Equal("spiky", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
+            Assert.Contains(DesignManager.Instance.GetUserHero().heroData.parts, p => p.meshUID == hair.uniqueID);
+            editor.ResetHero();
+            EngineLoop.RunFrames(3);
+            Assert.True(editor.IsHeroEmpty());
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
+            EngineLoop.RunFrames(3);
+            editor.FinishButtonPressed();
+            EngineLoop.RunFrames(30);
+            DesignInfo back = new DesignInfo();
+            back.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + saved.globalUID + ".psv"));
+            Assert.Equal(hair.uniqueID, back.heroData.parts[0].meshUID);
         }
     }
 }
