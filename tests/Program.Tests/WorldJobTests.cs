@@ -134,4 +134,45 @@ public class WorldJobTests
             Assert.Equal(hair.uniqueID, back.heroData.parts[0].meshUID);
         }
     }
+
+    [Fact]
+    public void ImportsAnStlShape()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            string stl = Path.Combine(s.folder, "wedge.stl");
+            File.WriteAllText(stl, "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 2 0 0\nvertex 0 1 0\nendloop\nendfacet\nendsolid w\n");
+            FileBrowser.Answer(stl);
+            Run(MakerAssets.Instance.ShowFileInput(FileInputType.Mesh));
+            DataModelMesh mesh = MeshImporter.Instance.CurrentMesh;
+            Assert.Equal("wedge", mesh.meshName);
+            Assert.Equal(3, mesh.vertices.Length);
+            Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".mshmeta"));
+        }
+    }
+
+    static void LogInOnline()
+    {
+        LoginManager.Instance.newUsernameInput.value = "kid";
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => SocialManager.Instance.m_bIsLoggedIn);
+    }
+
+    [Fact]
+    public void ReportsAnExceptionToTheServer()
+    {
+        using (Session s = new Session(online: true))
+        {
+            Directory.CreateDirectory(Path.Combine(s.folder, "2026-12-01_1"));
+            File.WriteAllText(Path.Combine(s.folder, "2026-12-01_1", "output_log.txt"), "crashed");
+            LogInOnline();
+            string reports = Path.Combine(s.folder, "server", "reports.json");
+            Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("crashed"))));
+            PlayerPrefs.SetInt("sendExceptions", 1);
+            Debug.LogException(new InvalidOperationException("boom"));
+            Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains("boom"));
+        }
+    }
 }
