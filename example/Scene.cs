@@ -93,6 +93,7 @@ public static class Scene
         Add<UIPanel>(DesignManager.Instance.gridPanel);
         UIScrollView gallery = Add<UIScrollView>(DesignManager.Instance.gridPanel);
         gallery.verticalScrollBar = Child<UIProgressBar>(gallery.gameObject, "ScrollBar");
+        Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
         HeroEditor hero = HeroEditor.Instance;
         Add<UISprite>(hero.buyButtonObject);
         Add<UIButton>(hero.partButtonPrefab);

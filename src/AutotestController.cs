@@ -36,6 +36,10 @@ public class AutotestController : MonoBehaviour {
     private int stepsUntilConnectionChange = 100;
     public static AutotestController Instance { get; private set; }
 
+    void Awake() {
+        Instance = this;
+    }
+
     public void InitialiseTestbot() {
         // Runs once. _replaying is still false at this point, so this always starts the live test
         // loop.
@@ -47,6 +51,9 @@ public class AutotestController : MonoBehaviour {
             // can find them.
             StartCoroutine("DoActivityLog");
         } else {
+            _fingerPointer = Instantiate(fingerPrefab, testControlsRoot.transform).transform;
+            _fingerAnim = _fingerPointer.GetComponent<Animator>();
+            _testing = true;
             StartCoroutine("DoAutotesting");
         }
     }

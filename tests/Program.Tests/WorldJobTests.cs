@@ -175,4 +175,40 @@ public class WorldJobTests
             Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains("boom"));
         }
     }
+
+    [Fact]
+    public void TheTestBotCreatesItsAccount()
+    {
+        using (Session s = new Session(online: true))
+        {
+            AutotestController.Instance.InitialiseTestbot();
+            Session.Until(() => SocialManager.Instance.m_bIsLoggedIn, 2000);
+            Assert.StartsWith("testbot", SocialManager.Instance.m_sUsername);
+            Assert.Equal(SocialManager.Instance.m_sUsername, PlayerPrefs.GetString("TestBotName"));
+            Assert.Contains("create account testbot", File.ReadAllText(Path.Combine(Application.persistentDataPath, "autotest_log.txt")));
+        }
+    }
+
+    [Fact]
+    public void UiHelpersFollowTheirWidgets()
+    {
+        using (Session s = new Session())
+        {
+            UIPanel panel = new GameObject("Panel").AddComponent<UIPanel>();
+            panel.clipping = UIDrawCall.Clipping.SoftClip;
+            panel.baseClipRegion = new Vector4(0f, 0f, 200f, 40f);
+            UILabel title = NGUITools.AddChild<UILabel>(panel.gameObject);
+            title.gameObject.AddComponent<LabelScroller>();
+            title.width = 300;
+            title.text = "A title longer than its panel";
+            EngineLoop.RunFrames(30);
+            Assert.True(title.transform.localPosition.x < 0f);
+            SetColourByThreshold mark = panel.gameObject.AddComponent<SetColourByThreshold>();
+            mark.sourceWidget = NGUITools.AddChild<UISprite>(panel.gameObject);
+            mark.target = title;
+            mark.sourceWidget.color = Color.yellow;
+            mark.SetFromSource();
+            Assert.Equal(Color.black, title.color);
+        }
+    }
 }
