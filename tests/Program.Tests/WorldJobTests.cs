@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using DataModel;
@@ -209,6 +210,32 @@ public class WorldJobTests
             mark.sourceWidget.color = Color.yellow;
             mark.SetFromSource();
             Assert.Equal(Color.black, title.color);
+        }
+    }
+
+    [Fact]
+    public void DownloadsAShapeFromTheLibrary()
+    {
+        using (Session s = new Session(online: true))
+        {
+            string uid = Guid.NewGuid().ToString();
+            DataModelMesh made = new DataModelMesh { uniqueID = uid, meshType = MeshType.SimpleMesh, isBaseDataLoaded = true, attachmentPoints = new Vector3[0], attachmentRotations = new Vector3[0], vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, uv = new Vector2[3], normals = new Vector3[3], triangles = new[] { 0, 1, 2 } };
+            string server = Path.Combine(s.folder, "server");
+            Directory.CreateDirectory(Path.Combine(server, "assets", "meshes"));
+            File.WriteAllBytes(Path.Combine(server, "assets", "meshes", uid + ".msh"), made.DoSerializeBase());
+            File.WriteAllText(Path.Combine(server, "meshes.json"), ("[{'uid':'" + uid + "','owner':0,'name':'star','desc':'','type':1,'lang':'en','public':true,'uses':0,'cost':0,'category':'_drawn','modified':'2026-01-01 00:00:00.000'}]").Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(server, "unlocks.json"), "[{\"user\":1,\"mesh\":\"" + uid + "\"}]");
+            LogInOnline();
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            SocialManager.Instance.GetBasicMeshInfo(new List<string> { uid }, HandleSocialEvents.Instance.gameObject);
+            Session.Until(() => MeshManager.Instance.GetMeshData(uid) != null);
+            OnDragShape card = NGUITools.AddChild<OnDragShape>(ReferenceManagerStart.Instance.shape3DInShapePanelGrid);
+            card.SetMeshInfo(MeshManager.Instance.GetMeshData(uid));
+            card.TriggerOnPress();
+            Session.Until(() => ShapeManager.Instance.shapes.Count == 1);
+            Assert.Equal(uid, ShapeManager.Instance.shapes[0].GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
+            Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".msh"));
         }
     }
 }
