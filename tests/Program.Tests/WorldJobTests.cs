@@ -69,6 +69,19 @@ public class WorldJobTests
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
             world.ToggleVisibility(false);
             Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+            string uid = ShapeManager.Instance.GetDesign().globalUID;
+            ShapeManager.Instance.SaveCanvas(true);
+            EngineLoop.RunFrames(60);
+            world.RocketPad.DisplayDesign(uid);
+            Session.Until(() => world.RocketPad.GetComponentInChildren<ViewShape>() != null);
+            Session.Until(() => MakerAssets.Instance.GetLocalUserChallenge(-1, ChallengeManager.Instance.GetRocketShipChallenge().id, uid) != null);
+            float ground = world.RocketPad.transform.localPosition.y;
+            world.RocketPad.Launch(true);
+            EngineLoop.RunFrames(10);
+            Assert.True(world.RocketPad.transform.localPosition.y > ground);
         }
     }
 
