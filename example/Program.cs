@@ -15,6 +15,7 @@ public static class Start
         bool offline = Array.IndexOf(args, "--offline") >= 0;
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--data") data = args[i + 1];
+            else if (args[i] == "--image-maker") Scene.imageMaker = Enum.Parse<EnuProductType>(args[i + 1]);
         Scene.UseFolder(data);
         int port = Scene.FreePort();
         if (!offline) Gateway.GatewayServer.Start(port, Path.Combine(data, "server"));

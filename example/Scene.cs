@@ -11,6 +11,9 @@ public static class Scene
 
     static GameObject Prefabs;
 
+    // The product worker's build of the scene (SocialManager.isImageMaker set) and the product it makes.
+    public static EnuProductType? imageMaker;
+
     // The app's files (persistent data, the build's streaming assets, the current directory) under one folder.
     public static void UseFolder(string data)
     {
@@ -47,6 +50,8 @@ public static class Scene
             InstanceField(m.Key)?.SetValue(null, m.Value);
         Dress();
         Point((SocialManager)Managers[typeof(SocialManager)], "127.0.0.1:" + (port == 0 ? FreePort() : port));
+        ((SocialManager)Managers[typeof(SocialManager)]).isImageMaker = imageMaker.HasValue;
+        ((SocialManager)Managers[typeof(SocialManager)]).productCreatorType = imageMaker ?? EnuProductType.NoProduct;
         foreach (GameObject go in roots) go.SetActive(true);
         // A manager that switched itself off on waking (the image editor) is no singleton until shown.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
@@ -125,6 +130,7 @@ public static class Scene
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
         splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
+        DesignManager.Instance.designFromNotification = new DesignInfo(); // a serialized field holds an empty one
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };

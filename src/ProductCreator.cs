@@ -302,9 +302,9 @@ public class ProductCreator : MonoBehaviour
 			reqs = string.Join("@@@", temparray);
 		}
 
-		// The key is the product type name plus "Requests". An empty string is written when
+		// The key is the one Start reads the requests from. An empty string is written when
 		// nothing is pending, so a restart restores nothing.
-		PlayerPrefs.SetString(SocialManager.Instance.productCreatorType.ToString() + "Requests", reqs);
+		PlayerPrefs.SetString(SocialManager.Instance.productCreatorType == EnuProductType.NoProduct ? "SnapshotRequests" : "STLExportRequests", reqs);
 		PlayerPrefs.Save();
 	}
 

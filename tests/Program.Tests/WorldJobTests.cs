@@ -251,4 +251,34 @@ public class WorldJobTests
             Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".msh"));
         }
     }
+
+    [Fact]
+    public void TheProductWorkerRendersAQueuedDesign()
+    {
+        using (Session s = new Session(online: true))
+        {
+            LogInOnline();
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+            string uid = ShapeManager.Instance.GetDesign().globalUID;
+            ShapeManager.Instance.SaveCanvas(true);
+            Session.Until(() => DesignManager.Instance.GetDesign(uid)?.isSynced == true);
+            PlayerPrefs.SetString("SnapshotRequests", "m1&" + uid);
+            try
+            {
+                Scene.imageMaker = EnuProductType.NoProduct;
+                s.Restart();
+                LoginManager.Instance.usernameInput.value = "kid";
+                LoginManager.Instance.passwordInput.value = "secret";
+                LoginManager.Instance.OnLoginClicked();
+                Session.Until(() => File.Exists(Path.Combine(s.folder, "server", "assets", "designs", uid + ".png")), 1000);
+                Assert.Equal(string.Empty, PlayerPrefs.GetString("SnapshotRequests"));
+            }
+            finally
+            {
+                Scene.imageMaker = null;
+            }
+        }
+    }
 }
