@@ -68,6 +68,9 @@ public static class Start
                     Input.PressKey(all[i] == "ctrl" ? KeyCode.LeftControl : all[i] == "shift" ? KeyCode.LeftShift : KeyCode.LeftAlt);
                 Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true));
                 break;
+            case "file":
+                FileBrowser.Answer(w.Length > 1 ? string.Join(" ", w.Skip(1)) : string.Empty);
+                break;
             case "mouse":
                 string mode = w.Length > 3 ? w[3] : "";
                 bool down = mode == "down" || mode == "drag" || mode == "" && Input.GetMouseButton(0);

@@ -118,6 +118,7 @@ public class MeshImporter : MonoBehaviour
         mesh.vertices = vertices;
         mesh.uv = uv;
         mesh.triangles = tris.ToArray();
+        mesh.attachmentPoints = mesh.attachmentRotations = new Vector3[0];
         mesh.vertexCount = vertices.Length;
         mesh.isBaseDataLoaded = true;
         mesh.newShape = true;

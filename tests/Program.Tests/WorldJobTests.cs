@@ -162,7 +162,7 @@ public class WorldJobTests
             DataModelMesh mesh = MeshImporter.Instance.CurrentMesh;
             Assert.Equal("wedge", mesh.meshName);
             Assert.Equal(3, mesh.vertices.Length);
-            Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".mshmeta"));
+            Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".msh"));
         }
     }
 
