@@ -112,6 +112,11 @@ public class WorldJobTests
             s.Restart();
             Assert.Equal(3, QualitySettings.GetQualityLevel());
             Assert.False(UserSettings.Instance.qualityToggle.value);
+            ShapeManager.Instance.logoPositionSet = true;
+            Screen.SetResolution(800, 600, false);
+            EngineLoop.RunFrames(1);
+            Assert.False(ShapeManager.Instance.logoPositionSet);
+            Screen.SetResolution(1280, 720, false);
         }
     }
 
@@ -278,6 +283,7 @@ public class WorldJobTests
             finally
             {
                 Scene.imageMaker = null;
+                Screen.SetResolution(1280, 720, false);
             }
         }
     }
