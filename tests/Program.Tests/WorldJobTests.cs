@@ -18,6 +18,26 @@ public class WorldJobTests
         EngineLoop.RunFrames(60);
     }
 
+    static void LogInOnline()
+    {
+        LoginManager.Instance.newUsernameInput.value = "kid";
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => SocialManager.Instance.m_bIsLoggedIn);
+    }
+
+    // A new design with a cube, made in the editor and saved on leaving it.
+    static string SaveACube()
+    {
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        return uid;
+    }
+
     static void Run(System.Collections.IEnumerator routine, int frames = 10)
     {
         MakerAssets.Instance.StartCoroutine(routine);
@@ -69,12 +89,7 @@ public class WorldJobTests
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
             world.ToggleVisibility(false);
             Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
-            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-            EngineLoop.RunFrames(60);
-            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
-            string uid = ShapeManager.Instance.GetDesign().globalUID;
-            ShapeManager.Instance.SaveCanvas(true);
-            EngineLoop.RunFrames(60);
+            string uid = SaveACube();
             world.RocketPad.DisplayDesign(uid);
             Session.Until(() => world.RocketPad.GetComponentInChildren<ViewShape>() != null);
             Session.Until(() => MakerAssets.Instance.GetLocalUserChallenge(-1, ChallengeManager.Instance.GetRocketShipChallenge().id, uid) != null);
@@ -171,14 +186,6 @@ public class WorldJobTests
         }
     }
 
-    static void LogInOnline()
-    {
-        LoginManager.Instance.newUsernameInput.value = "kid";
-        LoginManager.Instance.newPasswordInput.value = "secret";
-        LoginManager.Instance.OnCreateAccountClicked();
-        Session.Until(() => SocialManager.Instance.m_bIsLoggedIn);
-    }
-
     [Fact]
     public void ReportsAnExceptionToTheServer()
     {
@@ -263,11 +270,7 @@ public class WorldJobTests
         using (Session s = new Session(online: true))
         {
             LogInOnline();
-            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-            EngineLoop.RunFrames(60);
-            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
-            string uid = ShapeManager.Instance.GetDesign().globalUID;
-            ShapeManager.Instance.SaveCanvas(true);
+            string uid = SaveACube();
             Session.Until(() => DesignManager.Instance.GetDesign(uid)?.isSynced == true);
             PlayerPrefs.SetString("SnapshotRequests", "m1&" + uid);
             try
