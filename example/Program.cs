@@ -15,6 +15,7 @@ public static class Start
         bool offline = Array.IndexOf(args, "--offline") >= 0;
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--data") data = args[i + 1];
+            else if (args[i] == "--image-maker") Scene.imageMaker = Enum.Parse<EnuProductType>(args[i + 1]);
         Scene.UseFolder(data);
         int port = Scene.FreePort();
         if (!offline) Gateway.GatewayServer.Start(port, Path.Combine(data, "server"));
@@ -66,6 +67,9 @@ public static class Start
                 for (int i = 2; i < all.Length; i++)
                     Input.PressKey(all[i] == "ctrl" ? KeyCode.LeftControl : all[i] == "shift" ? KeyCode.LeftShift : KeyCode.LeftAlt);
                 Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true));
+                break;
+            case "file":
+                FileBrowser.Answer(w.Length > 1 ? string.Join(" ", w.Skip(1)) : string.Empty);
                 break;
             case "mouse":
                 string mode = w.Length > 3 ? w[3] : "";
