@@ -11,6 +11,9 @@ public static class Scene
 
     static GameObject Prefabs;
 
+    // The product worker's build of the scene (SocialManager.isImageMaker set) and the product it makes.
+    public static EnuProductType? imageMaker;
+
     // The app's files (persistent data, the build's streaming assets, the current directory) under one folder.
     public static void UseFolder(string data)
     {
@@ -47,6 +50,8 @@ public static class Scene
             InstanceField(m.Key)?.SetValue(null, m.Value);
         Dress();
         Point((SocialManager)Managers[typeof(SocialManager)], "127.0.0.1:" + (port == 0 ? FreePort() : port));
+        ((SocialManager)Managers[typeof(SocialManager)]).isImageMaker = imageMaker.HasValue;
+        ((SocialManager)Managers[typeof(SocialManager)]).productCreatorType = imageMaker ?? EnuProductType.NoProduct;
         foreach (GameObject go in roots) go.SetActive(true);
         // A manager that switched itself off on waking (the image editor) is no singleton until shown.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
@@ -107,6 +112,9 @@ public static class Scene
         }
         Add<UISprite>(HeroEditor.Instance.buyButtonObject);
         Add<UIButton>(HeroEditor.Instance.partButtonPrefab);
+        Child<Transform>(HeroEditor.Instance.partButtonPrefab, "lock");
+        Child<Transform>(HeroEditor.Instance.partButtonPrefab, "incompatible");
+        Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
         HeroEditor hero = HeroEditor.Instance;
         hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
         hero.presetColourButtons = new ColourPreset[5];
@@ -115,10 +123,23 @@ public static class Scene
             hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
+        Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
+        SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
+        DesignManager.Instance.wrapContent.columnCount = 5;
+        for (int i = 0; i < 10; i++)
+            Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
+        IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
+        Add<Animator>(IsoWorld.Instance.clickMarker);
+        IsoWorld.Instance.heroExitRoomTransforms = new Transform[8]; // one per door, then the rocket guy's
+        for (int i = 0; i < 8; i++) IsoWorld.Instance.heroExitRoomTransforms[i] = Child<Transform>(IsoWorld.Instance.isoWorldRoot, "Exit" + i);
+        MaskedMakers.Instance.leftSpeechLabel = new[] { Add<TypewriterEffect>(Child<UILabel>(MaskedMakers.Instance.leftSpeechBubble, "Label").gameObject).GetComponent<UILabel>() };
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
+        splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
+        DesignManager.Instance.designFromNotification = new DesignInfo(); // a serialized field holds an empty one
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };

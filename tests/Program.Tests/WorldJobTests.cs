@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using DataModel;
+using Xunit;
+
+// Jobs 34-45: local storage, challenges, files in and out, shape downloads, hero, hub, mascots, quality, product worker,
+// autotest runs, crash reports, UI helpers; run through the app's own classes as the start joins them.
+public class WorldJobTests
+{
+    static void LogInOffline()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+    }
+
+    static void LogInOnline()
+    {
+        LoginManager.Instance.newUsernameInput.value = "kid";
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => SocialManager.Instance.m_bIsLoggedIn);
+    }
+
+    // A new design with a cube, made in the editor and saved on leaving it.
+    static string SaveACube()
+    {
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        return uid;
+    }
+
+    static void Run(System.Collections.IEnumerator routine, int frames = 10)
+    {
+        MakerAssets.Instance.StartCoroutine(routine);
+        EngineLoop.RunFrames(frames);
+    }
+
+    [Fact]
+    public void LoadsLocalContentAndDeletesADesign()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + "-1.user"));
+            DesignInfo design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "boat" };
+            design.Save();
+            Run(MakerAssets.Instance.LoadLocalContent());
+            Assert.Contains(DesignManager.Instance.ownedDesigns, d => d.globalUID == design.globalUID && d.title == "boat" && d.authorName == "kid");
+            MakerAssets.Instance.DeleteCanvas(design);
+            Assert.False(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
+        }
+    }
+
+    [Fact]
+    public void KeepsTheDailyChallengeProgress()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            Challenge daily = MakerAssets.Instance.GetDailyChallenge();
+            Assert.False(string.IsNullOrEmpty(daily.title));
+            MakerAssets.Instance.UpdateUserChallenge(daily, -1, string.Empty, "started");
+            s.Restart();
+            Assert.Equal("started", MakerAssets.Instance.GetDailyChallenge().Status);
+        }
+    }
+
+    [Fact]
+    public void ShowsTheHubAndWalksTheHero()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            IsoWorld world = IsoWorld.Instance;
+            world.ToggleVisibility(true);
+            Assert.True(world.isoWorldRoot.activeInHierarchy);
+            Assert.False(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.activeSelf);
+            Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
+            world.MoveHeroToLocation(target);
+            Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
+            world.ToggleVisibility(false);
+            Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
+            string uid = SaveACube();
+            world.RocketPad.DisplayDesign(uid);
+            Session.Until(() => world.RocketPad.GetComponentInChildren<ViewShape>() != null);
+            Session.Until(() => MakerAssets.Instance.GetLocalUserChallenge(-1, ChallengeManager.Instance.GetRocketShipChallenge().id, uid) != null);
+            float ground = world.RocketPad.transform.localPosition.y;
+            world.RocketPad.Launch(true);
+            EngineLoop.RunFrames(10);
+            Assert.True(world.RocketPad.transform.localPosition.y > ground);
+        }
+    }
+
+    [Fact]
+    public void MascotsComeDownAndSpeak()
+    {
+        using (Session s = new Session())
+        {
+            MaskedMakers makers = MaskedMakers.Instance;
+            makers.ComeOnDown();
+            Assert.True(makers.AreVisible);
+            makers.SaySomething("girl", "Hello maker", true);
+            Assert.True(makers.leftSpeechBubble.activeSelf);
+            Session.Until(() => makers.leftSpeechLabel[LoginManager.Instance.visibleIdx].text == "Hello maker", 100);
+            makers.Leave();
+            Assert.False(makers.AreVisible);
+        }
+    }
+
+    [Fact]
+    public void SetsTheQualityAndKeepsIt()
+    {
+        using (Session s = new Session())
+        {
+            PerfManager.Instance.SetQuality(3);
+            Assert.True(PerfManager.Instance.highQualityShadersOn);
+            Assert.Equal(3, QualitySettings.GetQualityLevel());
+            s.Restart();
+            Assert.Equal(3, QualitySettings.GetQualityLevel());
+            Assert.False(UserSettings.Instance.qualityToggle.value);
+            ShapeManager.Instance.logoPositionSet = true;
+            Screen.SetResolution(800, 600, false);
+            EngineLoop.RunFrames(1);
+            Assert.False(ShapeManager.Instance.logoPositionSet);
+            Screen.SetResolution(1280, 720, false);
+        }
+    }
+
+    [Fact]
+    public void PicksAHeroPartAndResetsTheHero()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            DataModelMesh hair = new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "spiky", meshType = MeshType.HeroHair, unlocked = true };
+            MeshManager.Instance.AddMeshData(hair);
+            DesignInfo saved = new DesignInfo { globalUID = Guid.NewGuid().ToString(), designType = EnuDesignType.Hero, isDataLoaded = true, heroData = new DataModelHero() };
+            saved.Save();
+            Run(MakerAssets.Instance.LoadLocalContent());
+            DesignManager.Instance.selectedDesign = DesignManager.Instance.GetUserHero();
+            DesignManager.Instance.StartGoToEditor("Edit", UserSettings.Instance.gameObject);
+            EngineLoop.RunFrames(60);
+            HeroEditor editor = HeroEditor.Instance;
+            editor.SlotSelected("Hair");
+            Assert.NotNull(editor.partGrid.transform.Find(hair.uniqueID));
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
+            EngineLoop.RunFrames(3);
+            Assert.Equal("spiky", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
+            Assert.Contains(DesignManager.Instance.GetUserHero().heroData.parts, p => p.meshUID == hair.uniqueID);
+            editor.ResetHero();
+            EngineLoop.RunFrames(3);
+            Assert.True(editor.IsHeroEmpty());
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
+            EngineLoop.RunFrames(3);
+            editor.FinishButtonPressed();
+            EngineLoop.RunFrames(30);
+            DesignInfo back = new DesignInfo();
+            back.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + saved.globalUID + ".psv"));
+            Assert.Equal(hair.uniqueID, back.heroData.parts[0].meshUID);
+        }
+    }
+
+    [Fact]
+    public void ImportsAnStlShape()
+    {
+        using (Session s = new Session())
+        {
+            LogInOffline();
+            string stl = Path.Combine(s.folder, "wedge.stl");
+            File.WriteAllText(stl, "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 2 0 0\nvertex 0 1 0\nendloop\nendfacet\nendsolid w\n");
+            FileBrowser.Answer(stl);
+            Run(MakerAssets.Instance.ShowFileInput(FileInputType.Mesh));
+            DataModelMesh mesh = MeshImporter.Instance.CurrentMesh;
+            Assert.Equal("wedge", mesh.meshName);
+            Assert.Equal(3, mesh.vertices.Length);
+            Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".msh"));
+        }
+    }
+
+    [Fact]
+    public void ReportsAnExceptionToTheServer()
+    {
+        using (Session s = new Session(online: true))
+        {
+            Directory.CreateDirectory(Path.Combine(s.folder, "2026-12-01_1"));
+            File.WriteAllText(Path.Combine(s.folder, "2026-12-01_1", "output_log.txt"), "crashed");
+            LogInOnline();
+            string reports = Path.Combine(s.folder, "server", "reports.json");
+            Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("crashed"))));
+            PlayerPrefs.SetInt("sendExceptions", 1);
+            Debug.LogException(new InvalidOperationException("boom"));
+            Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains("boom"));
+        }
+    }
+
+    [Fact]
+    public void TheTestBotCreatesItsAccount()
+    {
+        using (Session s = new Session(online: true))
+        {
+            AutotestController.Instance.InitialiseTestbot();
+            Session.Until(() => SocialManager.Instance.m_bIsLoggedIn, 2000);
+            Assert.StartsWith("testbot", SocialManager.Instance.m_sUsername);
+            Assert.Equal(SocialManager.Instance.m_sUsername, PlayerPrefs.GetString("TestBotName"));
+            Assert.Contains("create account testbot", File.ReadAllText(Path.Combine(Application.persistentDataPath, "autotest_log.txt")));
+        }
+    }
+
+    [Fact]
+    public void UiHelpersFollowTheirWidgets()
+    {
+        using (Session s = new Session())
+        {
+            UIPanel panel = new GameObject("Panel").AddComponent<UIPanel>();
+            panel.clipping = UIDrawCall.Clipping.SoftClip;
+            panel.baseClipRegion = new Vector4(0f, 0f, 200f, 40f);
+            UILabel title = NGUITools.AddChild<UILabel>(panel.gameObject);
+            title.gameObject.AddComponent<LabelScroller>();
+            title.width = 300;
+            title.text = "A title longer than its panel";
+            EngineLoop.RunFrames(30);
+            Assert.True(title.transform.localPosition.x < 0f);
+            SetColourByThreshold mark = panel.gameObject.AddComponent<SetColourByThreshold>();
+            mark.sourceWidget = NGUITools.AddChild<UISprite>(panel.gameObject);
+            mark.target = title;
+            mark.sourceWidget.color = Color.yellow;
+            mark.SetFromSource();
+            Assert.Equal(Color.black, title.color);
+        }
+    }
+
+    [Fact]
+    public void DownloadsAShapeFromTheLibrary()
+    {
+        using (Session s = new Session(online: true))
+        {
+            string uid = Guid.NewGuid().ToString();
+            DataModelMesh made = new DataModelMesh { uniqueID = uid, meshType = MeshType.SimpleMesh, isBaseDataLoaded = true, attachmentPoints = new Vector3[0], attachmentRotations = new Vector3[0], vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, uv = new Vector2[3], normals = new Vector3[3], triangles = new[] { 0, 1, 2 } };
+            string server = Path.Combine(s.folder, "server");
+            Directory.CreateDirectory(Path.Combine(server, "assets", "meshes"));
+            File.WriteAllBytes(Path.Combine(server, "assets", "meshes", uid + ".msh"), made.DoSerializeBase());
+            File.WriteAllText(Path.Combine(server, "meshes.json"), ("[{'uid':'" + uid + "','owner':0,'name':'star','desc':'','type':1,'lang':'en','public':true,'uses':0,'cost':0,'category':'_drawn','modified':'2026-01-01 00:00:00.000'}]").Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(server, "unlocks.json"), "[{\"user\":1,\"mesh\":\"" + uid + "\"}]");
+            LogInOnline();
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            SocialManager.Instance.GetBasicMeshInfo(new List<string> { uid }, HandleSocialEvents.Instance.gameObject);
+            Session.Until(() => MeshManager.Instance.GetMeshData(uid) != null);
+            OnDragShape card = NGUITools.AddChild<OnDragShape>(ReferenceManagerStart.Instance.shape3DInShapePanelGrid);
+            card.SetMeshInfo(MeshManager.Instance.GetMeshData(uid));
+            card.TriggerOnPress();
+            Session.Until(() => ShapeManager.Instance.shapes.Count == 1);
+            Assert.Equal(uid, ShapeManager.Instance.shapes[0].GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
+            Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".msh"));
+        }
+    }
+
+    [Fact]
+    public void TheProductWorkerRendersAQueuedDesign()
+    {
+        using (Session s = new Session(online: true))
+        {
+            LogInOnline();
+            string uid = SaveACube();
+            Session.Until(() => DesignManager.Instance.GetDesign(uid)?.isSynced == true);
+            PlayerPrefs.SetString("SnapshotRequests", "m1&" + uid);
+            try
+            {
+                Scene.imageMaker = EnuProductType.NoProduct;
+                s.Restart();
+                LoginManager.Instance.usernameInput.value = "kid";
+                LoginManager.Instance.passwordInput.value = "secret";
+                LoginManager.Instance.OnLoginClicked();
+                Session.Until(() => File.Exists(Path.Combine(s.folder, "server", "assets", "designs", uid + ".png")), 1000);
+                Assert.Equal(string.Empty, PlayerPrefs.GetString("SnapshotRequests"));
+            }
+            finally
+            {
+                Scene.imageMaker = null;
+                Screen.SetResolution(1280, 720, false);
+            }
+        }
+    }
+}
