@@ -1,4 +1,4 @@
-// Empty declarations of outside namespaces that the app imports but uses nothing from.
+// Stand-in for outside namespaces (two of the engine's among them) that the app imports but uses nothing from.
 namespace Firebase { }
 namespace Firebase.Auth { }
 namespace Firebase.Database { }
@@ -15,3 +15,5 @@ namespace RenmeVia { }
 namespace SimpleJSON { }
 namespace JsonFx.Json { }
 namespace JsonFx.Serialization { }
+namespace UnityEngine.Events { }
+namespace UnityEngine.Networking { }

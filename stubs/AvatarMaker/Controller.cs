@@ -44,15 +44,6 @@ public class Controller : MonoBehaviour
         umaData.recipe = recipe;
     }
 
-    public void SelectGender(string gender)
-    {
-        if (genderPanel != null)
-        {
-            genderPanel.SetActive(false);
-        }
-        LoadAvatar("{\"gender\":\"" + gender + "\"}");
-    }
-
     public void Reset()
     {
         if (avatar != null)

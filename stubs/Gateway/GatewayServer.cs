@@ -34,9 +34,6 @@ namespace Gateway
             public bool Bool(string key) { string v = this[key].ToLowerInvariant(); return v == "true" || v == "1" || v == "t"; }
         }
 
-        public static string BaseUrl { get { return instance != null ? instance.baseUrl : null; } }
-        public static string AssetRootUrl { get { return instance != null ? instance.baseUrl + "assets/" : null; } }
-
         public static string Start(int port, string dataFolder)
         {
             Stop();

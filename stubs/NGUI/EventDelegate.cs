@@ -24,8 +24,6 @@ public class EventDelegate
     Callback mCallback;
     Parameter[] mParameters;
 
-    public EventDelegate() { }
-
     public EventDelegate(Callback call)
     {
         mCallback = call;
@@ -64,8 +62,6 @@ public class EventDelegate
             return mParameters;
         }
     }
-
-    public bool isValid { get { return mCallback != null || (target != null && !string.IsNullOrEmpty(methodName)); } }
 
     public bool Execute()
     {
@@ -115,25 +111,6 @@ public class EventDelegate
         }
     }
 
-    public static bool IsValid(List<EventDelegate> list)
-    {
-        if (list != null) foreach (EventDelegate del in list) if (del != null && del.isValid) return true;
-        return false;
-    }
-
-    public static EventDelegate Set(List<EventDelegate> list, Callback callback)
-    {
-        EventDelegate del = new EventDelegate(callback);
-        Set(list, del);
-        return del;
-    }
-
-    public static void Set(List<EventDelegate> list, EventDelegate del)
-    {
-        list.Clear();
-        list.Add(del);
-    }
-
     public static EventDelegate Add(List<EventDelegate> list, Callback callback, bool oneShot = false)
     {
         EventDelegate del = new EventDelegate(callback);
@@ -145,10 +122,5 @@ public class EventDelegate
     public static void Add(List<EventDelegate> list, EventDelegate del)
     {
         if (!list.Contains(del)) list.Add(del);
-    }
-
-    public static bool Remove(List<EventDelegate> list, Callback callback)
-    {
-        return list.Remove(new EventDelegate(callback));
     }
 }

@@ -209,8 +209,6 @@ public class UISlider : UIProgressBar
 public class UIPopupList : MonoBehaviour
 {
     public static UIPopupList current;
-
-    public List<string> items = new List<string>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
     string mSelected;
 

@@ -37,8 +37,6 @@ public class UICamera : MonoBehaviour
         }
     }
 
-    public static bool isOverUI { get { return hoveredObject != null; } }
-
     public static bool inputHasFocus { get { return UIInput.selection != null; } }
 
     public static GameObject selectedObject

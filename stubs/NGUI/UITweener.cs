@@ -111,19 +111,6 @@ public class TweenPosition : UITweener
     {
         value = from * (1f - factor) + to * factor;
     }
-
-    public static TweenPosition Begin(GameObject go, float duration, Vector3 pos)
-    {
-        TweenPosition comp = Begin<TweenPosition>(go, duration);
-        comp.from = comp.value;
-        comp.to = pos;
-        if (duration <= 0f)
-        {
-            comp.Sample(1f, true);
-            comp.enabled = false;
-        }
-        return comp;
-    }
 }
 
 public class TweenColor : UITweener

@@ -1,34 +1,18 @@
-// Stand-in for the community TextureScale script: point and bilinear resampling of a Texture2D.
+// Stand-in for the community TextureScale script: bilinear resampling of a Texture2D.
 using UnityEngine;
 
 public class TextureScale
 {
-    public static void Point(Texture2D tex, int newWidth, int newHeight)
-    {
-        Scale(tex, newWidth, newHeight, false);
-    }
-
     public static void Bilinear(Texture2D tex, int newWidth, int newHeight)
-    {
-        Scale(tex, newWidth, newHeight, true);
-    }
-
-    static void Scale(Texture2D tex, int newWidth, int newHeight, bool bilinear)
     {
         Color[] src = tex.GetPixels();
         int w = tex.width, h = tex.height;
         Color[] dst = new Color[newWidth * newHeight];
-        float rx = bilinear ? (w - 1f) / newWidth : (float)w / newWidth;
-        float ry = bilinear ? (h - 1f) / newHeight : (float)h / newHeight;
+        float rx = (w - 1f) / newWidth, ry = (h - 1f) / newHeight;
         for (int y = 0; y < newHeight; y++)
         {
             for (int x = 0; x < newWidth; x++)
             {
-                if (!bilinear)
-                {
-                    dst[y * newWidth + x] = src[(int)(y * ry) * w + (int)(x * rx)];
-                    continue;
-                }
                 float fx = x * rx, fy = y * ry;
                 int x0 = (int)fx, y0 = (int)fy;
                 int x1 = Mathf.Min(x0 + 1, w - 1), y1 = Mathf.Min(y0 + 1, h - 1);

@@ -10,16 +10,6 @@ namespace UnityEngine
         public float value;
         public float inTangent;
         public float outTangent;
-
-        public Keyframe(float time, float value) : this(time, value, 0, 0) { }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
     }
 
     [Serializable]
@@ -32,12 +22,6 @@ namespace UnityEngine
         public Keyframe[] keys { get { return (Keyframe[])k.Clone(); } set { k = (value ?? new Keyframe[0]).OrderBy(x => x.time).ToArray(); } }
         public int length { get { return k.Length; } }
 
-        public int AddKey(float time, float value)
-        {
-            keys = k.Append(new Keyframe(time, value)).ToArray();
-            return Array.FindIndex(k, x => x.time == time);
-        }
-
         public float Evaluate(float time)
         {
             if (k.Length == 0) return 0f;
@@ -49,16 +33,6 @@ namespace UnityEngine
                     return span <= 0 ? k[i].value : k[i - 1].value + (k[i].value - k[i - 1].value) * (time - k[i - 1].time) / span;
                 }
             return k[k.Length - 1].value;
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return Linear(timeStart, valueStart, timeEnd, valueEnd);
         }
     }
 }

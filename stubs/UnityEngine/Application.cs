@@ -20,22 +20,12 @@ namespace UnityEngine
 
         public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
         public static bool isEditor { get { return false; } }
-        public static bool isMobilePlatform { get { return false; } }
-        public static bool isPlaying { get { return true; } }
-        public static bool isFocused { get { return true; } }
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Program";
-        public static string companyName { get; set; } = "Program";
-        public static string identifier { get; set; } = "com.program.app";
-        public static string unityVersion { get { return "2019.4.0f1"; } }
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
         public static void OpenURL(string url) { Console.Out.WriteLine("OpenURL: " + url); }
         public static void Quit() { EngineLoop.quitRequested = true; }
-        public static void Quit(int exitCode) { Quit(); }
 
         static string Folder(string sub)
         {
@@ -49,13 +39,6 @@ namespace UnityEngine
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
             logMessageReceived?.Invoke(condition, stackTrace, type);
         }
-    }
-
-    public enum NetworkReachability
-    {
-        NotReachable = 0,
-        ReachableViaCarrierDataNetwork = 1,
-        ReachableViaLocalAreaNetwork = 2
     }
 
     public enum RuntimePlatform

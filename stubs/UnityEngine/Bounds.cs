@@ -29,7 +29,6 @@ namespace UnityEngine
             Encapsulate(bounds.center + bounds.extents);
         }
         public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
         public bool Contains(Vector3 point)
         {
             Vector3 mn = min, mx = max;
@@ -40,8 +39,6 @@ namespace UnityEngine
             Vector3 mn = min, mx = max, bmn = bounds.min, bmx = bounds.max;
             return mn.x <= bmx.x && mx.x >= bmn.x && mn.y <= bmx.y && mx.y >= bmn.y && mn.z <= bmx.z && mx.z >= bmn.z;
         }
-        public Vector3 ClosestPoint(Vector3 point) { return Vector3.Max(min, Vector3.Min(max, point)); }
-        public float SqrDistance(Vector3 point) { return (ClosestPoint(point) - point).sqrMagnitude; }
         public bool IntersectRay(Ray ray) { float d; return IntersectRay(ray, out d); }
         public bool IntersectRay(Ray ray, out float distance)
         {

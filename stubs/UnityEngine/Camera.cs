@@ -7,12 +7,10 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public static Camera current;
         public float fieldOfView = 60f;
         public bool orthographic;
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public Rect rect = new Rect(0, 0, 1, 1);
         public RenderTexture targetTexture;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
@@ -20,14 +18,6 @@ namespace UnityEngine
         public int cullingMask = -1;
         public float depth;
         float? aspectSet;
-        Matrix4x4? projectionSet;
-
-        public static Camera[] allCameras
-        {
-            get { return FindObjectsOfType<Camera>().Where(c => c.enabled && c.gameObject.activeInHierarchy).OrderBy(c => c.depth).ToArray(); }
-        }
-
-        public static Camera main { get { return allCameras.FirstOrDefault(c => c.gameObject.tag == "MainCamera"); } }
 
         float W { get { return targetTexture != null ? targetTexture.width : Screen.width; } }
         float H { get { return targetTexture != null ? targetTexture.height : Screen.height; } }
@@ -40,8 +30,6 @@ namespace UnityEngine
             get { return aspectSet ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); }
             set { aspectSet = value; }
         }
-
-        public void ResetAspect() { aspectSet = null; }
 
         // Half the height of the view at distance d in front of the camera.
         float HalfHeight(float d) { return orthographic ? orthographicSize : d * (float)Math.Tan(fieldOfView * Math.PI / 360.0); }
@@ -82,50 +70,5 @@ namespace UnityEngine
         }
 
         public Ray ScreenPointToRay(Vector3 position) { return ViewportPointToRay(ScreenToViewportPoint(position)); }
-
-        // Camera space looks down -Z, as in the engine.
-        public Matrix4x4 worldToCameraMatrix
-        {
-            get
-            {
-                Matrix4x4 m = Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-                m.m20 = -m.m20; m.m21 = -m.m21; m.m22 = -m.m22; m.m23 = -m.m23;
-                return m;
-            }
-        }
-
-        public Matrix4x4 cameraToWorldMatrix { get { return worldToCameraMatrix.inverse; } }
-
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                if (projectionSet.HasValue) return projectionSet.Value;
-                var m = new Matrix4x4();
-                float n = nearClipPlane, f = farClipPlane;
-                if (orthographic)
-                {
-                    m.m00 = 1f / (orthographicSize * aspect); m.m11 = 1f / orthographicSize;
-                    m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1f;
-                }
-                else
-                {
-                    float c = 1f / (float)Math.Tan(fieldOfView * Math.PI / 360.0);
-                    m.m00 = c / aspect; m.m11 = c;
-                    m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n); m.m32 = -1f;
-                }
-                return m;
-            }
-            set { projectionSet = value; }
-        }
-
-        public void ResetProjectionMatrix() { projectionSet = null; }
-
-        public void Render()
-        {
-            Camera was = current;
-            current = this;
-            current = was;
-        }
     }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
         static int B(float f) { return (int)Math.Round(Math.Clamp(f, 0f, 1f) * 255f); }
 
         public static string ToHtmlStringRGB(Color color) { return string.Format("{0:X2}{1:X2}{2:X2}", B(color.r), B(color.g), B(color.b)); }
-        public static string ToHtmlStringRGBA(Color color) { return ToHtmlStringRGB(color) + B(color.a).ToString("X2"); }
 
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {

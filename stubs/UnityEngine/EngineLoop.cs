@@ -96,17 +96,6 @@ namespace UnityEngine
             PlayerPrefs.Unload();
         }
 
-        internal static int RootIndex(Transform t)
-        {
-            int i = 0;
-            foreach (GameObject go in objects)
-            {
-                if (go.m_Transform == t) return i;
-                if (go.m_Transform.m_Parent == null) i++;
-            }
-            return -1;
-        }
-
         static void StartPending()
         {
             foreach (MonoBehaviour b in behaviours.ToArray())

@@ -34,7 +34,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public string tag { get { return m_Tag; } set { m_Tag = value; } }
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public bool activeSelf { get { return m_ActiveSelf; } }
         public bool activeInHierarchy
         {
@@ -45,7 +44,6 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
-        public bool CompareTag(string tag) { return m_Tag == tag; }
 
         public void SetActive(bool value)
         {
@@ -108,46 +106,20 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (c.GetType().Name == type) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return Collect<T>(false, false, true); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) { return Filter(Collect<Component>(false, false, true), type); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = Collect<T>(true, false, includeInactive);
             return all.Length > 0 ? all[0] : default(T);
         }
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            Component[] all = GetComponentsInChildren(type, includeInactive);
-            return all.Length > 0 ? all[0] : null;
-        }
         public T[] GetComponentsInChildren<T>() { return Collect<T>(true, false, false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return Collect<T>(true, false, includeInactive); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(Collect<T>(true, false, includeInactive)); }
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return Filter(Collect<Component>(true, false, includeInactive), type); }
         public T GetComponentInParent<T>()
         {
             T[] all = Collect<T>(false, true, false);
             return all.Length > 0 ? all[0] : default(T);
         }
-        public Component GetComponentInParent(Type type)
-        {
-            Component[] all = Filter(Collect<Component>(false, true, false), type);
-            return all.Length > 0 ? all[0] : null;
-        }
-        public T[] GetComponentsInParent<T>() { return Collect<T>(false, true, false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return Collect<T>(false, true, includeInactive); }
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) { return Filter(Collect<Component>(false, true, includeInactive), type); }
 
         T[] Collect<T>(bool children, bool parents, bool includeInactive)
         {
@@ -174,8 +146,6 @@ namespace UnityEngine
                 if (c is T t && c) found.Add(t);
         }
 
-        static Component[] Filter(Component[] all, Type type) { return Array.FindAll(all, c => type.IsInstanceOfType(c)); }
-
         public static GameObject Find(string name)
         {
             string[] path = name.Split('/');
@@ -192,16 +162,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return EngineLoop.objects.FindAll(go => go.activeInHierarchy && go.m_Tag == tag).ToArray();
-        }
 
         public void SendMessage(string methodName) { SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
         public void SendMessage(string methodName, object value) { SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
@@ -210,18 +170,7 @@ namespace UnityEngine
         {
             Deliver(new[] { this }, methodName, value, options);
         }
-        public void SendMessageUpwards(string methodName) { SendMessageUpwards(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, object value) { SendMessageUpwards(methodName, value, SendMessageOptions.RequireReceiver); }
-        public void SendMessageUpwards(string methodName, SendMessageOptions options) { SendMessageUpwards(methodName, null, options); }
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
-        {
-            List<GameObject> targets = new List<GameObject>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent) targets.Add(t.gameObject);
-            Deliver(targets.ToArray(), methodName, value, options);
-        }
         public void BroadcastMessage(string methodName) { BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, object parameter) { BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
-        public void BroadcastMessage(string methodName, SendMessageOptions options) { BroadcastMessage(methodName, null, options); }
         public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
         {
             List<GameObject> targets = new List<GameObject>();
@@ -269,8 +218,6 @@ namespace UnityEngine
 
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException() { }
         public MissingReferenceException(string message) : base(message) { }
-        public MissingReferenceException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

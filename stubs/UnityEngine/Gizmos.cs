@@ -9,7 +9,6 @@ namespace UnityEngine
 
     public class GUIText : Behaviour
     {
-        public string text;
     }
 
     public class GUISkin : ScriptableObject

@@ -34,8 +34,6 @@ namespace UnityEngine
         }
 
         T Get<T>(string key, T def) { return props.TryGetValue(key, out object v) && v is T t ? t : def; }
-
-        public bool HasProperty(string name) { return props.ContainsKey(name) || name == "_Color" || name == "_MainTex"; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public Vector2 mainTextureOffset { get { return GetTextureOffset("_MainTex"); } set { SetTextureOffset("_MainTex", value); } }
@@ -44,10 +42,6 @@ namespace UnityEngine
         public Color GetColor(string name) { return Get(name, Color.white); }
         public void SetFloat(string name, float value) { props[name] = value; }
         public float GetFloat(string name) { return Get(name, 0f); }
-        public void SetInt(string name, int value) { props[name] = (float)value; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public void SetVector(string name, Vector4 value) { props[name] = value; }
-        public Vector4 GetVector(string name) { return Get(name, new Vector4(0, 0, 0, 0)); }
         public void SetTexture(string name, Texture value) { props[name] = value; }
         public Texture GetTexture(string name) { return Get<Texture>(name, null); }
         public void SetTextureOffset(string name, Vector2 value) { props[name + "#offset"] = value; }
@@ -55,8 +49,5 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) { props[name + "#scale"] = value; }
         public Vector2 GetTextureScale(string name) { return Get(name + "#scale", new Vector2(1, 1)); }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-        public string[] shaderKeywords { get { return keywords.ToArray(); } set { keywords = new HashSet<string>(value ?? new string[0]); } }
     }
 }

@@ -23,17 +23,7 @@ namespace UnityEngine
         public Vector3[] vertices { get { return Copy(verts); } set { verts = Copy(value); } }
         public Vector3[] normals { get { return Copy(norms); } set { norms = Copy(value); } }
         public Vector2[] uv { get { return Copy(uv0); } set { uv0 = Copy(value); } }
-        public Vector2[] uv2 { get { return Copy(uv1); } set { uv1 = Copy(value); } }
         public Color[] colors { get { return Copy(cols); } set { cols = Copy(value); } }
-        public Vector4[] tangents { get { return Copy(tans); } set { tans = Copy(value); } }
-
-        public Color32[] colors32
-        {
-            get { return cols.Select(c => new Color32(B(c.r), B(c.g), B(c.b), B(c.a))).ToArray(); }
-            set { cols = (value ?? new Color32[0]).Select(c => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f)).ToArray(); }
-        }
-
-        static byte B(float f) { return (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f); }
 
         public int[] triangles
         {
@@ -66,9 +56,6 @@ namespace UnityEngine
             subs = n;
             RecalculateBounds();
         }
-
-        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
-        public void SetVertices(List<Vector3> inVertices) { verts = inVertices.ToArray(); }
 
         public void Clear(bool keepVertexLayout = true)
         {
@@ -105,34 +92,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             norms = n;
         }
-
-        public void RecalculateTangents()
-        {
-            var t = new Vector3[verts.Length];
-            if (uv0.Length == verts.Length)
-                foreach (int[] s in subs)
-                    for (int i = 0; i + 2 < s.Length; i += 3)
-                    {
-                        int a = s[i], b = s[i + 1], c = s[i + 2];
-                        Vector3 e1 = verts[b] - verts[a], e2 = verts[c] - verts[a];
-                        float s1 = uv0[b].x - uv0[a].x, s2 = uv0[c].x - uv0[a].x, t1 = uv0[b].y - uv0[a].y, t2 = uv0[c].y - uv0[a].y;
-                        float d = s1 * t2 - s2 * t1;
-                        if (Math.Abs(d) < 1e-12f) continue;
-                        Vector3 dir = (e1 * t2 - e2 * t1) * (1f / d);
-                        t[a] += dir; t[b] += dir; t[c] += dir;
-                    }
-            var r = new Vector4[verts.Length];
-            for (int i = 0; i < r.Length; i++)
-            {
-                Vector3 n = i < norms.Length ? norms[i] : Vector3.zero;
-                Vector3 o = (t[i] - n * Vector3.Dot(n, t[i])).normalized;
-                r[i] = new Vector4(o.x, o.y, o.z, 1f);
-            }
-            tans = r;
-        }
-
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         // The copy that MeshFilter.mesh hands out the first time.
         internal Mesh Clone()

@@ -11,8 +11,6 @@ namespace UnityEngine
         internal bool m_Started;
         internal bool m_OnEnableCalled;
 
-        public bool useGUILayout { get; set; } = true;
-
         internal void ResetLifecycle()
         {
             m_Awoken = false;
@@ -20,16 +18,12 @@ namespace UnityEngine
             m_OnEnableCalled = false;
         }
 
-        public static void print(object message) { Debug.Log(message); }
-
         public void Invoke(string methodName, float time) { EngineLoop.invokes.Add(new EngineLoop.InvokeCall(this, methodName, Time.time + time, -1f)); }
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             EngineLoop.invokes.Add(new EngineLoop.InvokeCall(this, methodName, Time.time + time, repeatRate));
         }
-        public void CancelInvoke() { EngineLoop.invokes.RemoveAll(i => i.owner == (object)this); }
         public void CancelInvoke(string methodName) { EngineLoop.invokes.RemoveAll(i => i.owner == (object)this && i.method == methodName); }
-        public bool IsInvoking() { return EngineLoop.invokes.Exists(i => i.owner == (object)this); }
         public bool IsInvoking(string methodName) { return EngineLoop.invokes.Exists(i => i.owner == (object)this && i.method == methodName); }
 
         public Coroutine StartCoroutine(IEnumerator routine)

@@ -32,10 +32,7 @@ namespace UnityEngine
         {
             internal ParticleSystem ps;
             public float duration { get { return ps.duration; } set { ps.duration = value; } }
-            public bool loop { get { return ps.loop; } set { ps.loop = value; } }
             public MinMaxCurve startDelay { get { return ps.startDelay; } set { ps.startDelay = value; } }
-            public MinMaxCurve startSize { get { return ps.startSize; } set { ps.startSize = value; } }
-            public MinMaxCurve startSpeed { get { return ps.startSpeed; } set { ps.startSpeed = value; } }
             public float startSpeedMultiplier { get { return ps.startSpeedMultiplier; } set { ps.startSpeedMultiplier = value; } }
             public float startSizeZMultiplier { get { return ps.startSizeZMultiplier; } set { ps.startSizeZMultiplier = value; } }
         }
@@ -43,8 +40,6 @@ namespace UnityEngine
         public struct EmissionModule
         {
             internal ParticleSystem ps;
-            public bool enabled { get { return ps.emissionEnabled; } set { ps.emissionEnabled = value; } }
-            public MinMaxCurve rateOverTime { get { return ps.rateOverTime; } set { ps.rateOverTime = value; } }
             public void SetBurst(int index, Burst burst) { ps.bursts[index] = burst; }
         }
 
@@ -55,21 +50,18 @@ namespace UnityEngine
         }
 
         float duration = 5f, startSpeedMultiplier = 5f, startSizeZMultiplier = 1f, speedModifierMultiplier = 1f;
-        bool loop = true, emissionEnabled = true, playing, paused;
-        MinMaxCurve startDelay, startSize = 1f, startSpeed = 5f, rateOverTime = 10f;
+        bool playing, paused;
+        MinMaxCurve startDelay;
         readonly System.Collections.Generic.Dictionary<int, Burst> bursts = new System.Collections.Generic.Dictionary<int, Burst>();
 
         public MainModule main { get { return new MainModule { ps = this }; } }
         public EmissionModule emission { get { return new EmissionModule { ps = this }; } }
         public VelocityOverLifetimeModule velocityOverLifetime { get { return new VelocityOverLifetimeModule { ps = this }; } }
         public bool isPlaying { get { return playing; } }
-        public bool isPaused { get { return paused; } }
         public int particleCount { get; private set; }
 
         public void Play(bool withChildren = true) { playing = true; paused = false; }
-        public void Pause(bool withChildren = true) { playing = false; paused = true; }
         public void Stop(bool withChildren = true) { playing = false; paused = false; }
         public void Clear(bool withChildren = true) { particleCount = 0; }
-        public void Emit(int count) { particleCount += count; }
     }
 }

@@ -12,14 +12,12 @@ namespace UnityEngine
         public float distance { get; set; }
         public int triangleIndex { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
@@ -37,17 +35,11 @@ namespace UnityEngine
             hitInfo = all.FirstOrDefault();
             return all.Length > 0;
         }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            return Raycast(ray, out RaycastHit h, maxDistance, layerMask);
-        }
     }
 
     public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger;
 
         // Ray against this collider's shape in world space; rays that start inside miss, as in the engine.
         internal abstract bool Hit(Ray ray, float maxDistance, out RaycastHit hit);
@@ -157,7 +149,6 @@ namespace UnityEngine
     {
         Mesh mesh;
         bool meshSet;
-        public bool convex;
 
         public Mesh sharedMesh
         {
@@ -223,7 +214,6 @@ namespace UnityEngine
     public class WheelCollider : Collider
     {
         public float radius = 0.5f;
-        public float suspensionDistance = 0.3f;
 
         internal override Bounds LocalBounds() { return new Bounds(Vector3.zero, Vector3.one * (radius * 2f)); }
 
@@ -254,14 +244,5 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) { return mask.mask; }
         public static implicit operator LayerMask(int intVal) { return new LayerMask { mask = intVal }; }
         public static int NameToLayer(string layerName) { return Array.IndexOf(names, layerName); }
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? names[layer] ?? "" : ""; }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (string n in layerNames)
-                if (NameToLayer(n) >= 0) m |= 1 << NameToLayer(n);
-            return m;
-        }
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
         static int level = 3;
         public static string[] names = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
         public static int antiAliasing;
-        public static int vSyncCount = 1;
 
         public static int GetQualityLevel() { return level; }
         public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { if (index >= 0 && index < names.Length) level = index; }

@@ -9,8 +9,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public bool receiveShadows = true;
-        public int sortingOrder;
 
         public Material sharedMaterial
         {
@@ -52,23 +50,6 @@ namespace UnityEngine
             {
                 if (value != null) value.owner = this;
                 sharedMaterial = value;
-            }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                var m = new Material[mats.Length];
-                for (int i = 0; i < m.Length; i++) m[i] = Own(mats[i]);
-                mats = (Material[])m.Clone();
-                return m;
-            }
-            set
-            {
-                foreach (Material m in value)
-                    if (m != null) m.owner = this;
-                sharedMaterials = value;
             }
         }
 

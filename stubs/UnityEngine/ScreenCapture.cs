@@ -10,11 +10,5 @@ namespace UnityEngine
             int s = superSize < 1 ? 1 : superSize;
             File.WriteAllBytes(filename, new Texture2D(Screen.width * s, Screen.height * s).EncodeToPNG());
         }
-
-        public static Texture2D CaptureScreenshotAsTexture(int superSize = 1)
-        {
-            int s = superSize < 1 ? 1 : superSize;
-            return new Texture2D(Screen.width * s, Screen.height * s);
-        }
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 
         public static Shader Find(string name)
         {
@@ -18,15 +17,6 @@ namespace UnityEngine
                     s.name = name;
                 }
                 return s;
-            }
-        }
-
-        public static int PropertyToID(string name)
-        {
-            lock (ids)
-            {
-                if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-                return id;
             }
         }
     }

@@ -7,9 +7,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly byte[] data;
-
-        public TextAsset() : this("") { }
-        public TextAsset(string text) { data = Encoding.UTF8.GetBytes(text); }
         internal TextAsset(byte[] bytes) { data = bytes; }
 
         public byte[] bytes { get { return (byte[])data.Clone(); } }
@@ -20,6 +17,5 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static ScriptableObject CreateInstance(Type type) { return (ScriptableObject)Activator.CreateInstance(type, true); }
-        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
     }
 }

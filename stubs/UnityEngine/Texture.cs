@@ -11,9 +11,6 @@ namespace UnityEngine
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode;
-        public int anisoLevel = 1;
     }
 
     public class Texture2D : Texture
@@ -39,15 +36,6 @@ namespace UnityEngine
 
         public override int width { get { return w; } set { } }
         public override int height { get { return h; } set { } }
-
-        static Texture2D Filled(Color c)
-        {
-            var t = new Texture2D(4, 4);
-            for (int i = 0; i < t.px.Length; i++) t.px[i] = c;
-            return t;
-        }
-        public static Texture2D whiteTexture { get { return Filled(Color.white); } }
-        public static Texture2D blackTexture { get { return Filled(new Color(0, 0, 0, 0)); } }
 
         public Color GetPixel(int x, int y)
         {
@@ -95,26 +83,12 @@ namespace UnityEngine
                     if (j * blockWidth + i < colors.Length) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
 
-        public Color32[] GetPixels32()
-        {
-            var r = new Color32[px.Length];
-            for (int i = 0; i < px.Length; i++) r[i] = To32(px[i]);
-            return r;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            for (int i = 0; i < px.Length && i < colors.Length; i++) px[i] = new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f);
-        }
-
         static byte B(float f) { return (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f); }
         static Color32 To32(Color c) { return new Color32(B(c.r), B(c.g), B(c.b), B(c.a)); }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
         public bool Resize(int width, int height) { Reset(width, height); return true; }
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; Reset(width, height); return true; }
 
         public void LoadRawTextureData(byte[] data) { }
 
@@ -182,19 +156,5 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public static RenderTexture active;
-        public int depth;
-
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-        }
-
-        public bool Create() { return true; }
-        public void Release() { }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) { return new RenderTexture(width, height, depthBuffer); }
-        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 }

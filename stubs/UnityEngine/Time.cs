@@ -13,11 +13,8 @@ namespace UnityEngine
         public static float deltaTime { get { return inFixedTimeStep ? fixedDeltaTime : m_DeltaTime; } }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime { get { return m_DeltaTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int captureFramerate { get; set; }

@@ -26,7 +26,6 @@ namespace UnityEngine
 
         public WWW(string url) : this(url, (byte[])null, null) { }
         public WWW(string url, WWWForm form) : this(url, form?.data, form?.headers) { }
-        public WWW(string url, byte[] postData) : this(url, postData, null) { }
 
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
@@ -150,7 +149,5 @@ namespace UnityEngine
             }
             return sb.ToString();
         }
-
-        public static string UnEscapeURL(string s) { return s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' ')); }
     }
 }

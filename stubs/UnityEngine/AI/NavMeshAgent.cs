@@ -12,8 +12,6 @@ namespace UnityEngine.AI
         public bool hasPath { get; private set; }
         public Vector3 velocity { get; private set; }
         public Vector3 nextPosition { get; set; }
-        public float remainingDistance { get { return hasPath ? (target - transform.position).magnitude : 0f; } }
-        public Vector3 destination { get { return target; } set { SetDestination(value); } }
 
         public bool SetDestination(Vector3 target)
         {
@@ -23,13 +21,6 @@ namespace UnityEngine.AI
         }
 
         public void ResetPath() { hasPath = false; velocity = Vector3.zero; }
-
-        public bool Warp(Vector3 newPosition)
-        {
-            ResetPath();
-            transform.position = nextPosition = newPosition;
-            return true;
-        }
 
         void OnDisable() { ResetPath(); }
 

@@ -5,7 +5,6 @@ namespace UnityStandardAssets.ImageEffects
 
     public class Blur : MonoBehaviour
     {
-        public int iterations = 3;
         public float blurSpread = 0.6f;
         public Shader blurShader;
     }

@@ -5,7 +5,5 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = "";
         public bool isFocused { get; private set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 }
