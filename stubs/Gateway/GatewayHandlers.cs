@@ -381,13 +381,8 @@ namespace Gateway
             {
                 return;
             }
+            // The buyer's tokens are spent by the app itself (UsedTokens -> AwardTokens); the owner earns them here.
             int cost = (int)d["cost"];
-            if ((int)q.user["tokens"] < cost)
-            {
-                Fail(r, "You don't have enough tokens");
-                return;
-            }
-            q.user["tokens"] = (int)q.user["tokens"] - cost;
             JObject owner = ById("users", (int)d["owner"]);
             if (owner != null)
             {

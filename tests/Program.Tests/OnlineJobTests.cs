@@ -36,7 +36,7 @@ public class OnlineJobTests
     }
 
     // A cube on a new design (shared, as finishing it does), saved from the editor (which leaves it); gives the design's uid.
-    static string SaveCube(bool shared = false)
+    static string SaveCube(bool shared = false, int cost = 0)
     {
         Dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
@@ -44,6 +44,7 @@ public class OnlineJobTests
         EngineLoop.RunFrames(5);
         string uid = ShapeManager.Instance.GetDesign().globalUID;
         ShapeManager.Instance.GetDesign().isShared = shared;
+        ShapeManager.Instance.GetDesign().cost = cost;
         ShapeManager.Instance.SaveCanvas(true);
         EngineLoop.RunFrames(60);
         return uid;
@@ -234,14 +235,23 @@ public class OnlineJobTests
         using (Session s = new Session(online: true))
         {
             CreateAccount("kid");
-            string uid = SaveCube(true);
+            string uid = SaveCube(true, 3);
             LogOut();
             CreateAccount("pal");
+            Sm.GainedTokens(5);
             OpenInGallery(uid);
             SelectedGalleryItem.Instance.OnEditClicked();
             Session.Until(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1);
             SelectedGalleryItem.Instance.OnBuyConfirmed();
+            Assert.Equal("2", UserSettings.Instance.buttonProfileTokensLabel.text);
             Session.Until(() => Dm.ownedDesigns.Any(d => d.parentUID == uid && d.authorID == Sm.m_nUserID));
+            Dm.LeaveEditor();
+            LogOut();
+            LogIn("pal", 2);
+            Assert.Equal(2, Sm.tokens);
+            LogOut();
+            LogIn("kid", 1);
+            Assert.Equal(3, Sm.tokens);
         }
     }
 
