@@ -114,6 +114,9 @@ public static class Scene
         }
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        DesignManager.Instance.buttonWorld.name = "World";
+        DesignManager.Instance.buttonSchool.name = "School";
+        DesignManager.Instance.buttonClass.name = "Class";
         SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)

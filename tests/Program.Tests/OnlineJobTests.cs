@@ -108,6 +108,8 @@ public class OnlineJobTests
     {
         using (Session s = new Session(online: true))
         {
+            LoginManager.Instance.OnRandomUsernameClicked();
+            Session.Until(() => LoginManager.Instance.newUsernameInput.value != string.Empty);
             CreateAccount("kid");
             int id = Sm.m_nUserID;
             Sm.ChangeUsername("kid2", HandleSocialEvents.Instance.gameObject);
