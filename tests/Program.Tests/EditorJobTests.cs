@@ -1,0 +1,315 @@
+using System;
+using System.IO;
+using UnityEngine;
+using DataModel;
+using Xunit;
+
+// The editor's jobs (16-33), run through the app's own classes as the start joins them, offline.
+public class EditorJobTests : IDisposable
+{
+    readonly Session s = new Session();
+
+    public void Dispose()
+    {
+        s.Dispose();
+    }
+
+    const string Cube = "00000000-0000-4000-8000-000000000001";
+    static ShapeManager SM { get { return ShapeManager.Instance; } }
+
+    // A local user logs in and opens a new design from the home screen.
+    static void OpenNew()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+    }
+
+    static GameObject Add(Vector3 at)
+    {
+        SM.AddAndSelectShape(at, Cube);
+        EngineLoop.RunFrames(5);
+        return SM.shapes[SM.shapes.Count - 1];
+    }
+
+    [Fact]
+    public void OpensTheEditorAndLeavesIt()
+    {
+        OpenNew();
+        Assert.True(ReferenceManagerSplash.Instance.editorShapesCamera.enabled);
+        Add(Vector3.zero);
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        Assert.False(ReferenceManagerSplash.Instance.editorShapesCamera.enabled);
+        Assert.Empty(SM.shapes);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Single(SM.shapes);
+    }
+
+    [Fact]
+    public void SelectsSeveralShapesAndBoundsThem()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        GameObject b = Add(new Vector3(20, 0, 0));
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        SM.SelectShapeAtPosition(cam.WorldToScreenPoint(a.transform.position), true);
+        Assert.Equal(new[] { b, a }, SM.selectedShapes);
+        Assert.Equal(21f, SM.currentSelectionBounds.size.x, 1);
+        SM.SelectShapeAtPosition(Vector2.zero, false);
+        Assert.Empty(SM.selectedShapes);
+    }
+
+    [Fact]
+    public void ScalesToATypedSizeAndRotates()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        SM.ActionBegun();
+        SM.SetDimensionOfSelected("Width", 30f);
+        SM.ActionComplete();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(30f, a.GetComponent<Collider>().bounds.size.x, 1);
+        Quaternion before = a.transform.rotation;
+        SM.ActionBegun();
+        SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
+        SM.ActionComplete();
+        Assert.NotEqual(before, a.transform.rotation);
+    }
+
+    [Fact]
+    public void GroupsAndUngroups()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        GameObject b = Add(new Vector3(20, 0, 0));
+        SM.SelectOrDeselectShape(a, false);
+        SM.ToggleGrouping();
+        SM.SelectOrDeselectShape(b, false);
+        SM.ToggleGrouping();
+        string group = a.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID;
+        Assert.NotEqual("", group);
+        Assert.Equal(group, b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        SM.DeselectAllShapes();
+        SM.SelectOrDeselectShape(b, false);
+        Assert.Equal(2, SM.selectedShapes.Count);
+        SM.ToggleGrouping();
+        SM.SelectOrDeselectShape(b, false);
+        SM.ToggleGrouping();
+        Assert.Equal("", a.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        Assert.Equal("", b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+    }
+
+    [Fact]
+    public void SubtractsOneShapeFromAnother()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        GameObject b = Add(new Vector3(0.5f, 0, 0));
+        SM.ToggleSubtractMode();
+        SM.ActionComplete(); // the button's release, as the desktop input ends an action
+        EngineLoop.RunFrames(30);
+        SM.ApplyChangesFromSpecialMode();
+        EngineLoop.RunFrames(5);
+        GameObject made = SM.selectedShapes[0];
+        Assert.Equal(3, SM.shapes.Count);
+        Assert.Equal(2, made.GetComponent<ViewShape>().dataModelShape.modelBase.createdByShapes.Count);
+        Assert.False(a.GetComponent<Renderer>().enabled);
+    }
+
+    [Fact]
+    public void BendsAShape()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        SM.ToggleBendMode();
+        UISlider slider = ReferenceManagerStart.Instance.bendShapePanel.GetComponentInChildren<UISlider>();
+        slider.value = 0.25f;
+        EngineLoop.RunFrames(2);
+        Assert.Equal(90f, a.GetComponent<ViewShape>().GetModifierParams(ModifierType.Bend)[0]);
+        SM.ToggleBendMode();
+        Assert.False(ReferenceManagerStart.Instance.bendShapePanel.activeSelf);
+    }
+
+    [Fact]
+    public void DuplicatesAndClears()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        SM.DuplicateLayers();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(2, SM.shapes.Count);
+        SM.DeleteAllShapes(true);
+        EngineLoop.RunFrames(60);
+        Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void ColoursTheSelectedShape()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[2]);
+        EngineLoop.RunFrames(2);
+        Assert.Equal(Color.green, a.GetComponent<Renderer>().sharedMaterial.color);
+    }
+
+    [Fact]
+    public void AutosavesTheDesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
+        SM.AutoSaveDesign();
+        EngineLoop.RunFrames(10);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+    }
+
+    [Fact]
+    public void FinishesADesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        EngineLoop.RunFrames(60);
+        Assert.True(DesignManager.Instance.CurrentFinishPanel.inUse);
+        DesignManager.Instance.CurrentFinishPanel.FinishButtonPressed();
+        EngineLoop.RunFrames(60);
+        Assert.Empty(SM.shapes);
+        Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+    }
+
+    [Fact]
+    public void SelectsAllAndDeletesByKeyboard()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        Add(new Vector3(20, 0, 0));
+        Input.PressKey(KeyCode.LeftControl);
+        Input.PressKey(KeyCode.A);
+        EngineLoop.RunFrames(2);
+        Assert.Equal(2, SM.selectedShapes.Count);
+        Input.PressKey(KeyCode.Delete);
+        EngineLoop.RunFrames(2);
+        Assert.Empty(SM.shapes);
+    }
+
+    [Fact]
+    public void DragsAShapeAndZoomsWithTheMouse()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        Vector2 p = cam.WorldToScreenPoint(a.transform.position);
+        Input.SetMouse(p, 0, true);
+        EngineLoop.RunFrames(2);
+        for (int i = 1; i <= 5; i++)
+        {
+            Input.SetMouse(p + new Vector2(20 * i, 0), 0, true);
+            EngineLoop.RunFrames(1);
+        }
+        Input.SetMouse(p + new Vector2(100, 0), 0, false);
+        EngineLoop.RunFrames(5);
+        Assert.True(a.transform.position.x > 1f);
+        float distance = cam.GetComponent<CameraOrbit>().distance;
+        Input.SetMouse(p, 0, false);
+        Input.SetScroll(1f);
+        EngineLoop.RunFrames(1);
+        Input.SetScroll(0f);
+        EngineLoop.RunFrames(1);
+        Assert.NotEqual(distance, cam.GetComponent<CameraOrbit>().distance);
+    }
+
+    [Fact]
+    public void ExportsTheDeckTexture()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        SM.SendMessage("SaveDeckTexture");
+        Session.Until(() => Directory.GetFiles(s.folder, "Deck *.tga").Length == 1, 200);
+        byte[] tga = File.ReadAllBytes(Directory.GetFiles(s.folder, "Deck *.tga")[0]);
+        Assert.True(BitConverter.ToInt16(tga, 12) >= 9900); // the mosaic spans the deck's 9900 pixels
+    }
+
+    [Fact]
+    public void RecordsAVideoAndDeletesIt()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        EngineLoop.RunFrames(30);
+        FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+        RenderHeads.Media.AVProMovieCapture.CaptureBase capture = ReferenceManagerSplash.Instance.movieBase.GetComponent<RenderHeads.Media.AVProMovieCapture.CaptureBase>();
+        finish.StartRecordingVideo();
+        Session.Until(() => capture.IsCapturing(), 400);
+        finish.EndCompleteDesignProcess();
+        Session.Until(() => HelpManager.Instance._currentMovie != null && HelpManager.Instance._currentMovie.path == capture.LastFilePath, 120);
+        Assert.True(File.Exists(capture.LastFilePath));
+        finish.DeleteCapturedVideoConfirmation();
+        EngineLoop.RunFrames(5);
+        Assert.False(File.Exists(capture.LastFilePath));
+    }
+
+    [Fact]
+    public void CapturesADrawnShapeToTheDrawer()
+    {
+        OpenNew();
+        DataModelMesh drawn = (DataModelMesh)MeshManager.Instance.GetMeshData(Cube).Clone();
+        drawn.uniqueID = SocialManager.Instance.GenerateGUID();
+        drawn.attachmentPoints = drawn.attachmentRotations = new Vector3[0];
+        MeshManager.Instance.AddMeshData(drawn);
+        ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Shaper, drawn);
+        ShapeCapture.Instance.titleInput.value = "Star";
+        ShapeCapture.Instance.OnNextButtonPressed();
+        Session.Until(() => !ShapeCapture.Instance.rootPanel.activeSelf, 60);
+        Assert.True(File.Exists(MakerAssets.PATH_MESHES + drawn.uniqueID + ".png"));
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + drawn.uniqueID + ".mshmeta"));
+        Assert.Equal("Star", back.meshName);
+        Assert.Equal("_drawn", back.category);
+    }
+}
+
+// The editor's online job: templates come from the server stand-in.
+public class EditorOnlineJobTests : IDisposable
+{
+    readonly Session s = new Session(true);
+
+    public void Dispose()
+    {
+        s.Dispose();
+    }
+
+    [Fact]
+    public void ChoosesATemplate()
+    {
+        Session.Until(() => SocialManager.IsConnectedToInternet);
+        LoginManager.Instance.newUsernameInput.value = "teacher";
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Session.Until(() => SocialManager.IsLoggedIn);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        EngineLoop.RunFrames(60);
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        SocialManager.Instance.UpdateUserChallenge(uid, "complete", 1977, HandleSocialEvents.Instance.gameObject);
+        EngineLoop.RunFrames(30);
+        TemplateBrowser browser = TemplateBrowser.Instance;
+        browser.browserPanel.SetActive(true);
+        browser.SearchWithCurrentSettings();
+        BrowserItemClick first = browser.GetBrowserItemByIndex(1); // index 0 holds the blank "Custom" template
+        Session.Until(() => first.designInfo != null);
+        Assert.Equal(uid, first.designInfo.globalUID);
+        first.SendMessage("OnClick");
+        Assert.Equal(uid, ChallengeBrowser.Instance.GetTemplateDesign().globalUID);
+        Assert.False(browser.browserPanel.activeSelf);
+    }
+}
