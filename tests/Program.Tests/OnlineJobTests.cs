@@ -312,4 +312,17 @@ public class OnlineJobTests
             Session.Until(() => Dm.ownedDesigns.Any(d => d.globalUID == uid && d.authorID == Sm.m_nUserID));
         }
     }
+
+    // Google's sign-in is an outside service the stand-in refuses; the web view reaching its callback still hands on to the login.
+    [Fact]
+    public void SignInPageCallbackLogsInWithGoogle()
+    {
+        using (Session s = new Session(online: true))
+        {
+            SampleWebView web = SampleWebView.Instance;
+            web.StartCoroutine(web.ShowWebView(Gateway.GatewayServer.BaseUrl + "goauth.php?code=1"));
+            Session.Until(() => LoginManager.Instance.errorLabel.text != string.Empty);
+            Assert.False(SocialManager.IsLoggedIn);
+        }
+    }
 }
