@@ -125,6 +125,14 @@ public static class Scene
         }
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        UIInput commentInput = SelectedGalleryItem.Instance.commentInput[0];
+        Add<SL_NGUIInput>(commentInput.gameObject);
+        SuggestionInput mentions = Add<SuggestionInput>(commentInput.gameObject);
+        mentions.maxSuggestions = 5;
+        Add<AtUserButton>(mentions.suggestionButtonPrefab);
+        Add<UIButton>(mentions.suggestionButtonPrefab);
+        commentInput.onChange.Add(new EventDelegate(mentions.OnValueChanged));
+        commentInput.onSubmit.Add(new EventDelegate(mentions.OnSubmit));
         DesignManager.Instance.buttonWorld.name = "World";
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";

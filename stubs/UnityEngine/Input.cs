@@ -101,7 +101,7 @@ namespace UnityEngine
             if (held.Add(key)) down.Add(key);
             release.Add(key);
             if (key >= KeyCode.A && key <= KeyCode.Z) inputString += (char)(held.Contains(KeyCode.LeftShift) || held.Contains(KeyCode.RightShift) ? key - 32 : key);
-            else if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9 || key == KeyCode.Space) inputString += (char)key;
+            else if (key >= KeyCode.Space && key <= KeyCode.At) inputString += (char)key;
             else if (key == KeyCode.Backspace) inputString += "\b";
             else if (key == KeyCode.Return || key == KeyCode.KeypadEnter) inputString += "\n";
         }

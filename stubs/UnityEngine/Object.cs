@@ -27,6 +27,7 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) { return !(x == y); }
         public override bool Equals(object other)
         {
+            if (ReferenceEquals(this, other)) return true;
             Object o = other as Object;
             if (o == null && other != null) return false;
             return this == o;

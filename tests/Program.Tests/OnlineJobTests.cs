@@ -155,6 +155,7 @@ public class OnlineJobTests : IDisposable
         EngineLoop.RunFrames(2);
         Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
         Assert.Equal("ja-JP", languages.selectedFlagSprite[0].spriteName);
+        Assert.Equal(0, languages.languageButtonGrid[0].transform.childCount);
     }
 
     [Fact]
@@ -288,5 +289,31 @@ public class OnlineJobTests : IDisposable
         web.StartCoroutine(web.ShowWebView(Gateway.GatewayServer.BaseUrl + "goauth.php?code=1"));
         Session.Until(() => LoginManager.Instance.errorLabel.text != string.Empty);
         Assert.False(SocialManager.IsLoggedIn);
+    }
+
+    [Fact]
+    public void MentionsAUserInAComment()
+    {
+        CreateAccount("kid");
+        string uid = SaveCube(true);
+        LogOut();
+        CreateAccount("pal");
+        OpenInGallery(uid);
+        UIInput input = SelectedGalleryItem.Instance.commentInput[0];
+        input.SendMessage("OnSelect", true);
+        foreach (KeyCode k in new[] { KeyCode.H, KeyCode.I, KeyCode.Space, KeyCode.At, KeyCode.K })
+        {
+            Input.PressKey(k);
+            EngineLoop.RunFrames(1);
+        }
+        Transform suggestions = input.GetComponent<SuggestionInput>().suggestionGrid.transform;
+        Session.Until(() => suggestions.childCount == 1);
+        suggestions.GetChild(0).SendMessage("OnClick");
+        Assert.Equal("hi @kid ", input.value);
+        Input.PressKey(KeyCode.Return);
+        EngineLoop.RunFrames(30);
+        LogOut();
+        LogIn("kid", 1);
+        Session.Until(() => NotificationsManager.Instance.waitingNotifications.Concat(new[] { NotificationsManager.Instance.currentlyDisplayedInAppNotification }).Any(n => n != null && n.type == "mention"));
     }
 }
