@@ -35,6 +35,14 @@ public class OnlineJobTests : IDisposable
         Session.Until(() => SocialManager.IsLoggedIn && Sm.m_nUserID == id && Sm.m_sUsername == name);
     }
 
+    // Offline by the user's choice, a local user left by an earlier session logs in.
+    static void LogInOffline()
+    {
+        Sm.SetForcedOfflineMode(true);
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + Sm.GetMd5Hash("secret") + "_-1");
+        LogIn("kid", -1);
+    }
+
     static void LogOut()
     {
         UserSettings.Instance.OnLogoutClicked();
@@ -173,6 +181,18 @@ public class OnlineJobTests : IDisposable
     }
 
     [Fact]
+    public void OfflineShowsMyDesignsAndSearchAsksForAConnection()
+    {
+        LogInOffline();
+        string uid = SaveCube();
+        HomeMenu.Instance.OpenTab(HomeMenu.Instance.myDesignsTab);
+        Session.Until(() => Dm.GetBrowserItemByDesignUid(uid) != null);
+        Search.Instance.input.value = "kid";
+        Search.Instance.SearchButtonPressed();
+        Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("ConnectionRequiredTitle"), PopupManager.Instance.CurrentPopup.title);
+    }
+
+    [Fact]
     public void SearchesByText()
     {
         CreateAccount("kid");
@@ -264,12 +284,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void SyncsAnOfflineUserToANewAccount()
     {
-        Sm.SetForcedOfflineMode(true);
-        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + Sm.GetMd5Hash("secret") + "_-1");
-        LoginManager.Instance.usernameInput.value = "kid";
-        LoginManager.Instance.passwordInput.value = "secret";
-        LoginManager.Instance.OnLoginClicked();
-        EngineLoop.RunFrames(60);
+        LogInOffline();
         string uid = SaveCube();
         Sm.SetForcedOfflineMode(false);
         Session.Until(() => Sm.connectionAvailable);
