@@ -74,6 +74,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
+        Add<MeshRenderer>(start.flashObject);
         Add<UIGrid>(start.shape3DInShapePanelGrid);
         Add<UIGrid>(start.shape3DInVoxelGrid);
         Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };

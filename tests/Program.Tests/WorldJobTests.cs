@@ -170,7 +170,7 @@ public class WorldJobTests
     }
 
     [Fact]
-    public void ImportsAnStlShape()
+    public void ImportsAShapeAndExportsAPicture()
     {
         using (Session s = new Session())
         {
@@ -183,6 +183,13 @@ public class WorldJobTests
             Assert.Equal("wedge", mesh.meshName);
             Assert.Equal(3, mesh.vertices.Length);
             Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".msh"));
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            string png = Path.Combine(s.folder, "boat.png");
+            FileBrowser.Answer(png);
+            Run(MakerAssets.Instance.SaveImageForSharing("boat"), 30);
+            Assert.True(File.Exists(MakerAssets.PATH_TEXTURES + "boat.png"));
+            Assert.True(File.Exists(png));
         }
     }
 
