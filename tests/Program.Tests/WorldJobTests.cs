@@ -75,6 +75,22 @@ public class WorldJobTests
     }
 
     [Fact]
+    public void ListsAChallengeThatAUserMade()
+    {
+        using (Session s = new Session(online: true))
+        {
+            LogInOnline();
+            string uid = SaveACube();
+            SocialManager.Instance.AddUserChallenge("Build a boat", "Any boat", (int)EnuDesignType.Shaper, uid, (int)Challenge.ChallengeType.custom, HandleSocialEvents.Instance.gameObject);
+            EngineLoop.RunFrames(30);
+            ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.userChallenges;
+            ChallengeManager.Instance.ShowChallengeScreen(true);
+            Session.Until(() => ChallengeManager.Instance.challengeGrid.transform.Find("Challenge 1") != null);
+            Assert.Equal("Build a boat", ChallengeManager.Instance.challenges[0].title);
+        }
+    }
+
+    [Fact]
     public void ShowsTheHubAndWalksTheHero()
     {
         using (Session s = new Session())
