@@ -76,6 +76,9 @@ public static class Scene
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<MeshRenderer>(start.flashObject);
         Add<UIGrid>(start.shape3DInShapePanelGrid);
+        Add<MeshRenderer>(start.flashObject);
+        Add<ParticleSystem>(start.toonCountdownPrefab);
+        Child<UISlider>(start.bendShapePanel, "Slider");
         Add<UIGrid>(start.shape3DInVoxelGrid);
         Color[] palette = { Color.red, Color.yellow, Color.green, Color.blue, Color.white, Color.black };
         GameObject paletteRoot = Child<Transform>(start.gameObject, "Palette").gameObject;
@@ -121,6 +124,12 @@ public static class Scene
             hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
+        Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
+        SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
+        DesignManager.Instance.wrapContent.columnCount = 5;
+        for (int i = 0; i < 10; i++)
+            Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);
         Add<LookAt>(IsoWorld.Instance.RocketGuy);
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
@@ -135,11 +144,23 @@ public static class Scene
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
+        TemplateBrowser.Instance.wrapContent.columnCount = 4;
+        for (int i = 0; i < 12; i++)
+            Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
+        Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
+        Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
+        Add<UnityStandardAssets.ImageEffects.Blur>(ShapeCapture.Instance.shadowCamera.gameObject);
+        GameObject moviePopup = Child<Transform>(HelpManager.Instance.gameObject, "MoviePopup").gameObject;
+        HelpManager.Instance.currentMoviePanel.transform.SetParent(moviePopup.transform, false);
+        moviePopup.SetActive(false);
         foreach (Camera c in new[] { ShapeCapture.Instance.blockerCaptureCamera, ShapeCapture.Instance.shaperCaptureCamera })
         {
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+        TemplateBrowser.Instance.wrapContent.columnCount = 4;
+        for (int i = 0; i < 12; i++)
+            Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
         Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
         Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
     }

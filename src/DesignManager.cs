@@ -689,7 +689,7 @@ public class DesignManager : MonoBehaviour
         {
             thisDesign = GetDesignInfoFromList(GameBrowser.Instance.templateDesigns, uid);
         }
-        else if (designFromNotification.globalUID == uid)
+        else if (designFromNotification != null && designFromNotification.globalUID == uid)
         {
             thisDesign = designFromNotification;
         }
@@ -2717,6 +2717,7 @@ public class DesignManager : MonoBehaviour
         }
         else if (action == "Resume" && ShapeManager.Instance.lastEditedDesignId != string.Empty)
         {
+            selectedDesign = GetDesign(ShapeManager.Instance.lastEditedDesignId); // the design resumed is the one read below
             Challenge linkedChallenge = null;
             if (selectedDesign.challengeType == 3)
             {
