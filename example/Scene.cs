@@ -140,7 +140,6 @@ public static class Scene
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
         splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
-        DesignManager.Instance.designFromNotification = new DesignInfo(); // a serialized field holds an empty one
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };

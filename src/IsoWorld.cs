@@ -76,6 +76,7 @@ public class IsoWorld : MonoBehaviour {
     void Awake() {
         Instance = this;
         hero = ReferenceManagerSplash.Instance.editorHero.gameObject;
+        currentMapDefaultCameraTarget = cameraTarget.transform; // the first map's view, until ChangeMap names another
         iTween.RotateBy(competitionHallM, iTween.Hash("z", 1, "time", 12.0f, "easetype", "linear", "looptype", "loop"));
         clickAnim = clickMarker.GetComponent<Animator>();
     }

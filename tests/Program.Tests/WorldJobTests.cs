@@ -103,6 +103,12 @@ public class WorldJobTests
             Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
             world.MoveHeroToLocation(target);
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
+            world.ShowDailyChallenge();
+            world.UpdateNoticeBoard();
+            Assert.Equal(MakerAssets.Instance.GetDailyChallenge().title, world.dailyScreenTitle.text);
+            Assert.Equal("Start", world.dailyButtonLabel.text);
+            world.BackFromDailyChallenge();
+            Assert.False(world.noticeBoardUi.activeSelf);
             world.ToggleVisibility(false);
             Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
             string uid = SaveACube();
