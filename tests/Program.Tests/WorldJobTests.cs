@@ -135,6 +135,12 @@ public class WorldJobTests
             Session.Until(() => makers.leftSpeechLabel[LoginManager.Instance.visibleIdx].text == "Hello maker", 100);
             makers.Leave();
             Assert.False(makers.AreVisible);
+            EngineLoop.RunFrames(1);
+            Func<bool> onCompleteScreen = () => GameObject.Find("masked_maker_male(Clone)") != null || GameObject.Find("masked_maker_female(Clone)") != null;
+            makers.ShowMaskedMakersOnCompleteScreen();
+            Assert.True(onCompleteScreen());
+            makers.HideMaskedMakersOnCompleteScreen(false);
+            Session.Until(() => !onCompleteScreen(), 100);
         }
     }
 
