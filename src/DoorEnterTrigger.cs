@@ -40,6 +40,7 @@ public class DoorEnterTrigger : MonoBehaviour
         {
             case DoorType.academy:
                 ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.dailyChallenges;
+                IsoWorld.Instance.UpdateNoticeBoard();
                 IsoWorld.Instance.ShowDailyChallenge();
                 return;
             case DoorType.curriculum:

@@ -103,8 +103,8 @@ public class WorldJobTests
             Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
             world.MoveHeroToLocation(target);
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
-            world.ShowDailyChallenge();
-            world.UpdateNoticeBoard();
+            new GameObject("AcademyDoor").AddComponent<DoorEnterTrigger>().Enter();
+            EngineLoop.RunFrames(1);
             Assert.Equal(MakerAssets.Instance.GetDailyChallenge().title, world.dailyScreenTitle.text);
             Assert.Equal("Start", world.dailyButtonLabel.text);
             world.BackFromDailyChallenge();
