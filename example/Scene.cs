@@ -134,6 +134,8 @@ public static class Scene
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
         Add<Animator>(IsoWorld.Instance.clickMarker);
+        foreach (DoorType door in Enum.GetValues(typeof(DoorType)))
+            Child<DoorEnterTrigger>(IsoWorld.Instance.isoWorldRoot, door + "Door").doorType = door;
         IsoWorld.Instance.heroExitRoomTransforms = new Transform[8]; // one per door, then the rocket guy's
         for (int i = 0; i < 8; i++) IsoWorld.Instance.heroExitRoomTransforms[i] = Child<Transform>(IsoWorld.Instance.isoWorldRoot, "Exit" + i);
         MaskedMakers.Instance.leftSpeechLabel = new[] { Add<TypewriterEffect>(Child<UILabel>(MaskedMakers.Instance.leftSpeechBubble, "Label").gameObject).GetComponent<UILabel>() };

@@ -103,7 +103,7 @@ public class WorldJobTests
             Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
             world.MoveHeroToLocation(target);
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
-            new GameObject("AcademyDoor").AddComponent<DoorEnterTrigger>().Enter();
+            GameObject.Find("academyDoor").GetComponent<DoorEnterTrigger>().Enter();
             EngineLoop.RunFrames(1);
             Assert.Equal(MakerAssets.Instance.GetDailyChallenge().title, world.dailyScreenTitle.text);
             Assert.Equal("Start", world.dailyButtonLabel.text);
