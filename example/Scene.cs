@@ -74,7 +74,6 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
-        Add<MeshRenderer>(start.flashObject);
         Add<UIGrid>(start.shape3DInShapePanelGrid);
         Add<MeshRenderer>(start.flashObject);
         Add<ParticleSystem>(start.toonCountdownPrefab);
