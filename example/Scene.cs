@@ -144,13 +144,14 @@ public static class Scene
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
         Add<Animator>(IsoWorld.Instance.clickMarker);
+        foreach (DoorType door in Enum.GetValues(typeof(DoorType)))
+            Child<DoorEnterTrigger>(IsoWorld.Instance.isoWorldRoot, door + "Door").doorType = door;
         IsoWorld.Instance.heroExitRoomTransforms = new Transform[8]; // one per door, then the rocket guy's
         for (int i = 0; i < 8; i++) IsoWorld.Instance.heroExitRoomTransforms[i] = Child<Transform>(IsoWorld.Instance.isoWorldRoot, "Exit" + i);
         MaskedMakers.Instance.leftSpeechLabel = new[] { Add<TypewriterEffect>(Child<UILabel>(MaskedMakers.Instance.leftSpeechBubble, "Label").gameObject).GetComponent<UILabel>() };
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
         splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
-        DesignManager.Instance.designFromNotification = new DesignInfo(); // a serialized field holds an empty one
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
