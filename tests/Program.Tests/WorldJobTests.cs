@@ -75,6 +75,22 @@ public class WorldJobTests
     }
 
     [Fact]
+    public void ListsAChallengeThatAUserMade()
+    {
+        using (Session s = new Session(online: true))
+        {
+            LogInOnline();
+            string uid = SaveACube();
+            SocialManager.Instance.AddUserChallenge("Build a boat", "Any boat", (int)EnuDesignType.Shaper, uid, (int)Challenge.ChallengeType.custom, HandleSocialEvents.Instance.gameObject);
+            EngineLoop.RunFrames(30);
+            ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.userChallenges;
+            ChallengeManager.Instance.ShowChallengeScreen(true);
+            Session.Until(() => ChallengeManager.Instance.challengeGrid.transform.Find("Challenge 1") != null);
+            Assert.Equal("Build a boat", ChallengeManager.Instance.challenges[0].title);
+        }
+    }
+
+    [Fact]
     public void ShowsTheHubAndWalksTheHero()
     {
         using (Session s = new Session())
@@ -87,6 +103,12 @@ public class WorldJobTests
             Vector3 target = world.hero.transform.position + new Vector3(3f, 0f, 0f);
             world.MoveHeroToLocation(target);
             Session.Until(() => Vector3.Distance(world.hero.transform.position, target) < 0.1f);
+            GameObject.Find("academyDoor").GetComponent<DoorEnterTrigger>().Enter();
+            EngineLoop.RunFrames(1);
+            Assert.Equal(MakerAssets.Instance.GetDailyChallenge().title, world.dailyScreenTitle.text);
+            Assert.Equal("Start", world.dailyButtonLabel.text);
+            world.BackFromDailyChallenge();
+            Assert.False(world.noticeBoardUi.activeSelf);
             world.ToggleVisibility(false);
             Assert.Equal(new Vector3(0, 0, 26.5f), world.hero.transform.position);
             string uid = SaveACube();
@@ -113,6 +135,12 @@ public class WorldJobTests
             Session.Until(() => makers.leftSpeechLabel[LoginManager.Instance.visibleIdx].text == "Hello maker", 100);
             makers.Leave();
             Assert.False(makers.AreVisible);
+            EngineLoop.RunFrames(1);
+            Func<bool> onCompleteScreen = () => GameObject.Find("masked_maker_male(Clone)") != null || GameObject.Find("masked_maker_female(Clone)") != null;
+            makers.ShowMaskedMakersOnCompleteScreen();
+            Assert.True(onCompleteScreen());
+            makers.HideMaskedMakersOnCompleteScreen(false);
+            Session.Until(() => !onCompleteScreen(), 100);
         }
     }
 
@@ -170,7 +198,7 @@ public class WorldJobTests
     }
 
     [Fact]
-    public void ImportsAnStlShape()
+    public void ImportsAShapeAndExportsAPicture()
     {
         using (Session s = new Session())
         {
@@ -183,6 +211,13 @@ public class WorldJobTests
             Assert.Equal("wedge", mesh.meshName);
             Assert.Equal(3, mesh.vertices.Length);
             Assert.True(File.Exists(MakerAssets.PATH_MESHES + mesh.uniqueID + ".msh"));
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            string png = Path.Combine(s.folder, "boat.png");
+            FileBrowser.Answer(png);
+            Run(MakerAssets.Instance.SaveImageForSharing("boat"), 30);
+            Assert.True(File.Exists(MakerAssets.PATH_TEXTURES + "boat.png"));
+            Assert.True(File.Exists(png));
         }
     }
 
