@@ -34,6 +34,8 @@ namespace Gateway
             public bool Bool(string key) { string v = this[key].ToLowerInvariant(); return v == "true" || v == "1" || v == "t"; }
         }
 
+        public static string BaseUrl { get { return instance != null ? instance.baseUrl : null; } }
+
         public static string Start(int port, string dataFolder)
         {
             Stop();
