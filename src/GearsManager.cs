@@ -39,7 +39,6 @@ public class GearsManager : MonoBehaviour
     public bool gearSettingsShowing, addedInitialGear, restoreMachinePower, positioningParts, machinePowered;
 
     readonly Dictionary<GFGear, float> _speeds = new Dictionary<GFGear, float>();
-    readonly Dictionary<ViewShape, int> _numbers = new Dictionary<ViewShape, int>();
 
     void Awake()
     {
@@ -103,19 +102,9 @@ public class GearsManager : MonoBehaviour
         while (vs.pinSubtractors.Count < count) vs.pinSubtractors.Add(NewPinSubtractor(vs.transform));
     }
 
-    // Each part of the machine gets the lowest number no other part has.
+    // The parts' numbers are shown nowhere in this build, so none is kept.
     public void AssignShapeNumber(ViewShape vs)
     {
-        foreach (ViewShape gone in _numbers.Keys.Where(k => k == null).ToList()) _numbers.Remove(gone);
-        int n = 1;
-        while (_numbers.ContainsValue(n)) n++;
-        _numbers[vs] = n;
-    }
-
-    public int GetShapeNumber(ViewShape vs)
-    {
-        int n;
-        return _numbers.TryGetValue(vs, out n) ? n : 0;
     }
 
     public ConnectingRod GetShapesConnectingRod(ViewShape a, ViewShape b, ConnectingRod.ConnectionType type)
@@ -277,7 +266,6 @@ public class GearsManager : MonoBehaviour
         rods.Clear();
         currentGearList.Clear();
         _speeds.Clear();
-        _numbers.Clear();
         poweredGear = null;
         selectedGear = null;
     }
@@ -294,7 +282,6 @@ public class GearsManager : MonoBehaviour
             if (other != null) other.connectedShapes.Remove(vs);
         }
         vs.connectedShapes.Clear();
-        _numbers.Remove(vs);
         GFGear gear = vs.GetComponent<GFGear>();
         if (gear != null)
         {

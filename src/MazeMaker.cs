@@ -15,7 +15,7 @@ public class MazeMaker : GameBase
     public bool fromComplete;
     public int runsThisPlay;
     public bool sawRatingThisPlay;
-    GameObject _startPoint, _endPoint, _selectedItem;
+    GameObject _startPoint, _endPoint;
     float _runStart = -1f;
 
     public override void DesignCreated()
@@ -102,17 +102,11 @@ public class MazeMaker : GameBase
     {
         if (_startPoint != null) Destroy(_startPoint);
         if (_endPoint != null) Destroy(_endPoint);
-        _startPoint = _endPoint = _selectedItem = null;
-    }
-
-    public void SelectItem(GameObject item)
-    {
-        _selectedItem = item == _startPoint || item == _endPoint ? item : null;
+        _startPoint = _endPoint = null;
     }
 
     public void DeselectItems()
     {
-        _selectedItem = null;
     }
 
     public void StartRun()

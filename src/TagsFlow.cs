@@ -13,36 +13,14 @@ public class TagsFlow : MonoBehaviour
     public float rowMaxWidth = 400f;
     public float rowHeight = 40f;
     public float spacing = 8f;
-    public Tag tagTemplate;
     public UIInput input;
     public List<Tag> tags = new List<Tag>();
-
-    public Tag AddTag(DataModelTag tagData, Tag.enuClickBehaviour mode, bool active, bool deletable)
-    {
-        GameObject go = NGUITools.AddChild(gameObject, tagTemplate.gameObject);
-        go.SetActive(true);
-        Tag tag = go.GetComponent<Tag>();
-        tag.container = this;
-        tag.SetData(tagData, mode, active, deletable);
-        tags.Add(tag);
-        Reposition();
-        return tag;
-    }
 
     public void RemoveTag(Tag tag)
     {
         tags.Remove(tag);
         Destroy(tag.gameObject);
         Reposition();
-    }
-
-    public void Clear()
-    {
-        foreach (Tag tag in tags)
-        {
-            Destroy(tag.gameObject);
-        }
-        tags.Clear();
     }
 
     public void Reposition()
