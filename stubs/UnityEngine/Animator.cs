@@ -16,15 +16,11 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-        string state;
-        float startTime;
         AnimationClip clip;
         public float speed = 1f;
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
-            state = stateName;
-            startTime = Time.time;
             clip = new AnimationClip();
             clip.name = stateName;
         }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
-        internal bool m_DontDestroy;
         internal Transform m_Transform;
         string m_Tag = "Untagged";
 

@@ -40,11 +40,8 @@ namespace UnityEngine
             EngineLoop.pendingDestroy.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
         }
         public static void DestroyImmediate(Object obj) { EngineLoop.DestroyNow(obj); }
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go) go.transform.root.gameObject.m_DontDestroy = true;
-        }
+        // The one scene is never unloaded, so every object already outlives it.
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static Object FindObjectOfType(Type type)
         {

@@ -50,7 +50,7 @@ namespace UnityEngine
         }
 
         float duration = 5f, startSpeedMultiplier = 5f, startSizeZMultiplier = 1f, speedModifierMultiplier = 1f;
-        bool playing, paused;
+        bool playing;
         MinMaxCurve startDelay;
         readonly System.Collections.Generic.Dictionary<int, Burst> bursts = new System.Collections.Generic.Dictionary<int, Burst>();
 
@@ -60,8 +60,8 @@ namespace UnityEngine
         public bool isPlaying { get { return playing; } }
         public int particleCount { get; private set; }
 
-        public void Play(bool withChildren = true) { playing = true; paused = false; }
-        public void Stop(bool withChildren = true) { playing = false; paused = false; }
+        public void Play(bool withChildren = true) { playing = true; }
+        public void Stop(bool withChildren = true) { playing = false; }
         public void Clear(bool withChildren = true) { particleCount = 0; }
     }
 }
