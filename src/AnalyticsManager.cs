@@ -16,7 +16,6 @@ public class AnalyticsManager : MonoBehaviour
     public static AnalyticsManager Instance;
 
     public List<AnalyticsEvent> events = new List<AnalyticsEvent>();
-    public string currentScreen = string.Empty;
     public bool shownGalleryEngagement;
     public int designsSaved;
     public float sessionStart = -1f;
@@ -34,7 +33,6 @@ public class AnalyticsManager : MonoBehaviour
 
     public void LogScreen(string screenName)
     {
-        currentScreen = screenName;
         LogEvent("Screen:" + screenName);
     }
 

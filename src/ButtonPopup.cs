@@ -11,7 +11,6 @@ public class ButtonPopup : MonoBehaviour
     public GameObject listRoot;
     public List<UIButtonSelectable> options = new List<UIButtonSelectable>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
-    public string selectedTitle = string.Empty;
 
     UIButtonSelectable Find(string title)
     {
@@ -26,7 +25,6 @@ public class ButtonPopup : MonoBehaviour
 
     public void SetSelectedByTitle(string title)
     {
-        selectedTitle = title;
         foreach (UIButtonSelectable option in options)
         {
             if (option != null) option.ChangeSelection(option.name == title);

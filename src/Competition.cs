@@ -21,7 +21,6 @@ public class Competition : MonoBehaviour
         public string title = string.Empty;
         public string description = string.Empty;
         public DateTime endDate;
-        public string[] ageGroups = new string[0];
         public Submission userSubmission;
     }
 
@@ -71,10 +70,6 @@ public class Competition : MonoBehaviour
         }
         CompetitionDetails details = new CompetitionDetails { id = id, title = Text(data, "title"), description = Text(data, "description") };
         DateTime.TryParse(Text(data, "end_date"), out details.endDate);
-        if (Text(data, "age_groups") != string.Empty)
-        {
-            details.ageGroups = Text(data, "age_groups").Split(',');
-        }
         if (Text(data, "user_submission") != string.Empty)
         {
             details.userSubmission = new Submission { design_id = Text(data, "user_submission"), description = Text(data, "user_submission_description"), age_group = Text(data, "user_submission_age_group") };

@@ -10,7 +10,6 @@ public class LevelUpStinger : MonoBehaviour
     public GameObject root;
     public UILabel levelLabel;
     public UILabel titleLabel;
-    public int shownLevel;
 
     void Awake()
     {
@@ -29,7 +28,6 @@ public class LevelUpStinger : MonoBehaviour
 
     public void Show(int level, string title)
     {
-        shownLevel = level;
         if (levelLabel != null) levelLabel.text = level.ToString();
         if (titleLabel != null) titleLabel.text = title;
         if (root != null) root.SetActive(true);

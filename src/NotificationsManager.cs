@@ -16,8 +16,6 @@ public class NotificationsManager : MonoBehaviour
         public string message = string.Empty;
         public string pictureUrl = string.Empty;
         public string target_uid;
-        public string targetTitle = string.Empty;
-        public string senderName = string.Empty;
         public string extra = string.Empty;
         public int targetId;
         public bool isChatbot;
@@ -34,7 +32,6 @@ public class NotificationsManager : MonoBehaviour
     public bool readyToFillResponse;
     public bool cameThroughNotification;
     public bool lastNotificationClickedWasChatbot;
-    public bool registeredForNotifications;
     public string lastNotificationTypeClicked = string.Empty;
     public string lastChatbotResponse = string.Empty;
     public DateTime lastSetPasswordNotification = DateTime.MinValue;
@@ -68,7 +65,6 @@ public class NotificationsManager : MonoBehaviour
 
     public void RegisterForNotifications()
     {
-        registeredForNotifications = true;
     }
 
     public void SwitchPollingStatus(bool on, bool pollNow = false)
@@ -108,7 +104,7 @@ public class NotificationsManager : MonoBehaviour
             return;
         }
         InAppNotification n = new InAppNotification { id = id, type = type, title = title, message = message, pictureUrl = pictureUrl, target_uid = string.IsNullOrEmpty(targetUid) ? null : targetUid,
-            targetTitle = targetTitle, senderName = senderName, extra = extra, targetId = targetId, isChatbot = isChatbot, location = location };
+            extra = extra, targetId = targetId, isChatbot = isChatbot, location = location };
         if (isChatbot)
         {
             lastChatbotResponse = message;

@@ -16,8 +16,6 @@ public class PrinterManager : MonoBehaviour
     public bool showPrinterTab;
     public string gcodePath;
     public string currentGcodeFile;
-    public string printerAddress;
-    public bool designPrintable;
 
     void Awake()
     {
@@ -28,7 +26,6 @@ public class PrinterManager : MonoBehaviour
 
     public void SetDesignPrintable(bool printable)
     {
-        designPrintable = printable;
         printButton.SetActive(printable);
     }
 
@@ -47,7 +44,6 @@ public class PrinterManager : MonoBehaviour
     // A printer found on the old network is not the one on the new network.
     public void SwitchedWifiNetwork()
     {
-        printerAddress = null;
         UpdateNowPrintingPanel();
     }
 

@@ -69,8 +69,6 @@ public class UserSettings : MonoBehaviour
     public bool openingProfile;
     public bool isWaitingForServerResponse;
     public bool wasInShop;
-    public bool polarLinked;
-    public EnumConnectionState connectionState;
     string _className = string.Empty;
     int _levelShown;
 
@@ -237,7 +235,6 @@ public class UserSettings : MonoBehaviour
 
     public void SetConnectionState(EnumConnectionState state)
     {
-        connectionState = state;
         if (connectionIndicatorLabel != null)
         {
             connectionIndicatorLabel.text = LanguageManager.Instance.GetTextValue(state == EnumConnectionState.Online ? "ConnectionStatusConnected" : state == EnumConnectionState.Checking ? "ConnectionStatusReconnecting" : "ConnectionStatusNotConnected");
@@ -359,7 +356,6 @@ public class UserSettings : MonoBehaviour
 
     public void PolarTokenApproved()
     {
-        polarLinked = true;
         HideWebLoadingIndicator();
         if (sectionLocked != null) sectionLocked.SetActive(false);
         if (sectionUnlocked != null) sectionUnlocked.SetActive(true);
