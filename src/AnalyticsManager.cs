@@ -1,21 +1,12 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Records the app's analytics events and screens in memory and the log; nothing is sent out.
+/// Writes the app's analytics events and screens to the log; nothing is sent out.
 /// </summary>
 public class AnalyticsManager : MonoBehaviour
 {
-    public struct AnalyticsEvent
-    {
-        public string name;
-        public float value;
-        public float time;
-    }
-
     public static AnalyticsManager Instance;
 
-    public List<AnalyticsEvent> events = new List<AnalyticsEvent>();
     public bool shownGalleryEngagement;
     public int designsSaved;
     public float sessionStart = -1f;
@@ -27,7 +18,6 @@ public class AnalyticsManager : MonoBehaviour
 
     public void LogEvent(string eventName, float value = -1f)
     {
-        events.Add(new AnalyticsEvent { name = eventName, value = value, time = Time.realtimeSinceStartup });
         Debug.Log("Analytics: " + eventName + (value != -1f ? " " + value : string.Empty));
     }
 

@@ -11,8 +11,6 @@ public class Competition : MonoBehaviour
     public class Submission
     {
         public string design_id = string.Empty;
-        public string description = string.Empty;
-        public string age_group = string.Empty;
     }
 
     public class CompetitionDetails
@@ -72,7 +70,7 @@ public class Competition : MonoBehaviour
         DateTime.TryParse(Text(data, "end_date"), out details.endDate);
         if (Text(data, "user_submission") != string.Empty)
         {
-            details.userSubmission = new Submission { design_id = Text(data, "user_submission"), description = Text(data, "user_submission_description"), age_group = Text(data, "user_submission_age_group") };
+            details.userSubmission = new Submission { design_id = Text(data, "user_submission") };
         }
         currentCompetitionDetails = details;
     }

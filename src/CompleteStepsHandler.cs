@@ -29,7 +29,6 @@ public class CompleteStepsHandler : MonoBehaviour
     public UILabel broadcastUsernameLabel;
     public bool tutorial;
     public bool hasDoneLastStep;
-    public bool recording;
     public int CurrentCompleteStep = 1;
     GameObject _jiggling;
 
@@ -124,7 +123,6 @@ public class CompleteStepsHandler : MonoBehaviour
         if (deleteVideoWarningObject != null) deleteVideoWarningObject.SetActive(false);
         if (recordingIndicator != null) recordingIndicator.SetActive(false);
         if (cancelButton != null) cancelButton.SetActive(true);
-        recording = false;
     }
 
     public void SaveShareButtonPressed()
@@ -142,13 +140,11 @@ public class CompleteStepsHandler : MonoBehaviour
 
     public void StartRecording()
     {
-        recording = true;
         if (recordingIndicator != null) recordingIndicator.SetActive(true);
     }
 
     public void FinishRecording()
     {
-        recording = false;
         if (recordingIndicator != null) recordingIndicator.SetActive(false);
         if (completeMasterPanel != null) completeMasterPanel.SetActive(true);
         if (deleteVideoWarningObject != null) deleteVideoWarningObject.SetActive(true);

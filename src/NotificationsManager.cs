@@ -12,11 +12,8 @@ public class NotificationsManager : MonoBehaviour
     {
         public int id;
         public string type = string.Empty;
-        public string title = string.Empty;
         public string message = string.Empty;
-        public string pictureUrl = string.Empty;
         public string target_uid;
-        public string extra = string.Empty;
         public int targetId;
         public bool isChatbot;
         public string location = string.Empty;
@@ -103,8 +100,8 @@ public class NotificationsManager : MonoBehaviour
         {
             return;
         }
-        InAppNotification n = new InAppNotification { id = id, type = type, title = title, message = message, pictureUrl = pictureUrl, target_uid = string.IsNullOrEmpty(targetUid) ? null : targetUid,
-            extra = extra, targetId = targetId, isChatbot = isChatbot, location = location };
+        InAppNotification n = new InAppNotification { id = id, type = type, message = message, target_uid = string.IsNullOrEmpty(targetUid) ? null : targetUid,
+            targetId = targetId, isChatbot = isChatbot, location = location };
         if (isChatbot)
         {
             lastChatbotResponse = message;

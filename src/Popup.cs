@@ -14,27 +14,17 @@ public class Popup : MonoBehaviour
     public GameObject closeButton;
 
     public string title;
-    public string content;
-    public string yesText;
-    public string noText;
     public GameObject target;
     public string method;
     public bool isYesNo;
     public bool dismissable = true;
-    public PopupType popupType;
     public int priority;
-    public string imageName;
-    public string linkUrl;
 
     public void Fill(string title, string content, string yesText, string noText, GameObject target, string method, PopupType popupType, int priority, bool isYesNo)
     {
         this.title = title;
-        this.content = content;
-        this.yesText = yesText;
-        this.noText = noText;
         this.target = target;
         this.method = method;
-        this.popupType = popupType;
         this.priority = priority;
         this.isYesNo = isYesNo;
         if (titleLabel != null) titleLabel.text = title;

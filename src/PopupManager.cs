@@ -63,8 +63,6 @@ public class PopupManager : MonoBehaviour
     {
         Popup popup = SpawnWith<Popup>(PopupParent(), popupPrefab, "InfoPopup");
         popup.Fill(title, content, buttonText, string.Empty, target, method, popupType, 0, false);
-        popup.imageName = imageName;
-        popup.linkUrl = linkUrl;
         Present(popup);
     }
 

@@ -12,12 +12,10 @@ public class PopupTextInput : MonoBehaviour
     public GameObject licenseLoadingIndicator;
     public GameObject licenseErrorObject;
     public EnuTextInputPopupType inputType;
-    public PopupType popupType;
 
     public void Fill(EnuTextInputPopupType inputType, PopupType popupType)
     {
         this.inputType = inputType;
-        this.popupType = popupType;
         if (usernameInput != null) usernameInput.value = PlayerPrefs.GetString("proxyUsername");
     }
 

@@ -10,7 +10,6 @@ public class UploadProgressBar : MonoBehaviour
     public UISlider slider;
     public GameObject cancelButton;
     public UILabel cancelLabel;
-    public string text;
     Action _onCancel;
     float _value;
 
@@ -26,7 +25,6 @@ public class UploadProgressBar : MonoBehaviour
 
     public void SetUp(string text, Action onCancel, string cancelText)
     {
-        this.text = text;
         _onCancel = onCancel;
         if (label != null) label.text = text;
         if (cancelButton != null) cancelButton.SetActive(onCancel != null);
