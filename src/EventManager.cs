@@ -68,11 +68,13 @@ public static class EventManager
                 File.WriteAllText(Path.Combine(meshFolder, "part" + part++ + ".stl"), one.Append("endsolid part\n").ToString());
             }
         }
-        if (designType != EnuDesignType.Gears)
+        if (designType == EnuDesignType.Gears)
         {
-            File.WriteAllText(Path.Combine(folder, MakerAssets.Sanitise(name) + ".stl"), all.Append("endsolid design\n").ToString());
+            return folder;
         }
-        return folder;
+        string file = Path.Combine(folder, MakerAssets.Sanitise(name) + ".stl");
+        File.WriteAllText(file, all.Append("endsolid design\n").ToString());
+        return file;
     }
 
     static void AppendFacets(MeshFilter filter, StringBuilder stl)

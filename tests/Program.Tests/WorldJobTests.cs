@@ -299,24 +299,26 @@ public class WorldJobTests
         }
     }
 
-    [Fact]
-    public void TheProductWorkerRendersAQueuedDesign()
+    [Theory]
+    [InlineData(EnuProductType.NoProduct, "SnapshotRequests", "{0}.png")]
+    [InlineData(EnuProductType.STLFile, "STLExportRequests", "m1.stl")]
+    public void TheProductWorkerMakesAQueuedProduct(EnuProductType product, string queue, string made)
     {
         using (Session s = new Session(online: true))
         {
             LogInOnline();
             string uid = SaveACube();
             Session.Until(() => DesignManager.Instance.GetDesign(uid)?.isSynced == true);
-            PlayerPrefs.SetString("SnapshotRequests", "m1&" + uid);
+            PlayerPrefs.SetString(queue, "m1&" + uid);
             try
             {
-                Scene.imageMaker = EnuProductType.NoProduct;
+                Scene.imageMaker = product;
                 s.Restart();
                 LoginManager.Instance.usernameInput.value = "kid";
                 LoginManager.Instance.passwordInput.value = "secret";
                 LoginManager.Instance.OnLoginClicked();
-                Session.Until(() => File.Exists(Path.Combine(s.folder, "server", "assets", "designs", uid + ".png")), 1000);
-                Assert.Equal(string.Empty, PlayerPrefs.GetString("SnapshotRequests"));
+                Session.Until(() => Directory.GetFiles(Path.Combine(s.folder, "server", "assets"), string.Format(made, uid), SearchOption.AllDirectories).Length > 0, 1000);
+                Assert.Equal(string.Empty, PlayerPrefs.GetString(queue));
             }
             finally
             {
