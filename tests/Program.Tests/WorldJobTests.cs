@@ -302,6 +302,7 @@ public class WorldJobTests
     [Theory]
     [InlineData(EnuProductType.NoProduct, "SnapshotRequests", "{0}.png")]
     [InlineData(EnuProductType.STLFile, "STLExportRequests", "m1.stl")]
+    [InlineData(EnuProductType.BabylonScene, "STLExportRequests", "{0}*.bin")]
     public void TheProductWorkerMakesAQueuedProduct(EnuProductType product, string queue, string made)
     {
         using (Session s = new Session(online: true))
