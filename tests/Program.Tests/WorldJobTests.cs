@@ -160,6 +160,11 @@ public class WorldJobTests
             EngineLoop.RunFrames(1);
             Assert.False(ShapeManager.Instance.logoPositionSet);
             Screen.SetResolution(1280, 720, false);
+            LogInOffline();
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            EngineLoop.RunFrames(60);
+            Time.captureFramerate = 5;
+            Session.Until(() => QualitySettings.GetQualityLevel() == 0, 100);
         }
     }
 
