@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using DataModel;
+using static ReplyData;
 
 /// <summary>
 /// The challenges known to the user: the current location's list (paged from the server or read
@@ -88,11 +89,6 @@ public class ChallengeManager : MonoBehaviour
         {
             if (panel != null) panel.SetActive(false);
         }
-    }
-
-    static string Text(Dictionary<string, object> d, string key)
-    {
-        return d.ContainsKey(key) && d[key] != null ? d[key].ToString() : string.Empty;
     }
 
     static int Number(Dictionary<string, object> d, string key, int fallback)

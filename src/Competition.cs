@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using static ReplyData;
 
 /// <summary>
 /// The design competition: the current one (from the login reply), the user's entry in it, the
@@ -51,11 +52,6 @@ public class Competition : MonoBehaviour
         {
             if (panel != null) panel.SetActive(false);
         }
-    }
-
-    static string Text(Dictionary<string, object> d, string key)
-    {
-        return d.ContainsKey(key) && d[key] != null ? d[key].ToString() : string.Empty;
     }
 
     public void SetCompetitionFromArray(Dictionary<string, object> data)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using static ReplyData;
 
 /// <summary>
 /// In-app notifications: polls the server for the user's notifications while logged in, shows them
@@ -86,11 +87,6 @@ public class NotificationsManager : MonoBehaviour
             AddInAppNotification(Convert.ToInt32(n["id"]), Text(n, "type_of"), Text(n, "text"), Text(n, "message"), Text(n, "icon_url"), Text(n, "target_id"),
                 Text(n, "text_argument"), Text(n, "text"), Text(n, "message_argument"), targetId, Text(n, "type_of") == "chatbot", string.Empty);
         }
-    }
-
-    static string Text(Dictionary<string, object> data, string key)
-    {
-        return data.ContainsKey(key) && data[key] != null ? data[key].ToString() : string.Empty;
     }
 
     public void AddInAppNotification(int id, string type, string title, string message, string pictureUrl = "", string targetUid = "", string targetTitle = "", string senderName = "",

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using DataModel;
+using static ReplyData;
 
 /// <summary>
 /// The shape explorer: the shape packs (from the server, and the app's own packs of a drawer
@@ -147,11 +148,6 @@ public class ShapeExplorer : MonoBehaviour
             }
         }
         HandleSocialEvents.Instance.SendMessage("HandleReplies", aData);
-    }
-
-    static string Text(Dictionary<string, object> d, string key)
-    {
-        return d.ContainsKey(key) && d[key] != null ? d[key].ToString() : string.Empty;
     }
 
     public void GenerateShapePacks(UIButtonSelectable sortButton)
