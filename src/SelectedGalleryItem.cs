@@ -282,7 +282,9 @@ public class SelectedGalleryItem : MonoBehaviour
     public void OnBuyConfirmed()
     {
         DesignInfo design = Design;
-        if (design == null)
+        // A copy is bought only as the editor offers it: for sale and with the tokens it costs.
+        DesignInfo bought = DesignManager.Instance.selectedDesign;
+        if (design == null || bought == null || !((bought.cost != -1 || SocialManager.Instance.isTeacher) && SocialManager.Instance.tokens >= bought.cost))
         {
             return;
         }
