@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Input, fed by the start (PressKey, SetKey, SetMouse, SetScroll, SetTouches).
+// Stand-in for the Unity engine's Input, fed by the start (PressKey, SetKey, SetMouse, SetScroll).
 using System;
 using System.Collections.Generic;
 
@@ -29,13 +29,13 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> release = new HashSet<KeyCode>();
         static Vector3 lastMouse;
-        static Touch[] m_Touches = new Touch[0];
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
         public static string inputString { get; private set; } = "";
-        public static Touch[] touches { get { return (Touch[])m_Touches.Clone(); } }
-        public static int touchCount { get { return m_Touches.Length; } }
+        // The start has a mouse and no touch screen.
+        public static Touch[] touches { get { return new Touch[0]; } }
+        public static int touchCount { get { return 0; } }
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
@@ -109,7 +109,6 @@ namespace UnityEngine
             inputString = "";
             mousePosition = lastMouse = Vector3.zero;
             mouseScrollDelta = Vector2.zero;
-            m_Touches = new Touch[0];
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for VacuumShaders TextureAdjustments' hue/saturation/lightness adjustment, applied to pixels.
+// Stand-in for VacuumShaders TextureAdjustments' hue/saturation/lightness settings (copied and kept; nothing here applies them).
 using UnityEngine;
 
 namespace VacuumShaders.TextureAdjustments

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UnityEngine.UI InputField: the text and focus are kept, nothing drawn.
+// Stand-in for the Unity engine's UnityEngine.UI InputField: the text is kept, the field never has focus, nothing drawn.
 namespace UnityEngine.UI
 {
     public class InputField : MonoBehaviour
