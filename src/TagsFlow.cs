@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using DataModel;
 
 /// <summary>
 /// A panel of tags laid out in rows, wrapping at rowMaxWidth: a design's or a mesh's tags, or the

@@ -1,7 +1,5 @@
 // Stand-in for the Unity engine's Camera: real perspective and orthographic projection over Screen's size, nothing drawn.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {

@@ -1,7 +1,4 @@
 // Stand-in for the Unity engine's Component and Behaviour.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public class Component : Object

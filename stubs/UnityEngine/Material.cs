@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's Material: keeps every property and keyword that is set.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {

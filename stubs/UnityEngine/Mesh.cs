@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's Mesh: vertex data kept and read back as copies, bounds/normals/tangents computed.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine's Ray and Plane.
-using System;
-
 namespace UnityEngine
 {
     public struct Ray

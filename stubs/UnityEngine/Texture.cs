@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's Texture, Texture2D and RenderTexture: pixels kept in memory, PNG/JPEG through ImageSharp, nothing on a GPU.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;

@@ -1,6 +1,4 @@
 // Stand-in for VacuumShaders TextureAdjustments' hue/saturation/lightness settings (copied and kept; nothing here applies them).
-using UnityEngine;
-
 namespace VacuumShaders.TextureAdjustments
 {
     public class Adjust_HueSaturateLightness
