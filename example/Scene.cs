@@ -91,7 +91,14 @@ public static class Scene
         foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
             Add<UISprite>(tab.gameObject);
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
-        Add<UIButtonSelectable>(ShapeManager.Instance._shear);
+        foreach (GameObject b in new[] { ShapeManager.Instance._shear, ShapeManager.Instance._flip, ShapeManager.Instance._snapping })
+            Add<UIButtonSelectable>(b);
+        GameObject ground = ReferenceManagerEditor.Instance.platformBaseRenderer.gameObject; // the turntable: shapes rest on z = 0
+        ground.layer = LayerMask.NameToLayer("Shapes");
+        ground.tag = "BackGround";
+        BoxCollider groundBox = Add<BoxCollider>(ground);
+        groundBox.center = new Vector3(0, 0, 0.5f);
+        groundBox.size = new Vector3(1000, 1000, 1);
         MeshImporter.Instance.panel.SetActive(false);
         ShapeCapture.Instance.rootPanel.SetActive(false);
         CompleteStepsHandler.Instance.standardRewardPanel.SetActive(false);
