@@ -82,6 +82,64 @@ public class EditorJobTests : IDisposable
         Assert.NotEqual(before, a.transform.rotation);
     }
 
+    // A drag on a handle, as the desktop input runs it: one undo step, then the action, then the release.
+    static Bounds Drag(GameObject g, Action action)
+    {
+        SM.AddSelectedAndChildrenToUndo(UndoRedoType.TRANSFORM);
+        action();
+        SM.ActionComplete();
+        EngineLoop.RunFrames(2);
+        return g.GetComponent<Collider>().bounds;
+    }
+
+    static Bounds UndoRedo(GameObject g, bool undo)
+    {
+        if (undo) SM.Undo(); else SM.Redo();
+        EngineLoop.RunFrames(2);
+        return g.GetComponent<Collider>().bounds;
+    }
+
+    [Fact]
+    public void ShearsExtrudesAndRaisesAndUndoesEach()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Assert.Equal(1.5f, Drag(a, () => SM.ShearShape(new Vector3(10, 0, 0), Vector3.zero)).size.x, 2); // the top slides half a unit
+        Assert.Equal(1f, UndoRedo(a, true).size.x, 2);
+        Assert.Equal(1.5f, UndoRedo(a, false).size.x, 2);
+        GameObject b = Add(new Vector3(10, 0, 0));
+        Bounds tall = Drag(b, () => SM.ExtrudeShape(new Vector3(0, 0, -5), Vector3.zero));
+        Assert.Equal(6f, tall.size.z, 2);
+        Assert.Equal(0f, tall.max.z, 2); // it grows up from the turntable
+        Assert.Equal(1f, UndoRedo(b, true).size.z, 2);
+        Assert.Equal(6f, UndoRedo(b, false).size.z, 2);
+        GameObject c = Add(new Vector3(20, 0, 0));
+        Assert.Equal(-5.5f, Drag(c, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero)).center.z, 2);
+        Assert.Equal(-0.5f, UndoRedo(c, true).center.z, 2);
+        Assert.Equal(-5.5f, UndoRedo(c, false).center.z, 2);
+    }
+
+    [Fact]
+    public void ResetsFlipsAndSnapsAndUndoesEach()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Drag(a, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero));
+        SM.ResetRaise(true); // a tap on the raise handle puts the shape down
+        Assert.Equal(-0.5f, a.GetComponent<Collider>().bounds.center.z, 2);
+        SM.FlipShape();
+        Assert.True(a.GetComponent<ViewShape>().dataModelShape.modelBase.isFlipped);
+        Assert.True(SM._flip.GetComponent<UIButtonSelectable>().isSelected);
+        SM.Undo();
+        Assert.Equal(1f, a.transform.localScale.x);
+        Drag(a, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero));
+        SM.ToggleSnapping(); // snapping on drops the shape along the view onto the turntable
+        Assert.True(a.GetComponent<ViewShape>().dataModelShape.modelBase.isSnapping);
+        Assert.Equal(-0.5f, a.GetComponent<Collider>().bounds.center.z, 1);
+        Assert.Equal(-5.5f, UndoRedo(a, true).center.z, 2);
+        Assert.Equal(-0.5f, UndoRedo(a, false).center.z, 1);
+    }
+
     [Fact]
     public void GroupsAndUngroups()
     {
