@@ -88,6 +88,7 @@ public static class Scene
             Add<BoxCollider>(start.paletteButtons[i].gameObject);
             Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
         }
+        ColorPicker.Instance.onChange.Add(new EventDelegate(ColorPicker.Instance.ApplyToPalette));
         foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
             Add<UISprite>(tab.gameObject);
         Child<UISprite>(ShapeManager.Instance._shear, "Background");

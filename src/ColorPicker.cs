@@ -75,6 +75,16 @@ public class ColorPicker : MonoBehaviour
         EventDelegate.Execute(onChange);
     }
 
+    // The shape picker's choice: the current palette button and the selected shapes take it, and the palette is saved.
+    public void ApplyToPalette()
+    {
+        if (!ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.gameObject.activeSelf) return;
+        Transform button = ReferenceManagerStart.Instance.currentColor;
+        button.GetComponent<Renderer>().material.color = activeColor;
+        ShapeManager.Instance.SetMaker3DColor(activeColor, button.GetComponent<PaletteColor>());
+        ShapeManager.Instance.SaveLocalColour();
+    }
+
     public static void EnableOrDisableDropper(bool enable)
     {
         isEyeDropperEnabled = enable;

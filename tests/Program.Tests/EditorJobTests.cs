@@ -221,6 +221,22 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
+    public void KeepsAPickedPaletteColourAfterARestart()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        PaletteColor button = ReferenceManagerStart.Instance.paletteButtons[3];
+        DesignManager.Instance.ChangeColour(button);
+        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker
+        ColorPicker.Instance.OnWheelPoint(new Vector2(ColorPicker.Instance.wheelRadius, 0)); // pure red
+        DesignManager.Instance.AcceptColourPicker();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(Color.red, a.GetComponent<Renderer>().sharedMaterial.color);
+        s.Restart();
+        Assert.Equal(Color.red, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
+    }
+
+    [Fact]
     public void AutosavesTheDesign()
     {
         OpenNew();
