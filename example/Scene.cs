@@ -88,6 +88,9 @@ public static class Scene
             Add<BoxCollider>(start.paletteButtons[i].gameObject);
             Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
         }
+        GameObject[] shields = CompleteStepsHandler.Instance.buttonShields;
+        for (int i = 0; i < shields.Length; i++)
+            (shields[i] = Child<Transform>(CompleteStepsHandler.Instance.gameObject, "Shield" + i).gameObject).SetActive(false); // shown by the finish tutorial
         ColorPicker.Instance.onChange.Add(new EventDelegate(ColorPicker.Instance.ApplyToPalette));
         foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
             Add<UISprite>(tab.gameObject);

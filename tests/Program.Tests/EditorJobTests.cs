@@ -363,8 +363,8 @@ public class EditorOnlineJobTests : IDisposable
         s.Dispose();
     }
 
-    [Fact]
-    public void ChoosesATemplate()
+    // A new account opens a new design and drops a cube in it; the design's id.
+    static string SignUpWithACube()
     {
         Session.Until(() => SocialManager.IsConnectedToInternet);
         LoginManager.Instance.newUsernameInput.value = "teacher";
@@ -374,7 +374,40 @@ public class EditorOnlineJobTests : IDisposable
         DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
         ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
-        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        return ShapeManager.Instance.GetDesign().globalUID;
+    }
+
+    Newtonsoft.Json.Linq.JObject ServerRow(string table, string key, string value)
+    {
+        string file = Path.Combine(s.folder, "server", table + ".json");
+        if (!File.Exists(file)) return null;
+        foreach (Newtonsoft.Json.Linq.JObject row in Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(file)))
+            if ((string)row[key] == value) return row;
+        return null;
+    }
+
+    [Fact]
+    public void FinishesWithADescriptionAndSharesIt()
+    {
+        string uid = SignUpWithACube();
+        SocialManager.Instance.GainedTokens(5);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        Session.Until(() => DesignManager.Instance.CurrentFinishPanel != null);
+        ReferenceManagerStart.Instance.polaroidDescriptionInput.value = "A red box";
+        DesignManager.Instance.SubmitDesignDescription();
+        CompleteStepsHandler.Instance.broadcastInput.value = "Look at my box";
+        CompleteStepsHandler.Instance.broadcastTermsToggle.value = true;
+        DesignManager.Instance.DoActivityShare();
+        Session.Until(() => ServerRow("activity", "DesignUID", uid) != null && (string)ServerRow("designs", "uid", uid)?["desc"] == "A red box");
+        Assert.Equal("Look at my box", (string)ServerRow("activity", "DesignUID", uid)["Description"]);
+        Assert.Equal("3", UserSettings.Instance.buttonProfileTokensLabel.text);
+        Session.Until(() => (int)ServerRow("users", "username", "teacher")["tokens"] == 3);
+    }
+
+    [Fact]
+    public void ChoosesATemplate()
+    {
+        string uid = SignUpWithACube();
         ShapeManager.Instance.SaveCanvas(true);
         EngineLoop.RunFrames(60);
         SocialManager.Instance.UpdateUserChallenge(uid, "complete", 1977, HandleSocialEvents.Instance.gameObject);
