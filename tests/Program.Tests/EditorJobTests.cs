@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using DataModel;
 using Xunit;
@@ -312,6 +313,22 @@ public class EditorJobTests : IDisposable
         Session.Until(() => Directory.GetFiles(s.folder, "Deck *.tga").Length == 1, 200);
         byte[] tga = File.ReadAllBytes(Directory.GetFiles(s.folder, "Deck *.tga")[0]);
         Assert.True(BitConverter.ToInt16(tga, 12) >= 9900); // the mosaic spans the deck's 9900 pixels
+    }
+
+    [Fact]
+    public void PreparesTheDeckPreview()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        Texture2D deck = (Texture2D)SkateboardTouchActions.Instance.deckRenderer.material.mainTexture;
+        deck.SetPixels(new Color[deck.width * deck.height].Select(c => Color.white).ToArray());
+        SM.StartCoroutine(SM.PrepareDeckTexture());
+        EngineLoop.RunFrames(5);
+        Assert.Equal(Color.clear, deck.GetPixel(12, 93)); // the view's snapshot (blank without a renderer) covers the deck area
+        Assert.Equal(Color.clear, deck.GetPixel(12 + 1003, 93 + 239));
+        Assert.Equal(Color.white, deck.GetPixel(11, 93));
+        Assert.Equal(Color.white, deck.GetPixel(12 + 1004, 93));
+        Assert.True(SM.boardOverlays.gameObject.activeSelf);
     }
 
     [Fact]
