@@ -368,6 +368,42 @@ public class EditorJobTests : IDisposable
         Assert.Equal("Star", back.meshName);
         Assert.Equal("_drawn", back.category);
     }
+
+    [Fact]
+    public void CapturesVoxelsAndShowsThemInTheirPack()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+        EngineLoop.RunFrames(60);
+        PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
+        block.XSize = block.YSize = block.ZSize = 2;
+        block.GenerateNewFrame(false);
+        World.Instance.modifyTerrain.PlaceBlock(block); // placed blocks are the selection
+        World.Instance.modifyTerrain.CaptureShape();
+        Assert.Equal(2, ShapeCapture.Instance.volume.XSize);
+        ShapeCapture.Instance.titleInput.value = "Blocks";
+        ShapeCapture.Instance.OnNextButtonPressed();
+        Session.Until(() => !ShapeCapture.Instance.rootPanel.activeSelf, 60);
+        string id = HandleSocialEvents.Instance.meshInVoxelCategoriesIds["_mine"][0];
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + id + ".mshmeta"));
+        Assert.Equal("Blocks", back.meshName);
+        Assert.Equal(MeshType.Voxels, back.meshType);
+        ShapeExplorer explorer = ShapeExplorer.Instance;
+        explorer.FillPackMeshes(EnuDesignType.Voxel, "_mine"); // as the drawer's reply does
+        explorer.Open(EnuDesignType.Voxel);
+        GameObject pack = explorer.packsGrid.GetChildList()[0].gameObject;
+        pack.SendMessage("OnClick");
+        Assert.Equal(id, explorer.cardsGrid.GetChildList()[0].GetComponent<OnDragShape>().uniqueID);
+        pack.GetComponent<ShapePackObject>().BeginFlip();
+        EngineLoop.RunFrames(60);
+        Assert.False(pack.GetComponent<ShapePackObject>().frontTexture.gameObject.activeSelf);
+        Assert.False(pack.GetComponent<ShapePackObject>().IsFlipping);
+    }
 }
 
 // The editor's online job: templates come from the server stand-in.
