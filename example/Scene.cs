@@ -136,6 +136,17 @@ public static class Scene
         }
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
+        UIInput commentInput = SelectedGalleryItem.Instance.commentInput[0];
+        Add<SL_NGUIInput>(commentInput.gameObject);
+        SuggestionInput mentions = Add<SuggestionInput>(commentInput.gameObject);
+        mentions.maxSuggestions = 5;
+        Add<AtUserButton>(mentions.suggestionButtonPrefab);
+        Add<UIButton>(mentions.suggestionButtonPrefab);
+        commentInput.onChange.Add(new EventDelegate(mentions.OnValueChanged));
+        commentInput.onSubmit.Add(new EventDelegate(mentions.OnSubmit));
+        DesignManager.Instance.buttonWorld.name = "World";
+        DesignManager.Instance.buttonSchool.name = "School";
+        DesignManager.Instance.buttonClass.name = "Class";
         SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
@@ -144,13 +155,14 @@ public static class Scene
         IsoWorld.Instance.RocketGuyUI.SetActive(false);
         IsoWorld.Instance.isoWorldRoot.SetActive(false); // the hub shows from the challenge tab
         Add<Animator>(IsoWorld.Instance.clickMarker);
+        foreach (DoorType door in Enum.GetValues(typeof(DoorType)))
+            Child<DoorEnterTrigger>(IsoWorld.Instance.isoWorldRoot, door + "Door").doorType = door;
         IsoWorld.Instance.heroExitRoomTransforms = new Transform[8]; // one per door, then the rocket guy's
         for (int i = 0; i < 8; i++) IsoWorld.Instance.heroExitRoomTransforms[i] = Child<Transform>(IsoWorld.Instance.isoWorldRoot, "Exit" + i);
         MaskedMakers.Instance.leftSpeechLabel = new[] { Add<TypewriterEffect>(Child<UILabel>(MaskedMakers.Instance.leftSpeechBubble, "Label").gameObject).GetComponent<UILabel>() };
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
         splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
-        DesignManager.Instance.designFromNotification = new DesignInfo(); // a serialized field holds an empty one
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
