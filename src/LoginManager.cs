@@ -76,6 +76,7 @@ public class LoginManager : MonoBehaviour
         usernameInputText = PlayerPrefs.GetString("Username", string.Empty);
         SocialManager.Instance.m_sPassword = PlayerPrefs.GetString("PasswordHash", string.Empty);
         if (usernameInput != null) usernameInput.value = usernameInputText;
+        if (rememberMeToggle != null) rememberMeToggle.value = PlayerPrefs.GetInt("AutoLogin", 1) == 1;
         ShowOnly(null);
         HideLoadingIndicator();
         HideLoadingDots();

@@ -102,7 +102,7 @@ public class OnlineJobTests : IDisposable
         item.SubmitComment(null);
         EngineLoop.RunFrames(30);
         s.Restart();
-        LogIn("kid", id);
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_nUserID == id);
         OpenInGallery(uid);
         item = SelectedGalleryItem.Instance;
         Session.Until(() => item.commentList[0].commentList.Count == 1);
@@ -110,6 +110,24 @@ public class OnlineJobTests : IDisposable
         Assert.True(item.likeButton[0].isSelected);
         Comment.CommentData comment = item.commentList[0].commentList[0].commentData;
         Assert.Equal("kid Nice", comment.userName + " " + comment.text);
+    }
+
+    // Remembered (the box shows the stored flag, ticked at first), the user logs in by itself at every start; unticked, not.
+    [Fact]
+    public void LogsInByItselfAtEachStartUnlessNotRemembered()
+    {
+        CreateAccount("kid");
+        for (int i = 0; i < 2; i++)
+        {
+            s.Restart();
+            Session.Until(() => SocialManager.IsLoggedIn && Sm.m_nUserID == 1);
+        }
+        LogOut();
+        LoginManager.Instance.rememberMeToggle.value = false;
+        LogIn("kid", 1);
+        s.Restart();
+        Assert.False(SocialManager.IsLoggedIn);
+        Assert.False(LoginManager.Instance.rememberMeToggle.value);
     }
 
     [Fact]
@@ -226,7 +244,7 @@ public class OnlineJobTests : IDisposable
         Session.Until(() => !File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
         Assert.DoesNotContain(Dm.ownedDesigns, d => d.globalUID == uid && !d.isDeleted);
         s.Restart();
-        LogIn("kid", 1);
+        Session.Until(() => SocialManager.IsLoggedIn);
         EngineLoop.RunFrames(30);
         Assert.DoesNotContain(Dm.ownedDesigns, d => d.globalUID == uid && !d.isDeleted);
     }
