@@ -130,6 +130,20 @@ public class LoginManager : MonoBehaviour
         SocialManager.Instance.CreateAccountWithUsername(usernameInputText, passwordInputText, gameObject);
     }
 
+    // The let's-create panel's hero button: a new hero design on the editor's canvas, the temp hero until an account is made (then saved), else the user's own.
+    public void OnMakeHeroClicked()
+    {
+        SocialManager social = SocialManager.Instance;
+        DesignInfo hero = new DesignInfo { globalUID = social.GenerateGUID(), designType = EnuDesignType.Hero, isDataLoaded = true, neverSaved = true, authorID = social.m_nUserID, authorName = social.m_sUsername,
+            creationDate = DateTime.Now, modificationDate = DateTime.Now, cameraPosition = DesignInfo.defaultHeroCameraPosition, cameraRotation = DesignInfo.defaultHeroCameraRotation, cameraFOV = DesignInfo.defaultHeroCameraFOV,
+            heroData = new DataModel.DataModelHero { parts = new List<DataModel.DataHeroPartSetup>() } };
+        EditingTempHero = !SocialManager.IsLoggedIn;
+        if (EditingTempHero) TempHeroData = hero;
+        else DesignManager.Instance.AddNewOwnedDesign(hero);
+        ShapeManager.Instance.SetDesign(hero);
+        DesignManager.Instance.StartGoToEditor("Create", gameObject, false, EnuDesignType.Hero);
+    }
+
     public void OnRandomUsernameClicked()
     {
         SocialManager.Instance.GetRandomUsername(newUsernameInput != null ? newUsernameInput.value : string.Empty, gameObject);
@@ -217,6 +231,13 @@ public class LoginManager : MonoBehaviour
             else
             {
                 HandleSocialEvents.Instance.OnLoggedIn(false, created);
+            }
+            if (created && EditingTempHero)
+            {
+                EditingTempHero = false;
+                TempHeroData.authorID = social.m_nUserID;
+                TempHeroData.authorName = social.m_sUsername;
+                HandleSocialEvents.Instance.SaveChanges(TempHeroData, false, 0f, true);
             }
         }
         else

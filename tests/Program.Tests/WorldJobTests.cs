@@ -202,6 +202,32 @@ public class WorldJobTests
         }
     }
 
+    // A new user makes a hero from the login screen before having an account; it is saved (here and on the server) when the account is made.
+    [Fact]
+    public void ANewUsersHeroIsSavedWithTheNewAccount()
+    {
+        using (Session s = new Session(online: true))
+        {
+            DataModelMesh hair = new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "spiky", meshType = MeshType.HeroHair, unlocked = true };
+            MeshManager.Instance.AddMeshData(hair);
+            LoginManager.Instance.OnMakeHeroClicked();
+            EngineLoop.RunFrames(60);
+            HeroEditor.Instance.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
+            EngineLoop.RunFrames(3);
+            HeroEditor.Instance.FinishButtonPressed();
+            EngineLoop.RunFrames(30);
+            Assert.True(LoginManager.Instance.usernamePanel.activeSelf);
+            Assert.Empty(DesignManager.Instance.ownedDesigns);
+            LogInOnline();
+            DesignInfo hero = DesignManager.Instance.GetUserHero();
+            Session.Until(() => hero.isSynced);
+            DesignInfo back = new DesignInfo();
+            back.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + hero.globalUID + ".psv"));
+            Assert.Equal(EnuDesignType.Hero, back.designType);
+            Assert.Equal(hair.uniqueID, back.heroData.parts[0].meshUID);
+        }
+    }
+
     [Fact]
     public void ImportsAShapeAndExportsAPicture()
     {
