@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using static ReplyData;
 
 /// <summary>
 /// The design competition: the current one (from the login reply), the user's entry in it, the
@@ -11,8 +12,6 @@ public class Competition : MonoBehaviour
     public class Submission
     {
         public string design_id = string.Empty;
-        public string description = string.Empty;
-        public string age_group = string.Empty;
     }
 
     public class CompetitionDetails
@@ -21,7 +20,6 @@ public class Competition : MonoBehaviour
         public string title = string.Empty;
         public string description = string.Empty;
         public DateTime endDate;
-        public string[] ageGroups = new string[0];
         public Submission userSubmission;
     }
 
@@ -56,11 +54,6 @@ public class Competition : MonoBehaviour
         }
     }
 
-    static string Text(Dictionary<string, object> d, string key)
-    {
-        return d.ContainsKey(key) && d[key] != null ? d[key].ToString() : string.Empty;
-    }
-
     public void SetCompetitionFromArray(Dictionary<string, object> data)
     {
         int id;
@@ -71,13 +64,9 @@ public class Competition : MonoBehaviour
         }
         CompetitionDetails details = new CompetitionDetails { id = id, title = Text(data, "title"), description = Text(data, "description") };
         DateTime.TryParse(Text(data, "end_date"), out details.endDate);
-        if (Text(data, "age_groups") != string.Empty)
-        {
-            details.ageGroups = Text(data, "age_groups").Split(',');
-        }
         if (Text(data, "user_submission") != string.Empty)
         {
-            details.userSubmission = new Submission { design_id = Text(data, "user_submission"), description = Text(data, "user_submission_description"), age_group = Text(data, "user_submission_age_group") };
+            details.userSubmission = new Submission { design_id = Text(data, "user_submission") };
         }
         currentCompetitionDetails = details;
     }

@@ -35,7 +35,6 @@ namespace Gateway
         }
 
         public static string BaseUrl { get { return instance != null ? instance.baseUrl : null; } }
-        public static string AssetRootUrl { get { return instance != null ? instance.baseUrl + "assets/" : null; } }
 
         public static string Start(int port, string dataFolder)
         {
