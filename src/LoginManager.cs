@@ -76,6 +76,7 @@ public class LoginManager : MonoBehaviour
         usernameInputText = PlayerPrefs.GetString("Username", string.Empty);
         SocialManager.Instance.m_sPassword = PlayerPrefs.GetString("PasswordHash", string.Empty);
         if (usernameInput != null) usernameInput.value = usernameInputText;
+        if (rememberMeToggle != null) rememberMeToggle.value = PlayerPrefs.GetInt("AutoLogin", 1) == 1;
         ShowOnly(null);
         HideLoadingIndicator();
         HideLoadingDots();
@@ -127,6 +128,20 @@ public class LoginManager : MonoBehaviour
         SocialManager.Instance.m_sPassword = SocialManager.Instance.GetMd5Hash(passwordInputText);
         ShowLoadingIndicator();
         SocialManager.Instance.CreateAccountWithUsername(usernameInputText, passwordInputText, gameObject);
+    }
+
+    // The let's-create panel's hero button: a new hero design on the editor's canvas, the temp hero until an account is made (then saved), else the user's own.
+    public void OnMakeHeroClicked()
+    {
+        SocialManager social = SocialManager.Instance;
+        DesignInfo hero = new DesignInfo { globalUID = social.GenerateGUID(), designType = EnuDesignType.Hero, isDataLoaded = true, neverSaved = true, authorID = social.m_nUserID, authorName = social.m_sUsername,
+            creationDate = DateTime.Now, modificationDate = DateTime.Now, cameraPosition = DesignInfo.defaultHeroCameraPosition, cameraRotation = DesignInfo.defaultHeroCameraRotation, cameraFOV = DesignInfo.defaultHeroCameraFOV,
+            heroData = new DataModel.DataModelHero { parts = new List<DataModel.DataHeroPartSetup>() } };
+        EditingTempHero = !SocialManager.IsLoggedIn;
+        if (EditingTempHero) TempHeroData = hero;
+        else DesignManager.Instance.AddNewOwnedDesign(hero);
+        ShapeManager.Instance.SetDesign(hero);
+        DesignManager.Instance.StartGoToEditor("Create", gameObject, false, EnuDesignType.Hero);
     }
 
     public void OnRandomUsernameClicked()
@@ -216,6 +231,13 @@ public class LoginManager : MonoBehaviour
             else
             {
                 HandleSocialEvents.Instance.OnLoggedIn(false, created);
+            }
+            if (created && EditingTempHero)
+            {
+                EditingTempHero = false;
+                TempHeroData.authorID = social.m_nUserID;
+                TempHeroData.authorName = social.m_sUsername;
+                HandleSocialEvents.Instance.SaveChanges(TempHeroData, false, 0f, true);
             }
         }
         else

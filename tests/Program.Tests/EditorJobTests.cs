@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using DataModel;
 using Xunit;
@@ -80,6 +81,64 @@ public class EditorJobTests : IDisposable
         SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
         SM.ActionComplete();
         Assert.NotEqual(before, a.transform.rotation);
+    }
+
+    // A drag on a handle, as the desktop input runs it: one undo step, then the action, then the release.
+    static Bounds Drag(GameObject g, Action action)
+    {
+        SM.AddSelectedAndChildrenToUndo(UndoRedoType.TRANSFORM);
+        action();
+        SM.ActionComplete();
+        EngineLoop.RunFrames(2);
+        return g.GetComponent<Collider>().bounds;
+    }
+
+    static Bounds UndoRedo(GameObject g, bool undo)
+    {
+        if (undo) SM.Undo(); else SM.Redo();
+        EngineLoop.RunFrames(2);
+        return g.GetComponent<Collider>().bounds;
+    }
+
+    [Fact]
+    public void ShearsExtrudesAndRaisesAndUndoesEach()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Assert.Equal(1.5f, Drag(a, () => SM.ShearShape(new Vector3(10, 0, 0), Vector3.zero)).size.x, 2); // the top slides half a unit
+        Assert.Equal(1f, UndoRedo(a, true).size.x, 2);
+        Assert.Equal(1.5f, UndoRedo(a, false).size.x, 2);
+        GameObject b = Add(new Vector3(10, 0, 0));
+        Bounds tall = Drag(b, () => SM.ExtrudeShape(new Vector3(0, 0, -5), Vector3.zero));
+        Assert.Equal(6f, tall.size.z, 2);
+        Assert.Equal(0f, tall.max.z, 2); // it grows up from the turntable
+        Assert.Equal(1f, UndoRedo(b, true).size.z, 2);
+        Assert.Equal(6f, UndoRedo(b, false).size.z, 2);
+        GameObject c = Add(new Vector3(20, 0, 0));
+        Assert.Equal(-5.5f, Drag(c, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero)).center.z, 2);
+        Assert.Equal(-0.5f, UndoRedo(c, true).center.z, 2);
+        Assert.Equal(-5.5f, UndoRedo(c, false).center.z, 2);
+    }
+
+    [Fact]
+    public void ResetsFlipsAndSnapsAndUndoesEach()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        Drag(a, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero));
+        SM.ResetRaise(true); // a tap on the raise handle puts the shape down
+        Assert.Equal(-0.5f, a.GetComponent<Collider>().bounds.center.z, 2);
+        SM.FlipShape();
+        Assert.True(a.GetComponent<ViewShape>().dataModelShape.modelBase.isFlipped);
+        Assert.True(SM._flip.GetComponent<UIButtonSelectable>().isSelected);
+        SM.Undo();
+        Assert.Equal(1f, a.transform.localScale.x);
+        Drag(a, () => SM.RaiseShape(new Vector3(0, 0, -5), Vector3.zero));
+        SM.ToggleSnapping(); // snapping on drops the shape along the view onto the turntable
+        Assert.True(a.GetComponent<ViewShape>().dataModelShape.modelBase.isSnapping);
+        Assert.Equal(-0.5f, a.GetComponent<Collider>().bounds.center.z, 1);
+        Assert.Equal(-5.5f, UndoRedo(a, true).center.z, 2);
+        Assert.Equal(-0.5f, UndoRedo(a, false).center.z, 1);
     }
 
     [Fact]
@@ -163,6 +222,22 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
+    public void KeepsAPickedPaletteColourAfterARestart()
+    {
+        OpenNew();
+        GameObject a = Add(Vector3.zero);
+        PaletteColor button = ReferenceManagerStart.Instance.paletteButtons[3];
+        DesignManager.Instance.ChangeColour(button);
+        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker
+        ColorPicker.Instance.OnWheelPoint(new Vector2(ColorPicker.Instance.wheelRadius, 0)); // pure red
+        DesignManager.Instance.AcceptColourPicker();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(Color.red, a.GetComponent<Renderer>().sharedMaterial.color);
+        s.Restart();
+        Assert.Equal(Color.red, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
+    }
+
+    [Fact]
     public void AutosavesTheDesign()
     {
         OpenNew();
@@ -241,6 +316,22 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
+    public void PreparesTheDeckPreview()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        Texture2D deck = (Texture2D)SkateboardTouchActions.Instance.deckRenderer.material.mainTexture;
+        deck.SetPixels(new Color[deck.width * deck.height].Select(c => Color.white).ToArray());
+        SM.StartCoroutine(SM.PrepareDeckTexture());
+        EngineLoop.RunFrames(5);
+        Assert.Equal(Color.clear, deck.GetPixel(12, 93)); // the view's snapshot (blank without a renderer) covers the deck area
+        Assert.Equal(Color.clear, deck.GetPixel(12 + 1003, 93 + 239));
+        Assert.Equal(Color.white, deck.GetPixel(11, 93));
+        Assert.Equal(Color.white, deck.GetPixel(12 + 1004, 93));
+        Assert.True(SM.boardOverlays.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void RecordsAVideoAndDeletesIt()
     {
         OpenNew();
@@ -277,6 +368,42 @@ public class EditorJobTests : IDisposable
         Assert.Equal("Star", back.meshName);
         Assert.Equal("_drawn", back.category);
     }
+
+    [Fact]
+    public void CapturesVoxelsAndShowsThemInTheirPack()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+        EngineLoop.RunFrames(60);
+        PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
+        block.XSize = block.YSize = block.ZSize = 2;
+        block.GenerateNewFrame(false);
+        World.Instance.modifyTerrain.PlaceBlock(block); // placed blocks are the selection
+        World.Instance.modifyTerrain.CaptureShape();
+        Assert.Equal(2, ShapeCapture.Instance.volume.XSize);
+        ShapeCapture.Instance.titleInput.value = "Blocks";
+        ShapeCapture.Instance.OnNextButtonPressed();
+        Session.Until(() => !ShapeCapture.Instance.rootPanel.activeSelf, 60);
+        string id = HandleSocialEvents.Instance.meshInVoxelCategoriesIds["_mine"][0];
+        DataModelMesh back = new DataModelMesh();
+        back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + id + ".mshmeta"));
+        Assert.Equal("Blocks", back.meshName);
+        Assert.Equal(MeshType.Voxels, back.meshType);
+        ShapeExplorer explorer = ShapeExplorer.Instance;
+        explorer.FillPackMeshes(EnuDesignType.Voxel, "_mine"); // as the drawer's reply does
+        explorer.Open(EnuDesignType.Voxel);
+        GameObject pack = explorer.packsGrid.GetChildList()[0].gameObject;
+        pack.SendMessage("OnClick");
+        Assert.Equal(id, explorer.cardsGrid.GetChildList()[0].GetComponent<OnDragShape>().uniqueID);
+        pack.GetComponent<ShapePackObject>().BeginFlip();
+        EngineLoop.RunFrames(60);
+        Assert.False(pack.GetComponent<ShapePackObject>().frontTexture.gameObject.activeSelf);
+        Assert.False(pack.GetComponent<ShapePackObject>().IsFlipping);
+    }
 }
 
 // The editor's online job: templates come from the server stand-in.
@@ -289,8 +416,8 @@ public class EditorOnlineJobTests : IDisposable
         s.Dispose();
     }
 
-    [Fact]
-    public void ChoosesATemplate()
+    // A new account opens a new design and drops a cube in it; the design's id.
+    static string SignUpWithACube()
     {
         Session.Until(() => SocialManager.IsConnectedToInternet);
         LoginManager.Instance.newUsernameInput.value = "teacher";
@@ -300,7 +427,40 @@ public class EditorOnlineJobTests : IDisposable
         DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
         ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
-        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        return ShapeManager.Instance.GetDesign().globalUID;
+    }
+
+    Newtonsoft.Json.Linq.JObject ServerRow(string table, string key, string value)
+    {
+        string file = Path.Combine(s.folder, "server", table + ".json");
+        if (!File.Exists(file)) return null;
+        foreach (Newtonsoft.Json.Linq.JObject row in Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(file)))
+            if ((string)row[key] == value) return row;
+        return null;
+    }
+
+    [Fact]
+    public void FinishesWithADescriptionAndSharesIt()
+    {
+        string uid = SignUpWithACube();
+        SocialManager.Instance.GainedTokens(5);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        Session.Until(() => DesignManager.Instance.CurrentFinishPanel != null);
+        ReferenceManagerStart.Instance.polaroidDescriptionInput.value = "A red box";
+        DesignManager.Instance.SubmitDesignDescription();
+        CompleteStepsHandler.Instance.broadcastInput.value = "Look at my box";
+        CompleteStepsHandler.Instance.broadcastTermsToggle.value = true;
+        DesignManager.Instance.DoActivityShare();
+        Session.Until(() => ServerRow("activity", "DesignUID", uid) != null && (string)ServerRow("designs", "uid", uid)?["desc"] == "A red box");
+        Assert.Equal("Look at my box", (string)ServerRow("activity", "DesignUID", uid)["Description"]);
+        Assert.Equal("3", UserSettings.Instance.buttonProfileTokensLabel.text);
+        Session.Until(() => (int)ServerRow("users", "username", "teacher")["tokens"] == 3);
+    }
+
+    [Fact]
+    public void ChoosesATemplate()
+    {
+        string uid = SignUpWithACube();
         ShapeManager.Instance.SaveCanvas(true);
         EngineLoop.RunFrames(60);
         SocialManager.Instance.UpdateUserChallenge(uid, "complete", 1977, HandleSocialEvents.Instance.gameObject);
