@@ -5,7 +5,6 @@ using UnityEngine;
 /// </summary>
 public class PopupTextInput : MonoBehaviour
 {
-    public UILabel titleLabel;
     public UIInput usernameInput;
     public UIInput passwordInput;
     public UIInput licenseInput;
