@@ -324,8 +324,8 @@ public class EditorJobTests : IDisposable
         deck.SetPixels(new Color[deck.width * deck.height].Select(c => Color.white).ToArray());
         SM.StartCoroutine(SM.PrepareDeckTexture());
         EngineLoop.RunFrames(5);
-        Assert.Equal(Color.clear, deck.GetPixel(12, 93)); // the view's snapshot (blank without a renderer) covers the deck area
-        Assert.Equal(Color.clear, deck.GetPixel(12 + 1003, 93 + 239));
+        Assert.Equal(new Color(0f, 0f, 0f, 0f), deck.GetPixel(12, 93)); // the view's snapshot (blank without a renderer) covers the deck area
+        Assert.Equal(new Color(0f, 0f, 0f, 0f), deck.GetPixel(12 + 1003, 93 + 239));
         Assert.Equal(Color.white, deck.GetPixel(11, 93));
         Assert.Equal(Color.white, deck.GetPixel(12 + 1004, 93));
         Assert.True(SM.boardOverlays.gameObject.activeSelf);
