@@ -88,6 +88,9 @@ public static class Scene
             Add<BoxCollider>(start.paletteButtons[i].gameObject);
             Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
         }
+        FinishPanel finish = DesignManager.Instance.regularFinishPanel;
+        finish.rateChallengeStars = new UISprite[5]; // each star is named by the rating it gives
+        for (int i = 0; i < 5; i++) finish.rateChallengeStars[i] = Child<UISprite>(finish.rateChallengePanel, (i + 1).ToString());
         GameObject[] shields = CompleteStepsHandler.Instance.buttonShields;
         for (int i = 0; i < shields.Length; i++)
             (shields[i] = Child<Transform>(CompleteStepsHandler.Instance.gameObject, "Shield" + i).gameObject).SetActive(false); // shown by the finish tutorial

@@ -233,6 +233,9 @@ public class EditorJobTests : IDisposable
         DesignManager.Instance.AcceptColourPicker();
         EngineLoop.RunFrames(2);
         Assert.Equal(Color.red, a.GetComponent<Renderer>().sharedMaterial.color);
+        SM.Undo();
+        EngineLoop.RunFrames(2);
+        Assert.Equal(Color.blue, a.GetComponent<Renderer>().sharedMaterial.color);
         s.Restart();
         Assert.Equal(Color.red, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
     }
@@ -455,6 +458,30 @@ public class EditorOnlineJobTests : IDisposable
         Assert.Equal("Look at my box", (string)ServerRow("activity", "DesignUID", uid)["Description"]);
         Assert.Equal("3", UserSettings.Instance.buttonProfileTokensLabel.text);
         Session.Until(() => (int)ServerRow("users", "username", "teacher")["tokens"] == 3);
+    }
+
+    [Fact]
+    public void RatesTheChallengeItFinishes()
+    {
+        string uid = SignUpWithACube();
+        ShapeManager.Instance.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        SocialManager.Instance.AddUserChallenge("Build a tower", "Tall", (int)EnuDesignType.Shaper, uid, 3, HandleSocialEvents.Instance.gameObject);
+        EngineLoop.RunFrames(60); // the new challenge opens selected
+        ChallengeBrowser.Instance.PlaySelectedChallenge();
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        Session.Until(() => DesignManager.Instance.CurrentFinishPanel != null);
+        FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+        finish.FinishButtonPressed();
+        Assert.True(finish.rateChallengePanel.activeSelf);
+        finish.RateStarPressed(finish.rateChallengeStars[3].gameObject);
+        finish.CloseChallengeRating();
+        Session.Until(() => ServerRow("challenges", "title", "Build a tower")?["ratings"]?.HasValues == true);
+        Assert.Equal(4, (int)ServerRow("challenges", "title", "Build a tower")["ratings"][0]["stars"]);
+        Assert.Equal(1, ChallengeManager.Instance.activeChallenge.rateCount);
     }
 
     [Fact]
