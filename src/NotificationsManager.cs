@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using static ReplyData;
 
 /// <summary>
 /// In-app notifications: polls the server for the user's notifications while logged in, shows them
@@ -12,13 +13,8 @@ public class NotificationsManager : MonoBehaviour
     {
         public int id;
         public string type = string.Empty;
-        public string title = string.Empty;
         public string message = string.Empty;
-        public string pictureUrl = string.Empty;
         public string target_uid;
-        public string targetTitle = string.Empty;
-        public string senderName = string.Empty;
-        public string extra = string.Empty;
         public int targetId;
         public bool isChatbot;
         public string location = string.Empty;
@@ -34,7 +30,6 @@ public class NotificationsManager : MonoBehaviour
     public bool readyToFillResponse;
     public bool cameThroughNotification;
     public bool lastNotificationClickedWasChatbot;
-    public bool registeredForNotifications;
     public string lastNotificationTypeClicked = string.Empty;
     public string lastChatbotResponse = string.Empty;
     public DateTime lastSetPasswordNotification = DateTime.MinValue;
@@ -68,7 +63,6 @@ public class NotificationsManager : MonoBehaviour
 
     public void RegisterForNotifications()
     {
-        registeredForNotifications = true;
     }
 
     public void SwitchPollingStatus(bool on, bool pollNow = false)
@@ -95,11 +89,6 @@ public class NotificationsManager : MonoBehaviour
         }
     }
 
-    static string Text(Dictionary<string, object> data, string key)
-    {
-        return data.ContainsKey(key) && data[key] != null ? data[key].ToString() : string.Empty;
-    }
-
     public void AddInAppNotification(int id, string type, string title, string message, string pictureUrl = "", string targetUid = "", string targetTitle = "", string senderName = "",
         string extra = "", int targetId = 0, bool isChatbot = false, string location = "")
     {
@@ -107,8 +96,8 @@ public class NotificationsManager : MonoBehaviour
         {
             return;
         }
-        InAppNotification n = new InAppNotification { id = id, type = type, title = title, message = message, pictureUrl = pictureUrl, target_uid = string.IsNullOrEmpty(targetUid) ? null : targetUid,
-            targetTitle = targetTitle, senderName = senderName, extra = extra, targetId = targetId, isChatbot = isChatbot, location = location };
+        InAppNotification n = new InAppNotification { id = id, type = type, message = message, target_uid = string.IsNullOrEmpty(targetUid) ? null : targetUid,
+            targetId = targetId, isChatbot = isChatbot, location = location };
         if (isChatbot)
         {
             lastChatbotResponse = message;
