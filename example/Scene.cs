@@ -88,6 +88,7 @@ public static class Scene
             Add<BoxCollider>(start.paletteButtons[i].gameObject);
             Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
         }
+        DesignManager.Instance.competitionFinishPanel.panelType = PanelType.competition;
         FinishPanel finish = DesignManager.Instance.regularFinishPanel;
         finish.rateChallengeStars = new UISprite[5]; // each star is named by the rating it gives
         for (int i = 0; i < 5; i++) finish.rateChallengeStars[i] = Child<UISprite>(finish.rateChallengePanel, (i + 1).ToString());

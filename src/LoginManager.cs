@@ -211,6 +211,7 @@ public class LoginManager : MonoBehaviour
             if (aData.ContainsKey("CategoryUID")) UserSettings.Instance.UpdateUserCategorySettings(Convert.ToInt32(aData["CategoryUID"]));
             if (aData.ContainsKey("SharingPolicy")) social.m_eSharingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["SharingPolicy"]);
             if (aData.ContainsKey("ViewingPolicy")) social.m_eViewingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["ViewingPolicy"]);
+            if (aData.ContainsKey("ValidCompetition")) Competition.Instance.SetCompetitionFromArray((Dictionary<string, object>)aData["ValidCompetition"]);
             if (aData.ContainsKey("LevelNum")) UserSettings.Instance.userLevel = Convert.ToInt32(aData["LevelNum"]);
             if (aData.ContainsKey("points")) UserSettings.Instance.userPoints = Convert.ToInt32(aData["points"]);
             if (usernameInputText != string.Empty) social.m_sUsername = usernameInputText;

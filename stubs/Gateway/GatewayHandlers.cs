@@ -126,6 +126,12 @@ namespace Gateway
             r["CategoryUID"] = S(u["category"]);
             r["SharingPolicy"] = S(u["sharing"]);
             r["ViewingPolicy"] = S(u["viewing"]);
+            JObject c = Rows("competitions").LastOrDefault(x => string.Compare((string)x["end_date"] ?? "9", Now()) > 0);
+            if (c != null)
+            {
+                JObject e = Rows("entries").FirstOrDefault(x => (int)x["competition"] == (int)c["id"] && (int)x["user"] == (int)u["id"]);
+                r["ValidCompetition"] = new JObject { ["id"] = S(c["id"]), ["title"] = c["title"], ["description"] = c["description"], ["end_date"] = c["end_date"], ["user_submission"] = (string)e?["design"] ?? string.Empty };
+            }
         }
 
         IEnumerable<JObject> LiveDesigns()

@@ -420,14 +420,15 @@ public class EditorOnlineJobTests : IDisposable
     }
 
     // A new account opens a new design and drops a cube in it; the design's id.
-    static string SignUpWithACube()
+    static string SignUpWithACube(bool entry = false)
     {
         Session.Until(() => SocialManager.IsConnectedToInternet);
         LoginManager.Instance.newUsernameInput.value = "teacher";
         LoginManager.Instance.newPasswordInput.value = "secret";
         LoginManager.Instance.OnCreateAccountClicked();
         Session.Until(() => SocialManager.IsLoggedIn);
-        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+        if (entry) Competition.Instance.CreateNewEntry();
+        else DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
         ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000001");
         return ShapeManager.Instance.GetDesign().globalUID;
@@ -458,6 +459,26 @@ public class EditorOnlineJobTests : IDisposable
         Assert.Equal("Look at my box", (string)ServerRow("activity", "DesignUID", uid)["Description"]);
         Assert.Equal("3", UserSettings.Instance.buttonProfileTokensLabel.text);
         Session.Until(() => (int)ServerRow("users", "username", "teacher")["tokens"] == 3);
+    }
+
+    [Fact]
+    public void EntersAFinishedDesignInTheCompetition()
+    {
+        File.WriteAllText(Path.Combine(s.folder, "server", "competitions.json"), "[{\"id\":3,\"title\":\"Rockets\",\"description\":\"Fly\"}]");
+        string uid = SignUpWithACube(true);
+        ShapeManager.Instance.SaveCanvas(false); // the stand-in takes entries of designs it keeps
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.CompleteDesignButtonPressed();
+        FinishPanel finish = DesignManager.Instance.competitionFinishPanel;
+        Session.Until(() => finish.inUse);
+        finish.titleInput.value = "Rocket";
+        finish.descriptionInput.value = "It flies";
+        finish.emailInput.value = "kid@example.com";
+        finish.ageRangePopup.value = "8-10";
+        finish.agreementToggle.value = true;
+        finish.FinishButtonPressed();
+        Session.Until(() => ServerRow("entries", "design", uid) != null);
+        Assert.Equal(3, (int)ServerRow("entries", "design", uid)["competition"]);
     }
 
     [Fact]
