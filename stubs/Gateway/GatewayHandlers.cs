@@ -1122,7 +1122,7 @@ namespace Gateway
                     Fail(r, "The photo could not be saved");
                     return;
                 }
-                JObject p = Add("photos", new JObject { ["design"] = d["uid"], ["user"] = Me(q), ["accepted"] = (int)d["owner"] == Me(q), ["date"] = Now() });
+                JObject p = Add("photos", new JObject { ["design"] = d["uid"], ["user"] = Me(q), ["accepted"] = false, ["date"] = Now() });
                 p["url"] = PutAsset("photos/" + p["id"] + ".png", q.files["PhotoData"]);
                 p["thumb"] = q.files.ContainsKey("ThumbnailData") ? PutAsset("photos/thumbs/" + p["id"] + ".png", q.files["ThumbnailData"]) : p["url"];
                 r["DesignUID"] = d["uid"];

@@ -279,12 +279,35 @@ public class OnlineJobTests : IDisposable
         OpenInGallery(SaveCube());
         string png = Path.Combine(s.folder, "photo.png");
         File.WriteAllBytes(png, new Texture2D(32, 32).EncodeToPNG());
-        FileBrowser.Answer(png);
-        new GameObject("PhotoSlot").AddComponent<PhotoSelector>().ChooseImage(true);
-        Session.Until(() => ImageEditor.Instance != null && ImageEditor.Instance.isActiveAndEnabled);
-        ImageEditor.Instance.OnAcceptButtonClicked(null);
-        Session.Until(() => Dm.selectedDesign.photoList.Count == 1);
+        for (int i = 1; i <= 2; i++)
+        {
+            FileBrowser.Answer(png);
+            new GameObject("PhotoSlot").AddComponent<PhotoSelector>().ChooseImage(true);
+            Session.Until(() => ImageEditor.Instance != null && ImageEditor.Instance.isActiveAndEnabled);
+            ImageEditor.Instance.OnAcceptButtonClicked(null);
+            Session.Until(() => Dm.selectedDesign.photoList.Count == i);
+        }
         Assert.NotNull(PopupManager.Instance.CurrentPopup);
+        // The author accepts the first photo and removes the second from their slots' buttons.
+        PhotoSlot(Dm.selectedDesign.photoList[0]).acceptButton.SendMessage("OnClick");
+        PhotoSlot(Dm.selectedDesign.photoList[1]).removeButton.SendMessage("OnClick");
+        string photos = Path.Combine(s.folder, "server", "photos.json");
+        Session.Until(() => File.ReadAllText(photos) is string kept && kept.Contains("\"accepted\":true") && !kept.Contains("\"accepted\":false"));
+    }
+
+    static PhotoSelector PhotoSlot(PhotoInfo photo)
+    {
+        GameObject go = new GameObject("PhotoSlot");
+        go.SetActive(false);
+        PhotoSelector slot = go.AddComponent<PhotoSelector>();
+        slot.textureObject = go.AddComponent<UITexture>();
+        slot.backgroundSprite = slot.plusSprite = slot.selectionSprite = new GameObject("Sprite").AddComponent<UISprite>();
+        slot.acceptButton = new GameObject("Accept");
+        slot.removeButton = new GameObject("Remove");
+        go.SetActive(true);
+        slot.SetPhotoInfo(photo);
+        Assert.True(slot.acceptButton.activeSelf && slot.removeButton.activeSelf);
+        return slot;
     }
 
     [Fact]
