@@ -45,7 +45,7 @@ public class DataModelTests
         return o;
     }
 
-    public static void FillFields(object o, Type contract)
+    internal static void FillFields(object o, Type contract)
     {
         foreach (FieldInfo f in contract.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             if (f.IsDefined(typeof(ProtoMemberAttribute))) f.SetValue(o, Filled(f.FieldType));

@@ -21,11 +21,7 @@ public class EditorJobTests : IDisposable
     // A local user logs in and opens a new design from the home screen.
     static void OpenNew()
     {
-        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
-        LoginManager.Instance.usernameInput.value = "kid";
-        LoginManager.Instance.passwordInput.value = "secret";
-        LoginManager.Instance.OnLoginClicked();
-        EngineLoop.RunFrames(60);
+        Session.LogInOffline();
         DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
     }

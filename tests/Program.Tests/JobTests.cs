@@ -14,22 +14,11 @@ public class JobTests : IDisposable
         session.Dispose();
     }
 
-    // A local user left by an earlier session logs in from the login screen.
-    static void LogInOffline()
-    {
-        SocialManager sm = SocialManager.Instance;
-        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + sm.GetMd5Hash("secret") + "_-1");
-        LoginManager.Instance.usernameInput.value = "kid";
-        LoginManager.Instance.passwordInput.value = "secret";
-        LoginManager.Instance.OnLoginClicked();
-        EngineLoop.RunFrames(60);
-    }
-
     [Fact]
     public void LogsInOffline()
     {
         Assert.False(SocialManager.Instance.m_bIsConnectedToInternet);
-        LogInOffline();
+        Session.LogInOffline();
         Assert.Equal("kid", SocialManager.Instance.m_sUsername);
         Assert.Equal(-1, SocialManager.Instance.m_nUserID);
         Assert.Equal("kid", UserSettings.Instance.profileUsernameLabel.text);
@@ -40,7 +29,7 @@ public class JobTests : IDisposable
     // A new design, opened from the home screen, with a cube dropped from the drawer.
     static GameObject AddCube()
     {
-        LogInOffline();
+        Session.LogInOffline();
         DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);
         ShapeManager.Instance.AddAndSelectShape(Vector3.zero, Cube);
@@ -129,7 +118,7 @@ public class JobTests : IDisposable
     [Fact]
     public void SavesAMeshAndLoadsItBack()
     {
-        LogInOffline();
+        Session.LogInOffline();
         DataModelMesh mesh = new DataModelMesh();
         DataModelTests.FillFields(mesh, typeof(DataModelMeshMetadata));
         mesh.tags = null;

@@ -40,6 +40,16 @@ public sealed class Session : IDisposable
         Xunit.Assert.True(done(), "condition not reached");
     }
 
+    // A local user left by an earlier session logs in from the login screen.
+    public static void LogInOffline()
+    {
+        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
+        LoginManager.Instance.usernameInput.value = "kid";
+        LoginManager.Instance.passwordInput.value = "secret";
+        LoginManager.Instance.OnLoginClicked();
+        EngineLoop.RunFrames(60);
+    }
+
     public void Dispose()
     {
         EngineLoop.Reset();

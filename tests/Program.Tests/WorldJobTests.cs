@@ -9,15 +9,6 @@ using Xunit;
 // autotest runs, crash reports, UI helpers; run through the app's own classes as the start joins them.
 public class WorldJobTests
 {
-    static void LogInOffline()
-    {
-        Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
-        LoginManager.Instance.usernameInput.value = "kid";
-        LoginManager.Instance.passwordInput.value = "secret";
-        LoginManager.Instance.OnLoginClicked();
-        EngineLoop.RunFrames(60);
-    }
-
     static void LogInOnline()
     {
         LoginManager.Instance.newUsernameInput.value = "kid";
@@ -49,7 +40,7 @@ public class WorldJobTests
     {
         using (Session s = new Session())
         {
-            LogInOffline();
+            Session.LogInOffline();
             Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + "-1.user"));
             DesignInfo design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "boat" };
             design.Save();
@@ -65,7 +56,7 @@ public class WorldJobTests
     {
         using (Session s = new Session())
         {
-            LogInOffline();
+            Session.LogInOffline();
             Challenge daily = MakerAssets.Instance.GetDailyChallenge();
             Assert.False(string.IsNullOrEmpty(daily.title));
             MakerAssets.Instance.UpdateUserChallenge(daily, -1, string.Empty, "started");
@@ -95,7 +86,7 @@ public class WorldJobTests
     {
         using (Session s = new Session())
         {
-            LogInOffline();
+            Session.LogInOffline();
             IsoWorld world = IsoWorld.Instance;
             world.ToggleVisibility(true);
             Assert.True(world.isoWorldRoot.activeInHierarchy);
@@ -160,7 +151,7 @@ public class WorldJobTests
             EngineLoop.RunFrames(1);
             Assert.False(ShapeManager.Instance.logoPositionSet);
             Screen.SetResolution(1280, 720, false);
-            LogInOffline();
+            Session.LogInOffline();
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             EngineLoop.RunFrames(60);
             Time.captureFramerate = 5;
@@ -173,7 +164,7 @@ public class WorldJobTests
     {
         using (Session s = new Session())
         {
-            LogInOffline();
+            Session.LogInOffline();
             DataModelMesh hair = new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "spiky", meshType = MeshType.HeroHair, unlocked = true };
             MeshManager.Instance.AddMeshData(hair);
             DesignInfo saved = new DesignInfo { globalUID = Guid.NewGuid().ToString(), designType = EnuDesignType.Hero, isDataLoaded = true, heroData = new DataModelHero() };
@@ -233,7 +224,7 @@ public class WorldJobTests
     {
         using (Session s = new Session())
         {
-            LogInOffline();
+            Session.LogInOffline();
             string stl = Path.Combine(s.folder, "wedge.stl");
             File.WriteAllText(stl, "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 2 0 0\nvertex 0 1 0\nendloop\nendfacet\nendsolid w\n");
             FileBrowser.Answer(stl);
