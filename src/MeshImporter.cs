@@ -113,7 +113,6 @@ public class MeshImporter : MonoBehaviour
         mesh.localisedName = meshName;
         mesh.meshType = MeshType.User;
         mesh.ownerID = SocialManager.Instance != null ? SocialManager.Instance.m_nUserID : 0;
-        mesh.unlocked = true;
         mesh.modificationDate = DateTime.Now;
         mesh.vertices = vertices;
         mesh.uv = uv;
@@ -158,7 +157,6 @@ public class MeshImporter : MonoBehaviour
         mesh.ownerID = aData.ContainsKey("OwnerUID") ? int.Parse((string)aData["OwnerUID"]) : 0;
         mesh.ownerName = aData.ContainsKey("OwnerName") ? (string)aData["OwnerName"] : string.Empty;
         mesh.category = aData.ContainsKey("category") ? (string)aData["category"] : null;
-        mesh.unlocked = true;
         MeshManager.Instance.AddMeshData(mesh);
         CurrentMesh = mesh;
         return mesh;
