@@ -29,13 +29,15 @@ public sealed class Session : IDisposable
         EngineLoop.RunFrames(200);
     }
 
-    // Runs frames until the condition holds, or fails after the given number of frames.
+    // Runs frames until the condition holds, or fails after the given number of frames and at least 20 s
+    // (a reply from the server stand-in arrives in real time, slower on a busy machine).
     public static void Until(Func<bool> done, int frames = 600)
     {
-        for (int i = 0; i < frames && !done(); i++)
+        System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; (i < frames || clock.Elapsed.TotalSeconds < 20) && !done(); i++)
         {
             EngineLoop.Step();
-            if (i % 10 == 9) System.Threading.Thread.Sleep(5);
+            if (i % 10 == 9 || i >= frames) System.Threading.Thread.Sleep(5);
         }
         Xunit.Assert.True(done(), "condition not reached");
     }
