@@ -418,11 +418,7 @@ public class EditorOnlineJobTests : IDisposable
     // A new account opens a new design and drops a cube in it; the design's id.
     static string SignUpWithACube(bool entry = false)
     {
-        Session.Until(() => SocialManager.IsConnectedToInternet);
-        LoginManager.Instance.newUsernameInput.value = "teacher";
-        LoginManager.Instance.newPasswordInput.value = "secret";
-        LoginManager.Instance.OnCreateAccountClicked();
-        Session.Until(() => SocialManager.IsLoggedIn);
+        Session.CreateAccount("teacher");
         if (entry) Competition.Instance.CreateNewEntry();
         else DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
         EngineLoop.RunFrames(60);

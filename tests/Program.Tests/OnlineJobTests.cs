@@ -18,15 +18,6 @@ public class OnlineJobTests : IDisposable
         s.Dispose();
     }
 
-    // A new account made from the login screen; the app logs it in.
-    static void CreateAccount(string name)
-    {
-        LoginManager.Instance.newUsernameInput.value = name;
-        LoginManager.Instance.newPasswordInput.value = "secret";
-        LoginManager.Instance.OnCreateAccountClicked();
-        Session.Until(() => Sm.m_nUserID > 0 && Sm.m_sUsername == name);
-    }
-
     static void LogIn(string name, int id, string password = "secret")
     {
         LoginManager.Instance.usernameInput.value = name;
@@ -90,7 +81,7 @@ public class OnlineJobTests : IDisposable
     public void AccountDesignGalleryLikeAndComment()
     {
         Assert.True(Sm.m_bIsConnectedToInternet);
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         int id = Sm.m_nUserID;
         LogOut();
         LogIn("kid", id);
@@ -116,7 +107,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void LogsInByItselfAtEachStartUnlessNotRemembered()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         for (int i = 0; i < 2; i++)
         {
             s.Restart();
@@ -146,7 +137,7 @@ public class OnlineJobTests : IDisposable
     {
         LoginManager.Instance.OnRandomUsernameClicked();
         Session.Until(() => LoginManager.Instance.newUsernameInput.value != string.Empty);
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         int id = Sm.m_nUserID;
         Sm.ChangeUsername("kid2", HandleSocialEvents.Instance.gameObject);
         UserSettings.Instance.OnAddChangePasswordClicked();
@@ -164,7 +155,7 @@ public class OnlineJobTests : IDisposable
     {
         File.WriteAllText(Path.Combine(s.folder, "server", "categories.json"), "[{\"id\":7,\"name\":\"Class 7\"}]");
         File.WriteAllText(Path.Combine(s.folder, "server", "codes.json"), "[{\"id\":1,\"code\":\"ABC\",\"category\":7,\"description\":\"Class 7\"}]");
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         LoginManager.Instance.classCodeInput.value = "ABC";
         LoginManager.Instance.OnClassCodeSubmitted();
         Session.Until(() => UserSettings.Instance.GetCategoryID() == 7);
@@ -173,7 +164,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void PicksALanguage()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         LanguageSelector languages = LoginManager.Instance.GetComponentInChildren<LanguageSelector>();
         languages.PopupLanguages();
         GameObject flag = languages.languageButtonGrid[0].transform.Find("ja-JP").gameObject;
@@ -187,7 +178,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void BrowsesTheGalleryNewestFirstAndMyDesigns()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         SaveCube();
         string second = SaveCube();
         HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
@@ -213,7 +204,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void SearchesByText()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         string uid = SaveCube();
         HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
         SearchFor("zebra", () => Dm.createNewDesignInfoPanel.activeSelf);
@@ -224,7 +215,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void ViewsADesignAndClosesIt()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         OpenInGallery(SaveCube());
         Assert.True(Dm.selectedGalleryItemRoot.activeSelf);
         Assert.False(Dm.galleryRoot.activeSelf);
@@ -236,7 +227,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void DeletesADesign()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         string uid = SaveCube();
         OpenInGallery(uid);
         Dm.DeleteDesignByUserRequest();
@@ -252,10 +243,10 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void RemixesAnotherUsersDesign()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         string uid = SaveCube(true, 3);
         LogOut();
-        CreateAccount("pal");
+        Session.CreateAccount("pal");
         Sm.GainedTokens(5);
         OpenInGallery(uid);
         SelectedGalleryItem.Instance.OnEditClicked();
@@ -275,7 +266,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void AddsAPhotoToADesign()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         OpenInGallery(SaveCube());
         string png = Path.Combine(s.folder, "photo.png");
         File.WriteAllBytes(png, new Texture2D(32, 32).EncodeToPNG());
@@ -313,7 +304,7 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void TagsADesignAndFindsItByTag()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         string uid = SaveCube();
         HandleSocialEvents.Instance.AddOrRemoveTags(true, Dm.GetDesign(uid), new[] { "rocket" });
         HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
@@ -350,10 +341,10 @@ public class OnlineJobTests : IDisposable
     [Fact]
     public void MentionsAUserInAComment()
     {
-        CreateAccount("kid");
+        Session.CreateAccount("kid");
         string uid = SaveCube(true);
         LogOut();
-        CreateAccount("pal");
+        Session.CreateAccount("pal");
         OpenInGallery(uid);
         UIInput input = SelectedGalleryItem.Instance.commentInput[0];
         input.SendMessage("OnSelect", true);

@@ -52,6 +52,16 @@ public sealed class Session : IDisposable
         EngineLoop.RunFrames(60);
     }
 
+    // A new account made from the login screen, once the server answers; the app logs it in.
+    public static void CreateAccount(string name)
+    {
+        Until(() => SocialManager.IsConnectedToInternet);
+        LoginManager.Instance.newUsernameInput.value = name;
+        LoginManager.Instance.newPasswordInput.value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        Until(() => SocialManager.Instance.m_nUserID > 0 && SocialManager.Instance.m_sUsername == name);
+    }
+
     public void Dispose()
     {
         EngineLoop.Reset();

@@ -9,14 +9,6 @@ using Xunit;
 // autotest runs, crash reports, UI helpers; run through the app's own classes as the start joins them.
 public class WorldJobTests
 {
-    static void LogInOnline()
-    {
-        LoginManager.Instance.newUsernameInput.value = "kid";
-        LoginManager.Instance.newPasswordInput.value = "secret";
-        LoginManager.Instance.OnCreateAccountClicked();
-        Session.Until(() => SocialManager.Instance.m_bIsLoggedIn);
-    }
-
     // A new design with a cube, made in the editor and saved on leaving it.
     static string SaveACube()
     {
@@ -70,7 +62,7 @@ public class WorldJobTests
     {
         using (Session s = new Session(online: true))
         {
-            LogInOnline();
+            Session.CreateAccount("kid");
             string uid = SaveACube();
             SocialManager.Instance.AddUserChallenge("Build a boat", "Any boat", (int)EnuDesignType.Shaper, uid, (int)Challenge.ChallengeType.custom, HandleSocialEvents.Instance.gameObject);
             EngineLoop.RunFrames(30);
@@ -209,7 +201,7 @@ public class WorldJobTests
             EngineLoop.RunFrames(30);
             Assert.True(LoginManager.Instance.usernamePanel.activeSelf);
             Assert.Empty(DesignManager.Instance.ownedDesigns);
-            LogInOnline();
+            Session.CreateAccount("kid");
             DesignInfo hero = DesignManager.Instance.GetUserHero();
             Session.Until(() => hero.isSynced);
             DesignInfo back = new DesignInfo();
@@ -250,7 +242,7 @@ public class WorldJobTests
         {
             Directory.CreateDirectory(Path.Combine(s.folder, "2026-12-01_1"));
             File.WriteAllText(Path.Combine(s.folder, "2026-12-01_1", "output_log.txt"), "crashed");
-            LogInOnline();
+            Session.CreateAccount("kid");
             string reports = Path.Combine(s.folder, "server", "reports.json");
             Session.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("crashed"))));
             PlayerPrefs.SetInt("sendExceptions", 1);
@@ -307,7 +299,7 @@ public class WorldJobTests
             File.WriteAllBytes(Path.Combine(server, "assets", "meshes", uid + ".msh"), made.DoSerializeBase());
             File.WriteAllText(Path.Combine(server, "meshes.json"), ("[{'uid':'" + uid + "','owner':0,'name':'star','desc':'','type':1,'lang':'en','public':true,'uses':0,'cost':0,'category':'_drawn','modified':'2026-01-01 00:00:00.000'}]").Replace('\'', '"'));
             File.WriteAllText(Path.Combine(server, "unlocks.json"), "[{\"user\":1,\"mesh\":\"" + uid + "\"}]");
-            LogInOnline();
+            Session.CreateAccount("kid");
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             EngineLoop.RunFrames(60);
             SocialManager.Instance.GetBasicMeshInfo(new List<string> { uid }, HandleSocialEvents.Instance.gameObject);
@@ -329,7 +321,7 @@ public class WorldJobTests
     {
         using (Session s = new Session(online: true))
         {
-            LogInOnline();
+            Session.CreateAccount("kid");
             string uid = SaveACube();
             Session.Until(() => DesignManager.Instance.GetDesign(uid)?.isSynced == true);
             PlayerPrefs.SetString(queue, "m1&" + uid);
