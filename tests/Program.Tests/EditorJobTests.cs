@@ -353,11 +353,27 @@ public class EditorJobTests : IDisposable
     public void CapturesADrawnShapeToTheDrawer()
     {
         OpenNew();
-        DataModelMesh drawn = (DataModelMesh)MeshManager.Instance.GetMeshData(Cube).Clone();
-        drawn.uniqueID = SocialManager.Instance.GenerateGUID();
-        drawn.attachmentPoints = drawn.attachmentRotations = new Vector3[0];
-        MeshManager.Instance.AddMeshData(drawn);
-        ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Shaper, drawn);
+        ShapePanelManager.Instance.OnDrawButtonClicked(true);
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        // Two pointer strokes on the canvas: a triangle, then one more corner, which Ctrl+Z takes back.
+        foreach (Vector3[] stroke in new[] { new[] { Vector3.zero, new Vector3(10, 0, 0), new Vector3(10, 10, 0) }, new[] { new Vector3(-10, 10, 0) } })
+        {
+            foreach (Vector3 at in stroke)
+            {
+                Input.SetMouse(cam.WorldToScreenPoint(at), 0, true);
+                EngineLoop.Step();
+            }
+            Input.SetMouse(cam.WorldToScreenPoint(stroke[stroke.Length - 1]), 0, false);
+            EngineLoop.Step();
+        }
+        Assert.Equal(20f, ShapeEditor.Instance.shapeBounds.size.x, 1);
+        Input.PressKey(KeyCode.LeftControl);
+        Input.PressKey(KeyCode.Z);
+        EngineLoop.Step();
+        Assert.Equal(10f, ShapeEditor.Instance.shapeBounds.size.x, 1);
+        DataModelMesh drawn = ShapeEditor.Instance.editedMesh;
+        ShapeEditor.Instance.ShowSaveDialog();
+        ShapeEditor.Instance.SaveChanges();
         ShapeCapture.Instance.titleInput.value = "Star";
         ShapeCapture.Instance.OnNextButtonPressed();
         Session.Until(() => !ShapeCapture.Instance.rootPanel.activeSelf, 60);
@@ -366,6 +382,7 @@ public class EditorJobTests : IDisposable
         back.DoDeserializeMetadata(File.ReadAllBytes(MakerAssets.PATH_MESHES + drawn.uniqueID + ".mshmeta"));
         Assert.Equal("Star", back.meshName);
         Assert.Equal("_drawn", back.category);
+        Assert.Equal(10f, SM.selectedShapes[0].GetComponent<Collider>().bounds.size.x, 1); // on the canvas at its drawn size
     }
 
     [Fact]
