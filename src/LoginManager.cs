@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 using SmartLocalization;
 
@@ -118,8 +120,9 @@ public class LoginManager : MonoBehaviour
 
     public void OnCreateAccountClicked()
     {
+        bool offline = !SocialManager.Instance.m_bIsConnectedToInternet;
         usernameInputText = newUsernameInput != null ? newUsernameInput.value.Trim() : usernameInputText;
-        passwordInputText = newPasswordInput != null ? newPasswordInput.value : passwordInputText;
+        passwordInputText = offline ? offlineAddPasswordInput[visibleIdx].value.Trim() : newPasswordInput != null ? newPasswordInput.value : passwordInputText;
         if (usernameInputText == string.Empty || passwordInputText == string.Empty)
         {
             return;
@@ -127,6 +130,14 @@ public class LoginManager : MonoBehaviour
         creatingUser = true;
         SocialManager.Instance.m_sPassword = SocialManager.Instance.GetMd5Hash(passwordInputText);
         ShowLoadingIndicator();
+        if (offline)
+        {
+            // A local user with the next free negative id logs in offline (synced to an account once online).
+            int id = Math.Min(0, MakerAssets.Instance.GetLocalUsers().Select(u => u.id).DefaultIfEmpty(0).Min()) - 1;
+            Directory.CreateDirectory(MakerAssets.PATH_ROOT + MakerAssets.Sanitise(usernameInputText) + "_" + SocialManager.Instance.m_sPassword + "_" + id);
+            SocialManager.Instance.LogInOffline();
+            return;
+        }
         SocialManager.Instance.CreateAccountWithUsername(usernameInputText, passwordInputText, gameObject);
     }
 
@@ -214,6 +225,15 @@ public class LoginManager : MonoBehaviour
             if (aData.ContainsKey("ValidCompetition")) Competition.Instance.SetCompetitionFromArray((Dictionary<string, object>)aData["ValidCompetition"]);
             if (aData.ContainsKey("LevelNum")) UserSettings.Instance.userLevel = Convert.ToInt32(aData["LevelNum"]);
             if (aData.ContainsKey("points")) UserSettings.Instance.userPoints = Convert.ToInt32(aData["points"]);
+            if (aData.ContainsKey("curriculum")) social.curriculum = Convert.ToInt32(aData["curriculum"]);
+            if (aData.ContainsKey("language_code"))
+            {
+                // The user's own language (HandleSocialEvents refreshes no mesh info for it), shown on the flag.
+                social.switchingLanguageOnLogin = true;
+                LanguageManager.Instance.ChangeLanguage((string)aData["language_code"]);
+                social.switchingLanguageOnLogin = false;
+                GetComponentInChildren<LanguageSelector>().SetCurrentLanguage((string)aData["language_code"]);
+            }
             if (usernameInputText != string.Empty) social.m_sUsername = usernameInputText;
             social.m_bIsLoggedIn = true;
             hasLoggedInThisSession = true;
@@ -377,14 +397,17 @@ public class LoginManager : MonoBehaviour
     public IEnumerator HideLoginScreen(bool showMakersIntro)
     {
         yield return null;
+        // A new account's first step is the class step (a class code, or back), then the screen goes.
+        bool classStep = creatingUser && SocialManager.IsConnectedToInternet && classChoicePanel != null && !classChoicePanel.activeSelf;
+        if (classStep) HandleSocialEvents.Instance.countingForLoginTimeout = false;
         HideLoadingIndicator();
         HideLoadingDots();
-        ShowOnly(null);
-        if (loginRoot != null) loginRoot.SetActive(false);
+        ShowOnly(classStep ? classChoicePanel : null);
+        if (loginRoot != null) loginRoot.SetActive(classStep);
         Camera loginCamera = ReferenceManagerSplash.Instance.loginScreenCamera;
         if (loginCamera != null)
         {
-            loginCamera.gameObject.SetActive(false);
+            loginCamera.gameObject.SetActive(classStep);
         }
         if (userButtonLabel != null) userButtonLabel.text = SocialManager.Instance.m_sUsername;
         hasLoggedInThisSession = true;
@@ -459,11 +482,11 @@ public class LoginManager : MonoBehaviour
         HideLoadingIndicator();
         if (success)
         {
-            OpenUsernamePanel();
+            StartCoroutine(HideLoginScreen(false));
         }
         else if (errorLabel != null)
         {
-            errorLabel.text = LanguageManager.Instance.GetTextValue("PopupContent16");
+            errorLabel.text = LanguageManager.Instance.GetTextValue("PopupContentWrongClassCode");
             errorLabel.gameObject.SetActive(true);
         }
     }
@@ -504,6 +527,10 @@ public class LoginManager : MonoBehaviour
         else if (DesignManager.Instance != null && DesignManager.Instance.selectedGalleryItemRoot.activeSelf)
         {
             DesignManager.Instance.HideSelectedGalleryItem();
+        }
+        else if (classChoicePanel != null && classChoicePanel.activeSelf && SocialManager.IsLoggedIn)
+        {
+            StartCoroutine(HideLoginScreen(false));
         }
         else if (loginRoot != null && loginRoot.activeSelf && (loginUserPanel == null || !loginUserPanel.activeSelf))
         {

@@ -297,7 +297,7 @@ public class MakerAssets : MonoBehaviour
         else
         {
             SocialManager.Instance.localUserInfo = new UserInfo();
-            if (SocialManager.Instance.m_nUserID < 0)
+            if (SocialManager.Instance.m_nUserID < 0 && LoginManager.Instance.creatingUser)
             {
                 SocialManager.Instance.localUserInfo.secret = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(LoginManager.Instance.offlineAddPasswordInput[LoginManager.Instance.visibleIdx].value.Trim()));
             }

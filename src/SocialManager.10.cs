@@ -132,6 +132,11 @@ public partial class SocialManager : MonoBehaviour
                 }
             }
         }
+        else if (sMethod == "ChangeUsername") {
+            if ((int)aData["result"] != 0) {
+                UsernameUpdated((string)aData["username"]);
+            }
+        }
         else if (sMethod == "GetMissingMeshes" || sMethod == "GetDesignData" || sMethod == "GetMeshData") {
             // Mesh and design data go to HandleSocialEvents, with the original receiver passed
             // along in aData under "receiver".

@@ -549,6 +549,19 @@ public partial class SocialManager : MonoBehaviour
         }
     }
 
+    // As PasswordUpdated for the password: the app, its stored login and the local user's folder take the new name.
+    public void UsernameUpdated(string newUsername)
+    {
+        Directory.Move(MakerAssets.PATH_ROOT + MakerAssets.Sanitise(m_sUsername) +"_"+ m_sPassword +"_"+ m_nUserID,
+                       MakerAssets.PATH_ROOT + MakerAssets.Sanitise(newUsername) +"_"+ m_sPassword +"_"+ m_nUserID);
+        m_sUsername = newUsername;
+        LoginManager.Instance.usernameInputText = newUsername;
+        UserSettings.Instance.profileUsernameLabel.text = newUsername;
+        PlayerPrefs.SetString("Username", newUsername);
+        PlayerPrefs.Save();
+        MakerAssets.Instance.SetPaths(false);
+    }
+
     public void CreateAccount(string sEmail, string sPassword, string sDisplayName, GameObject pReceiver)
     {
         m_sPassword = GetMd5Hash(sPassword);

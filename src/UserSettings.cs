@@ -245,7 +245,7 @@ public class UserSettings : MonoBehaviour
     public void UpdateProfileOnlineStatus()
     {
         if (onlineToggle != null) onlineToggle.value = SocialManager.Instance.m_bIsConnectedToInternet;
-        if (syncAccountButton != null) syncAccountButton.SetActive(SocialManager.Instance.m_bIsConnectedToInternet && SocialManager.Instance.m_nUserID < 0);
+        if (syncAccountButton != null) syncAccountButton.SetActive(SocialManager.Instance.connectionAvailable && SocialManager.Instance.m_nUserID < 0);
         if (profileNotification != null && !SocialManager.Instance.m_bIsConnectedToInternet) profileNotification.SetActive(false);
     }
 

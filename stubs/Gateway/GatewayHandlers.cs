@@ -84,7 +84,7 @@ namespace Gateway
             {
                 ["username"] = name, ["email"] = email, ["pw"] = Md5(password), ["session"] = string.Empty, ["created"] = Now(),
                 ["displayName"] = name, ["description"] = string.Empty, ["location"] = string.Empty, ["points"] = 0, ["tokens"] = 0,
-                ["category"] = 0, ["sharing"] = 0, ["viewing"] = 0, ["language"] = "en-GB", ["curriculum"] = 0, ["heroUID"] = string.Empty
+                ["category"] = 0, ["sharing"] = 0, ["viewing"] = 0, ["language"] = "en-GB", ["curriculum"] = 1, ["heroUID"] = string.Empty
             });
         }
 
@@ -638,7 +638,9 @@ namespace Gateway
                 r["suggested_username"] = FreeName(name);
                 return;
             }
-            LoggedIn(r, NewUser(name.Trim(), email, password));
+            JObject u = NewUser(name.Trim(), email, password);
+            if (q.f.ContainsKey("language_code")) u["language"] = q["language_code"];
+            LoggedIn(r, u);
         }
 
         string FreeName(string name)

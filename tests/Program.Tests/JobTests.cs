@@ -22,6 +22,14 @@ public class JobTests : IDisposable
         Assert.Equal("kid", SocialManager.Instance.m_sUsername);
         Assert.Equal(-1, SocialManager.Instance.m_nUserID);
         Assert.Equal("kid", UserSettings.Instance.profileUsernameLabel.text);
+        // Offline, a new user is a local one with the next free negative id.
+        UserSettings.Instance.OnLogoutClicked();
+        LoginManager.Instance.newUsernameInput.value = "pal";
+        LoginManager.Instance.offlineAddPasswordInput[0].value = "secret";
+        LoginManager.Instance.OnCreateAccountClicked();
+        EngineLoop.RunFrames(60);
+        Assert.True(SocialManager.IsLoggedIn);
+        Assert.Equal(-2, SocialManager.Instance.m_nUserID);
     }
 
     const string Cube = "00000000-0000-4000-8000-000000000001";

@@ -140,12 +140,19 @@ public class OnlineJobTests : IDisposable
         Session.CreateAccount("kid");
         int id = Sm.m_nUserID;
         Sm.ChangeUsername("kid2", HandleSocialEvents.Instance.gameObject);
+        Session.Until(() => Sm.m_sUsername == "kid2");
         UserSettings.Instance.OnAddChangePasswordClicked();
         PopupUserPassword popup = UserSettings.Instance.popupPassword;
-        popup.currentPasswordInput.value = "secret";
+        popup.currentPasswordInput.value = "wrong";
         popup.newPasswordInput.value = popup.confirmPasswordInput.value = "better";
         popup.OnSubmitClicked();
+        Assert.NotEqual(string.Empty, popup.errorLabel.text);
+        popup.currentPasswordInput.value = "secret";
+        popup.OnSubmitClicked();
         Session.Until(() => !popup.gameObject.activeSelf);
+        s.Restart();
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "kid2");
+        Assert.Empty(Directory.GetDirectories(MakerAssets.PATH_ROOT, "kid_*"));
         LogOut();
         LogIn("kid2", id, "better");
     }
@@ -156,9 +163,13 @@ public class OnlineJobTests : IDisposable
         File.WriteAllText(Path.Combine(s.folder, "server", "categories.json"), "[{\"id\":7,\"name\":\"Class 7\"}]");
         File.WriteAllText(Path.Combine(s.folder, "server", "codes.json"), "[{\"id\":1,\"code\":\"ABC\",\"category\":7,\"description\":\"Class 7\"}]");
         Session.CreateAccount("kid");
+        Session.Until(() => LoginManager.Instance.classChoicePanel.activeSelf);
+        LoginManager.Instance.classCodeInput.value = "XYZ";
+        LoginManager.Instance.OnClassCodeSubmitted();
+        Session.Until(() => LoginManager.Instance.errorLabel.text == SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContentWrongClassCode"));
         LoginManager.Instance.classCodeInput.value = "ABC";
         LoginManager.Instance.OnClassCodeSubmitted();
-        Session.Until(() => UserSettings.Instance.GetCategoryID() == 7);
+        Session.Until(() => UserSettings.Instance.GetCategoryID() == 7 && !LoginManager.Instance.classChoicePanel.activeSelf);
     }
 
     [Fact]
@@ -173,6 +184,16 @@ public class OnlineJobTests : IDisposable
         Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
         Assert.Equal("ja-JP", languages.selectedFlagSprite[0].spriteName);
         Assert.Equal(0, languages.languageButtonGrid[0].transform.childCount);
+        // The user's language and curriculum, kept by the server, come back at the next login.
+        Sm.SetUserCurriculum(4, HandleSocialEvents.Instance.gameObject);
+        string users = Path.Combine(s.folder, "server", "users.json");
+        Session.Until(() => File.ReadAllText(users) is string kept && kept.Contains("\"curriculum\":4") && kept.Contains("\"language\":\"ja-JP\""));
+        LogOut();
+        languages.LanguageFlagPicked(new Language { languageCode = "en-GB", spriteName = "en-GB" });
+        LogIn("kid", 1);
+        Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+        Assert.Equal("ja-JP", languages.selectedFlagSprite[0].spriteName);
+        Assert.Equal(4, Sm.curriculum);
     }
 
     [Fact]
@@ -319,13 +340,16 @@ public class OnlineJobTests : IDisposable
         LogInOffline();
         string uid = SaveCube();
         Sm.SetForcedOfflineMode(false);
-        Session.Until(() => Sm.connectionAvailable);
+        Session.Until(() => UserSettings.Instance.syncAccountButton.activeSelf);
         UserSettings.Instance.OnSyncAccountClicked();
         PopupSyncUser popup = PopupManager.Instance.currentSyncUserPopup;
         Session.Until(() => popup.doYouHaveAccountPanel.activeSelf);
         popup.DontHaveAccountButtonPressed();
         Session.Until(() => Sm.m_nUserID > 0 && SocialManager.IsLoggedIn);
         Session.Until(() => Dm.ownedDesigns.Any(d => d.globalUID == uid && d.authorID == Sm.m_nUserID));
+        int id = Sm.m_nUserID;
+        LogOut();
+        LogIn("kid", id);
     }
 
     // Google's sign-in is an outside service the stand-in refuses; the web view reaching its callback still hands on to the login.
