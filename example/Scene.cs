@@ -73,6 +73,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.BloomOptimized>(shapesCamera);
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
+        Add<StudentDetails>(LoginManager.Instance.studentCardPrefab);
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<UIGrid>(start.shape3DInShapePanelGrid);
         Add<MeshRenderer>(start.flashObject);

@@ -211,6 +211,20 @@ public class LoginManager : MonoBehaviour
             if (aData.ContainsKey("CategoryUID")) UserSettings.Instance.UpdateUserCategorySettings(Convert.ToInt32(aData["CategoryUID"]));
             if (aData.ContainsKey("SharingPolicy")) social.m_eSharingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["SharingPolicy"]);
             if (aData.ContainsKey("ViewingPolicy")) social.m_eViewingPolicy = (EnuPolicyScope)Convert.ToInt32(aData["ViewingPolicy"]);
+            if (aData.ContainsKey("groupStudents"))
+            {
+                social.m_bGroupLoginActive = true;
+                social.m_sGroupUsername = (string)aData["UserName"];
+                social.m_sGroupPassword = social.m_sPassword;
+                social.studentDetailsList = new List<StudentDetails>();
+                foreach (Dictionary<string, object> pupil in (Dictionary<string, object>[])aData["groupStudents"])
+                {
+                    social.studentDetailsList.Add(new StudentDetails(Convert.ToString(pupil["UserUID"]), (string)pupil["UserName"], (string)pupil["PictureUrl"], Convert.ToString(pupil["LevelNum"]), Convert.ToString(pupil["Designs"]), (string)pupil["CategoryName"]));
+                }
+            }
+            social.m_bGroupLoginChosen = social.m_bGroupLoginActive && !aData.ContainsKey("groupStudents");
+            social.isTeacher = aData.ContainsKey("isTeacher") && Convert.ToInt32(aData["isTeacher"]) != 0;
+            social.banComments = aData.ContainsKey("banComments") && Convert.ToInt32(aData["banComments"]) != 0;
             if (aData.ContainsKey("ValidCompetition")) Competition.Instance.SetCompetitionFromArray((Dictionary<string, object>)aData["ValidCompetition"]);
             if (aData.ContainsKey("LevelNum")) UserSettings.Instance.userLevel = Convert.ToInt32(aData["LevelNum"]);
             if (aData.ContainsKey("points")) UserSettings.Instance.userPoints = Convert.ToInt32(aData["points"]);
@@ -404,9 +418,9 @@ public class LoginManager : MonoBehaviour
         if (loginRoot != null) loginRoot.SetActive(true);
         ShowOnly(groupLoginPanel);
         HideLoadingIndicator();
-        foreach (StudentDetails card in schoolInfo)
+        foreach (StudentDetails card in studentGrid.GetComponentsInChildren<StudentDetails>(true))
         {
-            if (card != null) Destroy(card.gameObject);
+            Destroy(card.gameObject);
         }
         schoolInfo.Clear();
         if (studentCardPrefab == null || studentGrid == null || SocialManager.Instance.studentDetailsList == null)
@@ -417,6 +431,8 @@ public class LoginManager : MonoBehaviour
         {
             StudentDetails card = NGUITools.AddChild(studentGrid, studentCardPrefab).GetComponent<StudentDetails>();
             card.SetDetails(student);
+            card.name = student.userName;
+            UIEventListener.Get(card.gameObject).onClick = go => OnStudentChosen(card);
             schoolInfo.Add(card);
         }
     }
@@ -426,7 +442,7 @@ public class LoginManager : MonoBehaviour
         SocialManager.Instance.m_bGroupLoginChosen = true;
         usernameInputText = student.userName;
         ShowLoadingIndicator();
-        SocialManager.Instance.LoginUser(student.userName, gameObject, SocialManager.Instance.m_sUsername);
+        SocialManager.Instance.LoginUser(student.userName, gameObject, SocialManager.Instance.m_sGroupUsername);
     }
 
     public void SetStudentInfoPictureUrl(int userId, string pictureUrl)

@@ -108,6 +108,24 @@ namespace Gateway
             r["curriculum"] = S(u["curriculum"]);
             r["heroUID"] = u["heroUID"];
             r["AccountCreationDate"] = u["created"];
+            r["isTeacher"] = (bool?)u["teacher"] == true ? 1 : 0;
+            r["banComments"] = (bool?)ById("categories", (int)u["category"])?["banComments"] == true ? 1 : 0;
+            if ((bool?)u["group"] == true)
+            {
+                string className = (string)ById("categories", (int)u["category"])?["name"] ?? string.Empty;
+                r["groupStudents"] = new JArray(Rows("users").Where(x => x != u && (int)x["category"] == (int)u["category"] && (bool?)x["group"] != true).Select(x => new JObject
+                {
+                    ["UserUID"] = S(x["id"]), ["UserName"] = x["username"], ["PictureUrl"] = string.Empty, ["LevelNum"] = S(Level((int)x["points"])),
+                    ["Designs"] = S(LiveDesigns().Count(d => (int)d["owner"] == (int)x["id"])), ["CategoryName"] = className
+                }));
+            }
+        }
+
+        // The class's group account named in the form's groupUsername, through which its pupils log in with its password.
+        JObject Group(Req q)
+        {
+            JObject g = q["groupUsername"] != string.Empty ? UserByName(q["groupUsername"]) : null;
+            return g != null && (bool?)g["group"] == true ? g : null;
         }
 
         JObject PointsInfo(JObject u, int added)
@@ -620,6 +638,11 @@ namespace Gateway
                 return;
             }
             string secret = q.Bool("useToken") ? (string)u["session"] : (string)u["pw"];
+            if (q.f.ContainsKey("groupUsername"))
+            {
+                JObject g = Group(q);
+                secret = g != null && g != u && (int)g["category"] == (int)u["category"] ? (string)g["pw"] : null;
+            }
             if (string.IsNullOrEmpty(secret) || Md5(q["token"] + secret) != q["password"])
             {
                 Fail(r, "Your password is wrong");
@@ -629,7 +652,7 @@ namespace Gateway
             LoggedIn(r, u);
         }
 
-        void CreateUser(Req q, JObject r, string name, string email, string password)
+        void CreateUser(Req q, JObject r, string name, string email, string password, JObject group = null)
         {
             if (name.Trim() == string.Empty || UserByName(name) != null || (email != string.Empty && UserByName(email) != null))
             {
@@ -638,7 +661,13 @@ namespace Gateway
                 r["suggested_username"] = FreeName(name);
                 return;
             }
-            LoggedIn(r, NewUser(name.Trim(), email, password));
+            JObject u = NewUser(name.Trim(), email, password);
+            if (group != null)
+            {
+                u["pw"] = group["pw"];
+                u["category"] = group["category"];
+            }
+            LoggedIn(r, u);
         }
 
         string FreeName(string name)
@@ -865,7 +894,16 @@ namespace Gateway
             }
 
             h["LoginUser"] = Login;
-            h["CreateAccountWithUsername"] = (q, r) => CreateUser(q, r, q["username"], string.Empty, q["password"]);
+            h["CreateAccountWithUsername"] = (q, r) =>
+            {
+                JObject g = Group(q);
+                if (q.f.ContainsKey("groupUsername") && (g == null || Md5(q["token"] + g["pw"]) != q["password"]))
+                {
+                    Fail(r, "Your password is wrong");
+                    return;
+                }
+                CreateUser(q, r, q["username"], string.Empty, q["password"], g);
+            };
             h["CreateAccount"] = (q, r) => CreateUser(q, r, q["email"], q["email"], q["password"]);
             h["LoginOrCreateUser"] = (q, r) =>
             {

@@ -161,6 +161,31 @@ public class OnlineJobTests : IDisposable
         Session.Until(() => UserSettings.Instance.GetCategoryID() == 7);
     }
 
+    // A class's group account logs in to its pupils' cards; a card logs its pupil in with the group's password, and logging out shows the cards again.
+    [Fact]
+    public void GroupLoginShowsThePupilsCards()
+    {
+        foreach (string name in new[] { "class7", "amy", "ben" })
+        {
+            Session.CreateAccount(name);
+            LogOut();
+        }
+        string server = Path.Combine(s.folder, "server");
+        File.WriteAllText(Path.Combine(server, "categories.json"), "[{\"id\":7,\"name\":\"Class 7\",\"banComments\":true}]");
+        string users = File.ReadAllText(Path.Combine(server, "users.json")).Replace("\"category\":0", "\"category\":7");
+        File.WriteAllText(Path.Combine(server, "users.json"), users.Replace("\"username\":\"class7\"", "\"group\":true,\"username\":\"class7\"").Replace("\"username\":\"amy\"", "\"teacher\":true,\"username\":\"amy\""));
+        s.Restart();
+        LogIn("class7", 1);
+        Session.Until(() => LoginManager.Instance.schoolInfo.Count == 2);
+        GameObject.Find("amy").SendMessage("OnClick");
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "amy" && Sm.m_nUserID == 2);
+        Assert.True(Sm.isTeacher && Sm.banComments);
+        LogOut();
+        Session.Until(() => LoginManager.Instance.groupLoginPanel.activeSelf && GameObject.Find("ben") != null);
+        GameObject.Find("ben").SendMessage("OnClick");
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "ben");
+    }
+
     [Fact]
     public void PicksALanguage()
     {
