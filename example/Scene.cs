@@ -102,11 +102,18 @@ public static class Scene
         foreach (GameObject b in new[] { ShapeManager.Instance._shear, ShapeManager.Instance._flip, ShapeManager.Instance._snapping })
             Add<UIButtonSelectable>(b);
         GameObject ground = ReferenceManagerEditor.Instance.platformBaseRenderer.gameObject; // the turntable: shapes rest on z = 0
+        ground.name = "simpleBase"; // the names DesktopInputManager looks for on a voxel click
+        ReferenceManagerEditor.Instance.hitboxCollider.name = "Hitbox";
         ground.layer = LayerMask.NameToLayer("Shapes");
         ground.tag = "BackGround";
         BoxCollider groundBox = Add<BoxCollider>(ground);
         groundBox.center = new Vector3(0, 0, 0.5f);
         groundBox.size = new Vector3(1000, 1000, 1);
+        // The voxel volume: a voxel to a 5 mm tile of the turntable, centred on it and built up from it (-z) as ModifyTerrain builds up its z.
+        PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+        volume.VoxelSize = 5f;
+        ReferenceManagerEditor.Instance.voxelObject.transform.localRotation = Quaternion.Euler(180, 0, 0);
+        ReferenceManagerEditor.Instance.voxelObject.transform.localPosition = new Vector3(-volume.XSize, volume.YSize, 0) * volume.VoxelSize / 2;
         MeshImporter.Instance.panel.SetActive(false);
         ShapeCapture.Instance.rootPanel.SetActive(false);
         CompleteStepsHandler.Instance.standardRewardPanel.SetActive(false);
@@ -167,6 +174,12 @@ public static class Scene
         splash.editorHero.lookAt = Add<LookAt>(splash.editorHero.gameObject);
         splash.editorHero.navMeshAgent = Add<UnityEngine.AI.NavMeshAgent>(splash.editorHero.gameObject);
         DesignManager.Instance.selectedGalleryItem = null; // runtime state: nothing is selected in a saved scene
+        GearsManager gears = GearsManager.Instance; // runtime state too: no gear is powered or selected, no rod drawn
+        foreach (Component c in new Component[] { gears.poweredGear, gears.selectedGear, gears.inProgressRod, gears.pinStart.transform, gears.pinEnd.transform })
+            UnityEngine.Object.DestroyImmediate(c.gameObject);
+        gears.poweredGear = gears.selectedGear = null;
+        gears.inProgressRod = null;
+        gears.pinStart = gears.pinEnd = null;
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.platformObject);
         Add<MeshRenderer>(ReferenceManagerEditor.Instance.simplePlatformObject);
         ShapeManager.Instance.platformColorsWindows = new Color[] { Color.grey, Color.grey, Color.grey, Color.grey, Color.grey, Color.grey };
@@ -281,6 +294,7 @@ public static class Scene
         if (Managers.TryGetValue(ft, out manager)) return manager;
         Component up = chain.Find(c => ft.IsInstanceOfType(c) && ft != typeof(Transform));
         if (up != null) return up;
+        if (ft == typeof(Collider)) ft = typeof(BoxCollider); // a saved reference is to a concrete collider
         if (ft.IsAbstract && ft != typeof(GameObject)) return null;
         GameObject go = new GameObject(name);
         // A prefab is kept out of the running scene: under an inactive holder, so it never wakes.

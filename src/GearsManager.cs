@@ -89,7 +89,9 @@ public class GearsManager : MonoBehaviour
         pin.transform.SetParent(parent, false);
         pin.transform.localScale = new Vector3(pinholeRadius * 2f, 1f, pinholeRadius * 2f);
         pin.AddComponent<MeshFilter>();
-        pin.AddComponent<MeshRenderer>().enabled = false;
+        MeshRenderer pinRenderer = pin.AddComponent<MeshRenderer>();
+        pinRenderer.enabled = false;
+        pinRenderer.sharedMaterial = new Material(Shader.Find("Standard")); // the highlight colours it while a rod is drawn
         pin.AddComponent<SphereCollider>();
         return pin;
     }

@@ -76,7 +76,13 @@ public class ModifyTerrain : MonoBehaviour
             if (Inside(c) && IsActive(c))
             {
                 hit = c;
-                before = last;
+                // The cell on the face the ray enters by (a step across an edge would skip that face).
+                Bounds cell = new Bounds(new Vector3(c.X, c.Y, c.Z) + Vector3.one * 0.5f, Vector3.one);
+                float enter;
+                cell.IntersectRay(new Ray(o, d), out enter);
+                Vector3 n = o + d * enter - cell.center;
+                int a = Mathf.Abs(n.z) >= Mathf.Max(Mathf.Abs(n.x), Mathf.Abs(n.y)) ? 2 : Mathf.Abs(n.y) >= Mathf.Abs(n.x) ? 1 : 0;
+                before = Offset(c, a == 0 ? (int)Mathf.Sign(n.x) : 0, a == 1 ? (int)Mathf.Sign(n.y) : 0, a == 2 ? (int)Mathf.Sign(n.z) : 0);
                 return true;
             }
             last = c;

@@ -369,6 +369,59 @@ public class EditorJobTests : IDisposable
     }
 
     [Fact]
+    public void MeshesGearsThatDriveEachOtherAndKeepsThem()
+    {
+        Session.LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Gears);
+        EngineLoop.RunFrames(60);
+        for (int i = 0; i < 3; i++)
+        {
+            SM.AddAndSelectShape(Vector3.zero, "00000000-0000-4000-8000-000000000002"); // the default gear; the next ones go round the first
+            SM.MoveShape(-SM.selectedShapes[0].transform.position.normalized * 10f, Vector3.zero, false); // in to mesh with it
+            SM.ActionComplete();
+        }
+        GearsManager gears = GearsManager.Instance;
+        gears.StartDrawingJoiningRod(SM.shapes[0].GetComponent<ViewShape>().pinSubtractors[0]); // its pinholes light up
+        gears.DeleteAnyUnstableJoiningRods();
+        gears.ToggleMachinePower(true);
+        EngineLoop.RunFrames(10);
+        GFGear[] g = SM.shapes.Select(s => s.GetComponent<GFGear>()).ToArray();
+        Assert.Equal(g[0], gears.poweredGear);
+        Assert.NotEqual(g[0].CCW, g[1].CCW);
+        Assert.NotEqual(0f, g[2].transform.rotation.eulerAngles.z);
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Equal(3, gears.currentGearList.Count);
+        Assert.All(SM.shapes, s => Assert.True(s.GetComponent<ViewShape>().dataModelShape.modelBase.hasPower));
+    }
+
+    [Fact]
+    public void BuildsVoxelsWithThePointerAndKeepsThem()
+    {
+        Session.LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+        EngineLoop.RunFrames(60);
+        PicaVoxel.Frame f = World.Instance.modifyTerrain.voxelObject.GetCurrentFrame();
+        Vector2 p = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(f.transform.TransformPoint(new Vector3(3.5f, 3.5f, 0) * f.ParentVolume.VoxelSize));
+        for (int i = 0; i < 2; i++) // on the turntable, then on the top of the first voxel, near its edge toward the camera
+        {
+            Input.SetMouse(p, 0, true);
+            EngineLoop.RunFrames(2);
+            Input.SetMouse(p, 0, false);
+            EngineLoop.RunFrames(20); // no double click
+            p = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(f.transform.TransformPoint(new Vector3(3.5f, 3.95f, 1) * f.ParentVolume.VoxelSize));
+        }
+        Assert.True(f.GetVoxelAtArrayPosition(3, 3, 1).Value.Active);
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.True(World.Instance.modifyTerrain.voxelObject.GetCurrentFrame().GetVoxelAtArrayPosition(3, 3, 1).Value.Active);
+    }
+
+    [Fact]
     public void CapturesVoxelsAndShowsThemInTheirPack()
     {
         Directory.CreateDirectory(MakerAssets.PATH_ROOT + "kid_" + SocialManager.Instance.GetMd5Hash("secret") + "_-1");
