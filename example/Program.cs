@@ -76,6 +76,9 @@ public static class Start
                 bool down = mode == "down" || mode == "drag" || mode == "" && Input.GetMouseButton(0);
                 Input.SetMouse(new Vector2(float.Parse(w[1], inv), float.Parse(w[2], inv)), 0, down);
                 break;
+            case "scroll":
+                Input.SetScroll(float.Parse(w[1], inv));
+                break;
             default:
                 Debug.LogWarning("unknown command: " + w[0]);
                 break;
@@ -97,7 +100,7 @@ public static class Start
         return false;
     }
 
-    // A typed argument: null, text, an enum name, an active object's name, x,y,z, or a number or bool.
+    // A typed argument: null, text, an enum name, an active object's name, x,y,z or x,y, or a number or bool.
     static object Value(Type t, string s)
     {
         CultureInfo inv = CultureInfo.InvariantCulture;
@@ -106,10 +109,10 @@ public static class Start
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t == typeof(GameObject)) return GameObject.Find(s);
         if (typeof(Component).IsAssignableFrom(t)) return GameObject.Find(s)?.GetComponent(t);
-        if (t == typeof(Vector3))
+        if (t == typeof(Vector3) || t == typeof(Vector2))
         {
             float[] f = s.Split(',').Select(x => float.Parse(x, inv)).ToArray();
-            return new Vector3(f[0], f[1], f[2]);
+            return t == typeof(Vector2) ? (object)new Vector2(f[0], f[1]) : new Vector3(f[0], f[1], f[2]);
         }
         return System.Convert.ChangeType(s, t, inv);
     }

@@ -89,13 +89,25 @@ public static class Scene
             Add<MeshRenderer>(start.paletteButtons[i].gameObject).sharedMaterial.color = palette[i];
         }
         DesignManager.Instance.competitionFinishPanel.panelType = PanelType.competition;
+        FinishPanel entry = DesignManager.Instance.competitionFinishPanel;
+        foreach (GameObject error in new[] { entry.missingTitleError, entry.missingDescriptionError, entry.missingEmailError, entry.ageGroupError, entry.notAgreedError })
+            Add<TweenColor>(error); // flashed when its field is left empty
         FinishPanel finish = DesignManager.Instance.regularFinishPanel;
-        finish.rateChallengeStars = new UISprite[5]; // each star is named by the rating it gives
-        for (int i = 0; i < 5; i++) finish.rateChallengeStars[i] = Child<UISprite>(finish.rateChallengePanel, (i + 1).ToString());
+        finish.titleInput = start.polaroidTitleInput; // the polaroid's inputs are the finish panel's
+        finish.descriptionInput = start.polaroidDescriptionInput;
+        finish.rateChallengeStars = new UISprite[5]; // the lit stars, each on the tappable star named by the rating it gives
+        for (int i = 0; i < 5; i++) finish.rateChallengeStars[i] = Child<UISprite>(Child<Transform>(finish.rateChallengePanel, (i + 1).ToString()).gameObject, "Lit");
         GameObject[] shields = CompleteStepsHandler.Instance.buttonShields;
         for (int i = 0; i < shields.Length; i++)
             (shields[i] = Child<Transform>(CompleteStepsHandler.Instance.gameObject, "Shield" + i).gameObject).SetActive(false); // shown by the finish tutorial
         ColorPicker.Instance.onChange.Add(new EventDelegate(ColorPicker.Instance.ApplyToPalette));
+        ColorPicker picker = ColorPicker.Instance; // the wheel: in the picker's panel (hidden until shown), before the UI cameras
+        picker.transform.SetParent(start.shaperCustomColorPickerPanel.transform, false);
+        picker.transform.localPosition = new Vector3(0, 0, 4 * picker.wheelRadius);
+        picker.gameObject.layer = LayerMask.NameToLayer("UI");
+        Add<BoxCollider>(picker.gameObject).size = new Vector3(2 * picker.wheelRadius, 2 * picker.wheelRadius, 1);
+        picker.brightnessSlider.onChange.Add(new EventDelegate(picker.OnBrightnessChanged));
+        start.shaperCustomColorPickerPanel.SetActive(false);
         foreach (UIButton tab in new[] { start.toolsTabButton, start.challengeTabButton, start.workspaceTabButton, start.printerTabButton })
             Add<UISprite>(tab.gameObject);
         Child<UISprite>(ShapeManager.Instance._shear, "Background");
@@ -148,7 +160,7 @@ public static class Scene
         Add<UIButton>(mentions.suggestionButtonPrefab);
         commentInput.onChange.Add(new EventDelegate(mentions.OnValueChanged));
         commentInput.onSubmit.Add(new EventDelegate(mentions.OnSubmit));
-        DesignManager.Instance.buttonWorld.name = "World";
+        DesignManager.Instance.buttonWorld.name = "Worldwide"; // the scope it sends; "World" is the World manager's object
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";
         SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
@@ -184,11 +196,6 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
-        TemplateBrowser.Instance.wrapContent.columnCount = 4;
-        for (int i = 0; i < 12; i++)
-            Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
-        Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
-        Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
     }
 
     // The app's server settings at this machine, in the dev form that SetServerUrls reads.

@@ -60,6 +60,17 @@ public class ColorPicker : MonoBehaviour
         SetColor(Color.HSVToRGB(h, s, brightnessSlider != null ? brightnessSlider.value : 1f));
     }
 
+    // NGUI's press and drag on the wheel's collider pick the colour under the pointer.
+    void OnPress(bool pressed)
+    {
+        if (pressed) OnDrag(Vector2.zero);
+    }
+
+    void OnDrag(Vector2 delta)
+    {
+        OnWheelPoint(transform.InverseTransformPoint(UICamera.lastWorldPosition));
+    }
+
     public void OnBrightnessChanged()
     {
         float h, s, v;

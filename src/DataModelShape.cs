@@ -941,7 +941,7 @@ public partial class DataModelShape
         bool bEnclosed;
         GetKeyframeIndex(fTime, true, out nIndex, out bEnclosed);
         // mod is multiplied on the left, so it acts after the current extra transform.
-        Matrix4x4 extraTransformMatrix = SerializableMatrixToMatrix4x4(modelBase.keyframes[nIndex].extraTransformMatrix);
+        Matrix4x4 extraTransformMatrix = ToMatrix(modelBase.keyframes[nIndex].extraTransformMatrix);
         modelBase.keyframes[nIndex].extraTransformMatrix = Matrix4x4ToSerializableMatrix(mod * extraTransformMatrix);
     }
     public void SetColor(Color color, string colorName, float fTime = 0f)

@@ -69,6 +69,7 @@ public class DimensionsManager : MonoBehaviour
             return;
         }
         if (usingImperialSystem) size *= inchToMM;
+        ShapeManager.Instance.AddSelectedAndChildrenToUndo(DataModel.UndoRedoType.Manipulate);
         if (input == depthInput)
             ShapeManager.Instance.ExtrudeShape(Vector3.zero, Vector3.zero, size);
         else

@@ -864,6 +864,7 @@ public partial class ShapeManager : MonoBehaviour
         EnuDesignType dType = GetDesign().designType;
 
         SetSphereRendererToCurrentColor();
+        UpdateColourPicker(DesignManager.Instance.origColor);
 
         DesignManager.Instance.ToggleShieldOnTabButtons(true);
         ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.gameObject.SetActive(true);

@@ -348,10 +348,7 @@ public partial class ShapeManager : MonoBehaviour
 						// written in reverse.
 						int texelIndex = (texelIndexLine + xx) * 3;
 
-						if (yy < 2 && xx < 2)
-                        {
-							output[texelIndex + 0] = (byte)(color.b * 255);
-						}
+						output[texelIndex + 0] = (byte)(color.b * 255);
 						output[texelIndex + 1] = (byte)(color.g * 255);
 						output[texelIndex + 2] = (byte)(color.r * 255);
 					}

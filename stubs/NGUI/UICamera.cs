@@ -20,6 +20,7 @@ public class UICamera : MonoBehaviour
     public static MouseOrTouch currentTouch;
     public static Vector2 lastTouchPosition;
     public static GameObject hoveredObject;
+    public static Vector3 lastWorldPosition;
     static GameObject mSelected;
     static MouseOrTouch mMouse = new MouseOrTouch();
 
@@ -84,6 +85,7 @@ public class UICamera : MonoBehaviour
             {
                 current = uc;
                 currentCamera = cam;
+                lastWorldPosition = hit.point;
                 return hit.collider.gameObject;
             }
         }

@@ -67,11 +67,13 @@ public class EditorJobTests : IDisposable
     {
         OpenNew();
         GameObject a = Add(Vector3.zero);
-        SM.ActionBegun();
-        SM.SetDimensionOfSelected("Width", 30f);
-        SM.ActionComplete();
+        DimensionsManager.Instance.widthInput.value = "30";
+        EventDelegate.Execute(DimensionsManager.Instance.widthInput.onSubmit); // the size typed into the width input
         EngineLoop.RunFrames(2);
         Assert.Equal(30f, a.GetComponent<Collider>().bounds.size.x, 1);
+        SM.Undo(); // the typed size is one step: the shape stays
+        EngineLoop.RunFrames(2);
+        Assert.Equal(1f, a.GetComponent<Collider>().bounds.size.x, 1);
         Quaternion before = a.transform.rotation;
         SM.ActionBegun();
         SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
@@ -175,6 +177,11 @@ public class EditorJobTests : IDisposable
         Assert.Equal(3, SM.shapes.Count);
         Assert.Equal(2, made.GetComponent<ViewShape>().dataModelShape.modelBase.createdByShapes.Count);
         Assert.False(a.GetComponent<Renderer>().enabled);
+        SM.SaveCanvas(true); // the saved design reads back with its result
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Equal(3, SM.shapes.Count);
     }
 
     [Fact]
@@ -490,7 +497,7 @@ public class EditorOnlineJobTests : IDisposable
         FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
         finish.FinishButtonPressed();
         Assert.True(finish.rateChallengePanel.activeSelf);
-        finish.RateStarPressed(finish.rateChallengeStars[3].gameObject);
+        finish.RateStarPressed(GameObject.Find("4")); // the tappable star, as the start finds it
         finish.CloseChallengeRating();
         Session.Until(() => ServerRow("challenges", "title", "Build a tower")?["ratings"]?.HasValues == true);
         Assert.Equal(4, (int)ServerRow("challenges", "title", "Build a tower")["ratings"][0]["stars"]);
