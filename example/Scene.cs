@@ -74,7 +74,9 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
-        Add<UIGrid>(start.shape3DInShapePanelGrid);
+        Add<UIGrid>(start.shape3DInShapePanelGrid).transform.localPosition = new Vector3(-900, 400, 1000); // the drawer along the top, before the UI cameras
+        GameObject card = PopulateAssets.Instance.shapeTemplate.gameObject; // a drawer card, pressed and dragged by the pointer
+        Add<BoxCollider>(card).size = new Vector3(180, 180, 1);
         Add<MeshRenderer>(start.flashObject);
         Add<ParticleSystem>(start.toonCountdownPrefab);
         Child<UISlider>(start.bendShapePanel, "Slider");
