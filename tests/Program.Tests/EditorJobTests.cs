@@ -231,16 +231,19 @@ public class EditorJobTests : IDisposable
         GameObject a = Add(Vector3.zero);
         PaletteColor button = ReferenceManagerStart.Instance.paletteButtons[3];
         DesignManager.Instance.ChangeColour(button);
-        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker
-        ColorPicker.Instance.OnWheelPoint(new Vector2(ColorPicker.Instance.wheelRadius, 0)); // pure red
+        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker, on the button's colour
+        Assert.Equal(Color.blue, ColorPicker.Instance.activeColor);
+        Input.SetMouse(new Vector2(640, 360), 0, true); // a press at the wheel's centre picks white
+        EngineLoop.RunFrames(1);
+        Input.SetMouse(new Vector2(640, 360), 0, false);
         DesignManager.Instance.AcceptColourPicker();
         EngineLoop.RunFrames(2);
-        Assert.Equal(Color.red, a.GetComponent<Renderer>().sharedMaterial.color);
+        Assert.Equal(Color.white, a.GetComponent<Renderer>().sharedMaterial.color);
         SM.Undo();
         EngineLoop.RunFrames(2);
         Assert.Equal(Color.blue, a.GetComponent<Renderer>().sharedMaterial.color);
         s.Restart();
-        Assert.Equal(Color.red, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
+        Assert.Equal(Color.white, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
     }
 
     [Fact]
