@@ -67,11 +67,13 @@ public class EditorJobTests : IDisposable
     {
         OpenNew();
         GameObject a = Add(Vector3.zero);
-        SM.ActionBegun();
-        SM.SetDimensionOfSelected("Width", 30f);
-        SM.ActionComplete();
+        DimensionsManager.Instance.widthInput.value = "30";
+        EventDelegate.Execute(DimensionsManager.Instance.widthInput.onSubmit); // the size typed into the width input
         EngineLoop.RunFrames(2);
         Assert.Equal(30f, a.GetComponent<Collider>().bounds.size.x, 1);
+        SM.Undo(); // the typed size is one step: the shape stays
+        EngineLoop.RunFrames(2);
+        Assert.Equal(1f, a.GetComponent<Collider>().bounds.size.x, 1);
         Quaternion before = a.transform.rotation;
         SM.ActionBegun();
         SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
@@ -175,6 +177,11 @@ public class EditorJobTests : IDisposable
         Assert.Equal(3, SM.shapes.Count);
         Assert.Equal(2, made.GetComponent<ViewShape>().dataModelShape.modelBase.createdByShapes.Count);
         Assert.False(a.GetComponent<Renderer>().enabled);
+        SM.SaveCanvas(true); // the saved design reads back with its result
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Equal(3, SM.shapes.Count);
     }
 
     [Fact]
@@ -224,16 +231,19 @@ public class EditorJobTests : IDisposable
         GameObject a = Add(Vector3.zero);
         PaletteColor button = ReferenceManagerStart.Instance.paletteButtons[3];
         DesignManager.Instance.ChangeColour(button);
-        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker
-        ColorPicker.Instance.OnWheelPoint(new Vector2(ColorPicker.Instance.wheelRadius, 0)); // pure red
+        DesignManager.Instance.ChangeColour(button); // a second tap opens the picker, on the button's colour
+        Assert.Equal(Color.blue, ColorPicker.Instance.activeColor);
+        Input.SetMouse(new Vector2(640, 360), 0, true); // a press at the wheel's centre picks white
+        EngineLoop.RunFrames(1);
+        Input.SetMouse(new Vector2(640, 360), 0, false);
         DesignManager.Instance.AcceptColourPicker();
         EngineLoop.RunFrames(2);
-        Assert.Equal(Color.red, a.GetComponent<Renderer>().sharedMaterial.color);
+        Assert.Equal(Color.white, a.GetComponent<Renderer>().sharedMaterial.color);
         SM.Undo();
         EngineLoop.RunFrames(2);
         Assert.Equal(Color.blue, a.GetComponent<Renderer>().sharedMaterial.color);
         s.Restart();
-        Assert.Equal(Color.red, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
+        Assert.Equal(Color.white, ReferenceManagerStart.Instance.paletteButtons[3].GetComponent<Renderer>().sharedMaterial.color);
     }
 
     [Fact]
@@ -560,7 +570,7 @@ public class EditorOnlineJobTests : IDisposable
         FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
         finish.FinishButtonPressed();
         Assert.True(finish.rateChallengePanel.activeSelf);
-        finish.RateStarPressed(finish.rateChallengeStars[3].gameObject);
+        finish.RateStarPressed(GameObject.Find("4")); // the tappable star, as the start finds it
         finish.CloseChallengeRating();
         Session.Until(() => ServerRow("challenges", "title", "Build a tower")?["ratings"]?.HasValues == true);
         Assert.Equal(4, (int)ServerRow("challenges", "title", "Build a tower")["ratings"][0]["stars"]);
