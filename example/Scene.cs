@@ -131,6 +131,7 @@ public static class Scene
         Child<Transform>(HeroEditor.Instance.partButtonPrefab, "incompatible");
         Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
         HeroEditor hero = HeroEditor.Instance;
+        hero.skinColour = Color.white; // the empty hero's skin, as after a logout (IsHeroEmpty)
         hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
         hero.presetColourButtons = new ColourPreset[5];
         for (int i = 0; i < 5; i++)
@@ -138,6 +139,13 @@ public static class Scene
             hero.presetColourButtons[i] = Child<ColourPreset>(hero.gameObject, "Preset" + i);
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
+        // The hero tutorial that DesignManager starts on a new user's hero: a panel, three steps, a next button.
+        PopupTutorial heroTutorial = new PopupTutorial { name = "hero", rootPanel = Child<UIPanel>(PopupTutorials.Instance.gameObject, "HeroTutorial").gameObject };
+        for (int i = 0; i < 3; i++) heroTutorial.steps.Add(new Step { panel = Child<UIWidget>(heroTutorial.rootPanel, "HeroStep" + i).gameObject });
+        EventDelegate next = new EventDelegate(PopupTutorials.Instance, "NextPressed");
+        next.parameters[0] = new EventDelegate.Parameter(true);
+        Child<UIButton>(heroTutorial.rootPanel, "HeroTutorialNext").onClick.Add(next);
+        PopupTutorials.Instance.tutorials.Add(heroTutorial);
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
         UIInput commentInput = SelectedGalleryItem.Instance.commentInput[0];
@@ -148,6 +156,13 @@ public static class Scene
         Add<UIButton>(mentions.suggestionButtonPrefab);
         commentInput.onChange.Add(new EventDelegate(mentions.OnValueChanged));
         commentInput.onSubmit.Add(new EventDelegate(mentions.OnSubmit));
+        foreach (TagsFlow tags in new[] { SelectedGalleryItem.Instance.tagsFlow[0], ShapeExplorer.Instance.tagsFlow })
+        {
+            Add<UISprite>(tags.tagPrefab.tagBackground);
+            Add<BoxCollider>(tags.tagPrefab.gameObject);
+            tags.tagPrefab.deleteCross.SetActive(false); // shown by SetData on a deletable tag
+        }
+        ShapeExplorer.Instance.tagsFlow.itemType = EnuItemType.Mesh;
         DesignManager.Instance.buttonWorld.name = "World";
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";

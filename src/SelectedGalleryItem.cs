@@ -42,6 +42,7 @@ public class SelectedGalleryItem : MonoBehaviour
     public GameObject[] addCommentExtendedPanel = new GameObject[1];
     public UIInput[] commentInput = new UIInput[1];
     public CommentList[] commentList = new CommentList[1];
+    public TagsFlow[] tagsFlow = new TagsFlow[1];
     public GameObject buyDesignPanel;
     public GameObject myDesignsHighlight;
     public GameObject fullScreenLoadingIndicator;
@@ -92,6 +93,9 @@ public class SelectedGalleryItem : MonoBehaviour
         SetText(viewsLabel[visibleIdx], design.views.ToString());
         SetText(parentTitleLabel[visibleIdx], string.IsNullOrEmpty(design.parentUID) ? string.Empty : design.parentTitle);
         Show(myDesignsHighlight, design.authorID == SocialManager.Instance.m_nUserID);
+        bool mine = design.authorID == SocialManager.Instance.m_nUserID;
+        tagsFlow[visibleIdx].ShowTags(design.tagDatas, mine ? Tag.enuClickBehaviour.EditMode : Tag.enuClickBehaviour.DisplayMode, mine);
+        if (!mine && SocialManager.IsConnectedToInternet) SocialManager.Instance.IncrementViewCount(design.globalUID);
         RefreshSelectableButtons();
         RefreshDesignImage(design.GetThumbnailSnapshot() != null || design.snapshotTexture != null);
         if (design.snapshotTexture == null && design.snapshotUrl != string.Empty && SocialManager.IsConnectedToInternet)

@@ -51,6 +51,7 @@ public class ShapeExplorer : MonoBehaviour
     public UIButtonSelectable featuredUiButton;
     public UIButtonSelectable _selectedSortButton;
     public ShapeCard displayCard = new ShapeCard();
+    public TagsFlow tagsFlow;
     public OnDragShape[] onDragShapeRelatedMeshes = new OnDragShape[0];
     public BrowserItemClick[] shapeInfoTopDesigns = new BrowserItemClick[0];
     public List<ShapePackData> shaperInternalPackDatas = new List<ShapePackData>();
@@ -298,6 +299,7 @@ public class ShapeExplorer : MonoBehaviour
         if (displayCard.costLabel != null) displayCard.costLabel.text = mesh.cost.ToString();
         if (displayCard.picture != null) displayCard.picture.mainTexture = mesh.GetTexture();
         if (displayCard.lockedObject != null) displayCard.lockedObject.SetActive(!mesh.unlocked);
+        tagsFlow.ShowTags(mesh.tagDatas, Tag.enuClickBehaviour.EditMode, mesh.ownerID == SocialManager.Instance.m_nUserID);
         for (int i = 0; i < shapeInfoTopDesigns.Length; i++)
         {
             SetTopDesign(i, null, false);

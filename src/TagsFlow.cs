@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using DataModel;
 
 /// <summary>
 /// A panel of tags laid out in rows, wrapping at rowMaxWidth: a design's or a mesh's tags, or the
@@ -13,7 +14,28 @@ public class TagsFlow : MonoBehaviour
     public float rowHeight = 40f;
     public float spacing = 8f;
     public UIInput input;
+    public Tag tagPrefab;
     public List<Tag> tags = new List<Tag>();
+
+    // Shows the tags as Tag widgets, each named by its text, in place of those shown before.
+    public void ShowTags(List<DataModelTag> tagDatas, Tag.enuClickBehaviour mode, bool deletable)
+    {
+        foreach (Tag tag in tags)
+        {
+            Destroy(tag.gameObject);
+        }
+        tags.Clear();
+        foreach (DataModelTag tagData in tagDatas)
+        {
+            GameObject go = NGUITools.AddChild(gameObject, tagPrefab.gameObject);
+            go.name = tagData.text;
+            Tag tag = go.GetComponent<Tag>();
+            tag.container = this;
+            tag.SetData(tagData, mode, false, deletable);
+            tags.Add(tag);
+        }
+        Reposition();
+    }
 
     public void RemoveTag(Tag tag)
     {

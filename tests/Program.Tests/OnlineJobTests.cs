@@ -309,7 +309,11 @@ public class OnlineJobTests : IDisposable
         HandleSocialEvents.Instance.AddOrRemoveTags(true, Dm.GetDesign(uid), new[] { "rocket" });
         HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab);
         SearchFor("rocket", () => Dm.GetBrowserItemByDesignUid(uid) != null);
-        HandleSocialEvents.Instance.AddOrRemoveTags(false, Dm.GetDesign(uid), new[] { "rocket" });
+        // The author removes it on the design's view, by its tag widget.
+        Dm.GetBrowserItemByDesignUid(uid).SendMessage("OnClick");
+        GameObject.Find("rocket").SendMessage("OnClick");
+        Assert.Empty(Dm.selectedDesign.tagDatas);
+        Dm.HideSelectedGalleryItem();
         SearchFor("rocket", () => Dm.createNewDesignInfoPanel.activeSelf);
     }
 

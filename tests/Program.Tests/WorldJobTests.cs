@@ -195,6 +195,14 @@ public class WorldJobTests
             MeshManager.Instance.AddMeshData(hair);
             LoginManager.Instance.OnMakeHeroClicked();
             EngineLoop.RunFrames(60);
+            PopupTutorial tutorial = PopupTutorials.Instance.ActiveTutorial;
+            Assert.Equal("hero", tutorial.name);
+            foreach (Step step in tutorial.steps)
+            {
+                Assert.True(step.panel.activeInHierarchy);
+                GameObject.Find("HeroTutorialNext").SendMessage("OnClick");
+            }
+            Assert.True(tutorial.unlocked && !tutorial.rootPanel.activeSelf);
             HeroEditor.Instance.SelectPartFromHeroEditor(MeshType.HeroHair, "spiky");
             EngineLoop.RunFrames(3);
             HeroEditor.Instance.FinishButtonPressed();
