@@ -263,7 +263,9 @@ namespace Gateway
         {
             foreach (string name in dirty)
             {
-                File.WriteAllText(Path.Combine(root, name + ".json"), T(name).ToString(Formatting.None));
+                // Written whole, then put in place, so a reader never sees half a table.
+                File.WriteAllText(Path.Combine(root, name + ".json.tmp"), T(name).ToString(Formatting.None));
+                File.Move(Path.Combine(root, name + ".json.tmp"), Path.Combine(root, name + ".json"), true);
             }
             dirty.Clear();
         }
