@@ -139,6 +139,7 @@ public static class Scene
             hero.presetColourButtons[i].sprites = new[] { Child<UISprite>(hero.presetColourButtons[i].gameObject, "Primary"), Child<UISprite>(hero.presetColourButtons[i].gameObject, "Secondary") };
         }
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
+        GameMaker.Instance.games = new GameBase[] { Add<MazeMaker>(GameMaker.Instance.gameObject) }; // the maze with its start and end markers and its hero
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
         UIInput commentInput = SelectedGalleryItem.Instance.commentInput[0];
         Add<SL_NGUIInput>(commentInput.gameObject);
@@ -152,6 +153,8 @@ public static class Scene
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";
         SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
+        SelectedGalleryItem.Instance.replayButton[0].name = "Button (Replay)";
+        SelectedGalleryItem.Instance.arButton[0].name = "Button (AR)";
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
             Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);

@@ -88,7 +88,7 @@ public class DesignInfo
     public string fileName;
     public event Action onDesignChangedE;
 
-    string FilePath
+    public string FilePath
     {
         get { return string.IsNullOrEmpty(fileName) ? MakerAssets.PATH_DESIGNS + globalUID + ".psv" : fileName; }
     }

@@ -126,7 +126,7 @@ public class GameBrowser : ChallengeListBrowser
     {
         BackFromNewGame();
         DesignInfo template = GameMaker.Instance.activeGame != null ? GameMaker.Instance.activeGame.templateDesign : null;
-        if (template == null || !SocialManager.Instance.m_bIsConnectedToInternet)
+        if (template == null || !System.IO.File.Exists(template.FilePath) || !SocialManager.Instance.m_bIsConnectedToInternet)
         {
             return;
         }

@@ -11,6 +11,7 @@ public class MazeMaker : GameBase
     public GameObject endPointPrefab;
     public GameObject mazeHero;
     public float reachDistance = 10f;
+    public float heroSpeed = 30f;
     public bool fromComplete;
     public int runsThisPlay;
     public bool sawRatingThisPlay;
@@ -22,6 +23,16 @@ public class MazeMaker : GameBase
         base.DesignCreated();
         SetItem("start", new Vector3(-DesignManager.Instance.GetPlatformWidth() / 3f, 0f, 0f));
         SetItem("end", new Vector3(DesignManager.Instance.GetPlatformWidth() / 3f, 0f, 0f));
+    }
+
+    // A game opened to be played starts its first run at once.
+    public override void DesignLoaded()
+    {
+        base.DesignLoaded();
+        if (GameMaker.Instance.gameState == GameState.Playing)
+        {
+            StartRun();
+        }
     }
 
     public void SetItem(string item, Vector3 position)
@@ -125,6 +136,8 @@ public class MazeMaker : GameBase
         {
             return;
         }
+        // The arrow keys walk the hero over the maze, which DesktopInputManager leaves to the game while it is played.
+        mazeHero.transform.position += new Vector3(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"), 0f) * heroSpeed * Time.deltaTime;
         if (Vector3.Distance(mazeHero.transform.position, _endPoint.transform.position) < reachDistance)
         {
             int timeMs = (int)((Time.time - _runStart) * 1000f);

@@ -38,6 +38,8 @@ public class SelectedGalleryItem : MonoBehaviour
     public UIButtonSelectable[] favouriteButton = new UIButtonSelectable[1];
     public GameObject[] editButton = new GameObject[1];
     public GameObject[] copyButton = new GameObject[1];
+    public GameObject[] replayButton = new GameObject[1];
+    public GameObject[] arButton = new GameObject[1];
     public GameObject[] addCommentButton = new GameObject[1];
     public GameObject[] addCommentExtendedPanel = new GameObject[1];
     public UIInput[] commentInput = new UIInput[1];
@@ -277,6 +279,27 @@ public class SelectedGalleryItem : MonoBehaviour
         }
         Show(buyDesignPanel, true);
         DesignManager.Instance.StartGoToEditor("Customise", copyButton[visibleIdx]);
+    }
+
+    // The design opens to be watched being built, or in the AR view; neither saves it.
+    public void OnReplayClicked()
+    {
+        OpenToView(DesignManager.DesignLoadReason.showReplay, replayButton[visibleIdx]);
+    }
+
+    public void OnARClicked()
+    {
+        OpenToView(DesignManager.DesignLoadReason.doAR, arButton[visibleIdx]);
+    }
+
+    void OpenToView(DesignManager.DesignLoadReason reason, GameObject button)
+    {
+        if (Design == null)
+        {
+            return;
+        }
+        DesignManager.Instance.designLoadReason = reason;
+        DesignManager.Instance.StartGoToEditor("Edit", button);
     }
 
     public void OnBuyConfirmed()

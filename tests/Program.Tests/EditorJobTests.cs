@@ -497,6 +497,34 @@ public class EditorOnlineJobTests : IDisposable
         Assert.Equal(1, ChallengeManager.Instance.activeChallenge.rateCount);
     }
 
+    // An empty maze is neither saved nor published; a built one is, and a run walked to its end sends the completion.
+    [Fact]
+    public void PublishesABuiltMazeAndPlaysItToTheEnd()
+    {
+        Session.CreateAccount("teacher");
+        GameMaker.Instance.OpenGameBrowser();
+        GameBrowser.Instance.NewGame(true);
+        EngineLoop.RunFrames(60);
+        string empty = ShapeManager.Instance.GetDesign().globalUID;
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        GameBrowser.Instance.NewGame(true);
+        EngineLoop.RunFrames(60);
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
+        block.XSize = block.YSize = block.ZSize = 2;
+        block.GenerateNewFrame(false);
+        World.Instance.modifyTerrain.PlaceBlock(block);
+        ShapeManager.Instance.SaveCanvas(true);
+        Session.Until(() => GameBrowser.Instance.GetSelectedGameDesignUID() == uid);
+        Assert.Null(ServerRow("challenges", "template", empty));
+        GameBrowser.Instance.PlaySelectedGame();
+        EngineLoop.RunFrames(60);
+        Input.SetKey(KeyCode.RightArrow, true);
+        Session.Until(() => (string)ServerRow("userChallenges", "design", uid)?["status"] == "complete");
+        Input.SetKey(KeyCode.RightArrow, false);
+    }
+
     [Fact]
     public void ChoosesATemplate()
     {
