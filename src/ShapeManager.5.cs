@@ -763,6 +763,7 @@ public partial class ShapeManager : MonoBehaviour
         {
             case EnuDesignType.Avatar:
                 editCanvasSaveInfo.otherData = Controller.Instance.GetAvatarRecipe();
+                editCanvasSaveInfo.characterBoneData = Controller.Instance.characterPoser.GetBoneData();
                 break;
 
             case EnuDesignType.Doodler:
@@ -830,6 +831,7 @@ public partial class ShapeManager : MonoBehaviour
         if (editCanvasSaveInfo.designType == EnuDesignType.Avatar)
         {
             editCanvasSaveInfo.otherData = Controller.Instance.GetAvatarRecipe();
+            editCanvasSaveInfo.characterBoneData = Controller.Instance.characterPoser.GetBoneData();
         }
         else if (editCanvasSaveInfo.designType == EnuDesignType.Doodler)
         {

@@ -615,6 +615,7 @@ public partial class ShapeManager : MonoBehaviour
 		{
 			if (Controller.Instance != null)
 			{
+				Controller.Instance.SetActive(true);
 				if (Controller.Instance.GetAvatar() != null)
 				{
 					Controller.Instance.Reset();
@@ -623,6 +624,7 @@ public partial class ShapeManager : MonoBehaviour
 				if (editCanvasSaveInfo.otherData.Length > 0)
 				{
 					Controller.Instance.LoadAvatar(editCanvasSaveInfo.otherData);
+					Controller.Instance.characterPoser.SetBoneData(editCanvasSaveInfo.characterBoneData, Controller.Instance.GetAvatar());
 				}
 				else if (SocialManager.Instance.isImageMaker)
 				{

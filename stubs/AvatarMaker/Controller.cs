@@ -1,6 +1,9 @@
-// Stand-in for the avatar maker's Controller (Bombergirl.AvatarMaker; its callers reach it unqualified): keeps the avatar recipe, mode, panels and pose state (no UMA rendering).
+// Stand-in for the avatar maker's Controller (Bombergirl.AvatarMaker; its callers reach it unqualified): builds an avatar of plain bones from a recipe or the gender panel's choice, keeps the recipe, mode, panels and pose state (no UMA rendering).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
 using Bombergirl.AvatarMaker;
 using UMA;
 using UnityEngine;
@@ -41,7 +44,28 @@ public class Controller : MonoBehaviour
         recipe = avatarRecipe ?? string.Empty;
         avatar = new GameObject("Avatar");
         avatar.transform.SetParent(transform, false);
+        // The avatar's posable bones, each with the target a tap on the canvas selects.
+        string[] bones = { "Head", "LeftArm", "RightArm", "LeftLeg", "RightLeg" };
+        for (int i = 0; i < bones.Length; i++)
+        {
+            GameObject bone = new GameObject(bones[i]);
+            bone.transform.SetParent(avatar.transform, false);
+            bone.transform.localPosition = new Vector3(i * 4f - 8f, 0f, -10f);
+            GameObject target = new GameObject("BoneTarget");
+            target.transform.SetParent(bone.transform, false);
+            target.AddComponent<SphereCollider>();
+        }
         umaData.recipe = recipe;
+    }
+
+    // The gender panel's choice builds a new avatar of that gender.
+    public void ChooseGender(string gender)
+    {
+        if (genderPanel != null)
+        {
+            genderPanel.SetActive(false);
+        }
+        LoadAvatar("{\"race\":\"Human" + gender + "\"}");
     }
 
     public void Reset()
@@ -104,7 +128,7 @@ namespace Bombergirl.AvatarMaker
 
         public void SelectBone(GameObject bone)
         {
-            CurrentBone = bone;
+            CurrentBone = bone != null && bone.name == "BoneTarget" ? bone.transform.parent.gameObject : bone;
         }
 
         public void DeselectBones()
@@ -119,6 +143,32 @@ namespace Bombergirl.AvatarMaker
                 boneRotations[CurrentBone.name] = CurrentBone.transform.localRotation;
             }
             needsBoneRotationUpdate = false;
+        }
+
+        // The posed bones' rotations, as a design keeps them: a line "bone x y z w" each.
+        public byte[] GetBoneData()
+        {
+            return boneRotations.Count == 0 ? null : Encoding.UTF8.GetBytes(string.Join("\n", boneRotations.Select(b => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4}", b.Key, b.Value.x, b.Value.y, b.Value.z, b.Value.w))));
+        }
+
+        public void SetBoneData(byte[] data, GameObject avatar)
+        {
+            if (data == null || avatar == null)
+            {
+                return;
+            }
+            foreach (string line in Encoding.UTF8.GetString(data).Split('\n'))
+            {
+                string[] p = line.Split(' ');
+                float[] q = p.Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                boneRotations[p[0]] = new Quaternion(q[0], q[1], q[2], q[3]);
+                Transform bone = avatar.transform.Find(p[0]);
+                if (bone != null)
+                {
+                    bone.localRotation = boneRotations[p[0]];
+                }
+            }
+            isPosed = boneRotations.Count > 0;
         }
 
         public void ClearBoneData()

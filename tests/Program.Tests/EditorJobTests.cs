@@ -247,6 +247,25 @@ public class EditorJobTests : IDisposable
         Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
     }
 
+    // The gallery's Replay button opens a saved design to be watched being built; leaving saves nothing.
+    [Fact]
+    public void ReplaysASavedDesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DateTime saved = File.GetLastWriteTimeUtc(MakerAssets.PATH_DESIGNS + uid + ".psv");
+        DesignManager.Instance.selectedDesign = DesignManager.Instance.GetDesign(uid); // as a click on its gallery cell does
+        SelectedGalleryItem.Instance.OnReplayClicked();
+        Session.Until(() => ReplayManager.Instance.replaying, 120);
+        Assert.False(SM.shapes[0].activeSelf);
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        Assert.Equal(saved, File.GetLastWriteTimeUtc(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+    }
+
     [Fact]
     public void FinishesADesign()
     {
@@ -347,6 +366,27 @@ public class EditorJobTests : IDisposable
         finish.DeleteCapturedVideoConfirmation();
         EngineLoop.RunFrames(5);
         Assert.False(File.Exists(capture.LastFilePath));
+    }
+
+    // A gender chosen builds the avatar; a turned bone is saved with it and stands posed when it opens again.
+    [Fact]
+    public void PosesAnAvatarAndOpensItPosed()
+    {
+        Session.LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Avatar);
+        EngineLoop.RunFrames(60);
+        Controller.Instance.ChooseGender("Female");
+        Controller.Instance.characterPoser.SelectBone(Controller.Instance.GetAvatar().transform.Find("Head/BoneTarget").gameObject);
+        SM.RotateShape3D(new Vector3(-8, 5, -10), new Vector3(-3, 0, -10), Vector3.up, false);
+        Controller.Instance.characterPoser.UpdateBoneRotationValues(); // as the pointer's release does
+        Quaternion posed = Controller.Instance.GetAvatar().transform.Find("Head").localRotation;
+        Assert.NotEqual(Quaternion.identity, posed);
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.True(Controller.Instance.gameObject.activeSelf);
+        Assert.Equal(posed, Controller.Instance.GetAvatar().transform.Find("Head").localRotation);
     }
 
     [Fact]
