@@ -50,9 +50,10 @@ public class Controller : MonoBehaviour
         {
             GameObject bone = new GameObject(bones[i]);
             bone.transform.SetParent(avatar.transform, false);
-            bone.transform.localPosition = new Vector3(i * 4f - 8f, 0f, -10f);
+            bone.transform.localPosition = new Vector3(i * 2f - 4f, 0f, 0f);
             GameObject target = new GameObject("BoneTarget");
             target.transform.SetParent(bone.transform, false);
+            target.layer = LayerMask.NameToLayer("ManipulationControls");
             target.AddComponent<SphereCollider>();
         }
         umaData.recipe = recipe;

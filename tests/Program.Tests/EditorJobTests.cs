@@ -377,7 +377,7 @@ public class EditorJobTests : IDisposable
         EngineLoop.RunFrames(60);
         Controller.Instance.ChooseGender("Female");
         Controller.Instance.characterPoser.SelectBone(Controller.Instance.GetAvatar().transform.Find("Head/BoneTarget").gameObject);
-        SM.RotateShape3D(new Vector3(-8, 5, -10), new Vector3(-3, 0, -10), Vector3.up, false);
+        SM.RotateShape3D(new Vector3(-4, 5, 0), new Vector3(1, 0, 0), Vector3.up, false);
         Controller.Instance.characterPoser.UpdateBoneRotationValues(); // as the pointer's release does
         Quaternion posed = Controller.Instance.GetAvatar().transform.Find("Head").localRotation;
         Assert.NotEqual(Quaternion.identity, posed);
