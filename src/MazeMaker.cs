@@ -132,7 +132,7 @@ public class MazeMaker : GameBase
 
     void Update()
     {
-        if (_runStart < 0f || mazeHero == null || _endPoint == null)
+        if (_runStart < 0f || mazeHero == null || _endPoint == null || GameMaker.Instance.gameState != GameState.Playing)
         {
             return;
         }
