@@ -169,6 +169,7 @@ public static class Scene
         Child<UIButton>(heroTutorial.rootPanel, "HeroTutorialNext").onClick.Add(next);
         PopupTutorials.Instance.tutorials.Add(heroTutorial);
         Add<ImageEditor>(PopupManager.Instance.imageEditorPrefab);
+        GameMaker.Instance.games = new GameBase[] { Add<MazeMaker>(GameMaker.Instance.gameObject) }; // the maze with its start and end markers and its hero
         SelectedGalleryItem.Instance.editButton[0].name = "Button (Edit)";
         UIInput commentInput = SelectedGalleryItem.Instance.commentInput[0];
         Add<SL_NGUIInput>(commentInput.gameObject);
@@ -189,6 +190,8 @@ public static class Scene
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";
         SelectedGalleryItem.Instance.copyButton[0].name = "Button (Copy)";
+        SelectedGalleryItem.Instance.replayButton[0].name = "Button (Replay)";
+        SelectedGalleryItem.Instance.arButton[0].name = "Button (AR)";
         DesignManager.Instance.wrapContent.columnCount = 5;
         for (int i = 0; i < 10; i++)
             Child<BrowserItemClick>(DesignManager.Instance.wrapContent.gameObject, "GalleryItem" + i);

@@ -257,6 +257,25 @@ public class EditorJobTests : IDisposable
         Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
     }
 
+    // The gallery's Replay button opens a saved design to be watched being built; leaving saves nothing.
+    [Fact]
+    public void ReplaysASavedDesign()
+    {
+        OpenNew();
+        Add(Vector3.zero);
+        string uid = SM.GetDesign().globalUID;
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DateTime saved = File.GetLastWriteTimeUtc(MakerAssets.PATH_DESIGNS + uid + ".psv");
+        DesignManager.Instance.selectedDesign = DesignManager.Instance.GetDesign(uid); // as a click on its gallery cell does
+        SelectedGalleryItem.Instance.OnReplayClicked();
+        Session.Until(() => ReplayManager.Instance.replaying, 120);
+        Assert.False(SM.shapes[0].activeSelf);
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        Assert.Equal(saved, File.GetLastWriteTimeUtc(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+    }
+
     [Fact]
     public void FinishesADesign()
     {
@@ -357,6 +376,27 @@ public class EditorJobTests : IDisposable
         finish.DeleteCapturedVideoConfirmation();
         EngineLoop.RunFrames(5);
         Assert.False(File.Exists(capture.LastFilePath));
+    }
+
+    // A gender chosen builds the avatar; a turned bone is saved with it and stands posed when it opens again.
+    [Fact]
+    public void PosesAnAvatarAndOpensItPosed()
+    {
+        Session.LogInOffline();
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Avatar);
+        EngineLoop.RunFrames(60);
+        Controller.Instance.ChooseGender("Female");
+        Controller.Instance.characterPoser.SelectBone(Controller.Instance.GetAvatar().transform.Find("Head/BoneTarget").gameObject);
+        SM.RotateShape3D(new Vector3(-4, 5, 0), new Vector3(1, 0, 0), Vector3.up, false);
+        Controller.Instance.characterPoser.UpdateBoneRotationValues(); // as the pointer's release does
+        Quaternion posed = Controller.Instance.GetAvatar().transform.Find("Head").localRotation;
+        Assert.NotEqual(Quaternion.identity, posed);
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.True(Controller.Instance.gameObject.activeSelf);
+        Assert.Equal(posed, Controller.Instance.GetAvatar().transform.Find("Head").localRotation);
     }
 
     [Fact]
@@ -575,6 +615,34 @@ public class EditorOnlineJobTests : IDisposable
         Session.Until(() => ServerRow("challenges", "title", "Build a tower")?["ratings"]?.HasValues == true);
         Assert.Equal(4, (int)ServerRow("challenges", "title", "Build a tower")["ratings"][0]["stars"]);
         Assert.Equal(1, ChallengeManager.Instance.activeChallenge.rateCount);
+    }
+
+    // An empty maze is neither saved nor published; a built one is, and a run walked to its end sends the completion.
+    [Fact]
+    public void PublishesABuiltMazeAndPlaysItToTheEnd()
+    {
+        Session.CreateAccount("teacher");
+        GameMaker.Instance.OpenGameBrowser();
+        GameBrowser.Instance.NewGame(true);
+        EngineLoop.RunFrames(60);
+        string empty = ShapeManager.Instance.GetDesign().globalUID;
+        DesignManager.Instance.LeaveEditor();
+        EngineLoop.RunFrames(60);
+        GameBrowser.Instance.NewGame(true);
+        EngineLoop.RunFrames(60);
+        string uid = ShapeManager.Instance.GetDesign().globalUID;
+        PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
+        block.XSize = block.YSize = block.ZSize = 2;
+        block.GenerateNewFrame(false);
+        World.Instance.modifyTerrain.PlaceBlock(block);
+        ShapeManager.Instance.SaveCanvas(true);
+        Session.Until(() => GameBrowser.Instance.GetSelectedGameDesignUID() == uid);
+        Assert.Null(ServerRow("challenges", "template", empty));
+        GameBrowser.Instance.PlaySelectedGame();
+        EngineLoop.RunFrames(60);
+        Input.SetKey(KeyCode.RightArrow, true);
+        Session.Until(() => (string)ServerRow("userChallenges", "design", uid)?["status"] == "complete");
+        Input.SetKey(KeyCode.RightArrow, false);
     }
 
     [Fact]
