@@ -24,7 +24,7 @@ public class AssetBundleLoader : MonoBehaviour
     {
         yield return null;
         GameObject prefab = Resources.Load<GameObject>(assetBundleName + "/" + assetName);
-        GameObject part = prefab != null ? Instantiate(prefab) : new GameObject();
+        GameObject part = prefab != null ? Instantiate(prefab) : new GameObject(assetName, typeof(HeroPart));
         part.name = assetName;
         part.transform.SetParent(parent, false);
         MeshType meshType = (MeshType)(idx + 100);

@@ -172,6 +172,10 @@ public class WorldJobTests
             EngineLoop.RunFrames(3);
             Assert.Equal("spiky", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
             Assert.Contains(DesignManager.Instance.GetUserHero().heroData.parts, p => p.meshUID == hair.uniqueID);
+            MeshManager.Instance.AddMeshData(new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "curly", meshType = MeshType.HeroHair, unlocked = true });
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "curly");
+            EngineLoop.RunFrames(3);
+            Assert.Equal("curly", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
             editor.ResetHero();
             EngineLoop.RunFrames(3);
             Assert.True(editor.IsHeroEmpty());
