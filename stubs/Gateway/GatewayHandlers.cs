@@ -117,7 +117,7 @@ namespace Gateway
             return new JObject
             {
                 ["points_added"] = added, ["current_points"] = points, ["level_end"] = S(LevelStart(level + 1)),
-                ["points_required"] = S(LevelStart(level)), ["level"] = S(level), ["title"] = "Level " + level, ["tokens"] = (int)u["tokens"]
+                ["points_required"] = S(LevelStart(level)), ["level"] = S(level), ["title"] = "Level " + level, ["tokens"] = 0 // a points award gives no tokens
             };
         }
 

@@ -254,6 +254,9 @@ public class OnlineJobTests : IDisposable
         SelectedGalleryItem.Instance.OnBuyConfirmed();
         Assert.Equal("2", UserSettings.Instance.buttonProfileTokensLabel.text);
         Session.Until(() => Dm.ownedDesigns.Any(d => d.parentUID == uid && d.authorID == Sm.m_nUserID));
+        Sm.AwardPoints("search_gallery", null, false, 10);
+        Session.Until(() => UserSettings.Instance.userPoints == 10);
+        Assert.Equal(2, Sm.tokens);
         Dm.LeaveEditor();
         LogOut();
         LogIn("pal", 2);
