@@ -53,6 +53,9 @@ public static class Scene
         ((SocialManager)Managers[typeof(SocialManager)]).isImageMaker = imageMaker.HasValue;
         ((SocialManager)Managers[typeof(SocialManager)]).productCreatorType = imageMaker ?? EnuProductType.NoProduct;
         foreach (GameObject go in roots) go.SetActive(true);
+        // The worker's Start points the asset root at a remote host: the start points it back here after that.
+        SocialManager social = (SocialManager)Managers[typeof(SocialManager)];
+        if (imageMaker.HasValue) social.StartCoroutine(PointAssetsAfterStart(social, social.m_sAssetRootUrl));
         // A manager that switched itself off on waking (the image editor) is no singleton until shown.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             if (!m.Value.isActiveAndEnabled) InstanceField(m.Key)?.SetValue(null, null);
@@ -199,6 +202,12 @@ public static class Scene
         sm.appServerAddressDebug = sm.appServerAddressLive = sm.appServerAddressFallback = host;
         sm.webServerAddress = sm.webServerAddressFallback = "http://" + host;
         sm.m_sAssetRootUrl = "http://" + host + "/assets/";
+    }
+
+    static System.Collections.IEnumerator PointAssetsAfterStart(SocialManager sm, string assets)
+    {
+        yield return null;
+        sm.m_sAssetRootUrl = assets;
     }
 
     public static int FreePort()

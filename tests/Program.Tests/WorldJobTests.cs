@@ -333,6 +333,7 @@ public class WorldJobTests
             {
                 Scene.imageMaker = product;
                 s.Restart();
+                Assert.StartsWith("http://127.0.0.1", SocialManager.Instance.m_sAssetRootUrl);
                 LoginManager.Instance.usernameInput.value = "kid";
                 LoginManager.Instance.passwordInput.value = "secret";
                 LoginManager.Instance.OnLoginClicked();
