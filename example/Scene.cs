@@ -133,6 +133,17 @@ public static class Scene
         Child<Transform>(HeroEditor.Instance.partButtonPrefab, "lock");
         Child<Transform>(HeroEditor.Instance.partButtonPrefab, "incompatible");
         Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
+        // The test bot's tasks sit on the widgets they drive (the login on the login screen); its control button by its controls.
+        AutotestController bot = (AutotestController)Managers[typeof(AutotestController)];
+        UnityEngine.Object.DestroyImmediate(bot.loginTestTask.gameObject);
+        UnityEngine.Object.DestroyImmediate(bot.autotestTaskInput.gameObject);
+        bot.loginTestTask = Add<AutotestTaskLogin>(LoginManager.Instance.loginRoot);
+        bot.loginTestTask.priority = 1;
+        bot.autotestTaskInput = Add<AutotestTaskInput>(((Search)Managers[typeof(Search)]).input.gameObject);
+        bot.autotestTaskInput.input = ((Search)Managers[typeof(Search)]).input;
+        foreach (UIButtonSelectable tab in new[] { HomeMenu.Instance.galleryTab, HomeMenu.Instance.myDesignsTab })
+            Add<AutotestTask>(tab.gameObject);
+        Child<AutotestControlButton>(bot.testControlsRoot, "AutotestControlButton").controls = bot.testControlsButtonsRoot;
         HeroEditor hero = HeroEditor.Instance;
         hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
         hero.presetColourButtons = new ColourPreset[5];

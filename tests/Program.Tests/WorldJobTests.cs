@@ -264,7 +264,10 @@ public class WorldJobTests
             Session.Until(() => SocialManager.Instance.m_bIsLoggedIn, 2000);
             Assert.StartsWith("testbot", SocialManager.Instance.m_sUsername);
             Assert.Equal(SocialManager.Instance.m_sUsername, PlayerPrefs.GetString("TestBotName"));
-            Assert.Contains("create account testbot", File.ReadAllText(Path.Combine(Application.persistentDataPath, "autotest_log.txt")));
+            string log = Path.Combine(Application.persistentDataPath, "autotest_log.txt");
+            Assert.Contains("create account testbot", File.ReadAllText(log));
+            Session.Until(() => File.ReadAllText(log).Contains("click "), 2000);
+            Assert.DoesNotContain("log in", File.ReadAllText(log));
         }
     }
 
