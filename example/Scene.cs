@@ -203,6 +203,34 @@ public static class Scene
             Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
         Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
         Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
+        // The UI helpers on the widgets they work on, their references set as a saved scene sets them.
+        IsoWorld.Instance.dailyScreenTitle.gameObject.AddComponent<LabelScroller>();
+        PanelScroller up = Child<Transform>(DesignManager.Instance.gameObject, "ScrollUp").gameObject.AddComponent<PanelScroller>();
+        PanelScroller down = Child<Transform>(DesignManager.Instance.gameObject, "ScrollDown").gameObject.AddComponent<PanelScroller>();
+        up.direction = PanelScroller.Direction.Up;
+        down.direction = PanelScroller.Direction.Down;
+        up.panelToScroll = down.panelToScroll = DesignManager.Instance.gridPanel.GetComponent<UIScrollView>();
+        up.oppositeDirectionButton = down;
+        down.oppositeDirectionButton = up;
+        down.eventReceiver = DesignManager.Instance.gameObject;
+        down.functionName = "OnGalleryEndReached";
+        Swiper swiper = Child<Transform>(DesignManager.Instance.gameObject, "ModuleSwiper").gameObject.AddComponent<Swiper>();
+        swiper.moduleButtons = Array.ConvertAll(new[] { "Shaper", "Blocker", "Voxel" }, m => Child<UISprite>(Child<Transform>(swiper.gameObject, m).gameObject, "Background").transform.parent.gameObject);
+        paletteRoot.AddComponent<OutputSceneInfo>().objectsToOutput = new[] { paletteRoot };
+        start.flashObject.AddComponent<SetRenderQueue>();
+        ReferenceManagerEditor.Instance.platformObject.AddComponent<ShaderKeywordLooper>();
+        SetColourByThreshold tick = start.paletteButtons[0].gameObject.AddComponent<SetColourByThreshold>();
+        tick.source = start.paletteButtons[0].GetComponent<MeshRenderer>();
+        tick.target = Child<UISprite>(start.paletteButtons[0].gameObject, "Tick");
+        ColorPicker.Instance.onChange.Add(new EventDelegate(tick.SetFromSource));
+        bot.testControlsButtonsRoot.AddComponent<SetActiveIfEditor>();
+        shapesCamera.AddComponent<EnableObjectByPlatform>().target = shapesCamera.GetComponent<UnityStandardAssets.ImageEffects.BloomOptimized>();
+        start.helpButton.AddComponent<TransformOnPlatforms>();
+        Child<PanelByDevice>(start.gameObject, "SharePanels");
+        GameObject smallHelp = Child<Transform>(start.helpButton.transform.parent.gameObject, "helpButtonSmall").gameObject;
+        smallHelp.SetActive(false);
+        start.helpButton.AddComponent<SubstituteOnSmallScreens>().replacement = smallHelp;
+        start.tabButtonParent.AddComponent<TransformOnSmallScreens>();
     }
 
     // The app's server settings at this machine, in the dev form that SetServerUrls reads.
