@@ -2950,6 +2950,7 @@ public class HandleSocialEvents : MonoBehaviour {
 					dataModelMesh.largePictureUrl = mesh.ContainsKey("large_picture_url") ? (string)mesh["large_picture_url"] : string.Empty;
 					dataModelMesh.languageCode = mesh.ContainsKey("language_code") ? (string)mesh["language_code"] : string.Empty;
 					dataModelMesh.ownerID = int.Parse((string)mesh["OwnerUID"]);
+					dataModelMesh.isOnServer = true;
 					dataModelMesh.isPublic = ((string)mesh["IsPublic"] == "t");
 					dataModelMesh.useCount = int.Parse((string)mesh["UseCount"]);
 					dataModelMesh.modificationDate = modificationDate;
