@@ -53,6 +53,9 @@ public static class Scene
         ((SocialManager)Managers[typeof(SocialManager)]).isImageMaker = imageMaker.HasValue;
         ((SocialManager)Managers[typeof(SocialManager)]).productCreatorType = imageMaker ?? EnuProductType.NoProduct;
         foreach (GameObject go in roots) go.SetActive(true);
+        // The worker's Start points the asset root at a remote host: the start points it back here after that.
+        SocialManager social = (SocialManager)Managers[typeof(SocialManager)];
+        if (imageMaker.HasValue) social.StartCoroutine(PointAssetsAfterStart(social, social.m_sAssetRootUrl));
         // A manager that switched itself off on waking (the image editor) is no singleton until shown.
         foreach (KeyValuePair<Type, MonoBehaviour> m in Managers)
             if (!m.Value.isActiveAndEnabled) InstanceField(m.Key)?.SetValue(null, null);
@@ -152,6 +155,17 @@ public static class Scene
         Child<Transform>(HeroEditor.Instance.partButtonPrefab, "lock");
         Child<Transform>(HeroEditor.Instance.partButtonPrefab, "incompatible");
         Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
+        // The test bot's tasks sit on the widgets they drive (the login on the login screen); its control button by its controls.
+        AutotestController bot = (AutotestController)Managers[typeof(AutotestController)];
+        UnityEngine.Object.DestroyImmediate(bot.loginTestTask.gameObject);
+        UnityEngine.Object.DestroyImmediate(bot.autotestTaskInput.gameObject);
+        bot.loginTestTask = Add<AutotestTaskLogin>(LoginManager.Instance.loginRoot);
+        bot.loginTestTask.priority = 1;
+        bot.autotestTaskInput = Add<AutotestTaskInput>(((Search)Managers[typeof(Search)]).input.gameObject);
+        bot.autotestTaskInput.input = ((Search)Managers[typeof(Search)]).input;
+        foreach (UIButtonSelectable tab in new[] { HomeMenu.Instance.galleryTab, HomeMenu.Instance.myDesignsTab })
+            Add<AutotestTask>(tab.gameObject);
+        Child<AutotestControlButton>(bot.testControlsRoot, "AutotestControlButton").controls = bot.testControlsButtonsRoot;
         HeroEditor hero = HeroEditor.Instance;
         hero.skinColour = Color.white; // the empty hero's skin, as after a logout (IsHeroEmpty)
         hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
@@ -230,6 +244,34 @@ public static class Scene
             Add<UIViewport>(c.gameObject);
             Add<CameraOrbit>(c.gameObject);
         }
+        // The UI helpers on the widgets they work on, their references set as a saved scene sets them.
+        IsoWorld.Instance.dailyScreenTitle.gameObject.AddComponent<LabelScroller>();
+        PanelScroller up = Child<Transform>(DesignManager.Instance.gameObject, "ScrollUp").gameObject.AddComponent<PanelScroller>();
+        PanelScroller down = Child<Transform>(DesignManager.Instance.gameObject, "ScrollDown").gameObject.AddComponent<PanelScroller>();
+        up.direction = PanelScroller.Direction.Up;
+        down.direction = PanelScroller.Direction.Down;
+        up.panelToScroll = down.panelToScroll = DesignManager.Instance.gridPanel.GetComponent<UIScrollView>();
+        up.oppositeDirectionButton = down;
+        down.oppositeDirectionButton = up;
+        down.eventReceiver = DesignManager.Instance.gameObject;
+        down.functionName = "OnGalleryEndReached";
+        Swiper swiper = Child<Transform>(DesignManager.Instance.gameObject, "ModuleSwiper").gameObject.AddComponent<Swiper>();
+        swiper.moduleButtons = Array.ConvertAll(new[] { "Shaper", "Blocker", "Voxel" }, m => Child<UISprite>(Child<Transform>(swiper.gameObject, m).gameObject, "Background").transform.parent.gameObject);
+        paletteRoot.AddComponent<OutputSceneInfo>().objectsToOutput = new[] { paletteRoot };
+        start.flashObject.AddComponent<SetRenderQueue>();
+        ReferenceManagerEditor.Instance.platformObject.AddComponent<ShaderKeywordLooper>();
+        SetColourByThreshold tick = start.paletteButtons[0].gameObject.AddComponent<SetColourByThreshold>();
+        tick.source = start.paletteButtons[0].GetComponent<MeshRenderer>();
+        tick.target = Child<UISprite>(start.paletteButtons[0].gameObject, "Tick");
+        ColorPicker.Instance.onChange.Add(new EventDelegate(tick.SetFromSource));
+        bot.testControlsButtonsRoot.AddComponent<SetActiveIfEditor>();
+        shapesCamera.AddComponent<EnableObjectByPlatform>().target = shapesCamera.GetComponent<UnityStandardAssets.ImageEffects.BloomOptimized>();
+        start.helpButton.AddComponent<TransformOnPlatforms>();
+        Child<PanelByDevice>(start.gameObject, "SharePanels");
+        GameObject smallHelp = Child<Transform>(start.helpButton.transform.parent.gameObject, "helpButtonSmall").gameObject;
+        smallHelp.SetActive(false);
+        start.helpButton.AddComponent<SubstituteOnSmallScreens>().replacement = smallHelp;
+        start.tabButtonParent.AddComponent<TransformOnSmallScreens>();
     }
 
     // The app's server settings at this machine, in the dev form that SetServerUrls reads.
@@ -240,6 +282,12 @@ public static class Scene
         sm.appServerAddressDebug = sm.appServerAddressLive = sm.appServerAddressFallback = host;
         sm.webServerAddress = sm.webServerAddressFallback = "http://" + host;
         sm.m_sAssetRootUrl = "http://" + host + "/assets/";
+    }
+
+    static System.Collections.IEnumerator PointAssetsAfterStart(SocialManager sm, string assets)
+    {
+        yield return null;
+        sm.m_sAssetRootUrl = assets;
     }
 
     public static int FreePort()

@@ -172,6 +172,10 @@ public class WorldJobTests
             EngineLoop.RunFrames(3);
             Assert.Equal("spiky", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
             Assert.Contains(DesignManager.Instance.GetUserHero().heroData.parts, p => p.meshUID == hair.uniqueID);
+            MeshManager.Instance.AddMeshData(new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "curly", meshType = MeshType.HeroHair, unlocked = true });
+            editor.SelectPartFromHeroEditor(MeshType.HeroHair, "curly");
+            EngineLoop.RunFrames(3);
+            Assert.Equal("curly", editor.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
             editor.ResetHero();
             EngineLoop.RunFrames(3);
             Assert.True(editor.IsHeroEmpty());
@@ -268,7 +272,10 @@ public class WorldJobTests
             Session.Until(() => SocialManager.Instance.m_bIsLoggedIn, 2000);
             Assert.StartsWith("testbot", SocialManager.Instance.m_sUsername);
             Assert.Equal(SocialManager.Instance.m_sUsername, PlayerPrefs.GetString("TestBotName"));
-            Assert.Contains("create account testbot", File.ReadAllText(Path.Combine(Application.persistentDataPath, "autotest_log.txt")));
+            string log = Path.Combine(Application.persistentDataPath, "autotest_log.txt");
+            Assert.Contains("create account testbot", File.ReadAllText(log));
+            Session.Until(() => File.ReadAllText(log).Contains("click "), 2000);
+            Assert.DoesNotContain("log in", File.ReadAllText(log));
         }
     }
 
@@ -337,6 +344,7 @@ public class WorldJobTests
             {
                 Scene.imageMaker = product;
                 s.Restart();
+                Assert.StartsWith("http://127.0.0.1", SocialManager.Instance.m_sAssetRootUrl);
                 LoginManager.Instance.usernameInput.value = "kid";
                 LoginManager.Instance.passwordInput.value = "secret";
                 LoginManager.Instance.OnLoginClicked();
