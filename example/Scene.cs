@@ -166,6 +166,9 @@ public static class Scene
         foreach (UIButtonSelectable tab in new[] { HomeMenu.Instance.galleryTab, HomeMenu.Instance.myDesignsTab })
             Add<AutotestTask>(tab.gameObject);
         Child<AutotestControlButton>(bot.testControlsRoot, "AutotestControlButton").controls = bot.testControlsButtonsRoot;
+        UIButton classBack = Child<UIButton>(LoginManager.Instance.classChoicePanel, "classBackButton"); // skips the class step
+        classBack.onClick.Add(new EventDelegate(LoginManager.Instance, "OnBackButtonClicked"));
+        Add<AutotestTask>(classBack.gameObject).priority = 2;
         HeroEditor hero = HeroEditor.Instance;
         hero.skinColour = Color.white; // the empty hero's skin, as after a logout (IsHeroEmpty)
         hero.hairColours = new[] { Color.black, new Color(0.4f, 0.2f, 0.1f), new Color(0.9f, 0.8f, 0.4f), new Color(0.7f, 0.3f, 0.1f), Color.grey };
