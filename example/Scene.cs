@@ -236,6 +236,9 @@ public static class Scene
         TemplateBrowser.Instance.wrapContent.columnCount = 4;
         for (int i = 0; i < 12; i++)
             Child<BrowserItemClick>(TemplateBrowser.Instance.wrapContent.gameObject, "Template" + i);
+        UIButton templatesButton = Child<UIButton>(TemplateBrowser.Instance.gameObject, "templatesButton"); // opens the template panel, then searches
+        templatesButton.onClick.Add(new EventDelegate(() => TemplateBrowser.Instance.browserPanel.SetActive(true)));
+        templatesButton.onClick.Add(new EventDelegate(TemplateBrowser.Instance.SearchWithCurrentSettings));
         Add<FollowObject>(ShapeCapture.Instance.outlineCamera.gameObject);
         Add<FollowObject>(ShapeCapture.Instance.shadowCamera.gameObject);
         Add<UnityStandardAssets.ImageEffects.Blur>(ShapeCapture.Instance.shadowCamera.gameObject);

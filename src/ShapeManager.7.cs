@@ -486,7 +486,7 @@ public partial class ShapeManager : MonoBehaviour
         }
         else
         {
-            foreach (DataModelShape dataModelShape in dataShapes)
+            foreach (DataModelShape dataModelShape in dataShapes.ToArray())
             {
                 AddShape(dataModelShape, parentObject, false, false, true, createCollision);
             }

@@ -212,6 +212,18 @@ public class EditorJobTests : IDisposable
         SM.DeleteAllShapes(true);
         EngineLoop.RunFrames(60);
         Assert.Empty(SM.shapes);
+        DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper); // ClearCanvas, then a new empty design
+        EngineLoop.RunFrames(60);
+        Add(Vector3.zero);
+        Add(Vector3.zero); // two identical shapes at one place, which the reopened design holds as one
+        Add(new Vector3(2, 0, 0));
+        string uid = SM.GetDesign().globalUID;
+        SM.SaveCanvas(true);
+        EngineLoop.RunFrames(60);
+        DesignManager.Instance.StartGoToEditor("Resume", null);
+        EngineLoop.RunFrames(60);
+        Assert.Equal(uid, SM.GetDesign().globalUID);
+        Assert.Equal(2, SM.shapes.Count);
     }
 
     [Fact]
@@ -654,8 +666,7 @@ public class EditorOnlineJobTests : IDisposable
         SocialManager.Instance.UpdateUserChallenge(uid, "complete", 1977, HandleSocialEvents.Instance.gameObject);
         EngineLoop.RunFrames(30);
         TemplateBrowser browser = TemplateBrowser.Instance;
-        browser.browserPanel.SetActive(true);
-        browser.SearchWithCurrentSettings();
+        GameObject.Find("templatesButton").SendMessage("OnClick"); // opens the template panel and searches
         BrowserItemClick first = browser.GetBrowserItemByIndex(1); // index 0 holds the blank "Custom" template
         Session.Until(() => first.designInfo != null);
         Assert.Equal(uid, first.designInfo.globalUID);
