@@ -3379,6 +3379,7 @@ public class HandleSocialEvents : MonoBehaviour {
 				dataModelMesh.largePictureUrl = mesh.ContainsKey("large_picture_url") ? (string)mesh["large_picture_url"] : string.Empty;
 				dataModelMesh.languageCode = mesh.ContainsKey("language_code") ? (string)mesh["language_code"] : string.Empty;
 				dataModelMesh.ownerID = int.Parse((string)mesh["OwnerUID"]);
+				dataModelMesh.isOnServer = true;
 				dataModelMesh.isPublic = ((string)mesh["IsPublic"] == "t");
 				dataModelMesh.useCount = int.Parse((string)mesh["UseCount"]);
 				dataModelMesh.modificationDate = modificationDate;
@@ -3492,6 +3493,7 @@ public class HandleSocialEvents : MonoBehaviour {
 						dataModelMesh.largePictureUrl = mesh.ContainsKey("large_picture_url") ? (string)mesh["large_picture_url"] : string.Empty;
 						dataModelMesh.languageCode = mesh.ContainsKey("language_code") ? (string)mesh["language_code"] : string.Empty;
 						dataModelMesh.ownerID = int.Parse((string)mesh["OwnerUID"]);
+						dataModelMesh.isOnServer = true;
 						dataModelMesh.isPublic = ((string)mesh["IsPublic"] == "t");
 						dataModelMesh.useCount = int.Parse((string)mesh["UseCount"]);
 						dataModelMesh.modificationDate = modificationDate;

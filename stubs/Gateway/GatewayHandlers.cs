@@ -512,6 +512,7 @@ namespace Gateway
             });
         }
 
+        // A library row (owner 0, no user) goes out as OwnerUID -1, the app's "no owner"; 0 there means its own unowned mesh, which a save claims and uploads.
         JObject MeshRow(JObject m, Req q)
         {
             int me = Me(q);
@@ -522,7 +523,7 @@ namespace Gateway
             {
                 ["MeshUID"] = uid, ["ModificationDate"] = m["modified"], ["DisplayName"] = m["name"], ["description"] = m["desc"],
                 ["type"] = S(m["type"]), ["picture_url"] = baseUrl + "assets/meshes/" + uid + ".jpg", ["large_picture_url"] = baseUrl + "assets/meshes/" + uid + "_lrg.jpg",
-                ["language_code"] = m["lang"], ["OwnerUID"] = S(m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
+                ["language_code"] = m["lang"], ["OwnerUID"] = S((int)m["owner"] == 0 ? -1 : (int)m["owner"]), ["OwnerName"] = (string)ById("users", (int)m["owner"])?["username"] ?? string.Empty,
                 ["IsPublic"] = TF(m["public"]), ["UseCount"] = S(m["uses"]), ["source_link"] = (string)m["source"] ?? string.Empty,
                 ["unlocked"] = TF((int)m["owner"] == me || Rows("unlocks").Any(x => (int)x["user"] == me && (string)x["mesh"] == uid)),
                 ["cost"] = S(m["cost"]), ["category"] = (int)m["type"] == 3 && (int)m["owner"] != me ? "_community" : m["category"], ["data_url"] = baseUrl + "assets/meshes/" + uid + ".msh"

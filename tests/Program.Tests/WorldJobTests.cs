@@ -314,17 +314,26 @@ public class WorldJobTests
             File.WriteAllBytes(Path.Combine(server, "assets", "meshes", uid + ".msh"), made.DoSerializeBase());
             File.WriteAllText(Path.Combine(server, "meshes.json"), ("[{'uid':'" + uid + "','owner':0,'name':'star','desc':'','type':1,'lang':'en','public':true,'uses':0,'cost':0,'category':'_drawn','modified':'2026-01-01 00:00:00.000'}]").Replace('\'', '"'));
             File.WriteAllText(Path.Combine(server, "unlocks.json"), "[{\"user\":1,\"mesh\":\"" + uid + "\"}]");
+            int exceptions = 0;
+            Application.LogCallback count = (text, stack, type) => exceptions += type == LogType.Exception ? 1 : 0;
+            Application.logMessageReceived += count;
             Session.CreateAccount("kid");
+            ShapeExplorer.Instance.Search("star"); // a shape found on the server: the sync after a save leaves it there
+            Session.Until(() => MeshManager.Instance.GetMeshData(uid) != null);
+            string design = SaveACube();
+            Session.Until(() => DesignManager.Instance.GetDesign(design)?.isSynced == true);
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             EngineLoop.RunFrames(60);
             SocialManager.Instance.GetBasicMeshInfo(new List<string> { uid }, HandleSocialEvents.Instance.gameObject);
-            Session.Until(() => MeshManager.Instance.GetMeshData(uid) != null);
+            Session.Until(() => File.Exists(MakerAssets.PATH_MESHES + uid + ".mshmeta")); // the reply saves the library shape's info
             OnDragShape card = NGUITools.AddChild<OnDragShape>(ReferenceManagerStart.Instance.shape3DInShapePanelGrid);
             card.SetMeshInfo(MeshManager.Instance.GetMeshData(uid));
             card.TriggerOnPress();
             Session.Until(() => ShapeManager.Instance.shapes.Count == 1);
             Assert.Equal(uid, ShapeManager.Instance.shapes[0].GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
             Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".msh"));
+            Application.logMessageReceived -= count;
+            Assert.Equal(0, exceptions);
         }
     }
 
