@@ -69,6 +69,8 @@ public static class Scene
         Child<MeshRenderer>(ReferenceManagerSplash.Instance.editorHero.gameObject, "Body");
         Add<ZenFulcrum.EmbeddedBrowser.Browser>(SampleWebView.Instance.webViewObjectStandalone);
         Add<TweenColor>(UserSettings.Instance.connectionIndicatorLabel.gameObject);
+        Add<UILabel>(UserSettings.Instance.addChangePasswordButton);
+        Add<SL_NGUILabel>(UserSettings.Instance.addChangePasswordButton).localizedKey = "SettingsPasswordAdd"; // the password button's label, renamed by a password change
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(IsoWorld.Instance.isoWorldCamera.gameObject);
         GameObject shapesCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
         Add<UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration>(shapesCamera);

@@ -155,6 +155,8 @@ public class OnlineJobTests : IDisposable
         Assert.Empty(Directory.GetDirectories(MakerAssets.PATH_ROOT, "kid_*"));
         LogOut();
         LogIn("kid2", id, "better");
+        Sm.ChangePassword("best", HandleSocialEvents.Instance.gameObject); // as typed, no popup: the button's label follows
+        Session.Until(() => UserSettings.Instance.addChangePasswordButton.GetComponent<SL_NGUILabel>().localizedKey == "SettingsPasswordChange");
     }
 
     [Fact]
