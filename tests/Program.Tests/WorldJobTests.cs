@@ -157,6 +157,7 @@ public class WorldJobTests
         using (Session s = new Session())
         {
             Session.LogInOffline();
+            Assert.Contains(MeshManager.Instance.defaultMeshes, m => m.meshType == MeshType.HeroHair); // the build's own hair, for a hero made from the start
             DataModelMesh hair = new DataModelMesh { uniqueID = Guid.NewGuid().ToString(), meshName = "spiky", meshType = MeshType.HeroHair, unlocked = true };
             MeshManager.Instance.AddMeshData(hair);
             DesignInfo saved = new DesignInfo { globalUID = Guid.NewGuid().ToString(), designType = EnuDesignType.Hero, isDataLoaded = true, heroData = new DataModelHero() };
