@@ -802,10 +802,10 @@ public class DataModelMesh : DataModelMeshMetadata
 		// writing anything.
 		if (SocialManager.Instance.isImageMaker && !localOnly) return;
 		// Ownership passes to the current user, and the mesh is queued with HandleSocialEvents,
-		// when forced, or when not local-only, a user is logged in and the mesh is unowned or
+		// when forced, or when not local-only, a user is logged in and the mesh, not on the server, is unowned or
 		// belongs to the default user while someone else is logged in. This runs before the files
 		// are written, so the saved metadata carries the new ownerID.
-		if (forceAddToServer || !localOnly && SocialManager.Instance.m_nUserID != 0 && (ownerID == 0 || ownerID == SocialManager.Instance.m_nDefaultUserID && SocialManager.Instance.m_nUserID != SocialManager.Instance.m_nDefaultUserID))
+		if (forceAddToServer || !localOnly && SocialManager.Instance.m_nUserID != 0 && !isOnServer && (ownerID == 0 || ownerID == SocialManager.Instance.m_nDefaultUserID && SocialManager.Instance.m_nUserID != SocialManager.Instance.m_nDefaultUserID))
 		{
 			ownerID = SocialManager.Instance.m_nUserID;
 			HandleSocialEvents.Instance.AddMesh(this);

@@ -320,6 +320,8 @@ public class WorldJobTests
             EngineLoop.RunFrames(60);
             SocialManager.Instance.GetBasicMeshInfo(new List<string> { uid }, HandleSocialEvents.Instance.gameObject);
             Session.Until(() => MeshManager.Instance.GetMeshData(uid) != null);
+            EngineLoop.RunFrames(5);
+            Assert.Equal(0, MeshManager.Instance.GetMeshData(uid).ownerID); // the library's, not taken as the user's own to upload
             OnDragShape card = NGUITools.AddChild<OnDragShape>(ReferenceManagerStart.Instance.shape3DInShapePanelGrid);
             card.SetMeshInfo(MeshManager.Instance.GetMeshData(uid));
             card.TriggerOnPress();
