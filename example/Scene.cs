@@ -203,6 +203,7 @@ public static class Scene
             tags.tagPrefab.deleteCross.SetActive(false); // shown by SetData on a deletable tag
         }
         ShapeExplorer.Instance.tagsFlow.itemType = EnuItemType.Mesh;
+        Add<UIDragCamera>(ShapeExplorer.Instance.packTemplate.gameObject); // the pack prefab's Awake joins it to the featured view
         DesignManager.Instance.buttonWorld.name = "Worldwide"; // the scope it sends; "World" is the World manager's object
         DesignManager.Instance.buttonSchool.name = "School";
         DesignManager.Instance.buttonClass.name = "Class";
