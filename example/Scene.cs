@@ -79,6 +79,7 @@ public static class Scene
         Add<StudentDetails>(LoginManager.Instance.studentCardPrefab);
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<UIGrid>(start.shape3DInShapePanelGrid).transform.localPosition = new Vector3(-900, 400, 1000); // the drawer along the top, before the UI cameras
+        start.shape3DInShapePanelGrid.layer = LayerMask.NameToLayer("PopupLoadDrawerItems"); // the drawer's layer, which its cards take: a press on one is not on the canvas
         GameObject card = PopulateAssets.Instance.shapeTemplate.gameObject; // a drawer card, pressed and dragged by the pointer
         Add<BoxCollider>(card).size = new Vector3(180, 180, 1);
         Add<MeshRenderer>(start.flashObject);
