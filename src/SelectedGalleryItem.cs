@@ -94,8 +94,8 @@ public class SelectedGalleryItem : MonoBehaviour
         SetText(dateLabel[visibleIdx], DesignManager.Instance.GetRelativeTimespan(design.creationDate));
         SetText(viewsLabel[visibleIdx], design.views.ToString());
         SetText(parentTitleLabel[visibleIdx], string.IsNullOrEmpty(design.parentUID) ? string.Empty : design.parentTitle);
-        Show(myDesignsHighlight, design.authorID == SocialManager.Instance.m_nUserID);
         bool mine = design.authorID == SocialManager.Instance.m_nUserID;
+        Show(myDesignsHighlight, mine);
         tagsFlow[visibleIdx].ShowTags(design.tagDatas, mine ? Tag.enuClickBehaviour.EditMode : Tag.enuClickBehaviour.DisplayMode, mine);
         if (!mine && SocialManager.IsConnectedToInternet) SocialManager.Instance.IncrementViewCount(design.globalUID);
         RefreshSelectableButtons();
