@@ -141,16 +141,18 @@ public class LoginManager : MonoBehaviour
         SocialManager.Instance.CreateAccountWithUsername(usernameInputText, passwordInputText, gameObject);
     }
 
-    // The let's-create panel's hero button: a new hero design on the editor's canvas, the temp hero until an account is made (then saved), else the user's own.
+    // The let's-create panel's hero button: a new hero design on the editor's canvas, the temp hero until an account is made (then saved; opened again, the same one), else the user's own; the editor's hero shows the hero being edited.
     public void OnMakeHeroClicked()
     {
         SocialManager social = SocialManager.Instance;
-        DesignInfo hero = new DesignInfo { globalUID = social.GenerateGUID(), designType = EnuDesignType.Hero, isDataLoaded = true, neverSaved = true, authorID = social.m_nUserID, authorName = social.m_sUsername,
+        DesignInfo hero = EditingTempHero && !SocialManager.IsLoggedIn ? TempHeroData : new DesignInfo { globalUID = social.GenerateGUID(), designType = EnuDesignType.Hero, isDataLoaded = true, neverSaved = true, authorID = social.m_nUserID, authorName = social.m_sUsername,
             creationDate = DateTime.Now, modificationDate = DateTime.Now, cameraPosition = DesignInfo.defaultHeroCameraPosition, cameraRotation = DesignInfo.defaultHeroCameraRotation, cameraFOV = DesignInfo.defaultHeroCameraFOV,
             heroData = new DataModel.DataModelHero { parts = new List<DataModel.DataHeroPartSetup>() } };
         EditingTempHero = !SocialManager.IsLoggedIn;
         if (EditingTempHero) TempHeroData = hero;
         else DesignManager.Instance.AddNewOwnedDesign(hero);
+        ReferenceManagerSplash.Instance.editorHero.gameObject.SetActive(true);
+        HeroEditor.Instance.LoadHeroFromData(hero.heroData, true, false);
         ShapeManager.Instance.SetDesign(hero);
         DesignManager.Instance.StartGoToEditor("Create", gameObject, false, EnuDesignType.Hero);
     }

@@ -214,6 +214,11 @@ public class WorldJobTests
             EngineLoop.RunFrames(30);
             Assert.True(LoginManager.Instance.usernamePanel.activeSelf);
             Assert.Empty(DesignManager.Instance.ownedDesigns);
+            LoginManager.Instance.OnMakeHeroClicked(); // opened again, the temp hero shows and keeps its part
+            EngineLoop.RunFrames(60);
+            Assert.Equal("spiky", HeroEditor.Instance.displayedParts[MeshType.HeroHair - MeshType.HeroSkin].name);
+            HeroEditor.Instance.FinishButtonPressed();
+            EngineLoop.RunFrames(30);
             Session.CreateAccount("kid");
             DesignInfo hero = DesignManager.Instance.GetUserHero();
             Session.Until(() => hero.isSynced);
@@ -221,6 +226,12 @@ public class WorldJobTests
             back.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + hero.globalUID + ".psv"));
             Assert.Equal(EnuDesignType.Hero, back.designType);
             Assert.Equal(hair.uniqueID, back.heroData.parts[0].meshUID);
+            UserSettings.Instance.OnLogoutClicked(); // the next new user's hero starts empty, the tutorial at its first step
+            EngineLoop.RunFrames(60);
+            LoginManager.Instance.OnMakeHeroClicked();
+            EngineLoop.RunFrames(60);
+            Assert.True(HeroEditor.Instance.IsHeroEmpty());
+            Assert.Equal(0, PopupTutorials.Instance.ActiveTutorialStep);
         }
     }
 
