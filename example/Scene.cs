@@ -79,6 +79,7 @@ public static class Scene
         Add<UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion>(shapesCamera);
         LoginManager.Instance.offlineAddPasswordInput[0] = Child<UIInput>(LoginManager.Instance.gameObject, "OfflinePasswordInput");
         Add<StudentDetails>(LoginManager.Instance.studentCardPrefab);
+        LoginManager.Instance.studentGrid.transform.SetParent(LoginManager.Instance.groupLoginPanel.transform, false); // the cards show with their panel only
         ReferenceManagerStart start = ReferenceManagerStart.Instance;
         Add<UIGrid>(start.shape3DInShapePanelGrid).transform.localPosition = new Vector3(-900, 400, 1000); // the drawer along the top, before the UI cameras
         start.shape3DInShapePanelGrid.layer = LayerMask.NameToLayer("PopupLoadDrawerItems"); // the drawer's layer, which its cards take: a press on one is not on the canvas

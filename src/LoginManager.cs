@@ -233,6 +233,11 @@ public class LoginManager : MonoBehaviour
                     social.studentDetailsList.Add(new StudentDetails(Convert.ToString(pupil["UserUID"]), (string)pupil["UserName"], (string)pupil["PictureUrl"], Convert.ToString(pupil["LevelNum"]), Convert.ToString(pupil["Designs"]), (string)pupil["CategoryName"]));
                 }
             }
+            else if (created && social.m_bGroupLoginActive)
+            {
+                // A new pupil made at the cards gets a card.
+                social.studentDetailsList.Add(new StudentDetails(Convert.ToString(aData["UserUID"]), (string)aData["UserName"], string.Empty, Convert.ToString(aData["LevelNum"]), "0", string.Empty));
+            }
             social.m_bGroupLoginChosen = social.m_bGroupLoginActive && !aData.ContainsKey("groupStudents");
             social.isTeacher = aData.ContainsKey("isTeacher") && Convert.ToInt32(aData["isTeacher"]) != 0;
             social.banComments = aData.ContainsKey("banComments") && Convert.ToInt32(aData["banComments"]) != 0;
@@ -337,7 +342,8 @@ public class LoginManager : MonoBehaviour
         {
             ShowInfoPopup(LanguageManager.Instance.GetTextValue("PopupTitle19"), message);
         }
-        ShowLoginScreen(false);
+        if (SocialManager.Instance.m_bGroupLoginActive) ShowGroupLoginScreen();
+        else ShowLoginScreen(false);
     }
 
     public void ShowInfoPopup(string title, string content)

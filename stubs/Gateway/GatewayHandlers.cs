@@ -113,7 +113,7 @@ namespace Gateway
             if ((bool?)u["group"] == true)
             {
                 string className = (string)ById("categories", (int)u["category"])?["name"] ?? string.Empty;
-                r["groupStudents"] = new JArray(Rows("users").Where(x => x != u && (int)x["category"] == (int)u["category"] && (bool?)x["group"] != true).Select(x => new JObject
+                r["groupStudents"] = new JArray(Rows("users").Where(x => x != u && (int)x["category"] == (int)u["category"] && (bool?)x["group"] != true && (bool?)x["teacher"] != true).Select(x => new JObject
                 {
                     ["UserUID"] = S(x["id"]), ["UserName"] = x["username"], ["PictureUrl"] = string.Empty, ["LevelNum"] = S(Level((int)x["points"])),
                     ["Designs"] = S(LiveDesigns().Count(d => (int)d["owner"] == (int)x["id"])), ["CategoryName"] = className
@@ -642,7 +642,7 @@ namespace Gateway
             if (q.f.ContainsKey("groupUsername"))
             {
                 JObject g = Group(q);
-                secret = g != null && g != u && (int)g["category"] == (int)u["category"] ? (string)g["pw"] : null;
+                secret = g != null && g != u && (int)g["category"] == (int)u["category"] && (bool?)u["teacher"] != true ? (string)g["pw"] : null;
             }
             if (string.IsNullOrEmpty(secret) || Md5(q["token"] + secret) != q["password"])
             {

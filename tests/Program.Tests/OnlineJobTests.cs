@@ -188,15 +188,32 @@ public class OnlineJobTests : IDisposable
         string users = File.ReadAllText(Path.Combine(server, "users.json")).Replace("\"category\":0", "\"category\":7");
         File.WriteAllText(Path.Combine(server, "users.json"), users.Replace("\"username\":\"class7\"", "\"group\":true,\"username\":\"class7\"").Replace("\"username\":\"amy\"", "\"teacher\":true,\"username\":\"amy\""));
         s.Restart();
-        LogIn("class7", 1);
-        Session.Until(() => LoginManager.Instance.schoolInfo.Count == 2);
-        GameObject.Find("amy").SendMessage("OnClick");
-        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "amy" && Sm.m_nUserID == 2);
+        LogIn("amy", 2);
         Assert.True(Sm.isTeacher && Sm.banComments);
         LogOut();
-        Session.Until(() => LoginManager.Instance.groupLoginPanel.activeSelf && GameObject.Find("ben") != null);
+        LogIn("class7", 1);
+        Session.Until(() => GameObject.Find("ben") != null);
+        // The teacher is no pupil: no card, and the group's password does not log her in.
+        Assert.Equal(new[] { "ben" }, LoginManager.Instance.schoolInfo.Select(c => c.userName));
+        Sm.LoginUser("amy", LoginManager.Instance.gameObject, "class7");
+        Session.Until(() => LoginManager.Instance.errorLabel.text == "Your password is wrong");
         GameObject.Find("ben").SendMessage("OnClick");
-        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "ben");
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "ben" && Sm.m_nUserID == 3);
+        Assert.True(Sm.banComments && !Sm.isTeacher);
+        EngineLoop.RunFrames(5);
+        Assert.Null(GameObject.Find("ben")); // no cards while a pupil is in the app
+        LogOut();
+        Session.Until(() => LoginManager.Instance.groupLoginPanel.activeSelf && GameObject.Find("ben") != null);
+        // A new pupil refused (a taken name) is back at the cards; one made has a card after logging out.
+        Sm.CreateAccountWithUsername("ben", "x", LoginManager.Instance.gameObject, "class7");
+        Session.Until(() => LoginManager.Instance.errorLabel.text == "That username is taken");
+        Assert.True(LoginManager.Instance.groupLoginPanel.activeSelf);
+        Sm.CreateAccountWithUsername("cara", "x", LoginManager.Instance.gameObject, "class7");
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "cara");
+        LogOut();
+        Session.Until(() => GameObject.Find("cara") != null);
+        GameObject.Find("cara").SendMessage("OnClick");
+        Session.Until(() => SocialManager.IsLoggedIn && Sm.m_sUsername == "cara" && Sm.m_nUserID == 4);
     }
 
     [Fact]
