@@ -14,6 +14,7 @@ public class ChallengeBrowseObject : MonoBehaviour
     public GameObject completeObject;
     public int browserIndex;
     public Challenge challenge;
+    public ChallengeListBrowser browser; // the browser whose list shows the cell; none on the challenge screen
 
     public void SetChallenge(Challenge newChallenge, int index)
     {
@@ -58,7 +59,7 @@ public class ChallengeBrowseObject : MonoBehaviour
     {
         if (challenge != null)
         {
-            ChallengeBrowser.Instance.SelectChallenge(challenge);
+            (browser != null ? browser : ChallengeBrowser.Instance).SelectChallenge(challenge);
         }
     }
 }

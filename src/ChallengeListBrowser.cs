@@ -97,6 +97,7 @@ public abstract class ChallengeListBrowser : MonoBehaviour
             {
                 GameObject cell = NGUITools.AddChild(resultsGrid.gameObject, resultTemplate.gameObject);
                 cell.SetActive(true);
+                cell.GetComponent<ChallengeBrowseObject>().browser = this;
                 cell.GetComponent<ChallengeBrowseObject>().SetChallenge(results[i], i);
             }
         }

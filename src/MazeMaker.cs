@@ -136,8 +136,16 @@ public class MazeMaker : GameBase
         {
             return;
         }
-        // The arrow keys walk the hero over the maze, which DesktopInputManager leaves to the game while it is played.
-        mazeHero.transform.position += new Vector3(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"), 0f) * heroSpeed * Time.deltaTime;
+        // The arrow keys walk the hero over the maze, which DesktopInputManager leaves to the game while it is played;
+        // a step into a wall (a voxel in the cell the hero would stand in) is not taken.
+        Vector3 step = mazeHero.transform.position + new Vector3(Input.GetAxis("Horizontal"), Input.GetAxis("Vertical"), 0f) * heroSpeed * Time.deltaTime;
+        PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+        Vector3 cell = volume.GetCurrentFrame().transform.InverseTransformPoint(step) / volume.VoxelSize;
+        PicaVoxel.Voxel? wall = volume.GetCurrentFrame().GetVoxelAtArrayPosition(Mathf.FloorToInt(cell.x), Mathf.FloorToInt(cell.y), Mathf.RoundToInt(cell.z));
+        if (wall == null || !wall.Value.Active)
+        {
+            mazeHero.transform.position = step;
+        }
         if (Vector3.Distance(mazeHero.transform.position, _endPoint.transform.position) < reachDistance)
         {
             int timeMs = (int)((Time.time - _runStart) * 1000f);

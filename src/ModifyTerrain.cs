@@ -143,6 +143,21 @@ public class ModifyTerrain : MonoBehaviour
             _original = null;
             return;
         }
+        ReferenceManagerStart r = ReferenceManagerStart.Instance;
+        if (GameMaker.Instance.activeGame != null && (r.addStartPointButton.isSelected || r.addEndPointButton.isSelected))
+        {
+            // With the maze's start or end button selected, a press puts that marker on the floor of the cell where it
+            // lands, and the button lets go (the next press is the voxel tool's).
+            UIButtonSelectable button = r.addStartPointButton.isSelected ? r.addStartPointButton : r.addEndPointButton;
+            PicaVoxelPoint hit, before;
+            Pick(position, out hit, out before);
+            if (mouseDown && Inside(before))
+            {
+                ((MazeMaker)GameMaker.Instance.activeGame).SetItem(button == r.addStartPointButton ? "start" : "end", CurrentFrame.transform.TransformPoint(new Vector3(before.X + 0.5f, before.Y + 0.5f, before.Z) * voxelObject.VoxelSize));
+                button.ChangeSelection(false);
+            }
+            return;
+        }
         if (tool == Tool.Select || !(mouseDown || (mouseDrag && mouseDownWithAction))) return;
         PicaVoxelPoint h, b;
         bool onVoxel = Pick(position, out h, out b);

@@ -646,12 +646,33 @@ public class EditorOnlineJobTests : IDisposable
         PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
         block.XSize = block.YSize = block.ZSize = 2;
         block.GenerateNewFrame(false);
-        World.Instance.modifyTerrain.PlaceBlock(block);
+        World.Instance.modifyTerrain.PlaceBlock(block); // a wall on cells 7-8 of each row 7-8
+        PicaVoxel.Frame f = World.Instance.modifyTerrain.voxelObject.GetCurrentFrame();
+        foreach (UIButtonSelectable button in new[] { ReferenceManagerStart.Instance.addStartPointButton, ReferenceManagerStart.Instance.addEndPointButton })
+        {
+            button.OnClick(); // then a click on the floor: the start on cell 4,7, the end on cell 11,7, the wall between
+            Vector2 p = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(f.transform.TransformPoint(new Vector3(button == ReferenceManagerStart.Instance.addStartPointButton ? 4.5f : 11.5f, 7.5f, 0) * 5f));
+            Input.SetMouse(p, 0, true);
+            EngineLoop.RunFrames(2);
+            Input.SetMouse(p, 0, false);
+            EngineLoop.RunFrames(20);
+        }
         ShapeManager.Instance.SaveCanvas(true);
-        Session.Until(() => GameBrowser.Instance.GetSelectedGameDesignUID() == uid);
+        Session.Until(() => GameBrowser.Instance.GetSelectedGameDesignUID() == uid && GameBrowser.Instance.resultsGrid.transform.childCount > 0);
         Assert.Null(ServerRow("challenges", "template", empty));
+        GameBrowser.Instance.HideSelectedGame();
+        GameBrowser.Instance.resultsGrid.transform.GetChild(0).SendMessage("OnClick"); // the game browser's cell selects there
         GameBrowser.Instance.PlaySelectedGame();
         EngineLoop.RunFrames(60);
+        Transform hero = ((MazeMaker)GameMaker.Instance.activeGame).mazeHero.transform;
+        Assert.Equal(f.transform.TransformPoint(new Vector3(4.5f, 7.5f, 0) * 5f), hero.position);
+        Input.SetKey(KeyCode.RightArrow, true);
+        EngineLoop.RunFrames(30);
+        Assert.True(hero.position.x < f.transform.TransformPoint(new Vector3(7, 0, 0) * 5f).x); // stopped by the wall
+        Input.SetKey(KeyCode.RightArrow, false);
+        Input.SetKey(KeyCode.UpArrow, true); // round the wall
+        EngineLoop.RunFrames(5);
+        Input.SetKey(KeyCode.UpArrow, false);
         Input.SetKey(KeyCode.RightArrow, true);
         Session.Until(() => (string)ServerRow("userChallenges", "design", uid)?["status"] == "complete");
         Input.SetKey(KeyCode.RightArrow, false);
