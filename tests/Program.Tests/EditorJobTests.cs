@@ -646,7 +646,7 @@ public class EditorOnlineJobTests : IDisposable
         PicaVoxel.Frame block = new GameObject("Block").AddComponent<PicaVoxel.Frame>();
         block.XSize = block.YSize = block.ZSize = 2;
         block.GenerateNewFrame(false);
-        World.Instance.modifyTerrain.PlaceBlock(block); // a wall on cells 7-8 of each row 7-8
+        World.Instance.modifyTerrain.PlaceBlock(block); // a wall on cells 7-8 of rows 7-8
         PicaVoxel.Frame f = World.Instance.modifyTerrain.voxelObject.GetCurrentFrame();
         foreach (UIButtonSelectable button in new[] { ReferenceManagerStart.Instance.addStartPointButton, ReferenceManagerStart.Instance.addEndPointButton })
         {
