@@ -86,13 +86,15 @@ public class GearsManager : MonoBehaviour
     GameObject NewPinSubtractor(Transform parent)
     {
         GameObject pin = new GameObject("PinSubtractor");
+        pin.layer = LayerMask.NameToLayer("Shapes"); // the layer the editor's pointer hits
         pin.transform.SetParent(parent, false);
+        pin.transform.localRotation = Quaternion.Euler(90f, 0f, 0f); // a cylinder along the gear's axis, its Y scale the length
         pin.transform.localScale = new Vector3(pinholeRadius * 2f, 1f, pinholeRadius * 2f);
         pin.AddComponent<MeshFilter>();
         MeshRenderer pinRenderer = pin.AddComponent<MeshRenderer>();
         pinRenderer.enabled = false;
         pinRenderer.sharedMaterial = new Material(Shader.Find("Standard")); // the highlight colours it while a rod is drawn
-        pin.AddComponent<SphereCollider>();
+        pin.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f); // the cylinder's box, so its ends poke past the gear's faces
         return pin;
     }
 
@@ -159,9 +161,12 @@ public class GearsManager : MonoBehaviour
                 b.connectedShapes.Remove(a);
             }
         }
-        if (a.dataModelShape != null) a.dataModelShape.modelBase.isJoined = a.GetJoinedShape() != null;
-        if (b.dataModelShape != null) b.dataModelShape.modelBase.isJoined = b.GetJoinedShape() != null;
-        if (fromUser) UpdatePowerFlow(false);
+        if (fromUser) // the design keeps the user's joins: meshing, loading and clearing the canvas leave them as they are
+        {
+            if (a.dataModelShape != null) a.dataModelShape.modelBase.isJoined = a.GetJoinedShape() != null;
+            if (b.dataModelShape != null) b.dataModelShape.modelBase.isJoined = b.GetJoinedShape() != null;
+            UpdatePowerFlow(false);
+        }
     }
 
     // A gear meshes with every other gear it touches; other joined parts follow their rods.
@@ -343,10 +348,10 @@ public class GearsManager : MonoBehaviour
     // A rod between two gears puts them on one axle; a gear and a part are hinged.
     public void DrawJoiningRod()
     {
-        if (inProgressRod == null || pinEnd == null) return;
-        ViewShape one = inProgressRod.viewOne, two = pinEnd.GetComponentInParent<ViewShape>();
-        ConnectingRod rod = inProgressRod;
-        inProgressRod = null;
+        if (pinStart == null || pinEnd == null) return;
+        ViewShape one = pinStart.GetComponentInParent<ViewShape>(), two = pinEnd.GetComponentInParent<ViewShape>();
+        ConnectingRod rod = new GameObject("JoiningRod").AddComponent<ConnectingRod>();
+        rod.startPin = pinStart;
         if (one == null || two == null || one == two || one.GetJoinedShape() != null || two.GetJoinedShape() != null)
         {
             Destroy(rod.gameObject);
@@ -355,6 +360,8 @@ public class GearsManager : MonoBehaviour
         {
             rod.endPin = pinEnd;
             ConnectingRod.ConnectionType type = one.IsGear && two.IsGear ? ConnectingRod.ConnectionType.joiningRod : ConnectingRod.ConnectionType.hingedRod;
+            Vector3 toAxle = one.transform.position - two.transform.position; // the second gear goes on top of the first, on its axle
+            if (type == ConnectingRod.ConnectionType.joiningRod) two.Move(new Vector3(toAxle.x, toAxle.y, one.GetBound(false).min.z - two.GetBound(false).max.z), ShapeManager.Instance.CurrentTime);
             SetShapesConnectedState(true, one, two, true, type, rod.gameObject);
             if (type == ConnectingRod.ConnectionType.hingedRod) rod.AddHingeJoints();
         }
@@ -363,11 +370,11 @@ public class GearsManager : MonoBehaviour
         ShapeManager.Instance.currentShapeAction = ShapeManager.ShapeActionType.None;
     }
 
+    // The rod being drawn goes; pinStart stays for the release's DrawJoiningRod.
     public void DeleteAnyUnstableJoiningRods()
     {
         if (inProgressRod != null) Destroy(inProgressRod.gameObject);
         inProgressRod = null;
-        pinStart = null;
         foreach (ConnectingRod rod in rods.Where(r => r != null && (r.viewOne == null || r.viewTwo == null)).ToList())
         {
             rods.Remove(rod);

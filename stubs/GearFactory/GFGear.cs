@@ -21,9 +21,12 @@ public partial class GFGear : MonoBehaviour
         get { return gearGen == null ? 0f : (gearGen.radius + gearGen.tipLength) * transform.lossyScale.x; }
     }
 
+    // Gears on one axle (the same x and y) turn together, they don't mesh.
     public bool isTouching(GFGear other)
     {
-        return other != null && other != this && Vector3.Distance(transform.position, other.transform.position) < OuterRadius + other.OuterRadius;
+        if (other == null || other == this) return false;
+        Vector3 d = other.transform.position - transform.position;
+        return (Mathf.Abs(d.x) >= 0.01f || Mathf.Abs(d.y) >= 0.01f) && d.magnitude < OuterRadius + other.OuterRadius;
     }
 
     public List<GFGear> GetTouchingGears()

@@ -62,15 +62,15 @@ public class GFGearGenerator
             verts[m + i] = twist * rim[i] + verts[2 * m + 1];
             tris.AddRange(new[] { 2 * m, j, i, 2 * m + 1, m + i, m + j, i, j, m + j, i, m + j, m + i });
         }
-        Mesh mesh = new Mesh();
+        // The outline goes into the mesh the shape shows, which its collider shares.
+        MeshFilter mf = g.GetComponent<MeshFilter>();
+        if (mf == null) return;
+        if (mf.sharedMesh == null) mf.sharedMesh = new Mesh();
+        Mesh mesh = mf.sharedMesh;
+        mesh.Clear();
         mesh.name = "Gear";
         mesh.vertices = verts;
         mesh.triangles = tris.ToArray();
         mesh.RecalculateBounds();
-        MeshFilter mf = g.GetComponent<MeshFilter>();
-        if (mf != null)
-        {
-            mf.sharedMesh = mesh;
-        }
     }
 }

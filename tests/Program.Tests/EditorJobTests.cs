@@ -462,18 +462,31 @@ public class EditorJobTests : IDisposable
         GearsManager gears = GearsManager.Instance;
         gears.StartDrawingJoiningRod(SM.shapes[0].GetComponent<ViewShape>().pinSubtractors[0]); // its pinholes light up
         gears.DeleteAnyUnstableJoiningRods();
+        Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+        SM.SelectShapeAtPosition(cam.WorldToScreenPoint(SM.shapes[0].transform.position), false); // an earlier gear, at its centre
+        Assert.Equal(SM.shapes[0], SM.selectedShapes.Single());
+        Func<int, Vector2> pin = i => cam.WorldToScreenPoint(SM.shapes[i].GetComponent<ViewShape>().pinSubtractors[0].transform.position - new Vector3(0, 0, 2.6f)); // its end, over the gear's face
+        foreach ((Vector2 p, bool down) in new[] { (pin(0), true), (pin(2), true), (pin(2), false) }) // a press on the first gear's pinhole, a drag, a release on the third's
+        {
+            Input.SetMouse(p, 0, down);
+            EngineLoop.RunFrames(2);
+        }
         gears.ToggleMachinePower(true);
         EngineLoop.RunFrames(10);
         GFGear[] g = SM.shapes.Select(s => s.GetComponent<GFGear>()).ToArray();
         Assert.Equal(g[0], gears.poweredGear);
         Assert.NotEqual(g[0].CCW, g[1].CCW);
         Assert.NotEqual(0f, g[2].transform.rotation.eulerAngles.z);
+        Assert.Equal(g[0].CCW, g[2].CCW); // one axle: they turn together
         SM.SaveCanvas(true);
         EngineLoop.RunFrames(60);
         DesignManager.Instance.StartGoToEditor("Resume", null);
         EngineLoop.RunFrames(60);
         Assert.Equal(3, gears.currentGearList.Count);
         Assert.All(SM.shapes, s => Assert.True(s.GetComponent<ViewShape>().dataModelShape.modelBase.hasPower));
+        ViewShape[] v = SM.shapes.Select(s => s.GetComponent<ViewShape>()).ToArray();
+        Assert.NotNull(gears.GetShapesConnectingRod(v[0], v[2], ConnectingRod.ConnectionType.joiningRod)); // still joined, on one axle
+        Assert.Equal(v[0]._gearGen.gear.CCW, v[2]._gearGen.gear.CCW);
     }
 
     [Fact]
