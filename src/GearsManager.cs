@@ -350,14 +350,10 @@ public class GearsManager : MonoBehaviour
     {
         if (pinStart == null || pinEnd == null) return;
         ViewShape one = pinStart.GetComponentInParent<ViewShape>(), two = pinEnd.GetComponentInParent<ViewShape>();
-        ConnectingRod rod = new GameObject("JoiningRod").AddComponent<ConnectingRod>();
-        rod.startPin = pinStart;
-        if (one == null || two == null || one == two || one.GetJoinedShape() != null || two.GetJoinedShape() != null)
+        if (one != null && two != null && one != two && one.GetJoinedShape() == null && two.GetJoinedShape() == null)
         {
-            Destroy(rod.gameObject);
-        }
-        else
-        {
+            ConnectingRod rod = new GameObject("JoiningRod").AddComponent<ConnectingRod>();
+            rod.startPin = pinStart;
             rod.endPin = pinEnd;
             ConnectingRod.ConnectionType type = one.IsGear && two.IsGear ? ConnectingRod.ConnectionType.joiningRod : ConnectingRod.ConnectionType.hingedRod;
             Vector3 toAxle = one.transform.position - two.transform.position; // the second gear goes on top of the first, on its axle
