@@ -354,7 +354,7 @@ public class DataModelMesh : DataModelMeshMetadata
 				frame.ZSize = 2;
 				frame.GenerateNewFrame(false);
 				frame.SaveForSerialize();
-				voxelData = frame.bserializedVoxels;
+				dataModelMeshBase.voxelData = frame.bserializedVoxels;
 			}
 			else if (meshType == MeshType.Contour)
 			{
