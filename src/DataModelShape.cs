@@ -269,6 +269,9 @@ public partial class DataModelShape
             dataKeyframe.gradRamp = Mathf.Lerp(modelBase.keyframes[nIndex - 1].gradRamp, modelBase.keyframes[nIndex].gradRamp, fFactor);
             dataKeyframe.gradTexRamp = Mathf.Lerp(modelBase.keyframes[nIndex - 1].gradTexRamp, modelBase.keyframes[nIndex].gradTexRamp, fFactor);
             dataKeyframe.outlineWidth = Mathf.Lerp(modelBase.keyframes[nIndex - 1].outlineWidth, modelBase.keyframes[nIndex].outlineWidth, fFactor);
+            dataKeyframe.metallic = Mathf.Lerp(modelBase.keyframes[nIndex - 1].metallic, modelBase.keyframes[nIndex].metallic, fFactor);
+            dataKeyframe.smoothness = Mathf.Lerp(modelBase.keyframes[nIndex - 1].smoothness, modelBase.keyframes[nIndex].smoothness, fFactor);
+            dataKeyframe.normalStrength = Mathf.Lerp(modelBase.keyframes[nIndex - 1].normalStrength, modelBase.keyframes[nIndex].normalStrength, fFactor);
             // snapOffsetZ is reset here instead of being interpolated like the other snap values.
             dataKeyframe.snapOffsetZ = 0f;
             dataKeyframe.snapRotationX = Mathf.Lerp(modelBase.keyframes[nIndex - 1].snapRotationX, modelBase.keyframes[nIndex].snapRotationX, fFactor);
@@ -1165,9 +1168,14 @@ public partial class DataModelShape
         int nIndex;
         bool bEnclosed;
         GetKeyframeIndex(fTime, true, out nIndex, out bEnclosed);
-        // This offset assumes that every modifier ahead of this one has three parameters.
-        int modifierIndex = modelBase.modifiers.IndexOf(type) * 3;
-        return modelBase.keyframes[nIndex].modifierParams.GetRange(modifierIndex, 3);
+        // The offset is the sum of the slot counts of the modifiers ahead of this one.
+        int modifierIndex = 0;
+        int listIndex = modelBase.modifiers.IndexOf(type);
+        for (int i = 0; i < listIndex; i++)
+        {
+            modifierIndex += GetNumParamsForModifier(modelBase.modifiers[i]);
+        }
+        return modelBase.keyframes[nIndex].modifierParams.GetRange(modifierIndex, GetNumParamsForModifier(type));
     }
 
     /// <summary>
