@@ -42,13 +42,15 @@ public class DesignDisplay : MonoBehaviour {
 
 	bool sentDataReq;
 	public bool DisplayDesign(string uid) {
-		// Reassigning while a design is shown destroys every child, particle systems included,
-		// unlike Clear.
+		// Reassigning while a design is shown destroys every built shape and keeps particle
+		// children, like Clear.
 		if(state != State.Unassigned || displayedDesign != null)
 		{
 			foreach (Transform child in gameObject.transform) 
 			{
-				Destroy(child.gameObject);
+				if(child.gameObject.GetComponent<ParticleSystem>() == null){
+					Destroy(child.gameObject);
+				}
 			}
 
 		}
