@@ -583,11 +583,14 @@ public class DesignManager : MonoBehaviour
                 // recentlyUsedDesigns works as a least-recently-used cache. recentlyUsedDesignKeys
                 // keeps the order, oldest first. When the cache is full, the oldest design loses
                 // its textures and is dropped before the new one is added.
-                if (recentlyUsedDesignKeys.Count >= PerfManager.Instance.maxCachedDesigns && ListContainsDesign(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value))
+                if (recentlyUsedDesignKeys.Count >= PerfManager.Instance.maxCachedDesigns)
                 {
-                    DesignInfo aDesignInfo = recentlyUsedDesigns[GetIndexOfDesignInList(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value)];
-                    aDesignInfo.DestroyTextures();
-                    recentlyUsedDesigns.RemoveAt(GetIndexOfDesignInList(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value));
+                    if (ListContainsDesign(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value))
+                    {
+                        DesignInfo aDesignInfo = recentlyUsedDesigns[GetIndexOfDesignInList(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value)];
+                        aDesignInfo.DestroyTextures();
+                        recentlyUsedDesigns.RemoveAt(GetIndexOfDesignInList(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value));
+                    }
                     recentlyUsedDesignKeys.RemoveFirst();
                 }
 
@@ -3562,8 +3565,8 @@ public class DesignManager : MonoBehaviour
 
     public void SetPlatformSizeFromInputs(UIInput heightInput, UIInput widthInput)
     {
-        float height = string.IsNullOrEmpty(heightInput.value) ? GetPlatformHeight() : float.Parse(heightInput.value);
-        float width = string.IsNullOrEmpty(widthInput.value) ? GetPlatformWidth() : float.Parse(widthInput.value);
+        float height = string.IsNullOrEmpty(heightInput.value) ? GetPlatformHeight() : ParsePlatformDimension(heightInput.value);
+        float width = string.IsNullOrEmpty(widthInput.value) ? GetPlatformWidth() : ParsePlatformDimension(widthInput.value);
 
         // Input is in inches when imperial units are on. It is converted to mm before the clamp
         // and before storing, so PlayerPrefs always hold mm.
@@ -3611,6 +3614,11 @@ public class DesignManager : MonoBehaviour
         {
             GameMaker.Instance.activeGame.PlatformResized();
         }
+    }
+
+    private static float ParsePlatformDimension(string value)
+    {
+        return float.Parse(value.Replace("mm", string.Empty).Replace("\"", string.Empty).Trim());
     }
 
     public bool SetPlatformSize(float height, float width, bool loadingVoxel = false, bool force = false)
