@@ -1230,7 +1230,7 @@ public class DesktopInputManager : MonoBehaviour
 								// local z, so the plane lies on the shape's front face and not its
 								// centre.
 								Vector3 boundCentreToEdge = g.transform.localToWorldMatrix.MultiplyPoint (shapeBounds.center + new Vector3 (0, 0, shapeBounds.extents.z));
-								planeToZero = new Plane (vs.transform.forward, Vector3.Dot (vs.transform.forward, boundCentreToEdge));
+								planeToZero = new Plane (vs.transform.forward, -Vector3.Dot (vs.transform.forward, boundCentreToEdge));
 							}
 						}
 			} else {
