@@ -698,8 +698,8 @@ public class FinishPanel : MonoBehaviour {
     private void IncreaseElapsedRecordingTime()
     {
         // Runs every 0.1 s through InvokeRepeating, so 600 ticks fill the 60 second recording.
-        // Each tick adds 1/6000, which makes the slider reach 0.1 after the minute, not 1.0.
-        recordingTimeSlider.value += 1.0f / 6000.0f;
+        // Each tick adds 1/600, which makes the slider reach 1.0 after the minute.
+        recordingTimeSlider.value += 1.0f / 600.0f;
     }
 
     public ShortVideo CreateShortVideoFromLastCapture()
