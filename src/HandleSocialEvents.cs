@@ -1247,7 +1247,9 @@ public class HandleSocialEvents : MonoBehaviour {
 						if (PopupManager.Instance.currentUserPopup != null && PopupManager.Instance.currentUserPopup.currentUserId == designInfo.authorID) {
 							HeroEditor.Instance.LoadHeroDataOnHero(PopupManager.Instance.currentUserPopup.hero, designInfo.heroData);
 						}
-						PopupManager.Instance.currentUserPopup.HeroLoaded();
+						if (PopupManager.Instance.currentUserPopup != null) {
+							PopupManager.Instance.currentUserPopup.HeroLoaded();
+						}
 						PopupManager.Instance.loadingHeroesForUserPopup.Remove(designInfo.globalUID);
 					} else if (isLoggedIn) {
 						DesignInfo currentDesign = DesignManager.Instance.GetDesign(designInfo.globalUID);
