@@ -406,9 +406,8 @@ public class HeroEditor : MonoBehaviour
 				if(part.excludesUIDs.Count > 0){
 					codeContents += string.Join(",", part.excludesUIDs.ToArray()) + "\n";
 				}
-				// This assignment overwrites codeContents, so the exclusion line built just above
-				// does not reach the file; the file begins with the colour list.
-				codeContents = allCodes + "\n";
+				// The colour list follows the exclusion line, when there is one.
+				codeContents += allCodes + "\n";
 				for(int i = 0; i < presets.Length; i++){
 					codeContents += presets[i] + "\n";
 				}
@@ -676,10 +675,9 @@ public class HeroEditor : MonoBehaviour
 				if(mesh != null){
 					if(GameMaker.Instance.activeGame != null){					
 						MazeMaker mg = GameMaker.Instance.activeGame as MazeMaker;
-						// The maze hero never shows aura or base parts. The cast assumes the
-						// active game is a MazeMaker; for any other game, mg is null and this line
-						// throws.
-						if(hero.gameObject == mg.mazeHero){
+						// The maze hero never shows aura or base parts. For any other game, mg is
+						// null and this check is skipped.
+						if(mg != null && hero.gameObject == mg.mazeHero){
 							if(mesh.meshType == DataModel.MeshType.HeroAura || mesh.meshType == DataModel.MeshType.HeroBase){
 								continue;
 							}
