@@ -1376,7 +1376,7 @@ public class MakerAssets : MonoBehaviour
             string[] dataUrl = data[1].Split(new char[]{','});
             char[] chars = dataUrl[1].ToCharArray();
             byte[] encryptedData = Convert.FromBase64CharArray(chars, 0, chars.Length);
-            SvgToMesh(ref encryptedData, null, true);
+            SvgToMesh(ref encryptedData, new string[0], true);
         }
     }
 
