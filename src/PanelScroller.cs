@@ -127,7 +127,7 @@ public class PanelScroller : MonoBehaviour
                 float fNewYPosition = fMaxClipY < -vContentSize.y ? -vContentSize.y + finalClipRgn.w : vPanelEndPosition.y - finalClipRgn.w - additionalShift;
 
                 //send an event now when more content is loaded
-                if(eventReceiver != null && (fNewYPosition - vPanelEndPosition.x) < finalClipRgn.z + additionalShift)
+                if(eventReceiver != null && (vPanelEndPosition.y - fNewYPosition) < finalClipRgn.w + additionalShift)
                 {
                     eventReceiver.SendMessage(functionName, SendMessageOptions.DontRequireReceiver);
                     // After the receiver may have added content, bounds are refreshed and the
