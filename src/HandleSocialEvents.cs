@@ -1681,7 +1681,7 @@ public class HandleSocialEvents : MonoBehaviour {
 							TemplateBrowser.Instance.AddSearchResults(aMatchingDesigns, offset);    
 						}
 					} else {
-						string expectedRequestInfoEnd = Search.Instance.GetCurrentSearchOptions(false);
+						string expectedRequestInfoEnd = Search.Instance.GetCurrentSearchOptions(DesignManager.Instance.currentModule == EnuDesignType.Competition && Competition.Instance.inHallOfFame);
 						if (requestInfo == currentGalleryName + " " + expectedRequestInfoEnd
 						    && aData.ContainsKey("offset")) {
 							int offset;

@@ -273,7 +273,7 @@ public class Search : MonoBehaviour
 			}
 			// Caches under the gallery name plus the search options, so each distinct search has
 			// its own key.
-			string url = galleryname + " " + GetCurrentSearchOptions();
+			string url = galleryname + " " + GetCurrentSearchOptions(inHallOfFame);
 			SocialManager.Instance.GetMatchingLevels(inputWithSpaces, 
 				currentType,
 				isOtherUserDesigns ? authorToSearchFor : -1, 
