@@ -499,6 +499,7 @@ public class ShapeCapture : MonoBehaviour
 
         // Zoom out
         var distance = this.CurrentCamera.transform.position.magnitude;
+        var originalFieldOfView = this.CurrentCamera.fieldOfView;
         // Keeps the distance the same and makes the view four times as tall, which widens the
         // field of view. The distance is measured from the world origin.
         var frustumHeight = 2f * distance * Mathf.Tan(this.CurrentCamera.fieldOfView * 0.5f * Mathf.Deg2Rad) * 4.0f;
@@ -515,7 +516,7 @@ public class ShapeCapture : MonoBehaviour
 
         byte[] tBytes = thumbnail.EncodeToPNG();
 
-        this.CurrentCamera.fieldOfView = this.CurrentCamera.fieldOfView / 4;
+        this.CurrentCamera.fieldOfView = originalFieldOfView;
 
 		// The files are named after the mesh id: id.png for the thumbnail and id_lrg.png for the
 		// large icon.
