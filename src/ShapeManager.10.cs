@@ -620,16 +620,17 @@ public partial class ShapeManager : MonoBehaviour
 				// Which is the nearest snap increment
 				int currentAngleIncrement = (int)Mathf.Round(MeshImporter.Instance.currentRotationDrag/MeshImporter.Instance.rotationSnapIncrement) * MeshImporter.Instance.rotationSnapIncrement;
 
+				angle = 0;
 				if (currentAngleIncrement != MeshImporter.Instance.previousAngleIncrement)
 				{
 					// Then snap
 					MeshImporter.Instance.previousAngleIncrement = currentAngleIncrement;
 					MeshImporter.Instance.currentRotationDrag = 0;
+					angle = currentAngleIncrement;
 				}
 
-				// From here the snapped step replaces the raw drag angle, so a drag that stays
-				// within the same step rotates by that same step again on each call.
-				angle = currentAngleIncrement;
+				// From here the snapped step replaces the raw drag angle, and it is applied only
+				// on the update where the step changes.
 
 				if (angle != 0)
 				{
