@@ -156,10 +156,10 @@ public partial class ShapeManager : MonoBehaviour
                 var distToHit = (hit.point - newPos).magnitude;
                 if (toClosestSurface)
                 {
-                    playerCollider.Raycast(new Ray(newPos + Vector3.forward * distToHit, -Vector3.forward), out hit, distToHit);
+                    var toOtherSurface = playerCollider.Raycast(new Ray(newPos + Vector3.forward * distToHit, -Vector3.forward), out hit, distToHit);
 
                     var distToOther = (hit.point - newPos).magnitude;
-                    isInsideShape = distToOther < distToHit;
+                    isInsideShape = toOtherSurface && distToOther < distToHit;
                 }
                 else
                 {
@@ -188,8 +188,15 @@ public partial class ShapeManager : MonoBehaviour
                     }
                     else
                     {
-                        if (viewShape.wireframeObject.GetComponent<MeshRenderer>().material != newMat)
-                            viewShape.wireframeObject.GetComponent<MeshRenderer>().material = newMat;
+                        var wireRenderer = viewShape.wireframeObject.GetComponent<MeshRenderer>();
+                        if (wireRenderer.sharedMaterial != newMat)
+                        {
+                            // Only a copy made here is destroyed; the shared wireframe materials stay.
+                            Material oldMat = wireRenderer.sharedMaterial;
+                            if (oldMat != null && oldMat != wireframeInsideObject && oldMat != wireframeMaterialMaker3DObject && oldMat != wireframeMaterialInGroup && oldMat != wireframeMaterialNotInGroup)
+                                Destroy(oldMat);
+                            wireRenderer.sharedMaterial = newMat;
+                        }
 
                         viewShape.wireframeObject.SetActive(true);
                     }
@@ -420,7 +427,7 @@ public partial class ShapeManager : MonoBehaviour
 					float appVersionAsFloat = editCanvasSaveInfo.appVersion != null && editCanvasSaveInfo.appVersion.Length > 3 ? float.Parse(editCanvasSaveInfo.appVersion.Substring(1, 1) + "." + editCanvasSaveInfo.appVersion.Substring(3).Replace(".", string.Empty), System.Globalization.CultureInfo.InvariantCulture) : 0f;
 					Debug.Log("Design app version is " + appVersionAsFloat);
 					//check design is newer than when save/load was fixed
-					if (appVersionAsFloat >= 3.86f && !SocialManager.Instance.isImageMaker)
+					if (IsAppVersionAtLeast(editCanvasSaveInfo.appVersion, 3, 8, 6) && !SocialManager.Instance.isImageMaker)
 					{													
 						deferForProcessingAfter = false;
 					}
@@ -583,6 +590,24 @@ public partial class ShapeManager : MonoBehaviour
         }
 
         return newShape;
+    }
+
+    private static bool IsAppVersionAtLeast(string appVersion, int major, int minor, int build)
+    {
+        if (appVersion == null || appVersion.Length <= 3)
+            return false;
+
+        string[] parts = appVersion.Substring(1).Split('.');
+        int[] wanted = { major, minor, build };
+        for (int i = 0; i < wanted.Length; i++)
+        {
+            int value = 0;
+            if (i < parts.Length && !int.TryParse(parts[i], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value))
+                return false;
+            if (value != wanted[i])
+                return value > wanted[i];
+        }
+        return true;
     }
 
     public bool ProcessingCSGs()
