@@ -763,10 +763,10 @@ public partial class ShapeManager : MonoBehaviour
 
 					// The version is read from appVersion by taking character 1, then a dot, then
 					// everything from index 3 with its dots removed. Example: "v3.8.6" gives 3.86.
-					// float.Parse here depends on the current culture's decimal separator.
+					// float.Parse here uses the invariant culture's decimal separator.
 					float version =
 						(editCanvasSaveInfo.appVersion != null && editCanvasSaveInfo.appVersion.Length > 3) ?
-							float.Parse(editCanvasSaveInfo.appVersion.Substring(1, 1) + "." + editCanvasSaveInfo.appVersion.Substring(3).Replace(".", string.Empty)) :
+							float.Parse(editCanvasSaveInfo.appVersion.Substring(1, 1) + "." + editCanvasSaveInfo.appVersion.Substring(3).Replace(".", string.Empty), System.Globalization.CultureInfo.InvariantCulture) :
 							0;
 					
 
@@ -775,7 +775,7 @@ public partial class ShapeManager : MonoBehaviour
 					// there was an error with the transform matrix post version 3.8.6 in that it always placed the
 					// shape into its master space but did not account for other shapes
 					// still applied on Windows and Mac before 3.9.0
-					if (version < 3.860f)
+					if (!IsAppVersionAtLeast(editCanvasSaveInfo.appVersion, 3, 8, 6))
 					{
 						Matrix4x4 childToBase = styleMasterViewShape.transform.worldToLocalMatrix * masterViewShape.transform.localToWorldMatrix;
 						Vector3 unassignedPositionMatrix = (Vector3)(childToBase * Vector3.zero) - childToBase.MultiplyPoint(Vector3.zero);
@@ -883,6 +883,7 @@ public partial class ShapeManager : MonoBehaviour
         {
             //if it so then when new gear is added it will get +1 id which was already taken by initial shape
             startShapeID++;
+            DataModelShape.lastShapeID = startShapeID;
             GearsManager.Instance.addedInitialGear = false;
         }
 
