@@ -581,6 +581,8 @@ public partial class ShapeManager : MonoBehaviour {
 
                 foreach (GameObject go in grouped) {
                     ViewShape vs = go.GetComponent<ViewShape>();
+                    if (go != selectedShapes[0] && vs.dataModelShape.modelBase.groupUID != groupUid)
+                        vs.dataModelShape.modelBase.isGroupKing = false;
                     vs.dataModelShape.modelBase.groupUID = groupUid;
                     if (groupingActive) {
                         if (vs.wireframeObject != null) {
