@@ -54,6 +54,7 @@ public class ShapePackObject : MonoBehaviour
 	public void ResetToFrontFace()
 	{
 		transform.localRotation = Quaternion.identity;
+		_isFlipped = false;
 		frontTexture.gameObject.SetActive(true);
 	}
 
