@@ -17,6 +17,9 @@ using BestHTTP.Authentication;
 
 public partial class SocialManager : MonoBehaviour
 {
+	//incremented by each started connection manager so older instances can stop their loop
+	private int connectionManagerGeneration = 0;
+
 	//if the host has an extra = sign in it, everything up to and including it is removed
 	void GetHostAndPortFromAddress( string httpAddress, out string proxyHost, out string proxyPort )
 	{
@@ -45,6 +48,7 @@ public partial class SocialManager : MonoBehaviour
 	/// </summary>
 	IEnumerator InternetConnectionManager()
 	{
+		int generation = ++connectionManagerGeneration;
 		initialConnectionTestInProgress = true;
 		m_bAbortConnectionTest = false;
 		bool proxyDetected = false;
@@ -349,6 +353,10 @@ public partial class SocialManager : MonoBehaviour
 			while( forcedOfflineMode || (Time.time - m_fLastQueryTime) < (m_bIsConnectedToInternet ? m_nTestExistingInternetConnectionInterval : m_nTestMissingInternetConnectionInterval) )
 			{
 				yield return null;
+			}
+			if( generation != connectionManagerGeneration )
+			{
+				yield break;
 			}
 			m_fLastQueryTime = Time.time;
 			m_bAbortConnectionTest = false;
@@ -853,8 +861,8 @@ public partial class SocialManager : MonoBehaviour
 	{
 		if( tryAgain )
 		{
-			// StopCoroutine with a new enumerator does not stop the running instance, so a second
-			// manager loop may be started.
+			// StopCoroutine with a new enumerator does not stop the running instance; the new
+			// instance makes the running manager loop exit instead.
 			StopCoroutine( InternetConnectionManager() );
 			StartCoroutine( InternetConnectionManager() );
 		}
