@@ -246,6 +246,7 @@ public partial class SocialManager : MonoBehaviour
                     {
                         www.Dispose();
                         cancelSTLUpload = false;
+                        requestInProgress = false;
                         yield break;
                     }
                     if (timer > wwwTimeout)
