@@ -690,7 +690,7 @@ public partial class SocialManager : MonoBehaviour
 					}
 					else 
 					{
-						Debug.Log("Error reply for LoadTexture " + location + " - " + (request.Response != null ? request.Response.StatusCode + " - " + request.Response.Message : request.ProxyResponse.Message));
+						Debug.Log("Error reply for LoadTexture " + location + " - " + (request.Response != null ? request.Response.StatusCode + " - " + request.Response.Message : (request.ProxyResponse != null ? request.ProxyResponse.Message : "no response")));
 					}
 
 					// A failed attempt waits one frame before the next try. Once attempts exceed
@@ -799,9 +799,9 @@ public partial class SocialManager : MonoBehaviour
 	{
 		yield return StartCoroutine(LoadTexturePerformQuery(sLocation, filePath));
 
-		// The indexer throws if the key is missing. This relies on LoadTexturePerformQuery always
-		// writing an entry, null included.
-		Texture2D tex = m_dRequestedTextures[sLocation];
+		// A missing key leaves tex null, so a load whose entry was already consumed does nothing.
+		Texture2D tex;
+		m_dRequestedTextures.TryGetValue(sLocation, out tex);
 		m_dRequestedTextures.Remove(sLocation);
 
 		if(tex != null)
@@ -832,7 +832,8 @@ public partial class SocialManager : MonoBehaviour
 	{
 		yield return StartCoroutine(LoadTexturePerformQuery(sLocation));
 
-		Texture2D tex = m_dRequestedTextures[sLocation];
+		Texture2D tex;
+		m_dRequestedTextures.TryGetValue(sLocation, out tex);
 		m_dRequestedTextures.Remove(sLocation);
 
 		if (tex != null)

@@ -34,10 +34,11 @@ public partial class SocialManager : MonoBehaviour
 		if( !usingPVR ) {
 			yield return StartCoroutine ( LoadTexturePerformQuery ( sLocation, filePath, 2, false, cachePath ) );
 		}
-		// LoadTexturePerformQuery leaves its result in m_dRequestedTextures under the URL. The
-		// entry must exist, possibly holding null, because the indexer throws if the key is
-		// absent. It is removed right away so the dictionary keeps no reference.
-		Texture2D tex = m_dRequestedTextures[ sLocation ];
+		// LoadTexturePerformQuery leaves its result in m_dRequestedTextures under the URL. An
+		// entry already consumed by an overlapping load leaves tex null. It is removed right away
+		// so the dictionary keeps no reference.
+		Texture2D tex;
+		m_dRequestedTextures.TryGetValue( sLocation, out tex );
 		m_dRequestedTextures.Remove ( sLocation );
 		if ( tex != null ) {
 			// Send your texture to the requester...
@@ -177,7 +178,7 @@ public partial class SocialManager : MonoBehaviour
 				} else if (request.Exception != null) {
 					Debug.Log("Exception for GetUserPicture " + sPictureUrl + " - " + request.Exception.Message);
 				} else {
-					Debug.Log("Error reply for GetUserPicture " + sPictureUrl + " - " + ((request.Response != null) ? (request.Response.StatusCode + " - " + request.Response.Message) : request.ProxyResponse.Message));
+					Debug.Log("Error reply for GetUserPicture " + sPictureUrl + " - " + ((request.Response != null) ? (request.Response.StatusCode + " - " + request.Response.Message) : (request.ProxyResponse != null ? request.ProxyResponse.Message : "no response")));
 				}
 			} else {
 				// using the UnityEngine.WWW class from the engine itself

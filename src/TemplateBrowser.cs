@@ -332,7 +332,8 @@ public class TemplateBrowser : MonoBehaviour
                 // The loaded texture is read and then removed from the shared
                 // m_dRequestedTextures, so it stays in the dictionary only between these lines.
                 yield return SocialManager.Instance.LoadTexturePerformQuery(location, string.Empty, 2, false, string.Empty);
-                var tex = SocialManager.Instance.m_dRequestedTextures[location];
+                Texture2D tex;
+                SocialManager.Instance.m_dRequestedTextures.TryGetValue(location, out tex);
                 SocialManager.Instance.m_dRequestedTextures.Remove(location);
                 if (tex != null)
                 {
