@@ -127,6 +127,7 @@ public partial class SocialManager : MonoBehaviour
 		{
 			yield break;
 		}
+		string requestedUrl = sPictureUrl;
 		if( isComment )
 		{
 			_fetchingPictureUrls.Add( sPictureUrl );
@@ -258,7 +259,7 @@ public partial class SocialManager : MonoBehaviour
 						}
 					}
 					// The URL is released here so a later comment request for it can fetch again.
-					_fetchingPictureUrls.Remove( sPictureUrl );
+					_fetchingPictureUrls.Remove( requestedUrl );
 				}
 				else if ( targetTex == ChallengeBrowser.Instance.selectedAuthorTex ) {
 					ChallengeBrowser.Instance.AuthorPicReceived( tex, sPictureUrl );
@@ -273,6 +274,10 @@ public partial class SocialManager : MonoBehaviour
 				// the hero slot.
 				UserSettings.Instance.heroTexture.mainTexture = Resources.Load("default_hero_pics/thumb") as Texture2D;
 			}
+		}
+		if( isComment )
+		{
+			_fetchingPictureUrls.Remove( requestedUrl );
 		}
 	}
 	
