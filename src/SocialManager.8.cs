@@ -687,8 +687,9 @@ public partial class SocialManager : MonoBehaviour
 				fs.SetLength(0);
 				fs.Flush();
 				// The gcode body arrives gzip-compressed and is inflated in 8 KB chunks. If
-				// decompression fails, the error is only logged, and the file keeps whatever was
-				// written before the failure.
+				// decompression fails, the error is logged, the partial file is removed and the
+				// gcode is not reported as received.
+				bool gcodeFailed = false;
 				if(gcodeDownload) {
 					try {
 						using (MemoryStream ms = new MemoryStream(responseData)) {
@@ -704,6 +705,7 @@ public partial class SocialManager : MonoBehaviour
 						}
 					}
 					catch (Exception e) {
+						gcodeFailed = true;
 						Debug.Log ("Exception decompressing gcode " + e.Message);
 					}
 				}
@@ -715,8 +717,13 @@ public partial class SocialManager : MonoBehaviour
 				if(gcodeDownload) {
 					// The suffix is remembered under the uid so the gcode can be matched up later.
 					// PrinterManager is told the combined name uid+suffix.
-					PlayerPrefs.SetString(uid, filenameSuffix);
-					PrinterManager.Instance.OnGcodeReceived(uid+filenameSuffix);
+					if(gcodeFailed) {
+						File.Delete(path);
+					}
+					else {
+						PlayerPrefs.SetString(uid, filenameSuffix);
+						PrinterManager.Instance.OnGcodeReceived(uid+filenameSuffix);
+					}
 				}
 				else {
 					DesignInfo design = DesignManager.Instance.GetDesign(uid);
