@@ -578,8 +578,8 @@ public partial class SocialManager : MonoBehaviour
 
         wwwForm.AddField("DesignUID", sDesignUID);
 
-        wwwForm.AddField("SpeedQuality", speedQuality.ToString());
-        wwwForm.AddField("Strength", strength.ToString());
+        wwwForm.AddField("SpeedQuality", speedQuality.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        wwwForm.AddField("Strength", strength.ToString(System.Globalization.CultureInfo.InvariantCulture));
         wwwForm.AddField("GenerateSupports", generateSupports ? 1 : 0);
         wwwForm.AddField("printer", currentPrinter);
 
@@ -931,7 +931,8 @@ public partial class SocialManager : MonoBehaviour
 
         foreach ( string str in substrings) 
         {
-            int nValue = System.Int32.Parse( str, System.Globalization.NumberStyles.HexNumber); //convert the hexadecimal value to an integer
+            int nValue;
+            if (!System.Int32.TryParse( str, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out nValue)) continue; //convert the hexadecimal value to an integer
 
             if ((nValue >= 0xD800) && (nValue <= 0xDFFF) ) 
             {
