@@ -30,7 +30,7 @@ public class StudentDetails : MonoBehaviour
 		userUID = student.userUID;
 		userName = student.userName;
 		//If image address is of "thumbnail" remove those characters.
-		pictureUrl = student.pictureUrl != null && student.pictureUrl.Contains("thumbnail/") ? student.pictureUrl.Replace("thumbnail/", string.Empty) : string.Empty;
+		pictureUrl = student.pictureUrl != null && student.pictureUrl.Contains("thumbnail/") ? student.pictureUrl.Replace("thumbnail/", string.Empty) : student.pictureUrl;
 		numDesigns = student.numDesigns;
 		level = student.level;
 		className = student.className;
