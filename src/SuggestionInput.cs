@@ -81,18 +81,13 @@ public class SuggestionInput : MonoBehaviour
     }
 
     /// <summary>
-    /// Mentions after the cursor shift by exactly one place per call, however much the length
-    /// changed.
+    /// Mentions at or after the edit point shift by the change in length on each call.
     /// </summary>
     public void OnValueChanged() {
+        int lengthChange = _input.value.Length - _previousLength;
         for (int i = 0; i < _validAts.Count; i++) {
-            if (_input.cursorPosition < _validAts[i].startIndex) {
-                if (_previousLength < _input.value.Length) {
-                    _validAts[i].startIndex++;
-                }
-                else if (_previousLength > _input.value.Length) {
-                    _validAts[i].startIndex--;
-                }
+            if (lengthChange > 0 ? _input.cursorPosition - lengthChange <= _validAts[i].startIndex : _input.cursorPosition < _validAts[i].startIndex) {
+                _validAts[i].startIndex += lengthChange;
             }
         }
         string lastWord = GetWordAtIndex(_input.value, _input.cursorPosition);
@@ -239,7 +234,8 @@ public class SuggestionInput : MonoBehaviour
                         atsInComment.Add(valid.text.TrimStart(new char[] { '@' }));
                     }
                 } else {
-                    string word = GetWordAtIndex(scanString, atIdx);
+                    int wordEnd = scanString.IndexOf(' ', atIdx);
+                    string word = wordEnd == -1 ? scanString.Substring(atIdx) : scanString.Substring(atIdx, wordEnd - atIdx);
                     newInput = newInput.Insert(atIdx + word.Length, "[-][/c]");
                     newInput = newInput.Insert(atIdx, "[c][9E58A2]");
                     atsInComment.Add(word.TrimStart(new char[] { '@' }));
@@ -286,7 +282,7 @@ public class SuggestionInput : MonoBehaviour
     }
 
     private void SelectUp() {
-        if (_selectedIdx == 0) {
+        if (_selectedIdx <= 0) {
             return;
         }
         if( _selectedIdx > -1 ) {
@@ -298,8 +294,8 @@ public class SuggestionInput : MonoBehaviour
 
     private string GetWordAtIndex(string input, int cursorPosition) {
         foreach (ValidAt valid in _validAts) {
-            if (_input.cursorPosition > valid.startIndex && 
-                _input.cursorPosition < valid.endIndex) 
+            if (cursorPosition > valid.startIndex && 
+                cursorPosition < valid.endIndex) 
             {
                 return valid.text;
             }
