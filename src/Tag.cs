@@ -98,7 +98,8 @@ public class Tag : MonoBehaviour
 	}
 	
 	/// <summary>
-	/// Width is the label plus 15 on each side, for example a 100 label gives 130. Anything wider
+	/// Width is the label plus 15 on each side, for example a 100 label gives 130, plus 25 more
+	/// while the delete cross is shown. Anything wider
 	/// than a row is clamped to rowMaxWidth with the label text cut, and the collider is kept the
 	/// same width.
 	/// </summary>
@@ -107,10 +108,11 @@ public class Tag : MonoBehaviour
 		UISprite background = tagBackground.GetComponent<UISprite>();
 
 		float widthBasedOnText =  tagLabel.width;		//UIWidget width might be changing
-		width = widthBasedOnText + (padding * 2);
+		int crossWidth = deleteCross.activeSelf ? 25 : 0;
+		width = widthBasedOnText + (padding * 2) + crossWidth;
 		if ( width > container.rowMaxWidth ) {
 			tagLabel.overflowMethod = UILabel.Overflow.ClampContent;
-			tagLabel.width = (int)( container.rowMaxWidth ) - ( padding * 2 );
+			tagLabel.width = (int)( container.rowMaxWidth ) - ( padding * 2 ) - crossWidth;
 			width = container.rowMaxWidth ;
 		}
 		background.SetDimensions((int)width, background.height);
