@@ -113,8 +113,7 @@ public class TemplateBrowser : MonoBehaviour
         var cnt = 0;
         foreach (var item in searchResults)
         {
-            // ListContains reads globalUID from every cached entry, so null gap entries in
-            // _searchedTemplates must not reach it.
+            // ListContains skips null gap entries in _searchedTemplates.
             if (!ListContains(_searchedTemplates, item))
             {
                 int indexToInsertAt = startIndex + cnt;
@@ -432,10 +431,9 @@ public class TemplateBrowser : MonoBehaviour
         {
             foreach (Transform child in wrapContent.transform)
             {
-                // Here each child needs a ChallengeBrowseObject, while the branch above uses
-                // BrowserItemClick.
-                var btn = child.GetComponent<ChallengeBrowseObject>();
-                if (btn.browserIndex >= totalItems)
+                // Here each child uses BrowserItemClick, as in the branch above.
+                var btn = child.GetComponent<BrowserItemClick>();
+                if (btn.galleryIndex >= totalItems)
                 {
                     child.gameObject.SetActive(false);
                 }
@@ -704,6 +702,10 @@ public class TemplateBrowser : MonoBehaviour
         {
             // Matches on globalUID only, so a design with a new instance but the same UID counts
             // as present.
+            if (item == null || design == null)
+            {
+                continue;
+            }
             if (item.globalUID == design.globalUID)
             {
                 return true;
