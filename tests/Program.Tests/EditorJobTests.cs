@@ -71,6 +71,9 @@ public class EditorJobTests : IDisposable
         EventDelegate.Execute(DimensionsManager.Instance.widthInput.onSubmit); // the size typed into the width input
         EngineLoop.RunFrames(2);
         Assert.Equal(30f, a.GetComponent<Collider>().bounds.size.x, 1);
+        DesignManager.Instance.platformWidthInput.value = "100"; // the platform's width typed, the height left as shown ("80mm")
+        EventDelegate.Execute(DesignManager.Instance.platformWidthInput.onDeselect);
+        Assert.Equal(100f, DesignManager.Instance.GetPlatformWidth(), 0);
         SM.Undo(); // the typed size is one step: the shape stays
         EngineLoop.RunFrames(2);
         Assert.Equal(1f, a.GetComponent<Collider>().bounds.size.x, 1);
@@ -189,6 +192,7 @@ public class EditorJobTests : IDisposable
     {
         OpenNew();
         GameObject a = Add(Vector3.zero);
+        a.GetComponent<ViewShape>().AddModifier(ModifierType.SubtractBoolean); // a boolean modifier, which takes no parameters, ahead of the bend
         SM.ToggleBendMode();
         UISlider slider = ReferenceManagerStart.Instance.bendShapePanel.GetComponentInChildren<UISlider>();
         slider.value = 0.25f;

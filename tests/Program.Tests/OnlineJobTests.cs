@@ -432,6 +432,11 @@ public class OnlineJobTests : IDisposable
         Session.Until(() => suggestions.childCount == 1);
         suggestions.GetChild(0).SendMessage("OnClick");
         Assert.Equal("hi @kid ", input.value);
+        foreach (KeyCode k in new[] { KeyCode.A, KeyCode.At, KeyCode.B }) // an '@' inside a word, as in an e-mail address
+        {
+            Input.PressKey(k);
+            EngineLoop.RunFrames(1);
+        }
         Input.PressKey(KeyCode.Return);
         EngineLoop.RunFrames(30);
         LogOut();
