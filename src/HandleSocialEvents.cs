@@ -1247,7 +1247,9 @@ public class HandleSocialEvents : MonoBehaviour {
 						if (PopupManager.Instance.currentUserPopup != null && PopupManager.Instance.currentUserPopup.currentUserId == designInfo.authorID) {
 							HeroEditor.Instance.LoadHeroDataOnHero(PopupManager.Instance.currentUserPopup.hero, designInfo.heroData);
 						}
-						PopupManager.Instance.currentUserPopup.HeroLoaded();
+						if (PopupManager.Instance.currentUserPopup != null) {
+							PopupManager.Instance.currentUserPopup.HeroLoaded();
+						}
 						PopupManager.Instance.loadingHeroesForUserPopup.Remove(designInfo.globalUID);
 					} else if (isLoggedIn) {
 						DesignInfo currentDesign = DesignManager.Instance.GetDesign(designInfo.globalUID);
@@ -1679,7 +1681,7 @@ public class HandleSocialEvents : MonoBehaviour {
 							TemplateBrowser.Instance.AddSearchResults(aMatchingDesigns, offset);    
 						}
 					} else {
-						string expectedRequestInfoEnd = Search.Instance.GetCurrentSearchOptions(false);
+						string expectedRequestInfoEnd = Search.Instance.GetCurrentSearchOptions(DesignManager.Instance.currentModule == EnuDesignType.Competition && Competition.Instance.inHallOfFame);
 						if (requestInfo == currentGalleryName + " " + expectedRequestInfoEnd
 						    && aData.ContainsKey("offset")) {
 							int offset;

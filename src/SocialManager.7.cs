@@ -34,10 +34,11 @@ public partial class SocialManager : MonoBehaviour
 		if( !usingPVR ) {
 			yield return StartCoroutine ( LoadTexturePerformQuery ( sLocation, filePath, 2, false, cachePath ) );
 		}
-		// LoadTexturePerformQuery leaves its result in m_dRequestedTextures under the URL. The
-		// entry must exist, possibly holding null, because the indexer throws if the key is
-		// absent. It is removed right away so the dictionary keeps no reference.
-		Texture2D tex = m_dRequestedTextures[ sLocation ];
+		// LoadTexturePerformQuery leaves its result in m_dRequestedTextures under the URL. An
+		// entry already consumed by an overlapping load leaves tex null. It is removed right away
+		// so the dictionary keeps no reference.
+		Texture2D tex;
+		m_dRequestedTextures.TryGetValue( sLocation, out tex );
 		m_dRequestedTextures.Remove ( sLocation );
 		if ( tex != null ) {
 			// Send your texture to the requester...
@@ -126,6 +127,7 @@ public partial class SocialManager : MonoBehaviour
 		{
 			yield break;
 		}
+		string requestedUrl = sPictureUrl;
 		if( isComment )
 		{
 			_fetchingPictureUrls.Add( sPictureUrl );
@@ -177,7 +179,7 @@ public partial class SocialManager : MonoBehaviour
 				} else if (request.Exception != null) {
 					Debug.Log("Exception for GetUserPicture " + sPictureUrl + " - " + request.Exception.Message);
 				} else {
-					Debug.Log("Error reply for GetUserPicture " + sPictureUrl + " - " + ((request.Response != null) ? (request.Response.StatusCode + " - " + request.Response.Message) : request.ProxyResponse.Message));
+					Debug.Log("Error reply for GetUserPicture " + sPictureUrl + " - " + ((request.Response != null) ? (request.Response.StatusCode + " - " + request.Response.Message) : (request.ProxyResponse != null ? request.ProxyResponse.Message : "no response")));
 				}
 			} else {
 				// using the UnityEngine.WWW class from the engine itself
@@ -257,7 +259,7 @@ public partial class SocialManager : MonoBehaviour
 						}
 					}
 					// The URL is released here so a later comment request for it can fetch again.
-					_fetchingPictureUrls.Remove( sPictureUrl );
+					_fetchingPictureUrls.Remove( requestedUrl );
 				}
 				else if ( targetTex == ChallengeBrowser.Instance.selectedAuthorTex ) {
 					ChallengeBrowser.Instance.AuthorPicReceived( tex, sPictureUrl );
@@ -272,6 +274,10 @@ public partial class SocialManager : MonoBehaviour
 				// the hero slot.
 				UserSettings.Instance.heroTexture.mainTexture = Resources.Load("default_hero_pics/thumb") as Texture2D;
 			}
+		}
+		if( isComment )
+		{
+			_fetchingPictureUrls.Remove( requestedUrl );
 		}
 	}
 	
