@@ -1,6 +1,6 @@
 namespace DataModel
 {
-    // Undo (ShapeManager.4.cs) and Redo (ShapeManager.5.cs) name the same actions differently.
+    // Undo (ShapeManager.Undo.cs) and Redo (ShapeManager.RedoDeleteSave.cs) name the same actions differently.
     public enum UndoRedoType
     {
         Move = 0,
