@@ -196,14 +196,14 @@ public class FinishPanel : MonoBehaviour {
 		
 		// An empty author name hides the label. A null name is not empty and would still be shown.
 		if (authorName != String.Empty) {
-            string lyingInverted = SmartLocalization.LanguageManager.Instance.GetTextValue("DetailsPanel1");
+            string byText = SmartLocalization.LanguageManager.Instance.GetTextValue("DetailsPanel1");
             // Persian text is reshaped by ArabicFixer before an NGUI label shows it. The same rule
             // applies to the age group prompt.
             if (LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
             {
-                lyingInverted = ArabicFixer.Fix(lyingInverted, false, false);
+                byText = ArabicFixer.Fix(byText, false, false);
             }
-            polaroidAuthorLabel.text = lyingInverted + " " + authorName;
+            polaroidAuthorLabel.text = byText + " " + authorName;
         }
 		else {
 			polaroidAuthorLabel.gameObject.SetActive(false);

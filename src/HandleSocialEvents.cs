@@ -1130,8 +1130,8 @@ public class HandleSocialEvents : MonoBehaviour {
 					addChngPasswordLabel.GetComponent<UILabel>().text = sSettingsPasswordAdd;
 				}else{
 					addChngPasswordLabel.localizedKey = "SettingsPasswordChange";
-					string sSettingsPasswordAdd = LanguageManager.Instance.GetTextValue("SettingsPasswordChange").ToUpper();
-					addChngPasswordLabel.GetComponent<UILabel>().text = sSettingsPasswordAdd;
+					string sSettingsPasswordChange = LanguageManager.Instance.GetTextValue("SettingsPasswordChange").ToUpper();
+					addChngPasswordLabel.GetComponent<UILabel>().text = sSettingsPasswordChange;
 				}
 			}
 

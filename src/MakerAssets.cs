@@ -1887,12 +1887,12 @@ public class MakerAssets : MonoBehaviour
         public int id;
         public string rootPath;
 
-        public LocalUser(string userName,string ts, int i, string r)
+        public LocalUser(string userName,string userPassword, int userId, string userRootPath)
         {
             username = userName;
-            password = ts;
-            id = i;
-            rootPath = r;
+            password = userPassword;
+            id = userId;
+            rootPath = userRootPath;
         }
     }
 

@@ -69,12 +69,11 @@ public class OnDragShape : MonoBehaviour
 		}
 	}
 	
-	public bool MeshLocked
+	public bool MeshUnlocked
 	{
 		get
 		{
-			// Despite its name this returns true when the mesh is unlocked; throws if SetMeshInfo
-			// has not supplied a mesh.
+			// Throws if SetMeshInfo has not supplied a mesh.
 			return dataModelMesh.unlocked;
 		}
 	}

@@ -11,8 +11,8 @@ public partial class ShapeManager : MonoBehaviour
     #region SHAPE MANIPULATION
 
     // Returns bounding box world points
-    public Vector3[] GetBoundsPointsNoAlloc(GameObject go) {
-        // A new array is allocated on each call, despite the name.
+    public Vector3[] GetBoundsPoints(GameObject go) {
+        // A new array is allocated on each call.
         Vector3[] boundsPoints = new Vector3 [8];
 
         MeshFilter mf = go.GetComponent<MeshFilter>();
@@ -43,7 +43,7 @@ public partial class ShapeManager : MonoBehaviour
 
     public bool SnapSelectedShapes(bool addUndo = false) {
 
-        float datmax = float.MaxValue;
+        float dotMax = float.MaxValue;
         Vector3 deltaMax = Vector3.zero;
         Quaternion rotationMax = Quaternion.identity;
         RaycastHit hitMax = new RaycastHit();
@@ -71,9 +71,9 @@ public partial class ShapeManager : MonoBehaviour
                 // pulls the shapes furthest toward the camera, so they rest on the nearest
                 // surface.
                 float dot = Vector3.Dot(delta, ReferenceManagerSplash.Instance.editorShapesCamera.transform.forward);
-                if (dot < datmax)
+                if (dot < dotMax)
                 {
-                    datmax = dot;
+                    dotMax = dot;
                     deltaMax = delta;
                     rotationMax = rotation;
                     snappingShape = sc;
@@ -946,7 +946,7 @@ public partial class ShapeManager : MonoBehaviour
             if (desiredSize != -1f && viewShapeOfKing.IsGear)
             {
                 // The pinholes are shown again and refreshed after a typed gear resize.
-                viewShapeOfKing.gearPinholesVisible = viewShapeOfKing.IsShapeTooSmallForPinholes();
+                viewShapeOfKing.gearPinholesVisible = viewShapeOfKing.HasRoomForPinholes();
                 if (viewShapeOfKing.gearPinholesVisible)
                 {
                     viewShapeOfKing.GearPinholeRefresh();

@@ -944,9 +944,9 @@ public partial class ShapeManager : MonoBehaviour
 							}
 							viewAction._gearGen.gear.toothCountBeforeMove = -1;
 							viewAction.GearToothCountRefresh();
-							// The result of IsShapeTooSmallForPinholes is stored directly as the
+							// The result of HasRoomForPinholes is stored directly as the
 							// visibility flag.
-							viewAction.gearPinholesVisible = viewAction.IsShapeTooSmallForPinholes();
+							viewAction.gearPinholesVisible = viewAction.HasRoomForPinholes();
 							if (viewAction.gearPinholesVisible)
 							{
 								viewAction.GearPinholeRefresh();
@@ -992,7 +992,7 @@ public partial class ShapeManager : MonoBehaviour
 			                if (joinedShape.IsGear && actionType == ShapeActionType.Extrude)
 			                {
 			                    joinedShape._gearGen.ggp.GenerateGear(joinedShape._gearGen);
-			                    joinedShape.gearPinholesVisible = joinedShape.IsShapeTooSmallForPinholes();
+			                    joinedShape.gearPinholesVisible = joinedShape.HasRoomForPinholes();
 			                    
 			                    if (joinedShape.gearPinholesVisible)
 			                    {

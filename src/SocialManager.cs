@@ -340,12 +340,12 @@ public partial class SocialManager : MonoBehaviour
    {
       get
       {
-         string followersStr = LanguageManager.Instance.GetTextValue("ShapeExplorerInsertToken");
+         string insertTokenStr = LanguageManager.Instance.GetTextValue("ShapeExplorerInsertToken");
          if (LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
          {
-            followersStr = ArabicSupport.ArabicFixer.Fix(followersStr);
+            insertTokenStr = ArabicSupport.ArabicFixer.Fix(insertTokenStr);
          }
-         return followersStr;
+         return insertTokenStr;
       }
    }
 
@@ -353,12 +353,12 @@ public partial class SocialManager : MonoBehaviour
    {
       get
       {
-         string followersStr = LanguageManager.Instance.GetTextValue("ShapeExplorerCollect");
+         string collectStr = LanguageManager.Instance.GetTextValue("ShapeExplorerCollect");
          if (LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
          {
-            followersStr = ArabicSupport.ArabicFixer.Fix(followersStr);
+            collectStr = ArabicSupport.ArabicFixer.Fix(collectStr);
          }
-         return followersStr;
+         return collectStr;
       }
    }
 
@@ -366,12 +366,12 @@ public partial class SocialManager : MonoBehaviour
    {
       get
       {
-         string followersStr = LanguageManager.Instance.GetTextValue("ButtonLogOut");
+         string logoutStr = LanguageManager.Instance.GetTextValue("ButtonLogOut");
          if (LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
          {
-            followersStr = ArabicSupport.ArabicFixer.Fix(followersStr);
+            logoutStr = ArabicSupport.ArabicFixer.Fix(logoutStr);
          }
-         return followersStr;
+         return logoutStr;
       }
    }
 
@@ -379,12 +379,12 @@ public partial class SocialManager : MonoBehaviour
    {
       get
       {
-         string followersStr = LanguageManager.Instance.GetTextValue("ButtonLogIn");
+         string loginStr = LanguageManager.Instance.GetTextValue("ButtonLogIn");
          if (LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
          {
-            followersStr = ArabicSupport.ArabicFixer.Fix(followersStr);
+            loginStr = ArabicSupport.ArabicFixer.Fix(loginStr);
          }
-         return followersStr;
+         return loginStr;
       }
    }
 

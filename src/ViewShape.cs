@@ -633,7 +633,7 @@ public class ViewShape : MonoBehaviour
 
                 ConnectingRod rod = GearsManager.Instance.GetShapesConnectingRod(this, shape, ConnectingRod.ConnectionType.joiningRod);
                 // This assumes a joining rod exists whenever the joined shape is a gear.
-                rod.UpdatePlacement(IsShapeTooSmallForPinholes());
+                rod.UpdatePlacement(HasRoomForPinholes());
             }
         }
         else
@@ -1261,19 +1261,19 @@ public class ViewShape : MonoBehaviour
         }
     }
 
-    public bool IsShapeTooSmallForPinholes()
+    public bool HasRoomForPinholes()
     {
         if (!IsGear)
             return false;
         // A pinhole needs one pin radius, plus the gap, plus a full diameter measured from the
-        // centre; if the gear radius under its teeth, less the required excess, is smaller than
-        // that, the gear counts as too small.
+        // centre; the gear has room when its radius under its teeth, plus the allowed excess, is
+        // larger than that.
         float minimumSizeRequired = GearsManager.Instance.pinholeRadius + GearsManager.Instance.pinSubtractorGap + GearsManager.Instance.pinholeRadius * 2f;
         float gearMinimumRadius = _gearGen.radius - _gearGen.tipLength;
         if (minimumSizeRequired - gearMinimumRadius - GearsManager.Instance.excessRequiredForGearPinholes < 0)
         {
-            // The subtractors are shown when the gear is too small and hidden otherwise, except in
-            // STL product creation in the image maker, where their renderers are left as they are.
+            // The subtractors are shown when the gear has room and hidden otherwise, except in STL
+            // product creation in the image maker, where their renderers are left as they are.
             if (!SocialManager.Instance.isImageMaker || SocialManager.Instance.productCreatorType != EnuProductType.STLFile)
             {
                 foreach (GameObject gos in pinSubtractors)
@@ -1708,7 +1708,7 @@ public class ViewShape : MonoBehaviour
 
         // The visibility flag is set from the size check, and that check also shows or hides the
         // subtractor renderers.
-        gearPinholesVisible = IsShapeTooSmallForPinholes();
+        gearPinholesVisible = HasRoomForPinholes();
         colliderNeedsUpdating = true;
         StartCoroutine("ProcessAfterMegafiers", false);
         // The flag is cleared last so that an early return above leaves the refresh pending for
