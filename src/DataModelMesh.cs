@@ -136,11 +136,11 @@ public class DataModelMesh : DataModelMeshMetadata
 		}
 
 		if (outlineFragmentsList != null)
-			foreach (var array in outlineFragmentsList)
+			foreach (var fragment in outlineFragmentsList)
 			{
-				var array2 = new int[array.Length];
-				for (var n = 0; n < array.Length; n++) array2[n] = array[n];
-				dataModelMesh.outlineFragmentsList.Add(array2);
+				var fragmentCopy = new int[fragment.Length];
+				for (var n = 0; n < fragment.Length; n++) fragmentCopy[n] = fragment[n];
+				dataModelMesh.outlineFragmentsList.Add(fragmentCopy);
 			}
 
 		dataModelMesh.initialScale = initialScale;
@@ -307,8 +307,8 @@ public class DataModelMesh : DataModelMeshMetadata
 			tagDatas.Add(item);
 			if (dataModelMeshMetadata.tags != null)
 			{
-				var num = Array.IndexOf(dataModelMeshMetadata.tags, item.text);
-				if (num != -1) dataModelMeshMetadata.tags[num] = string.Empty;
+				var tagIndex = Array.IndexOf(dataModelMeshMetadata.tags, item.text);
+				if (tagIndex != -1) dataModelMeshMetadata.tags[tagIndex] = string.Empty;
 			}
 		}
 
@@ -335,7 +335,7 @@ public class DataModelMesh : DataModelMeshMetadata
 	/// </summary>
 	public void DoDeserializeBase(byte[] data)
 	{
-		var flag = true;
+		var baseDataLoaded = true;
 		var dataModelMeshBase = new DataModelMeshBase();
 		if (data != null)
 		{
@@ -368,7 +368,7 @@ public class DataModelMesh : DataModelMeshMetadata
 				dataModelMeshBase.normals = null;
 			}
 
-			flag = false;
+			baseDataLoaded = false;
 		}
 
 		if (meshType == MeshType.Contour)
@@ -380,7 +380,7 @@ public class DataModelMesh : DataModelMeshMetadata
 			// inControls and outControls must be at least as long as points.
 			controls = new Vector3[dataModelMeshBase.points.Length * 2];
 			natural = dataModelMeshBase.natural;
-			var array = new float[dataModelMeshBase.points.Length];
+			var widths = new float[dataModelMeshBase.points.Length];
 			for (var i = 0; i < points.Length; i++)
 			{
 				var serializableVector = dataModelMeshBase.points[i];
@@ -393,10 +393,10 @@ public class DataModelMesh : DataModelMeshMetadata
 
 				controls[i * 2 + 1] = new Vector3(serializableVector.x, serializableVector.y, serializableVector.z);
 				// Every point gets weight 1 for the curve.
-				array[i] = 1f;
+				widths[i] = 1f;
 			}
 
-			var curve = new RageCurve(points, controls, natural, array);
+			var curve = new RageCurve(points, controls, natural, widths);
 			MeshManager.Instance.GenerateMeshData(curve, this);
 		}
 		else if (meshType == MeshType.SimpleMesh)
@@ -454,7 +454,7 @@ public class DataModelMesh : DataModelMeshMetadata
 			}
 			else
 			{
-				flag = false;
+				baseDataLoaded = false;
 			}
 		}
 		else if (meshType == MeshType.Voxels)
@@ -462,7 +462,7 @@ public class DataModelMesh : DataModelMeshMetadata
 			voxelData = dataModelMeshBase.voxelData;
 		}
 
-		if (flag) isBaseDataLoaded = true;
+		if (baseDataLoaded) isBaseDataLoaded = true;
 	}
 
 	public void SetOwnerName(string name)
@@ -507,34 +507,33 @@ public class DataModelMesh : DataModelMeshMetadata
 	/// </summary>
 	public bool GetBaseData(bool deserializeNow = true)
 	{
-		var flag = false;
+		var found = false;
 		var fileInfo = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".msh");
 		if (fileInfo.Exists)
 		{
 			if (deserializeNow)
 			{
 				var fileStream = fileInfo.OpenRead();
-				var array = new byte[fileInfo.Length];
-				fileStream.Read(array, 0, array.Length);
+				var fileBytes = new byte[fileInfo.Length];
+				fileStream.Read(fileBytes, 0, fileBytes.Length);
 				fileStream.Close();
-				DoDeserializeBase(array);
+				DoDeserializeBase(fileBytes);
 			}
 
-			flag = true;
+			found = true;
 		}
 		else
 		{
-			TextAsset textAsset = null;
-			textAsset = Resources.Load<TextAsset>("DefaultAssets/MeshData/" + uniqueID + "_msh");
+			TextAsset textAsset = Resources.Load<TextAsset>("DefaultAssets/MeshData/" + uniqueID + "_msh");
 			if (textAsset != null)
 			{
 				if (deserializeNow) DoDeserializeBase(textAsset.bytes);
-				flag = true;
+				found = true;
 			}
 		}
 
-		if (flag && deserializeNow) isBaseDataLoaded = true;
-		return flag;
+		if (found && deserializeNow) isBaseDataLoaded = true;
+		return found;
 	}
 
 	/// <summary>
@@ -556,13 +555,13 @@ public class DataModelMesh : DataModelMeshMetadata
 				if (fileInfo.Exists)
 				{
 					var fileStream = fileInfo.OpenRead();
-					var array = new byte[fileInfo.Length];
-					fileStream.Read(array, 0, (int) fileInfo.Length);
+					var pngBytes = new byte[fileInfo.Length];
+					fileStream.Read(pngBytes, 0, (int) fileInfo.Length);
 					fileStream.Close();
 					// The 4x4 size is a placeholder; LoadImage resizes the texture to the decoded
 					// image.
 					largeTexture = new Texture2D(4, 4);
-					if (!largeTexture.LoadImage(array) || largeTexture.width <= 8 || largeTexture.height <= 8)
+					if (!largeTexture.LoadImage(pngBytes) || largeTexture.width <= 8 || largeTexture.height <= 8)
 						largeTexture = null;
 					else
 						largeTexture.name = "DataModelMesh largeTexture " + uniqueID;
@@ -589,11 +588,11 @@ public class DataModelMesh : DataModelMeshMetadata
 				if (fileInfo.Exists)
 				{
 					var fileStream = fileInfo.OpenRead();
-					var array = new byte[fileInfo.Length];
-					fileStream.Read(array, 0, (int) fileInfo.Length);
+					var pngBytes = new byte[fileInfo.Length];
+					fileStream.Read(pngBytes, 0, (int) fileInfo.Length);
 					fileStream.Close();
 					texture = new Texture2D(4, 4);
-					if (!texture.LoadImage(array) || texture.width <= 8 || texture.height <= 8)
+					if (!texture.LoadImage(pngBytes) || texture.width <= 8 || texture.height <= 8)
 						texture = null;
 					else
 						texture.name = "DataModelMesh texture " + uniqueID;
@@ -672,10 +671,10 @@ public class DataModelMesh : DataModelMeshMetadata
 		var fileStream = fileInfo.OpenWrite();
 		try
 		{
-			var array = texture2D.EncodeToPNG();
+			var pngBytes = texture2D.EncodeToPNG();
 			fileStream.SetLength(0L);
 			fileStream.Flush();
-			fileStream.Write(array, 0, array.Length);
+			fileStream.Write(pngBytes, 0, pngBytes.Length);
 		}
 		catch (Exception)
 		{
@@ -695,27 +694,27 @@ public class DataModelMesh : DataModelMeshMetadata
 	public void ExtractOutlineFromText(TTFText ttfText)
 	{
 		outlineFragmentsList.Clear();
-		var num = 0;
-		foreach (var boundary in ttfText.outlines[0].boundaries) num += boundary.Count;
-		var num2 = 0;
+		var pointCount = 0;
+		foreach (var boundary in ttfText.outlines[0].boundaries) pointCount += boundary.Count;
+		var nextIndex = 0;
 		// Each boundary of every outline except the last becomes one fragment, with indices
 		// running on across fragments. For example, boundaries of 4 and 3 points give [0..3] and
 		// [4..6]. Boundaries of 1 point or fewer still get a fragment.
 		for (var i = 0; i < ttfText.outlines.Length - 1; i++)
 		{
-			var num3 = 0;
-			foreach (var boundary2 in ttfText.outlines[i].boundaries)
+			var fragmentLength = 0;
+			foreach (var boundary in ttfText.outlines[i].boundaries)
 			{
-				if (boundary2.Count <= 1) Debug.LogWarning("Pathlogical boundary");
+				if (boundary.Count <= 1) Debug.LogWarning("Pathlogical boundary");
 
-				var array = new int[boundary2.Count];
-				for (var j = 0; j < boundary2.Count; j++)
+				var fragment = new int[boundary.Count];
+				for (var j = 0; j < boundary.Count; j++)
 				{
-					array[j] = num2++;
-					num3++;
+					fragment[j] = nextIndex++;
+					fragmentLength++;
 				}
 
-				outlineFragmentsList.Add(array);
+				outlineFragmentsList.Add(fragment);
 			}
 		}
 	}
@@ -730,9 +729,9 @@ public class DataModelMesh : DataModelMeshMetadata
 		{
 			// Maker3D uses one fragment covering the first vertices.Length / 8 indices, so 80
 			// vertices give [0..9]. With fewer than 8 vertices the fragment is empty.
-			var array = new int[vertices.Length / 8];
-			for (var i = 0; i < array.Length; i++) array[i] = i;
-			outlineFragmentsList.Add(array);
+			var fragment = new int[vertices.Length / 8];
+			for (var i = 0; i < fragment.Length; i++) fragment[i] = i;
+			outlineFragmentsList.Add(fragment);
 		}
 		else
 		{
@@ -742,52 +741,52 @@ public class DataModelMesh : DataModelMeshMetadata
 			var edgeList = new List<MeshExtrusion.Edge>(MeshExtrusion.BuildManifoldEdges(vertices.Length, triangles));
 			while (edgeList.Count > 0)
 			{
-				var list = new List<int>();
-				list.Add(edgeList[0].vertexIndex[0]);
-				var num = edgeList[0].vertexIndex[0];
-				bool flag;
+				var loop = new List<int>();
+				loop.Add(edgeList[0].vertexIndex[0]);
+				var vertex = edgeList[0].vertexIndex[0];
+				bool extended;
 				do
 				{
-					flag = false;
-					var num2 = 0;
+					extended = false;
+					var edgeIndex = 0;
 					foreach (var edge in edgeList)
 					{
-						if (edge.vertexIndex[0] == num)
+						if (edge.vertexIndex[0] == vertex)
 						{
-							num = edge.vertexIndex[1];
-							list.Add(num);
+							vertex = edge.vertexIndex[1];
+							loop.Add(vertex);
 							// Removing during the foreach is only valid because the loop breaks
 							// immediately afterwards.
-							edgeList.RemoveAt(num2);
-							flag = true;
+							edgeList.RemoveAt(edgeIndex);
+							extended = true;
 							break;
 						}
 
-						num2++;
+						edgeIndex++;
 					}
-				} while (flag);
+				} while (extended);
 
-				num = list[0];
+				vertex = loop[0];
 				do
 				{
-					flag = false;
-					var num3 = 0;
-					foreach (var edge2 in edgeList)
+					extended = false;
+					var edgeIndex = 0;
+					foreach (var edge in edgeList)
 					{
-						if (edge2.vertexIndex[1] == num)
+						if (edge.vertexIndex[1] == vertex)
 						{
-							num = edge2.vertexIndex[0];
-							list.Insert(0, num);
-							edgeList.RemoveAt(num3);
-							flag = true;
+							vertex = edge.vertexIndex[0];
+							loop.Insert(0, vertex);
+							edgeList.RemoveAt(edgeIndex);
+							extended = true;
 							break;
 						}
 
-						num3++;
+						edgeIndex++;
 					}
-				} while (flag);
+				} while (extended);
 
-				outlineFragmentsList.Add(list.ToArray());
+				outlineFragmentsList.Add(loop.ToArray());
 			}
 		}
 	}
@@ -813,26 +812,26 @@ public class DataModelMesh : DataModelMeshMetadata
 
 		if (saveMeta)
 		{
-			var array = DoSerializeMetadata();
+			var metadataBytes = DoSerializeMetadata();
 			var fileInfo = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".mshmeta");
 			// OpenWrite keeps old contents, so SetLength(0) is what stops a shorter payload from
 			// leaving stale trailing bytes; the same applies to the .msh write below.
 			var fileStream = fileInfo.OpenWrite();
 			fileStream.SetLength(0L);
 			fileStream.Flush();
-			fileStream.Write(array, 0, array.Length);
+			fileStream.Write(metadataBytes, 0, metadataBytes.Length);
 			fileStream.Close();
 		}
 
 		if (saveBase)
 		{
-			var array2 = DoSerializeBase();
-			var fileInfo2 = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".msh");
-			var fileStream2 = fileInfo2.OpenWrite();
-			fileStream2.SetLength(0L);
-			fileStream2.Flush();
-			fileStream2.Write(array2, 0, array2.Length);
-			fileStream2.Close();
+			var baseBytes = DoSerializeBase();
+			var baseFileInfo = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".msh");
+			var baseFileStream = baseFileInfo.OpenWrite();
+			baseFileStream.SetLength(0L);
+			baseFileStream.Flush();
+			baseFileStream.Write(baseBytes, 0, baseBytes.Length);
+			baseFileStream.Close();
 		}
 	}
 
