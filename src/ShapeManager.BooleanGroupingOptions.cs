@@ -937,7 +937,7 @@ public partial class ShapeManager : MonoBehaviour
         List<GameObject> markers = new List<GameObject>();
         for (int i = 0; i < vs.dataModelMesh.attachmentPoints.Length; i++)
         {
-            GameObject marker = attachmentPointPrefab != null ? (GameObject)Instantiate(attachmentPointPrefab) : new GameObject();
+            GameObject marker = attachmentPointPrefab != null ? Instantiate(attachmentPointPrefab) : new GameObject();
             marker.name = "AttachmentPoint";
             marker.transform.parent = panelManipulationControl.transform;
             marker.transform.position = vs.transform.TransformPoint(m.MultiplyPoint(vs.dataModelMesh.attachmentPoints[i]));

@@ -67,11 +67,11 @@ public partial class ShapeManager : MonoBehaviour
 		// centred square of snapshotHeight pixels shows the original view's vertical extent
 		// divided by 0.75. For example, with a screen height of 1536, a field of view of 60 and a
 		// 512 snapshot: 1536·tan30°/384 ≈ 2.31, which gives 2·atan ≈ 133°.
-		var snapshotFOV = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(0.017453292f * fov * 0.5f) / (0.75f * snapshotHeight));
+		var snapshotFOV = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(Mathf.Deg2Rad * fov * 0.5f) / (0.75f * snapshotHeight));
 
 		// The background camera gets the same widening, so the sky stays aligned with the shapes
 		// in the cropped square.
-		var snapshotFOVbg = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(0.017453292f * ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView * 0.5f) / (0.75f * snapshotHeight));
+		var snapshotFOVbg = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(Mathf.Deg2Rad * ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView * 0.5f) / (0.75f * snapshotHeight));
 		if (!fullScreen)
 		{
 			ReferenceManagerSplash.Instance.editorShapesCamera.fieldOfView = snapshotFOV;
@@ -117,9 +117,9 @@ public partial class ShapeManager : MonoBehaviour
 			// frames the same content as the large snapshot. fov is reused from before the first
 			// pass, and the background value is based on the home camera's already widened field
 			// of view.
-			snapshotFOV = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(0.017453292f * fov * 0.5f) / (0.75f * snapshotHeight));
+			snapshotFOV = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(Mathf.Deg2Rad * fov * 0.5f) / (0.75f * snapshotHeight));
 		
-			snapshotFOVbg = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(0.017453292f * ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView * 0.5f) / (0.75f * snapshotHeight));
+			snapshotFOVbg = 114.59156f * Mathf.Atan(Screen.height * Mathf.Tan(Mathf.Deg2Rad * ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView * 0.5f) / (0.75f * snapshotHeight));
 			ReferenceManagerSplash.Instance.editorShapesCamera.fieldOfView = snapshotFOV;
 			ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView = snapshotFOVbg;
 			yield return StartCoroutine( GetSnapShot.Instance.TakeScreenshotSection(offsetX, offsetY, snapshotWidth, snapshotHeight, editCanvasSaveInfo.designType == EnuDesignType.Hero));
