@@ -5,7 +5,7 @@ using UnityEngine;
 using DataModel;
 using Xunit;
 
-// The editor's jobs (16-33), run through the app's own classes as the start joins them, offline.
+// The editor's jobs, run through the app's own classes as the start joins them, offline.
 public class EditorJobTests : IDisposable
 {
     readonly Session s = new Session();

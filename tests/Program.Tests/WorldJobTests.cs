@@ -5,7 +5,7 @@ using UnityEngine;
 using DataModel;
 using Xunit;
 
-// Jobs 34-45: local storage, challenges, files in and out, shape downloads, hero, hub, mascots, quality, product worker,
+// Local storage, challenges, files in and out, shape downloads, hero, hub, mascots, quality, product worker,
 // autotest runs, crash reports, UI helpers; run through the app's own classes as the start joins them.
 public class WorldJobTests
 {
