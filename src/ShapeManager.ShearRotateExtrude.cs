@@ -634,8 +634,8 @@ public partial class ShapeManager : MonoBehaviour
 
 				if (angle != 0)
 				{
-					int probablyWrong = -(int)angle;
-					MeshImporter.Instance.ShowSnapRotation(allowedAxes, probablyWrong);
+					int snapAngle = -(int)angle;
+					MeshImporter.Instance.ShowSnapRotation(allowedAxes, snapAngle);
 				}
 			}
 
