@@ -77,11 +77,8 @@ public class Tag : MonoBehaviour
         clickBehaviour = mode;
 		
 		if(deletable) {
-            // Makes room for the delete cross: label 11 to the left, background 25 wider.
+            // Makes room for the delete cross: label 11 to the left; Resize makes the tag 25 wider.
             tagLabel.transform.localPosition -= new Vector3(11f, 0, 0);
-			UISprite background = tagBackground.GetComponent<UISprite>();
-			background.width = background.width + 25;
-			width += 25;
 			deleteCross.SetActive(true);
 		}
     
