@@ -258,8 +258,6 @@ public partial class SocialManager : MonoBehaviour
 							}
 						}
 					}
-					// The URL is released here so a later comment request for it can fetch again.
-					_fetchingPictureUrls.Remove( requestedUrl );
 				}
 				else if ( targetTex == ChallengeBrowser.Instance.selectedAuthorTex ) {
 					ChallengeBrowser.Instance.AuthorPicReceived( tex, sPictureUrl );
@@ -275,6 +273,7 @@ public partial class SocialManager : MonoBehaviour
 				UserSettings.Instance.heroTexture.mainTexture = Resources.Load("default_hero_pics/thumb") as Texture2D;
 			}
 		}
+		// The URL is released on every path, so a later comment request for it can fetch again.
 		if( isComment )
 		{
 			_fetchingPictureUrls.Remove( requestedUrl );
