@@ -308,6 +308,7 @@ public partial class ShapeManager : MonoBehaviour
             foreach (GameObject go in shapes)
             {
                 _initialGroups.Add(go.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID, go.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+                _initialKings.Add(go.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID, go.GetComponent<ViewShape>().dataModelShape.modelBase.isGroupKing);
             }
 
             foreach (GameObject selectedGo in selectedShapes)
@@ -383,6 +384,7 @@ public partial class ShapeManager : MonoBehaviour
 
             _initialShapes.Clear();
             _initialGroups.Clear();
+            _initialKings.Clear();
         }
     }
 
@@ -451,6 +453,7 @@ public partial class ShapeManager : MonoBehaviour
         foreach (GameObject go in shapes)
         {
             go.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID = _initialGroups[go.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID];
+            go.GetComponent<ViewShape>().dataModelShape.modelBase.isGroupKing = _initialKings[go.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID];
         }
 
         selectedShapes.Clear();

@@ -291,6 +291,7 @@ public partial class ShapeManager : MonoBehaviour {
     public bool errorInCSG;
 
     private Dictionary<int, string> _initialGroups = new Dictionary<int, string>();
+    private Dictionary<int, bool> _initialKings = new Dictionary<int, bool>();
 	private List<GameObject> _initialShapes = new List<GameObject>();
 
 	private List<DataModelShape> shapesToGenerateByBoolean = new List<DataModelShape>();

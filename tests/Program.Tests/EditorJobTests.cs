@@ -155,6 +155,15 @@ public class EditorJobTests : IDisposable
         string group = a.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID;
         Assert.NotEqual("", group);
         Assert.Equal(group, b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        GameObject c = Add(new Vector3(40, 0, 0));
+        SM.DeselectAllShapes();
+        SM.SelectOrDeselectShape(c, false);
+        SM.ToggleGrouping();
+        SM.SelectOrDeselectShape(a, false); // its group comes along
+        SM.CancelGrouping(); // leaves the group and its king as they were
+        Assert.True(a.GetComponent<ViewShape>().dataModelShape.modelBase.isGroupKing);
+        Assert.Equal(group, b.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
+        Assert.Equal("", c.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID);
         SM.DeselectAllShapes();
         SM.SelectOrDeselectShape(b, false);
         Assert.Equal(2, SM.selectedShapes.Count);
