@@ -161,6 +161,8 @@ public static class Scene
         Add<Animator>(((AutotestController)Managers[typeof(AutotestController)]).fingerPrefab);
         // The test bot's tasks sit on the widgets they drive (the login on the login screen); its control button by its controls.
         AutotestController bot = (AutotestController)Managers[typeof(AutotestController)];
+        Child<UISprite>(bot.fingerPrefab, "Finger"); // the finger up, then pressed, as a replay shows them
+        Child<UISprite>(bot.fingerPrefab, "FingerPressed");
         UnityEngine.Object.DestroyImmediate(bot.loginTestTask.gameObject);
         UnityEngine.Object.DestroyImmediate(bot.autotestTaskInput.gameObject);
         bot.loginTestTask = Add<AutotestTaskLogin>(LoginManager.Instance.loginRoot);

@@ -41,18 +41,19 @@ public class AutotestController : MonoBehaviour {
     }
 
     public void InitialiseTestbot() {
-        // Runs once. _replaying is still false at this point, so this always starts the live test
-        // loop.
+        // Runs once. An activity log left in persistent data is replayed; otherwise the live test
+        // loop starts.
         if (_initialised || !testingEnabled) return;
         _initialised = true;
+        _replaying = File.Exists(Application.persistentDataPath + "/activity_log.txt");
         Debug.Log("initialising testbot as " + (_replaying ? "replay bot!" : "test bot"));
+        _fingerPointer = Instantiate(fingerPrefab, testControlsRoot.transform).transform;
+        _fingerAnim = _fingerPointer.GetComponent<Animator>();
         if (_replaying) {
             // Coroutines are started by name so StopCoroutine("DoAutotesting") in PauseAutotests
             // can find them.
             StartCoroutine("DoActivityLog");
         } else {
-            _fingerPointer = Instantiate(fingerPrefab, testControlsRoot.transform).transform;
-            _fingerAnim = _fingerPointer.GetComponent<Animator>();
             _testing = true;
             StartCoroutine("DoAutotesting");
         }

@@ -800,6 +800,7 @@ public class ProductCreator : MonoBehaviour
 			design.designType != EnuDesignType.Voxel && design.designType != EnuDesignType.Hero && design.shapeList.Count == 0)
 		{
 			SkipCurrentDesign("LoadDesign", "Design is empty");
+			return;
 		}
 		ShapeManager.Instance.ClearCanvas(true , true);
 		currentDesign = design;
@@ -1226,7 +1227,7 @@ public class ProductCreator : MonoBehaviour
 				SocialManager.Instance.SetMeshProcessed(currentProduct.messageID, currentProduct.additionalID, currentProduct.dequeueCount, true, gameObject);
 			}
 		}
-		else
+		else if (!skipUpload)
 		{
 			snapshotWidth = (currentDesign.designType == EnuDesignType.Hero) ? 64 : 256;
 			snapshotHeight = snapshotWidth;

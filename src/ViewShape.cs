@@ -2129,9 +2129,8 @@ public class ViewShape : MonoBehaviour
             finalMultipliers.x = (xScaleComponent) > 1 ? xScaleComponent : 1;
             finalMultipliers.y = (yScaleComponent) > 1 ? yScaleComponent : 1;
 
-            // The Vector2 becomes a Vector3 with Z of 0; gears read only X and other shapes are
-            // given that Z value as it stands.
-            Scale(vCenter, finalMultipliers, true, fTime);
+            // Z keeps a multiplier of 1, so the shape's depth is left as it is.
+            Scale(vCenter, new Vector3(finalMultipliers.x, finalMultipliers.y, 1), true, fTime);
 
             return true;
         }

@@ -82,6 +82,13 @@ public class EditorJobTests : IDisposable
         SM.RotateShape(new Vector3(700, 400, 0), new Vector3(640, 400, 0));
         SM.ActionComplete();
         Assert.NotEqual(before, a.transform.rotation);
+        // Two cubes 200 apart dragged down to one unit: the release holds each at the minimum width, its height kept
+        GameObject c = Add(new Vector3(100, 0, 0));
+        Add(new Vector3(300, 0, 0));
+        SM.SelectShapeAtPosition(ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(c.transform.position), true);
+        Bounds small = Drag(c, () => { SM.ScaleShape(new Vector3(-300, 0, 0), Vector3.zero, false, false); SM.AssureMinimalShapeSize(SM.selectedShapes); });
+        Assert.Equal(0.01f, small.size.x, 3);
+        Assert.Equal(1f, small.size.z, 2);
     }
 
     // A drag on a handle, as the desktop input runs it: one undo step, then the action, then the release.

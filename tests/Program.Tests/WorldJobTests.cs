@@ -292,6 +292,18 @@ public class WorldJobTests
     }
 
     [Fact]
+    public void TheTestBotReplaysAnActivityLog()
+    {
+        using (Session s = new Session())
+        {
+            File.WriteAllText(Path.Combine(Application.persistentDataPath, "activity_log.txt"), "1280:720,input:kid,0.1\n");
+            LoginManager.Instance.usernameInput.isSelected = true;
+            AutotestController.Instance.InitialiseTestbot();
+            Session.Until(() => LoginManager.Instance.usernameInput.value == "kid", 200);
+        }
+    }
+
+    [Fact]
     public void UiHelpersFollowTheirWidgets()
     {
         using (Session s = new Session())
@@ -346,6 +358,28 @@ public class WorldJobTests
             Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".msh"));
             Application.logMessageReceived -= count;
             Assert.Equal(0, exceptions);
+        }
+    }
+
+    [Fact]
+    public void TheProductWorkerSkipsAnEmptyDesign()
+    {
+        using (Session s = new Session())
+        {
+            try
+            {
+                Scene.imageMaker = EnuProductType.NoProduct;
+                s.Restart();
+                DesignInfo empty = new DesignInfo { designType = EnuDesignType.Shaper };
+                ProductCreator.Instance.LoadDesign(0f, empty);
+                EngineLoop.RunFrames(10);
+                Assert.NotSame(empty, ShapeManager.Instance.GetDesign());
+            }
+            finally
+            {
+                Scene.imageMaker = null;
+                Screen.SetResolution(1280, 720, false);
+            }
         }
     }
 
